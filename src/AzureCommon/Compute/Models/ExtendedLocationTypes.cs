@@ -1,0 +1,13 @@
+/*
+ * Holds one string constant naming the only extended location kind listed, EdgeZone.
+ */
+namespace AzureSDKWrapper.AzureCommon.Compute.Models
+{
+    /// <summary>
+    /// Defines values for ExtendedLocationTypes.
+    /// </summary>
+    public static class ExtendedLocationTypes
+    {
+        public const string EdgeZone = "EdgeZone";
+    }
+}
