@@ -65,7 +65,7 @@ namespace AzureSDKWrapper.AzureCommon
 
         public System.Threading.CancellationTokenSource CancellationTokenSource { get; set; }
 
-        public RALVIBEXWrapperLibManaged.ITalleVik TalleVik { get { return TalleVikSingleton.Instance; } }
+        public CVVSWrapperLibManaged.ITalleVik TalleVik { get { return TalleVikSingleton.Instance; } }
 
         private IAzureLogger _logger = null;
 
