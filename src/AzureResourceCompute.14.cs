@@ -28,18 +28,18 @@ namespace AzureSDKWrapper
         /// still holds a partly built spec. vmInfo is taken by ref because the disk and network
         /// helpers receive it by ref.
         /// </summary>
-        public bool InitDeploymentParams(AzureVMConfiguration vmConfig, ref SVMInfoLib vmInfo, string templateId, bool useExistingOSDisk, bool bCreatePublicIP, bool bReuseNICs, bool bRestoreAsManagedVM, out AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.VirtualMachineCreateConfigurator vmCreateSpec)
+        public bool InitDeploymentParams(AzureVMConfiguration vmConfig, ref SVMInfoLib vmInfo, string templateId, bool useExistingOSDisk, bool bCreatePublicIP, bool bReuseNICs, bool bRestoreAsManagedVM, out AzureSDKWrapper.VirtualMachineCreateConfigurator vmCreateSpec)
         {
             // With no captured source JSON (including a null vmConfig), the spec is built from
             // vmInfo alone. Otherwise the constructor receives the machine name and the captured
             // JSON.
             if (string.IsNullOrEmpty(vmConfig?.ConfigJson))
             {
-                vmCreateSpec = new AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.VirtualMachineCreateConfigurator(vmInfo);
+                vmCreateSpec = new AzureSDKWrapper.VirtualMachineCreateConfigurator(vmInfo);
             }
             else
             {
-                vmCreateSpec = new AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.VirtualMachineCreateConfigurator(vmInfo.strName, vmConfig?.ConfigJson);
+                vmCreateSpec = new AzureSDKWrapper.VirtualMachineCreateConfigurator(vmInfo.strName, vmConfig?.ConfigJson);
             }
 
             // The subscription is always taken from the current connection, whichever constructor
@@ -189,9 +189,9 @@ namespace AzureSDKWrapper
             {
                 // The secret URL and vault id are reused verbatim, so the new machine references
                 // the same key vault secret as the source.
-                vmCreateSpec.StorageProfile.OsDisk.EncryptionSettings = new AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.DiskEncryptionSettings()
+                vmCreateSpec.StorageProfile.OsDisk.EncryptionSettings = new AzureSDKWrapper.AzureCommon.Compute.Models.DiskEncryptionSettings()
                 {
-                    DiskEncryptionKey = new AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.KeyVaultSecretReference()
+                    DiskEncryptionKey = new AzureSDKWrapper.AzureCommon.Compute.Models.KeyVaultSecretReference()
                     {
                         SecretUrl = osDiskEncryptionSetting.DiskEncryptionKey.SecretUrl,
                         SourceVault = new AzureSDKWrapper.AzureCommon.Compute.Models.SubResource()
@@ -206,7 +206,7 @@ namespace AzureSDKWrapper
                 // key URL are non-empty. Otherwise only the disk encryption key reference is set.
                 if (osDiskEncryptionSetting.KeyEncryptionKey != null && !string.IsNullOrEmpty(osDiskEncryptionSetting.KeyEncryptionKey.SourceVault.Id) && !string.IsNullOrEmpty(osDiskEncryptionSetting.KeyEncryptionKey.KeyUrl))
                 {
-                    vmCreateSpec.StorageProfile.OsDisk.EncryptionSettings.KeyEncryptionKey = new AzureSDKWrapper.AzureCommon.Compute.VirtualMachines.KeyVaultKeyReference()
+                    vmCreateSpec.StorageProfile.OsDisk.EncryptionSettings.KeyEncryptionKey = new AzureSDKWrapper.AzureCommon.Compute.Models.KeyVaultKeyReference()
                     {
                         KeyUrl = osDiskEncryptionSetting.KeyEncryptionKey.KeyUrl,
                         SourceVault = new AzureSDKWrapper.AzureCommon.Compute.Models.SubResource()

@@ -545,7 +545,7 @@ namespace AzureSDKWrapper
                             // increments the data disk count.
                             foreach(Disk diskStatus in vm.Properties.InstanceView.Disks)
                             {
-                                foreach (InstanceViewStatus statusDetails in diskStatus.Statuses)
+                                foreach (AzureCommon.Compute.Models.InstanceViewStatus statusDetails in diskStatus.Statuses)
                                 {
                                     if (string.Compare(statusDetails.Code, "EncryptionState/encrypted", ignoreCase: true) == 0)
                                     {

@@ -300,7 +300,7 @@ namespace AzureSDKWrapper
 
 				if (bUsePublicIPPrefix)
 				{
-					publicIPRequest.Properties.PublicIPPrefix = new SubResource(publicIPPrefixId);
+					publicIPRequest.Properties.PublicIPPrefix = new AzureCommon.Network.Models.SubResource(publicIPPrefixId);
 					AzureLogger.Debug(methodName, "Using Public IP Prefix [{0}] for public IP address [{1}]", publicIPPrefixId, strResourceName);
 				}
 
