@@ -1154,7 +1154,7 @@ namespace AzureSDKWrapper
             try
             {
                 List<GenericResourceExpanded> lstGenericResources = new List<GenericResourceExpanded>();
-                IPage<GenericResourceExpanded> page = null;
+                IPage<GenericResource> page = null;
                 string strNextRequest;
                 do
                 {
@@ -1174,7 +1174,7 @@ namespace AzureSDKWrapper
                     {
                         // Each page's items are copied into the result before the page variable is
                         // replaced on the next pass.
-                        lstGenericResources.AddRange(page.ToList());
+                        lstGenericResources.AddRange(page.Select(r => new GenericResourceExpanded(r.Id, r.Name, r.Type, r.Location)));
                     }
 
                     strNextRequest = page?.NextPageLink;
