@@ -744,9 +744,9 @@ namespace AzureSDKWrapper
 							Properties = new NetworkInterfaceReferenceProperties(provisionedNIC.Properties.Primary)
 						};
 						// The warning is added only when the caller marked the requested private
-						// address as AddressType.Unavailable. It quotes the address the NIC
+						// address as SPropertyInputLevel.Unavailable. It quotes the address the NIC
 						// actually received.
-						if (nic.privateIPAddressInputLevel == AddressType.Unavailable)
+						if (nic.privateIPAddressInputLevel == SPropertyInputLevel.Unavailable)
 						{
 							string strMessage = string.Format("Error assigning given private IP address [{0}] to NIC [{1}]. NIC has been auto assigned dynamic private IP : [{2}].", 
 								nic.privateIPAddress, interfaceName, provisionedNIC.Properties.IpConfigurations[0].Properties.PrivateIPAddress);
@@ -941,7 +941,7 @@ namespace AzureSDKWrapper
 							// The warning is raised only when the source had a public IP id and
 							// the caller marked that address Unavailable, meaning the new address
 							// replaces a requested one.
-							if ((nic.publicIPAddressInputLevel == AddressType.Unavailable) && !string.IsNullOrEmpty(nic.publicIPAddressId))
+							if ((nic.publicIPAddressInputLevel == SPropertyInputLevel.Unavailable) && !string.IsNullOrEmpty(nic.publicIPAddressId))
 							{
 								string strMessage = string.Format("Error assigning given public IP address [{0}] to NIC [{1}]. NIC has been auto assigned a dynamic public IP.", nic.publicIPaddress, provisionedNIC.Name);
 								AzureLogger.Debug(methodName, "{0}", strMessage);

@@ -5,121 +5,6 @@ using AzureSDKWrapper.AzureCommon;
 
 namespace AzureSDKWrapper
 {
-    public class SExtensionInfoLib
-    {
-        public string id;
-        public string name;
-        public string type;
-        public string publisher;
-        public string forceUpdateTag;
-        public string typeHandlerVersion;
-        public string provisioningState;
-        public string location;
-        public bool autoUpgradeMinorVersion;
-        public SInventoryInfoLib tags;
-        public IExtensionSettings settings;
-
-        public SExtensionInfoLib()
-        {
-            tags = new SInventoryInfoLib();
-            settings = null;
-            this.autoUpgradeMinorVersion = true;
-        }
-    }
-
-    public class SEncryptionExtensionSettings : IExtensionSettings
-    {
-        public string operation;
-        public string keyVaultUrl;
-        public string keyVaultResourceId;
-        public string keyEncryptionAlgorithm;
-        public string kekUrl;
-        public string kekVaultResourceId;
-        public string volumeType;
-
-        public SEncryptionExtensionSettings()
-        {
-            this.operation = "EnableEncryption";
-            this.volumeType = "All";
-            this.keyEncryptionAlgorithm = "RSA-OAEP";
-        }
-    }
-    
-    public class SCreateDBServerReqLib
-    {
-        public EAzureDBServerTypeLib serverType;
-        public string serverName;
-        public string region;
-        public string resourceGroup;
-        public string adminUser;
-        public string adminPassword;
-        public string computeClass;
-        public int vCores;
-        public string skuTier;
-        public int storageSize;        
-        public string dbVersion;
-
-        public SCreateDBServerReqLib()
-        {
-            this.serverType = EAzureDBServerTypeLib.Unknown;
-            this.serverName = "";
-            this.region = "";
-            this.resourceGroup = "";
-            this.adminUser = "";
-            this.adminPassword = "";
-
-            this.computeClass = "";
-            this.vCores = 0;
-            this.skuTier = "";
-            this.storageSize = 0;          
-            this.dbVersion = "";
-        }
-    }
-
-    public class SCreateDBServerFirewallRuleReqLib
-    {
-        public EAzureDBServerTypeLib serverType;
-        public string serverName;
-        public string region;
-        public string resourceGroup;
-        public string firewallRuleName;
-        public string startIpAddress;
-        public string endIpAddress;
-
-        public SCreateDBServerFirewallRuleReqLib()
-        {
-            this.serverType = EAzureDBServerTypeLib.Unknown;
-            this.serverName = "";
-            this.region = "";
-            this.resourceGroup = "";
-            this.firewallRuleName = "";
-            this.startIpAddress = "";
-            this.endIpAddress = "";
-        }
-    }
-
-    public class SDBInstanceFilterLib
-    {
-        public bool Enabled;
-        public List<String> DBIdentifierList;
-        public SDBEngineLib DBEngineType;
-
-        public SDBInstanceFilterLib()
-        {
-            this.Enabled = false;
-            this.DBIdentifierList = new List<String>();
-            this.DBEngineType = SDBEngineLib.None;
-        }
-
-        public SDBInstanceFilterLib(SDBInstanceFilterLib dbInstanceFilterLib)
-        {
-            this.Enabled = dbInstanceFilterLib.Enabled;
-            this.DBEngineType = dbInstanceFilterLib.DBEngineType;
-            this.DBIdentifierList = new List<String>();
-            this.DBIdentifierList.AddRange(dbInstanceFilterLib.DBIdentifierList);
-        }
-    }
-
     public class SkuRestrictionInfo
     {
         public List<string> locations { get; set; }
@@ -260,6 +145,13 @@ namespace AzureSDKWrapper
                 {
                     return false;
                 }
+            }
+        }
+        public string CpuArchitectureType
+        {
+            get
+            {
+                return capabilities?.Find((SkuCapability cap) => cap.name == "CpuArchitectureType")?.value;
             }
         }
     }

@@ -49,10 +49,16 @@ namespace AzureSDKWrapper
         public Int32  numOfCPUs;
         public Int32  numOfDisks;
         /// <summary>
-        /// poweredState is a raw int with no enum in this file and no constructor default, so a new
-        /// record reads 0.
+        /// poweredState is a raw int holding an ePoweredState value, with no constructor default, so
+        /// a new record reads 0.
         /// </summary>
         public int poweredState;
+        public enum ePoweredState
+        {
+            POWERED_UNKNOWN = -1,
+            POWERED_OFF = 0,
+            POWERED_ON = 1,
+        }
         public String strDNSHostName;
         public String strIPAddress;
         public String strGuestOSName;
@@ -932,6 +938,13 @@ namespace AzureSDKWrapper
             // start as false.
             autoUpgradeMinorVersion = true;
         }
+    }
+
+    /// <summary>
+    /// Settings of a VM extension (SExtensionInfoLib.settings); each extension has its own class
+    /// </summary>
+    public interface IExtensionSettings
+    {
     }
 
     /// <summary>

@@ -33,6 +33,12 @@ namespace AzureSDKWrapper
     ERR_GENERIC_EXCEPTION,
     ERR_UNSUPPORTED_VM_CONFIG,
     ERR_UNKNOWN,
+    ERR_GENERAL,
+    ERR_RP_NOTFOUND,
+    /// <summary>
+    /// Another name for ERR_NONE; kept last so that it renumbers nothing.
+    /// </summary>
+    Success = ERR_NONE,
   }
 
   /// <summary>
@@ -181,7 +187,21 @@ namespace AzureSDKWrapper
   }
 
   /// <summary>
-  /// Only the first member is pinned; the others follow as 1 and 2. FROM_USER_OPTIONS is therefore
+  /// Bits of the basic property flags a VM discovery call passes in; each bit turns on a costly
+  /// lookup while the VM information is filled.
+  /// </summary>
+  [System.Flags]
+  public enum EVMDiscoveryFlags : ulong
+  {
+    NETWORK_INFO = 0x1,
+    IP_ADDRESSES = 0x2,
+    DISK_INFO = 0x4,
+    DISK_METADATA = 0x8,
+    ALL_PROPERTIES = 0x10,
+  }
+
+  /// <summary>
+  /// Only the first member is pinned; the others follow as 1, 2 and 3. FROM_USER_OPTIONS is therefore
   /// the default of an unset field.
   /// </summary>
   public enum SPropertyInputLevel
@@ -197,7 +217,11 @@ namespace AzureSDKWrapper
     /// <summary>
     /// Indicates the value is read only from the VM configuration
     /// </summary>
-    FROM_VM_CONFIG
+    FROM_VM_CONFIG,
+    /// <summary>
+    /// Indicates the requested value could not be used, so Azure assigned another one
+    /// </summary>
+    Unavailable
   }
 
   /// <summary>
