@@ -329,7 +329,7 @@ namespace AzureSDKWrapper
         /// <param name="resourceId">Fully qualified resource ID</param>
         /// <returns>Resource Group name</returns>
         /// <remarks>ResourceId timpleate is /subscriptions/{subscriptionId}/resourceGroups/{resourceGroupName}/providers/{providerNamespace}/{resourceType}/{resourceName}/{nestedResourceType}/{nestedResourceName}</remarks>
-        public static string GetResourceGroupFromResourceId(string resourceId)
+        public static string GetResourceGroupFromResourceId(this string resourceId)
         {
             string resourceGroup, resourceName;
             // Delegates to GetResourceNameAndGroupFromID and turns its failure into null, whereas

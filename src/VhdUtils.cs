@@ -24,14 +24,14 @@ namespace AzureSDKWrapper
         /// </summary>
         public class Footer
         {
-            public const int Size = 512;
+            private const int Size = 512;
 
             private static readonly DateTime VhdEpoch = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-            public long CurrentSize { get; }
-            public Guid UniqueId { get; }
-            public FileType DiskType { get; }
-            public uint TimeStamp { get; }
+            private readonly long CurrentSize;
+            private readonly Guid UniqueId;
+            private readonly FileType DiskType;
+            private readonly uint TimeStamp;
 
             /// <summary>
             /// diskSizeInBytes is the size of the data area. A null uniqueId gets a new id.

@@ -10,7 +10,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.Subnets
 {
     public static class SubnetExtensions
     {
-        public static string GetVnetNameFromId(string subnetId)
+        public static string GetVnetNameFromId(this string subnetId)
         {
             if (string.IsNullOrEmpty(subnetId))
                 return "";
