@@ -2213,7 +2213,7 @@ namespace AzureSDKWrapper
             }
 
             // Load the configuration
-            CAzureConfigurationParser parser = new CAzureConfigurationParser(true);
+            CAzureLegacyConfigurationParser parser = new CAzureLegacyConfigurationParser(true);
             if (!parser.LoadVMConfiguration(configurationJson))
             {
                 return;

@@ -24,7 +24,7 @@ using Newtonsoft.Json;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using AzureSDKWrapper.ResourceGraph.Types;
-using AzureSDKWrapper.ResourceGraph.ResourceGraphClient;
+using static AzureSDKWrapper.ResourceGraph.ResourceGraphClient;
 using AzureSDKWrapper.AzureCommon.Network.VirtualNetworks;
 using AzureSDKWrapper.AzureCommon.Compute.VirtualMachines;
 using AzureSDKWrapper.AzureCommon.Compute.AvailabilitySets;

@@ -54,6 +54,14 @@ namespace AzureSDKWrapper.AzureCommon
         /// </summary>
         public bool LogResponseContent { get; set; } = true;
         /// <summary>
+        /// Older name of LogResponseContent
+        /// </summary>
+        public bool LogOutput
+        {
+            get { return LogResponseContent; }
+            set { LogResponseContent = value; }
+        }
+        /// <summary>
         /// True if the request requires auth.  Set to false for SAS URI GETs
         /// </summary>
         public bool NeedsAuth

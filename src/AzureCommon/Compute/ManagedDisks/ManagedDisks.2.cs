@@ -7,8 +7,6 @@
  * through a bool: exception messages go into LastErrorString and are logged instead of being
  * thrown.
  */
-using AzureSDKWrapper.AzureCommon.Logging;
-using AzureSDKWrapper.AzureCommon.Utilities;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Newtonsoft.Json;
 using System;
@@ -18,23 +16,6 @@ using System.Threading;
 
 namespace AzureSDKWrapper.AzureCommon.Compute.ManagedDisks
 {
-    /// <summary>
-    /// Operations the disk class offers. Each returns a success flag and passes results back
-    /// through out or ref parameters.
-    /// </summary>
-    public interface IManagedDiskRESTOps
-    {
-        bool CreateManagedDisk(string resourceGroup, string managedDiskName, ManagedDisk createSpec, out ManagedDisk newManagedDisk);
-        bool CreateManagedDisk(string resourceGroup, string managedDiskName, string managedDiskCreateSpec, out ManagedDisk newManagedDisk);
-        bool DeleteManagedDisk(string resourceGroup, string managedDiskName);
-        bool GetManagedDisk(string resourceGroup, string diskName, out ManagedDisk managedDisk);
-        bool GetManagedDiskJSON(string managedDiskId, out string managedDiskJSON);
-        bool GetManagedDiskJSON(string resourceGroup, string diskName, out string managedDiskJSON);
-        bool GetManagedDisks(string resourceGroup, out List<ManagedDisk> managedDisks, out string nextLink);
-        bool GetNextManagedDisks(string resourceGroup, ref string nextLink, out List<ManagedDisk> managedDisks);
-        bool UpdateManagedDisk(string resourceGroup, string managedDiskName, string managedDiskUpdateSpec, out ManagedDisk updatedManagedDisk);
-    }
-
     public class ManagedDiskRESTOps : ARMRESTOpsBase, IManagedDiskRESTOps
     {
         /// <summary>
