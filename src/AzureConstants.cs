@@ -458,7 +458,12 @@ namespace AzureSDKWrapper
 
         public void debugLow(string sMessage, params object[] argList)
         {
-            if (_logger != null) _logger.DebugLvl("",(int)AzureLoggerLevel.eAZURE_DEBUG_LEVEL_LOW, sMessage, argList);
+            if (_logger != null) _logger.DebugLvl("",(int)AzureLoggerLevel.LOG_LOW, sMessage, argList);
+        }
+
+        public void debugDetailed(string sMessage, params object[] argList)
+        {
+            if (_logger != null) _logger.DebugLvl("", (int)AzureLoggerLevel.LOG_DETAILS, sMessage, argList);
         }
 
         public void debugLvl( AzureLoggerLevel iDebugLevel, string sMessage, params object[] argList)
@@ -473,7 +478,12 @@ namespace AzureSDKWrapper
 
         public void DebugLow(string sMethodName, string sMessage, params object[] argList)
         {
-            if (_logger != null) _logger.DebugLvl(sMethodName, (int)AzureLoggerLevel.eAZURE_DEBUG_LEVEL_LOW, sMessage, argList);
+            if (_logger != null) _logger.DebugLvl(sMethodName, (int)AzureLoggerLevel.LOG_LOW, sMessage, argList);
+        }
+
+        public void DebugDetailed(string sMethodName, string sMessage, params object[] argList)
+        {
+            if (_logger != null) _logger.DebugLvl(sMethodName, (int)AzureLoggerLevel.LOG_DETAILS, sMessage, argList);
         }
 
         public void Debug(AzureLoggerLevel iDebugLevel, string sMethodName, string sMessage, params object[] argList)
@@ -488,7 +498,7 @@ namespace AzureSDKWrapper
 
         public void Trace(string sMethodName, string sMessage, params object[] argList)
         {
-            if (_logger != null) _logger.DebugLvl(sMethodName, (int)AzureLoggerLevel.eAZURE_DEBUG_LEVEL_HIGH, sMessage, argList);
+            if (_logger != null) _logger.DebugLvl(sMethodName, (int)AzureLoggerLevel.LOG_TRACE, sMessage, argList);
         }
         // Write error
 
@@ -510,6 +520,10 @@ namespace AzureSDKWrapper
         public string GetFocus()
         {
             return _logger.GetFocus();
+        }
+        public string GetAppName()
+        {
+            return _logger.GetAppName();
         }
         public UInt64 GetJobID()
         {

@@ -38,6 +38,11 @@ namespace AzureSDKWrapper.AzureCommon
   public interface IAzureRESTHelper
   {
     /// <summary>
+    /// Retry decision used by the InvokeRESTAPI overloads that take no delegate
+    /// </summary>
+    RESTAPIExceptionRetryDelegate ExceptionRetryDelegate { get; set; }
+
+    /// <summary>
     /// Return true if we are in the process of quitting. Canceled operations attribute exceptions
     /// they may encounter to quitting first and won't throw if this has been set to true first.
     /// </summary>
