@@ -129,6 +129,12 @@ namespace AzureSDKWrapper.AzureCommon
             }
         }
 
+        /// <summary>
+        /// Connection only: a new cancellation source, the singleton logger, no parent callback.
+        /// </summary>
+        public ARMRESTOpsBase(IAzureConnection connection) : this(connection, null)
+        {
+        }
 
         /// <summary>
         /// Unlike the public constructors, this one stores the given token source as passed, with
