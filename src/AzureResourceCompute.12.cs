@@ -840,6 +840,33 @@ namespace AzureSDKWrapper
         }
 
         /// <summary>
+        /// Revokes access to and deletes the snapshot that a canonical snapshot set holds for one
+        /// source disk
+        /// </summary>
+        public bool DeleteManagedDiskSnapshotByCanonicalSnapshotSetIdAndSourceDiskId(string canonicalSnapshotSetId, string sourceDiskId)
+        {
+            // Returns false when the set has no snapshot for sourceDiskId or the delete fails; the
+            // revoke result is ignored, as in DeleteManagedDiskSnapshotsByCanonicalSnapshotSetId.
+            AzureLogger.Debug(nameof(DeleteManagedDiskSnapshotByCanonicalSnapshotSetIdAndSourceDiskId), "Deleting snapshot of disk [{0}] from canonical snapshot set ID [{1}]",
+                sourceDiskId, canonicalSnapshotSetId);
+
+            var canonicalSnapshotSet = new AzureSDKWrapper.AzureCommon.CanonicalSnapshotSet(canonicalSnapshotSetId);
+            string snapshotResourceGroup;
+            string snapshotName;
+            if (!canonicalSnapshotSet.GetSnapshotInfoForSourceDiskId(sourceDiskId, out snapshotResourceGroup, out snapshotName))
+            {
+                AzureLogger.Error(nameof(DeleteManagedDiskSnapshotByCanonicalSnapshotSetIdAndSourceDiskId), "Unable to find snapshot in canonical ID for disk ID [{0}]", sourceDiskId);
+                return false;
+            }
+
+            SnapshotCommon.RevokeSASToken(snapshotResourceGroup, snapshotName);
+
+            AzureLogger.Debug(nameof(DeleteManagedDiskSnapshotByCanonicalSnapshotSetIdAndSourceDiskId), "Deleting snapshot [{0}] in resource group [{1}]",
+                snapshotName, snapshotResourceGroup);
+            return SnapshotCommon.DeleteSnapshotByName(snapshotResourceGroup, snapshotName);
+        }
+
+        /// <summary>
         /// Decodes SSnapshotMetadata JSON and returns the snapshot belonging to the specified source disk
         /// </summary>
         public Snapshot GetSnapshotBySourceDiskIdFromSSnapshotMetadata(string managedDiskId, string metadataString)
