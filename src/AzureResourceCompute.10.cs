@@ -26,7 +26,6 @@ namespace AzureSDKWrapper
     using Microsoft.Rest.Azure;
     using Microsoft.Azure.KeyVault;
     using Newtonsoft.Json.Linq;
-    using AzureSDKWrapper.AzureCommon.Compute.Disks;
     using AzureSDKWrapper.AzureCommon.Compute.AvailabilitySets;
     using System.IO;
 

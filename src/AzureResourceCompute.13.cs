@@ -17,10 +17,7 @@ using System.Threading;
 using System.Linq;
 using Microsoft.Azure.Management.ResourceManager;
 using AzureSDKWrapper.AzureCommon.Compute;
-using AzureSDKWrapper.AzureCommon.Compute.Configurations;
-using AzureSDKWrapper.AzureCommon.Compute.Instance;
 using AzureSDKWrapper.AzureCommon.Compute.Snapshots;
-using AzureSDKWrapper.AzureCommon.ResourceManagement;
 
 namespace AzureSDKWrapper
 {

@@ -29,7 +29,6 @@ using AzureSDKWrapper.AzureCommon;
 using AzureSDKWrapper.AzureCommon.Compute.ManagedDisks;
 using AzureSDKWrapper.AzureCommon.Compute.Snapshots;
 using AzureSDKWrapper.AzureCommon.Network;
-using AzureSDKWrapper.AzureCommon.Storage.Models;
 using AzureSDKWrapper.AzureCommon.Compute.ResourceSkus;
 using Microsoft.Azure.Management.ResourceManager.Models;
 using Newtonsoft.Json;

@@ -20,7 +20,6 @@ using AzureSDKWrapper.AzureCommon.Compute.VirtualMachineExtensions;
 using AzureSDKWrapper.AzureCommon.Compute.ManagedDisks;
 using System.Collections.Concurrent;
 using AzureSDKWrapper.AzureCommon.Compute.Models;
-using AzureSDKWrapper.AzureCommon.Compute.Disks;
 
 namespace AzureSDKWrapper
 {

@@ -20,8 +20,6 @@ using System.Threading.Tasks;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 
-using AzureInterfaceWrapper;
-using AzureSDKWrapper.AzureTypes;
 using AzureSDKWrapper.AzureCommon;
 using AzureSDKWrapper.AzureCommon.Compute;
 using AzureSDKWrapper.AzureCommon.Compute.VirtualMachines;

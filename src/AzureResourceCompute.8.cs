@@ -23,9 +23,7 @@ using Microsoft.WindowsAzure.Management.Network.Models;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage;
 using System.Threading;
-using AzureSDKWrapper.AzureDataProtection;
 using System.Runtime.Remoting.Contexts;
-using AzureResourceManager;
 using System.Net.Sockets;
 
 namespace AzureSDKWrapper

@@ -31,19 +31,16 @@ using AzureSDKWrapper.AzureCommon.Tenants;
 using AzureSDKWrapper.AzureCommon.Subscriptions;
 using Microsoft.Azure.Management.Storage;
 using Microsoft.Azure.Management.Storage.Models;
-using AzureSDKWrapper.AzureCommon.ResourceGroups;
 using Microsoft.Azure.Management.KeyVault.Models;
 using Microsoft.Rest.Azure.OData;
 using Microsoft.Rest.Azure;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using AzureSDKWrapper.AzureCommon.VM;
 using Microsoft.Azure.KeyVault.WebKey;
 using Microsoft.Azure.KeyVault;
 using Microsoft.Rest.TransientFaultHandling;
 using TransientFaultHandling = Microsoft.Rest.TransientFaultHandling;
 using System.Security.Cryptography;
-using AzureSDKWrapper.AzureCommon.AppServices;
 
 namespace AzureSDKWrapper
 {

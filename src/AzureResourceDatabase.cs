@@ -27,7 +27,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using CVVSWrapperLib;
 
 namespace AzureSDKWrapper
 {

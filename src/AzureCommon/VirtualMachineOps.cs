@@ -19,7 +19,6 @@ using AzureSDKWrapper.AzureCommon.Compute.VirtualMachineExtensions;
 using AzureSDKWrapper.AzureCommon.Compute.VirtualMachineImages;
 using AzureSDKWrapper.AzureCommon.Compute.VirtualMachines;
 using AzureSDKWrapper.AzureCommon.DevTestLab.Schedules;
-using AzureSDKWrapper.AzureCommon.DevTestLab.Schedules.RequestSpec;
 
 namespace AzureSDKWrapper.AzureCommon
 {

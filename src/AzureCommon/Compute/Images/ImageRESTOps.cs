@@ -9,8 +9,6 @@
  * LastErrorString, logs it and returns false instead of throwing.
  */
 using AzureSDKWrapper.AzureCommon.Compute.Models;
-using AzureSDKWrapper.AzureCommon.ResourceGroups;
-using AzureSDKWrapper.AzureCommon.Resources;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -7,8 +7,6 @@
  * on/off flag between the two JSON spellings, enabled and encryptionEnabled, before it is written.
  */
 using AzureSDKWrapper.AzureCommon.Compute.Models;
-using AzureSDKWrapper.AzureCommon.Storage;
-using AzureSDKWrapper.AzureCommon.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq.JsonPath;
 using System;

@@ -7,8 +7,6 @@
  * on GetJSON, and the typed Create serializes its spec before handing it to the string-based
  * Create, which falls back to Get when the service sends no body.
  */
-using AzureSDKWrapper.AzureCommon.Logging;
-using AzureSDKWrapper.AzureCommon.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
