@@ -775,7 +775,7 @@ namespace AzureSDKWrapper
                         if (deployDataDisk != null)
                         {
                             // Deploy setting requests a data disk being added with the same LUN as a disk built into the public image. Override the specified settings to meet the requirements for creating disks from an image
-                            deployDataDisk.strDiskLabel = GetUniqueManagedDiskName(deployDataDisk.strDiskLabel, vmInfo.strHostedService);
+                            deployDataDisk.strDiskLabel = GetUniqueManagedDiskName(deployDataDisk.strDiskLabel, vmInfo.strHostedService, false, false);
                             deployDataDisk.strName = deployDataDisk.strDiskLabel;
                             deployDataDisk.strStorageAccountType = "Standard_LRS";
                             deployDataDisk.createFromImage = true;
@@ -790,7 +790,7 @@ namespace AzureSDKWrapper
                             // named from the VM and LUN (for example "vm1_DataDisk_2"), made
                             // unique within strHostedService.
                             var diskInfo = new SDiskInfoLib(imageDataDisk);
-                            diskInfo.strDiskLabel = GetUniqueManagedDiskName(diskName, vmInfo.strHostedService);
+                            diskInfo.strDiskLabel = GetUniqueManagedDiskName(diskName, vmInfo.strHostedService, false, false);
                             diskInfo.strName = diskInfo.strDiskLabel;
                             diskInfo.strStorageAccountType = "Standard_LRS";
                             diskInfo.createFromImage = true;
@@ -912,7 +912,7 @@ namespace AzureSDKWrapper
 
                 // Make sure that the template name is a valid one.
                 //
-                SVMInfoLib templateInfo = GetTemplateInfo(vmInfo.strLocation, templateId);
+                SVMInfoLib templateInfo = GetTemplateInfo(vmInfo.strLocation, templateId, 0, 0);
                 // A null template, or one without a name, fails validation. The guest OS name is
                 // copied only from a valid template.
                 if ((templateInfo == null) || (string.IsNullOrEmpty(templateInfo.strName)))

@@ -358,7 +358,7 @@ namespace AzureSDKWrapper
         /// <summary>
         /// Returns whatever the active back end gives for one account, with no retry.
         /// </summary>
-        public SStorageAccountInfoLib GetStorageAccountInfo(string storageAccountName, ulong nBasicPropFlags, int nExPropFlags)
+        public SStorageAccountInfoLib GetStorageAccountInfo(string storageAccountName, ulong nBasicPropFlags = 0, int nExPropFlags = 0)
         {
             SStorageAccountInfoLib out_storageAccount = null;
 
