@@ -135,7 +135,7 @@ namespace AzureSDKWrapper
         public static string GetAzureEndpointURI(EAzureEndpointType type, string strEndpointRegion, EAzureDeploymentModel deployment = EAzureDeploymentModel.ARM)
         {
             string strEndpointURL = "";
-            if (type == EAzureEndpointType.AzureManagement)
+            if (type == EAzureEndpointType.Management)
             {
                 // A non-empty registry value sCustomAzureManagementEndpointURI replaces the
                 // management address for every region and deployment model, and it is used exactly
