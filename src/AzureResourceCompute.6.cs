@@ -58,8 +58,8 @@ namespace AzureSDKWrapper
                 var requestUrl = $"providers/Microsoft.Compute/skus";
                 string vmSizesResult = "";
                 AzureLogger.DebugDetailed(
-                    methodName: nameof(GetAvailableVMSizesInLocation),
-                    message: $"Calling REST API {requestUrl}?api-version={apiVersion}");
+                    sMethodName: nameof(GetAvailableVMSizesInLocation),
+                    sMessage: $"Calling REST API {requestUrl}?api-version={apiVersion}");
 
                 // A false return ends the method at once with an empty list. The response string
                 // is read only when the call succeeds.
@@ -70,8 +70,8 @@ namespace AzureSDKWrapper
                     isRequiredParameter: true))
                 {
                     AzureLogger.Error(
-                    methodName: nameof(GetAvailableVMSizesInLocation),
-                    message: $"REST API returned an error, returning empty vm size list.}}");
+                    sMethodName: nameof(GetAvailableVMSizesInLocation),
+                    sMessage: $"REST API returned an error, returning empty vm size list.}}");
                     return lsSizes;
                 }
 
@@ -85,8 +85,8 @@ namespace AzureSDKWrapper
                     var vmSkus = JObject.Parse(vmSizesResult)["value"]
                         .Where(vmSku => vmSku["resourceType"].ToString() == "virtualMachines");
                     AzureLogger.DebugLow(
-                        methodName: nameof(GetAvailableVMSizesInLocation),
-                        message: $"Found {vmSkus.Count()} VM Resource skus");
+                        sMethodName: nameof(GetAvailableVMSizesInLocation),
+                        sMessage: $"Found {vmSkus.Count()} VM Resource skus");
 
 
                     foreach (var vmSkuToken in vmSkus)
@@ -178,8 +178,8 @@ namespace AzureSDKWrapper
                 AzureLogger.error("GetAvailableVMSizesInLocation Exception- {0}", e.ToString());
             }
 
-            AzureLogger.DebugLow(methodName: nameof(GetAvailableVMSizesInLocation),
-                message: $"Returning VM size list with {lsSizes.Count} SKUs for location [{location}]");
+            AzureLogger.DebugLow(sMethodName: nameof(GetAvailableVMSizesInLocation),
+                sMessage: $"Returning VM size list with {lsSizes.Count} SKUs for location [{location}]");
 
             return lsSizes;
         }
@@ -234,16 +234,16 @@ namespace AzureSDKWrapper
 
             try
             {
-                AzureLogger.Debug(methodName: nameof(GetVMConfigurationForVM),
-                    message: $"Generating REST object based config file schema for VM [{vmName}] in resource group [{resourceGroup}]");
+                AzureLogger.Debug(sMethodName: nameof(GetVMConfigurationForVM),
+                    sMessage: $"Generating REST object based config file schema for VM [{vmName}] in resource group [{resourceGroup}]");
 
                 // The registry flag is read on every call, but it matters only when a new builder
                 // is constructed. A cached builder keeps the network setting it was created with.
                 var bBackupNetworkConfig = false;
                 PIWrapper.getRegistryValue("bAzureBackupNetworkConfig", ref bBackupNetworkConfig);
 
-                AzureLogger.Debug(methodName: nameof(GetVMConfigurationForVM),
-                    message: $"bAzureBackupNetworkConfig is [{(bBackupNetworkConfig ? "true" : "false")}] ");
+                AzureLogger.Debug(sMethodName: nameof(GetVMConfigurationForVM),
+                    sMessage: $"bAzureBackupNetworkConfig is [{(bBackupNetworkConfig ? "true" : "false")}] ");
 
                 var initialGenSchemaSuccess = true;
 
@@ -273,8 +273,8 @@ namespace AzureSDKWrapper
                 }
                 else
                 {
-                    AzureLogger.DebugLow(methodName: nameof(GetVMConfigurationForVM),
-                    message: $"Found existing config builder object for VM [{vmName}] in resource group [{resourceGroup}]");
+                    AzureLogger.DebugLow(sMethodName: nameof(GetVMConfigurationForVM),
+                    sMessage: $"Found existing config builder object for VM [{vmName}] in resource group [{resourceGroup}]");
 
                     // On a cache hit the JSON is read back from the builder, and
                     // initialGenSchemaSuccess stays true. That means the confidential VM check and
@@ -283,8 +283,8 @@ namespace AzureSDKWrapper
 
                     if (string.IsNullOrEmpty(vmConfigurationJson))
                     {
-                        AzureLogger.Error(methodName: nameof(GetVMConfigurationForVM),
-                            message: $"VM configuration is not available in cache for VM [{vmName}] resource group [{resourceGroup}]");
+                        AzureLogger.Error(sMethodName: nameof(GetVMConfigurationForVM),
+                            sMessage: $"VM configuration is not available in cache for VM [{vmName}] resource group [{resourceGroup}]");
                         return false;
                     }
                 }
@@ -298,8 +298,8 @@ namespace AzureSDKWrapper
                     {
                         // The security type is compared without regard to case. A missing security
                         // profile or security type gives null and passes this check.
-                        AzureLogger.Error(methodName: nameof(GetVMConfigurationForVM),
-                                message: $"VM [{vmName}] is a Confidential VM.  Confidential VMs are not supported");
+                        AzureLogger.Error(sMethodName: nameof(GetVMConfigurationForVM),
+                                sMessage: $"VM [{vmName}] is a Confidential VM.  Confidential VMs are not supported");
                         LastErrorString = $"Azure Confidential VMs are not supported";
                         m_lastErrorCode = WrapperErrorCode.ERR_UNSUPPORTED_VM_CONFIG;
                         return false;
@@ -321,16 +321,16 @@ namespace AzureSDKWrapper
 
                 // This is reached only when a newly constructed builder failed to produce the
                 // configuration.
-                AzureLogger.Debug(methodName: nameof(GetVMConfigurationForVM),
-                    message: $"Error:  REST object based config file schema generation failed.  Falling back to legacy schema generation");
+                AzureLogger.Debug(sMethodName: nameof(GetVMConfigurationForVM),
+                    sMessage: $"Error:  REST object based config file schema generation failed.  Falling back to legacy schema generation");
                 // If VNET backup error, report it to caller
                 if (bBackupNetworkConfig)
                 {
                     // The VNet error code is recorded only when network backup was enabled. The
                     // method returns false either way.
                     m_lastErrorCode = WrapperErrorCode.ERR_VNET_NOT_BACKED_UP;
-                    AzureLogger.Debug(methodName: nameof(GetVMConfigurationForVM),
-                    message: $"Error:  VNet could not be backed up");
+                    AzureLogger.Debug(sMethodName: nameof(GetVMConfigurationForVM),
+                    sMessage: $"Error:  VNet could not be backed up");
                 }
             }
             catch (Exception e)
@@ -339,7 +339,7 @@ namespace AzureSDKWrapper
                 // it calls, end up here and give false.
                 m_lastErrorString = string.Format("Failed to get VM configuration, {0}", e.Message);
 
-                AzureLogger.Error(methodName: nameof(GetVMConfigurationForVM), message:
+                AzureLogger.Error(sMethodName: nameof(GetVMConfigurationForVM), sMessage:
                     $"Exception- {e.ToString()}");
             }
 
@@ -368,8 +368,8 @@ namespace AzureSDKWrapper
                         // collection. A disk with no collection counts as not ADE encrypted, and
                         // that is still a successful result.
                         diskEncrypted = managedDisk.Properties.EncryptionSettingsCollection.IsEnabled;
-                        AzureLogger.Debug(methodName: nameof(IsManagedDiskADEEncrypted), 
-                            message: $"Disk [{diskName}] is encrypted with ADE");
+                        AzureLogger.Debug(sMethodName: nameof(IsManagedDiskADEEncrypted), 
+                            sMessage: $"Disk [{diskName}] is encrypted with ADE");
                     }
                     else
                     {
@@ -381,7 +381,7 @@ namespace AzureSDKWrapper
                
                 // False here means only that the disk could not be read, not that the disk is
                 // unencrypted.
-                AzureLogger.Error(methodName: nameof(IsManagedDiskADEEncrypted), message:
+                AzureLogger.Error(sMethodName: nameof(IsManagedDiskADEEncrypted), sMessage:
                     $"Could not determine ADE encryption settings for disk [{diskName}]");
                 return false;
                 
@@ -389,7 +389,7 @@ namespace AzureSDKWrapper
             catch (Exception e)
             {
                 m_lastErrorString = e.Message;
-                AzureLogger.Error(methodName: nameof(IsManagedDiskADEEncrypted), message:
+                AzureLogger.Error(sMethodName: nameof(IsManagedDiskADEEncrypted), sMessage:
                     $"Exception - [{e.Message.ToString()}]");
                 return false;
             }
@@ -525,7 +525,7 @@ namespace AzureSDKWrapper
                         // state is not "succeeded"; a succeeded extension is trusted.
                         if (string.Compare(extension.Properties.ProvisioningState, "succeeded", ignoreCase: true) != 0)
                         {
-                            AzureLogger.Error(methodName: nameof(VerifyEncryptedDiskStatusIntegrity), message:
+                            AzureLogger.Error(sMethodName: nameof(VerifyEncryptedDiskStatusIntegrity), sMessage:
                                 $"Found AzureDiskEncryption extension in non-successful state : [{Newtonsoft.Json.JsonConvert.SerializeObject(extension)}]");
                             // Without an instance view there are no per-disk statuses to compare,
                             // so this is reported as a failure.
@@ -594,7 +594,7 @@ namespace AzureSDKWrapper
                             // flag and passes.
                             if (bExtensionDiskConfigMismatch)
                             {
-                                AzureLogger.Error(methodName: nameof(VerifyEncryptedDiskStatusIntegrity), message:
+                                AzureLogger.Error(sMethodName: nameof(VerifyEncryptedDiskStatusIntegrity), sMessage:
                                 $"Disk Encryption State Mismatch with extension. VolumeType [{adeSettings.VolumeType}] Disk Statuses [{Newtonsoft.Json.JsonConvert.SerializeObject(vm.Properties.InstanceView.Disks)}]");
                                 // The OS case gets its own message; the other cases name the
                                 // volume type in the text.
@@ -920,8 +920,8 @@ namespace AzureSDKWrapper
         {
             try
             {
-                AzureLogger.DebugLow(methodName: nameof(RestoreVM), 
-                    message: $"Caller options: osDisk=[{osDisk}], hasConfig=[{!string.IsNullOrEmpty(vmConfiguration)}], createPublicIp=[{bCreatePublicIP}], inPlaceRestore=[{bIsInPlaceRestore}], restoreAsManagedVM=[{bRestoreAsManagedVM}], cleanupOnFailure=[{bCleanupOnFailure}], hasDekBkp=[{!string.IsNullOrEmpty(dekBkp)}], cleanupStagingBlobs=[{bCleanupStagingBlobs}], convertFullVM=[{bConvertFullVM}], restoreConfigVMTags=[{bRestoreConfigVMTags}], is ref vm managed = [{vm.bManagedVM}]");
+                AzureLogger.DebugLow(sMethodName: nameof(RestoreVM), 
+                    sMessage: $"Caller options: osDisk=[{osDisk}], hasConfig=[{!string.IsNullOrEmpty(vmConfiguration)}], createPublicIp=[{bCreatePublicIP}], inPlaceRestore=[{bIsInPlaceRestore}], restoreAsManagedVM=[{bRestoreAsManagedVM}], cleanupOnFailure=[{bCleanupOnFailure}], hasDekBkp=[{!string.IsNullOrEmpty(dekBkp)}], cleanupStagingBlobs=[{bCleanupStagingBlobs}], convertFullVM=[{bConvertFullVM}], restoreConfigVMTags=[{bRestoreConfigVMTags}], is ref vm managed = [{vm.bManagedVM}]");
 
                 // The configuration is parsed once, and the same object is passed to every later
                 // step.
