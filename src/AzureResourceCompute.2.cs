@@ -476,11 +476,11 @@ namespace AzureSDKWrapper
             long diskSizeInGB = 0;
             try
             {
-                // The path is relative to the subscription; InvokeRESTAPI with isArmRequest set
-                // supplies the rest of the URL.
+                // The path is relative to the subscription; InvokeRESTAPI supplies the rest of the
+                // URL.
                 string strVmDiskPath = string.Format("resourceGroups/{0}/providers/Microsoft.Compute/disks/{1}", strResourceGroup, strManagedDiskName);
                 string strResponse = "";
-                if (InvokeRESTAPI(strVmDiskPath, REST_API_VERSION_2017, ref strResponse, isArmRequest : true) == false)
+                if (InvokeRESTAPI(strVmDiskPath, REST_API_VERSION_2017, ref strResponse) == false)
                 {
                     return diskSizeInGB;
                 }

@@ -64,10 +64,9 @@ namespace AzureSDKWrapper
                 // A false return ends the method at once with an empty list. The response string
                 // is read only when the call succeeds.
                 if (!InvokeRESTAPI(
-                    relativePath: requestUrl,
-                    apiVersion: apiVersion,
-                    response: ref vmSizesResult,
-                    isRequiredParameter: true))
+                    strRelativeURL: requestUrl,
+                    strRESTAPIVersion: apiVersion,
+                    strOutput: ref vmSizesResult))
                 {
                     AzureLogger.Error(
                     sMethodName: nameof(GetAvailableVMSizesInLocation),
