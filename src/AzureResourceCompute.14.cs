@@ -372,7 +372,7 @@ namespace AzureSDKWrapper
                 try
                 {
                     // Replays the stored arguments. The two literal false values and
-                    // jobInformedOfFinalPhase are fixed for config-driven deployments, while
+                    // bRestoreConfigVMTags are fixed for config-driven deployments, while
                     // bCleanupStagingBlobs comes from this method's caller.
                     if (!RestoreVM(ref requestConfig.virtualMachine,
                                         requestConfig.osDisk,
@@ -384,7 +384,7 @@ namespace AzureSDKWrapper
                                         requestConfig.strDekBkp,
                                         requestConfig.strKekBkp,
                                         bCleanupStagingBlobs,
-                                        false, jobInformedOfFinalPhase: true))
+                                        false, bRestoreConfigVMTags: true))
                     {
                         return false;
                     }

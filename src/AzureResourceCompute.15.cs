@@ -625,7 +625,7 @@ namespace AzureSDKWrapper
                 HttpStatusCode status_code = HttpStatusCode.OK;
                 // This call returns the operation-tracking header in strHeaderValue, which the
                 // wait below polls. The request runs as asynchronous and long-running.
-                if (!InvokeRESTAPI_V2(strUrl, "POST", strJsonText, rhdr, ref strResult, ref strHeaderValue, ref status_code, isAynchronous, isAutoResponse, isOperLongRunning: true))
+                if (!InvokeRESTAPI_V2(strUrl, "POST", strJsonText, rhdr, ref strResult, ref strHeaderValue, ref status_code, isAynchronous, isAutoResponse))
                 {
                     m_lastErrorString = string.Format("Failed to run script on VM {0} using REST API", vmName);
                     AzureLogger.error(m_lastErrorString);
@@ -704,7 +704,7 @@ namespace AzureSDKWrapper
             SResourceInfoLib resInfo = AzureResourceManagement.parseResourceID(strSourceDiskID);
             sourceDisk.strName = resInfo.resourcename;
             sourceDisk.strManagedDiskID = strSourceDiskID;
-            List<SDiskInfoLib> diskList = GetManagedDiskSnapshots(sourceDisk, snap_guid, bCreateforVMs: true, resInfo.resourceGroup, isAllSnapsInVM: true);
+            List<SDiskInfoLib> diskList = GetManagedDiskSnapshots(sourceDisk, snap_guid, bSnapBackup: true, resInfo.resourceGroup, bValidateSnapshotGUID: true);
             if (diskList != null && diskList.Count > 0)
             {
                 // Only the first match is returned; any further snapshots matching the same GUID

@@ -456,7 +456,7 @@ namespace AzureSDKWrapper
                     VMOwnerUtils.GetVMOwners(virtualMachine.Name,
                         resourceGroup,
                         out vmInfo.owners,
-                        apiVersion: "2020-04-01-preview");
+                        REST_API_VERSION_ROLE_ASSIGN: "2020-04-01-preview");
                 }
                 #endregion
             }

@@ -980,8 +980,8 @@ namespace AzureSDKWrapper
                     vm: ref vm,
                     osDisk: osDisk,
                     bCreatePublicIP: bCreatePublicIP,
-                    bIsInPlaceRestore: bIsInPlaceRestore,
-                    bUseManagedDisks: bRestoreAsManagedVM,
+                    bReuseNICs: bIsInPlaceRestore,
+                    bRestoreAsManagedVM: bRestoreAsManagedVM,
                     bCleanupOnFailure: bCleanupOnFailure,
                     bCleanupStagingBlobs: bCleanupStagingBlobs))
                 {

@@ -82,7 +82,7 @@ namespace AzureSDKWrapper
 
                 //For singleton data, we will initialize global values and keep updating one by one
                 //Later all them will be set with same value
-                VirtualMachineExtension adeExtension = AzureVMConfigUtils.GetADEExtension(vmConfig, isDataDeEncryptionRequired: true);
+                VirtualMachineExtension adeExtension = AzureVMConfigUtils.GetADEExtension(vmConfig, bCopy: true);
                 // Disks whose collection is null or has IsEnabled false are skipped entirely and
                 // keep their copied settings unchanged.
                 foreach (AzureDiskDetail updateDiskDetail in deepCopyDiskDetails)
