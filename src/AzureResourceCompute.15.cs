@@ -361,7 +361,7 @@ namespace AzureSDKWrapper
                 if (!isSnapBackup)
                 {
                     // This is a Streaming Protection job, so only return snapshots with tag _GXMD_
-                    var streamingSnapshots = GetResourceGraphClient().Snapshots.ListByTag("_GXMD_");
+                    var streamingSnapshots = GetResourceGraphClient().Snapshots.ListByTag("_GXMD_", null);
                     if (streamingSnapshots?.Count > 0)
                     {
                         infoList.AddRange(streamingSnapshots);
@@ -370,7 +370,7 @@ namespace AzureSDKWrapper
                 else
                 {
                     // This is a snapshot backup, so only return snapshots with tag _PELVEVEL_GXMD_SNAP_
-                    var snapBackupSnapshots = GetResourceGraphClient().Snapshots.ListByTag("_PELVEVEL_GXMD_SNAP_");
+                    var snapBackupSnapshots = GetResourceGraphClient().Snapshots.ListByTag("_PELVEVEL_GXMD_SNAP_", null);
                     if (snapBackupSnapshots?.Count > 0)
                     {
                         infoList.AddRange(snapBackupSnapshots);

@@ -1045,7 +1045,7 @@ namespace AzureSDKWrapper
 
                 // The VM's current tags are read first and the one key is set on that map, so the
                 // update sends the other tags back along with the new value.
-                IDictionary<string, string> tags = GetVMTags(resourceGroup, vmName);
+                IDictionary<string, string> tags = GetVMTags(resourceGroup, vmName, null);
                 if (tags == null)
                 {
                     tags = new Dictionary<string, string>();
