@@ -224,7 +224,7 @@ namespace AzureSDKWrapper.AzureCommon
         {
             try
             {
-                Properties encryptionSettings = new Properties
+                Compute.ManagedDisks.Properties encryptionSettings = new Compute.ManagedDisks.Properties
                 {
                     EncryptionSettingsCollection = encryptionSettingsCollection
                 };

@@ -943,7 +943,7 @@ namespace AzureSDKWrapper.AzureCommon
                 // So in this case we are creating a POST request body with just the Storage profile for the dataDisk
                 var vmToUpdate = new VirtualMachine
                 {
-                    Properties = new Properties
+                    Properties = new Compute.VirtualMachines.Properties
                     {
                         StorageProfile = new StorageProfile
                         {
@@ -1018,7 +1018,7 @@ namespace AzureSDKWrapper.AzureCommon
                 //Construct a VM to create request body
                 var vmToAttachDisk = new VirtualMachine
                 {
-                    Properties = new Properties
+                    Properties = new Compute.VirtualMachines.Properties
                     {
                         StorageProfile = new StorageProfile
                         {
@@ -1075,7 +1075,7 @@ namespace AzureSDKWrapper.AzureCommon
                 // Construct a VM object for creating request body
                 var vmToDetachDisk = new VirtualMachine
                 {
-                    Properties = new Properties
+                    Properties = new Compute.VirtualMachines.Properties
                     {
                         StorageProfile = new StorageProfile
                         {
@@ -1154,7 +1154,7 @@ namespace AzureSDKWrapper.AzureCommon
                 // Create virtual machine object with just the new VM size for patch request
                 var vmToUpdate = new VirtualMachine
                 {
-                    Properties = new Properties()
+                    Properties = new Compute.VirtualMachines.Properties()
                     {
                         HardwareProfile = new HardwareProfile
                         {
