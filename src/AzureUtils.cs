@@ -135,7 +135,7 @@ namespace AzureSDKWrapper
         public static string GetAzureEndpointURI(EAzureEndpointType type, string strEndpointRegion, EAzureDeploymentModel deployment = EAzureDeploymentModel.ARM)
         {
             string strEndpointURL = "";
-            if (type == EAzureEndpointType.AzureManagement)
+            if (type == EAzureEndpointType.Management)
             {
                 // A non-empty registry value sCustomAzureManagementEndpointURI replaces the
                 // management address for every region and deployment model, and it is used exactly
@@ -329,7 +329,7 @@ namespace AzureSDKWrapper
         /// <param name="resourceId">Fully qualified resource ID</param>
         /// <returns>Resource Group name</returns>
         /// <remarks>ResourceId timpleate is /subscriptions/{subscriptionId}/resourceGroups/{resourceGroupName}/providers/{providerNamespace}/{resourceType}/{resourceName}/{nestedResourceType}/{nestedResourceName}</remarks>
-        public static string GetResourceGroupFromResourceId(string resourceId)
+        public static string GetResourceGroupFromResourceId(this string resourceId)
         {
             string resourceGroup, resourceName;
             // Delegates to GetResourceNameAndGroupFromID and turns its failure into null, whereas

@@ -12,10 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using AzureSDKWrapper.AzureCommon.Compute.ManagedDisks;
-using AzureSDKWrapper.AzureCommon.Compute.Common;
-using AzureSDKWrapper.Storage;
 using System.Threading.Tasks;
-using AzureSDKWrapper.AzureCommon.ResourceManagement;
 using AzureSDKWrapper.AzureCommon.Compute.VirtualMachines;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -227,7 +224,7 @@ namespace AzureSDKWrapper.AzureCommon
         {
             try
             {
-                Properties encryptionSettings = new Properties
+                Compute.ManagedDisks.Properties encryptionSettings = new Compute.ManagedDisks.Properties
                 {
                     EncryptionSettingsCollection = encryptionSettingsCollection
                 };
