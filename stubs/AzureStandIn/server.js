@@ -1,0 +1,501 @@
+/*
+ * Stand-in for the Azure services the library reaches beside blob storage, so that its code can
+ * run against 127.0.0.1: the Entra ID (Azure AD) token endpoint, the instance metadata service
+ * (IMDS: managed-identity token and instance document), Azure Resource Manager (ARM) as a store of
+ * resources with the long-running-operation protocol and the POST actions the library calls,
+ * Azure Resource Graph (KQL subset in kql.js) and the Key Vault key/secret backup and restore
+ * calls. It is not Azure: nothing here manages a machine. State starts from a JSON seed file and
+ * lives in memory; every reply is computed from that state. Blob data stays on the blob stand-in
+ * (Azurite): SAS URLs handed out here point at <blobBaseUrl>/<container>/<blob>, signed with the
+ * blob account key so that Azurite accepts them.
+ *
+ *   node server.js <seed.json> [port]      (port also from AZURE_STANDIN_PORT, default 8090)
+ *   settings (seed "settings" or env): blobBaseUrl / AZURE_STANDIN_BLOB_BASE_URL,
+ *   blobAccountKey / AZURE_STANDIN_BLOB_ACCOUNT_KEY (defaults: Azurite's devstoreaccount1).
+ * Each request is logged to stdout in one line; SIGTERM / SIGINT close the server.
+ */
+'use strict';
+const http = require('http');
+const fs = require('fs');
+const crypto = require('crypto');
+const kql = require('./kql');
+
+const seedPath = process.argv[2];
+if (!seedPath) { console.error('usage: node server.js <seed.json> [port]'); process.exit(2); }
+const seed = JSON.parse(fs.readFileSync(seedPath, 'utf8'));
+const settings = Object.assign({
+    blobBaseUrl: process.env.AZURE_STANDIN_BLOB_BASE_URL || 'http://127.0.0.1:10000/devstoreaccount1',
+    blobAccountKey: process.env.AZURE_STANDIN_BLOB_ACCOUNT_KEY || 'Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==',
+}, seed.settings || {});
+const port = Number(process.argv[3] || process.env.AZURE_STANDIN_PORT || 8090);
+
+// ---- state -------------------------------------------------------------------------------------
+const tenants = seed.tenants || [];
+const subscriptions = seed.subscriptions || [];
+const principals = seed.servicePrincipals || [];
+const store = new Map();      // lower-cased ARM id -> resource body
+const side = new Map();       // lower-cased ARM id -> state ARM keeps beside the body (power state, keys, disk state before SAS)
+const operations = new Map(); // operation id -> { status, output }
+const vaults = (seed.keyVaults || []).map(v => ({ name: v.name, url: v.url || `https://${v.name}.vault.azure.net`, keys: v.keys || {}, secrets: v.secrets || {} }));
+
+const guid = () => crypto.randomUUID();
+const now = () => new Date().toISOString();
+const lc = s => String(s || '').toLowerCase();
+const clone = o => JSON.parse(JSON.stringify(o));
+const sideOf = id => { const k = lc(id); if (!side.has(k)) side.set(k, {}); return side.get(k); };
+
+/** Splits an ARM path into its parts; type is the provider type (ns/t1/t2...), null for non-resources. */
+function parse(path) {
+    const segs = path.split('/').filter(Boolean);
+    const r = { segs, sub: segs[0] === 'subscriptions' ? segs[1] : null, rg: null, type: null, name: null, collection: false };
+    if (lc(segs[2]) === 'resourcegroups') r.rg = segs[3] || null;
+    const pi = segs.map(lc).lastIndexOf('providers');
+    if (pi < 0) {
+        if (segs.length === 4 && r.rg) { r.type = 'Microsoft.Resources/resourceGroups'; r.name = r.rg; }
+        r.collection = segs.length === 3 || (segs.length === 5 && lc(segs[4]) === 'resources');
+        return r;
+    }
+    const rest = segs.slice(pi + 2);
+    r.ns = segs[pi + 1];
+    r.collection = rest.length % 2 === 1;
+    const types = rest.filter((_, i) => i % 2 === 0);
+    if (rest.length) r.type = [r.ns, ...types].join('/');
+    if (!r.collection && rest.length) r.name = rest[rest.length - 1];
+    return r;
+}
+const parentId = id => { const s = id.split('/'); s.splice(-2, 2); return s.join('/'); };
+const childrenOf = (prefix) => [...store.keys()].filter(k => k.startsWith(lc(prefix) + '/')).filter(k => !k.slice(prefix.length + 1).includes('/')).map(k => store.get(k));
+const ofType = (type, sub) => [...store.values()].filter(r => lc(r.type) === lc(type) && lc(parse(r.id).sub) === lc(sub));
+const get = id => store.get(lc(id));
+
+// ---- resource writes: what ARM fills in and keeps in step -----------------------------------------
+const INLINE = { 'microsoft.network/virtualnetworks': 'subnets', 'microsoft.network/networksecuritygroups': 'securityRules', 'microsoft.network/networkinterfaces': 'ipConfigurations' };
+
+function storeResource(id, body, fromSeed) {
+    const p = parse(id), key = lc(id), old = store.get(key);
+    const r = Object.assign({ id: old ? old.id : id, name: p.name, type: p.type }, body, { id: old ? old.id : id, name: p.name, type: p.type });
+    r.properties = r.properties || {};
+    if (old) { // read-only values ARM keeps across a PUT that leaves them out
+        for (const k of ['vmId', 'uniqueId', 'timeCreated', 'diskState', 'virtualMachine', 'ipConfiguration', 'macAddress']) if (old.properties && old.properties[k] !== undefined && r.properties[k] === undefined) r.properties[k] = old.properties[k];
+        if (old.managedBy && r.managedBy === undefined) r.managedBy = old.managedBy;
+    }
+    if (!r.location && p.type.split('/').length > 2) { const parent = get(parentId(id)); if (parent && parent.location) r.location = parent.location; }
+    r.properties.provisioningState = 'Succeeded';
+    const t = lc(p.type);
+    if (t === 'microsoft.compute/virtualmachines') {
+        r.properties.vmId = r.properties.vmId || guid();
+        r.properties.timeCreated = r.properties.timeCreated || now();
+        if (!old && !fromSeed) sideOf(id).power = 'running';
+        if (r.identity && /systemassigned/i.test(r.identity.type || '') && !r.identity.principalId) Object.assign(r.identity, { principalId: guid(), tenantId: (subscriptions.find(s => lc(s.subscriptionId) === lc(p.sub)) || {}).tenantId });
+        vmDisks(r);
+    }
+    if (t === 'microsoft.compute/disks' || t === 'microsoft.compute/snapshots') {
+        r.properties.uniqueId = r.properties.uniqueId || guid();
+        r.properties.timeCreated = r.properties.timeCreated || now();
+        const cd = r.properties.creationData || {}, src = get(cd.sourceResourceId || cd.sourceUri || '');
+        if (src) {
+            for (const k of ['diskSizeGB', 'osType', 'hyperVGeneration', 'supportedCapabilities']) if (r.properties[k] === undefined && src.properties[k] !== undefined) r.properties[k] = clone(src.properties[k]);
+            cd.sourceUniqueId = src.properties.uniqueId;
+        }
+        if (r.properties.diskSizeGB === undefined && cd.uploadSizeBytes) r.properties.diskSizeGB = Math.ceil((cd.uploadSizeBytes - 512) / 1073741824);
+        if (r.properties.diskSizeGB !== undefined) r.properties.diskSizeBytes = Number(r.properties.diskSizeGB) * 1073741824;
+        r.properties.diskState = r.properties.diskState || (cd.createOption === 'Upload' ? 'ReadyToUpload' : (r.managedBy ? 'Attached' : 'Unattached'));
+    }
+    if (t === 'microsoft.storage/storageaccounts') {
+        r.properties.primaryEndpoints = r.properties.primaryEndpoints || Object.fromEntries(['blob', 'queue', 'table', 'file'].map(s => [s, `https://${p.name}.${s}.core.windows.net/`]));
+        const s = sideOf(id); s.keys = s.keys || [1, 2].map(() => crypto.randomBytes(64).toString('base64'));
+    }
+    if (INLINE[t] && Array.isArray(r.properties[INLINE[t]])) {
+        const kind = INLINE[t];
+        for (const k of [...store.keys()]) if (k.startsWith(key + '/' + lc(kind) + '/')) store.delete(k);
+        for (const c of r.properties[INLINE[t]]) { c.id = `${r.id}/${kind}/${c.name}`; c.properties = c.properties || {}; c.properties.provisioningState = 'Succeeded'; store.set(lc(c.id), Object.assign(clone(c), { type: `${p.type}/${kind}` })); }
+    }
+    store.set(key, r);
+    const parent = p.type.split('/').length > 2 ? get(parentId(id)) : null;
+    const kind = id.split('/').slice(-2)[0];
+    if (parent && INLINE[lc(parent.type)] === kind) parent.properties[kind] = childrenOf(`${parent.id}/${kind}`).map(c => { const o = clone(c); delete o.type; return o; });
+    if (t === 'microsoft.network/networkinterfaces') for (const ipc of r.properties.ipConfigurations || []) { const pip = get(ipc.properties && ipc.properties.publicIPAddress && ipc.properties.publicIPAddress.id); if (pip) pip.properties.ipConfiguration = { id: ipc.id }; }
+    if (t === 'microsoft.compute/restorepointcollections/restorepoints' && !fromSeed) makeDiskRestorePoints(r);
+    return r;
+}
+
+/** Keeps disks and NICs in step with the VM that names them, as ARM does. */
+function vmDisks(vm) {
+    const sp = vm.properties.storageProfile || {}, p = parse(vm.id);
+    if (Array.isArray(sp.dataDisks)) sp.dataDisks = sp.dataDisks.filter(d => !d.toBeDetached);
+    const disks = [sp.osDisk, ...(sp.dataDisks || [])].filter(Boolean);
+    for (const d of disks) {
+        if (!d.vhd && !(d.managedDisk && d.managedDisk.id) && /^(empty|fromimage)$/i.test(d.createOption || '')) {
+            const name = d.name || `${p.name}_disk${d.lun === undefined ? 'os' : d.lun}_${guid().replace(/-/g, '')}`;
+            const id = `/subscriptions/${p.sub}/resourceGroups/${p.rg}/providers/Microsoft.Compute/disks/${name}`;
+            storeResource(id, { location: vm.location, sku: { name: (d.managedDisk && d.managedDisk.storageAccountType) || 'Standard_LRS' }, properties: { diskSizeGB: d.diskSizeGB || 30, creationData: { createOption: d.createOption === 'Empty' ? 'Empty' : 'FromImage' }, osType: d === sp.osDisk ? (d.osType || 'Linux') : undefined } });
+            d.name = name; d.managedDisk = Object.assign(d.managedDisk || {}, { id });
+        }
+    }
+    const attached = new Set(disks.map(d => lc(d.managedDisk && d.managedDisk.id)).filter(Boolean));
+    const state = sideOf(vm.id).power === 'deallocated' ? 'Reserved' : 'Attached';
+    for (const r of store.values()) {
+        if (lc(r.type) !== 'microsoft.compute/disks') continue;
+        if (attached.has(lc(r.id))) { r.managedBy = vm.id; if (r.properties.diskState !== 'ActiveSAS') r.properties.diskState = state; }
+        else if (lc(r.managedBy) === lc(vm.id)) { delete r.managedBy; r.properties.diskState = 'Unattached'; }
+    }
+    for (const n of (vm.properties.networkProfile || {}).networkInterfaces || []) { const nic = get(n.id); if (nic) nic.properties.virtualMachine = { id: vm.id }; }
+}
+
+function makeDiskRestorePoints(rp) {
+    const coll = get(parentId(rp.id)), vm = coll && get(coll.properties.source && coll.properties.source.id);
+    if (!vm) return;
+    const excluded = new Set((rp.properties.excludeDisks || []).map(d => lc(d.id)));
+    const sp = clone(vm.properties.storageProfile || {});
+    for (const d of [sp.osDisk, ...(sp.dataDisks || [])].filter(d => d && d.managedDisk && !excluded.has(lc(d.managedDisk.id)))) {
+        const disk = get(d.managedDisk.id) || { properties: {} };
+        const drpId = `${rp.id}/diskRestorePoints/${d.name}_${guid()}`;
+        store.set(lc(drpId), { id: drpId, name: drpId.split('/').pop(), type: 'Microsoft.Compute/restorePointCollections/restorePoints/diskRestorePoints', properties: { timeCreated: now(), sourceResourceId: disk.id || d.managedDisk.id, sourceUniqueId: disk.properties.uniqueId, osType: disk.properties.osType, hyperVGeneration: disk.properties.hyperVGeneration, familyId: disk.properties.uniqueId, supportedCapabilities: disk.properties.supportedCapabilities, diskSizeGB: disk.properties.diskSizeGB, provisioningState: 'Succeeded' } });
+        d.diskRestorePoint = { id: drpId };
+    }
+    rp.properties.timeCreated = rp.properties.timeCreated || now();
+    rp.properties.consistencyMode = rp.properties.consistencyMode || 'CrashConsistent';
+    rp.properties.sourceMetadata = { vmId: vm.properties.vmId, hardwareProfile: vm.properties.hardwareProfile, storageProfile: { osDisk: sp.osDisk, dataDisks: (sp.dataDisks || []).filter(d => d.diskRestorePoint) }, osProfile: vm.properties.osProfile, location: vm.location };
+}
+
+function deleteResource(id) {
+    const key = lc(id), r = store.get(key);
+    for (const k of [...store.keys()]) if (k === key || k.startsWith(key + '/')) { store.delete(k); side.delete(k); }
+    if (!r) return;
+    if (lc(r.type) === 'microsoft.compute/virtualmachines') {
+        for (const d of store.values()) if (lc(d.managedBy) === key) { delete d.managedBy; d.properties.diskState = 'Unattached'; }
+        for (const n of store.values()) if (n.properties && n.properties.virtualMachine && lc(n.properties.virtualMachine.id) === key) delete n.properties.virtualMachine;
+    }
+    const parent = r.type.split('/').length > 2 ? get(parentId(r.id)) : null, kind = r.id.split('/').slice(-2)[0];
+    if (parent && INLINE[lc(parent.type)] === kind) parent.properties[kind] = (parent.properties[kind] || []).filter(c => lc(c.id) !== key);
+}
+
+function merge(target, patch) {
+    for (const [k, v] of Object.entries(patch)) {
+        if (v && typeof v === 'object' && !Array.isArray(v) && target[k] && typeof target[k] === 'object' && !Array.isArray(target[k])) merge(target[k], v);
+        else if (v === null) delete target[k];
+        else target[k] = v;
+    }
+    return target;
+}
+
+// ---- computed views ----------------------------------------------------------------------------
+const POWER = { running: 'VM running', stopped: 'VM stopped', deallocated: 'VM deallocated', starting: 'VM starting' };
+function instanceView(vm) {
+    const power = sideOf(vm.id).power || 'running';
+    const sp = vm.properties.storageProfile || {};
+    return {
+        computerName: (vm.properties.osProfile || {}).computerName, hyperVGeneration: hyperV(vm),
+        disks: [sp.osDisk, ...(sp.dataDisks || [])].filter(Boolean).map(d => ({ name: d.name, statuses: [{ code: 'ProvisioningState/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded' }] })),
+        statuses: [{ code: 'ProvisioningState/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded', time: vm.properties.timeCreated }, { code: `PowerState/${power}`, level: 'Info', displayStatus: POWER[power] }],
+    };
+}
+function hyperV(vm) { const os = get((((vm.properties.storageProfile || {}).osDisk || {}).managedDisk || {}).id); return (os && os.properties.hyperVGeneration) || 'V1'; }
+
+function view(r, expand) {
+    const o = clone(r);
+    const t = lc(r.type), ex = lc(expand);
+    if (t === 'microsoft.compute/virtualmachines' && ex === 'instanceview') o.properties.instanceView = instanceView(r);
+    if (t === 'microsoft.compute/restorepointcollections/restorepoints' && ex === 'instanceview')
+        o.properties.instanceView = { statuses: [{ code: 'ProvisioningState/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded' }], diskRestorePoints: childrenOf(r.id + '/diskRestorePoints').map(d => ({ id: d.id, replicationStatus: { status: { code: 'ReplicationState/succeeded', level: 'Info', displayStatus: 'Replication succeeded' }, completionPercent: 100 } })) };
+    if (ex && t !== 'microsoft.compute/virtualmachines' && ex !== 'instanceview') { const kids = childrenOf(`${r.id}/${expand}`); if (kids.length || ex === 'restorepoints') o.properties[expand] = kids.map(clone); }
+    return o;
+}
+
+/** One row of Resource Graph's "Resources" table for a stored top-level resource. */
+function graphRow(r) {
+    const p = parse(r.id), props = clone(r.properties || {});
+    if (lc(r.type) === 'microsoft.compute/virtualmachines') {
+        const power = sideOf(r.id).power || 'running';
+        props.extended = { instanceView: { powerState: { code: `PowerState/${power}`, displayStatus: POWER[power], level: 'Info' }, hyperVGeneration: hyperV(r) } };
+    }
+    return { id: r.id, name: r.name, type: lc(r.type), tenantId: (subscriptions.find(s => lc(s.subscriptionId) === lc(p.sub)) || {}).tenantId || '', kind: r.kind || '', location: r.location || '', resourceGroup: lc(p.rg), subscriptionId: p.sub, managedBy: r.managedBy || '', sku: r.sku || null, plan: r.plan || null, properties: props, tags: r.tags || {}, identity: r.identity || null, zones: r.zones || null, extendedLocation: r.extendedLocation || null };
+}
+
+// ---- tokens ------------------------------------------------------------------------------------
+const b64url = o => Buffer.from(JSON.stringify(o)).toString('base64url');
+function makeToken(claims, lifetime) {
+    const t = Math.floor(Date.now() / 1000);
+    const body = Object.assign({ iat: t, nbf: t, exp: t + lifetime }, claims);
+    const unsigned = b64url({ typ: 'JWT', alg: 'HS256', kid: 'azure-stand-in' }) + '.' + b64url(body);
+    return { token: unsigned + '.' + crypto.createHmac('sha256', 'azure-stand-in').update(unsigned).digest('base64url'), exp: t + lifetime };
+}
+const principalOid = appId => { const h = crypto.createHash('sha1').update('oid:' + appId).digest('hex'); return `${h.slice(0, 8)}-${h.slice(8, 12)}-${h.slice(12, 16)}-${h.slice(16, 20)}-${h.slice(20, 32)}`; };
+function aadError(res, status, error, code, text) {
+    const trace = guid(), corr = guid(), ts = now();
+    send(res, status, { error, error_description: `AADSTS${code}: ${text}\r\nTrace ID: ${trace}\r\nCorrelation ID: ${corr}\r\nTimestamp: ${ts}`, error_codes: [code], timestamp: ts, trace_id: trace, correlation_id: corr });
+}
+function tokenEndpoint(res, tenantArg, form, v2) {
+    const tenant = tenants.find(t => lc(t.tenantId) === lc(tenantArg) || lc(t.defaultDomain) === lc(tenantArg) || (t.domains || []).map(lc).includes(lc(tenantArg)));
+    if (!tenant) return aadError(res, 400, 'invalid_request', 90002, `Tenant '${tenantArg}' not found.`);
+    if (form.grant_type !== 'client_credentials') return aadError(res, 400, 'unsupported_grant_type', 70003, `The app requested an unsupported grant type '${form.grant_type}'.`);
+    const sp = principals.find(s => lc(s.appId) === lc(form.client_id) && lc(s.tenant) === lc(tenant.tenantId));
+    if (!sp) return aadError(res, 400, 'unauthorized_client', 700016, `Application with identifier '${form.client_id}' was not found in the directory '${tenant.tenantId}'.`);
+    if (form.client_secret !== sp.secret) return aadError(res, 401, 'invalid_client', 7000215, `Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID, for a secret added to app '${sp.appId}'.`);
+    let aud;
+    if (v2) { if (!/\/\.default$/.test(form.scope || '')) return aadError(res, 400, 'invalid_scope', 1002012, `The provided value for scope ${form.scope} is not valid. Client credential flows must have a scope value with /.default suffixed to the resource identifier.`); aud = form.scope.replace(/\/\.default$/, ''); }
+    else { if (!form.resource) return aadError(res, 400, 'invalid_request', 900144, "The request body must contain the following parameter: 'resource'."); aud = form.resource; }
+    const lifetime = 3599, tk = makeToken({ aud, iss: `https://sts.windows.net/${tenant.tenantId}/`, appid: sp.appId, oid: sp.objectId || principalOid(sp.appId), sub: sp.objectId || principalOid(sp.appId), tid: tenant.tenantId, idtyp: 'app', ver: v2 ? '2.0' : '1.0' }, lifetime);
+    if (v2) return send(res, 200, { token_type: 'Bearer', expires_in: lifetime, ext_expires_in: lifetime, expires_on: tk.exp, access_token: tk.token });
+    send(res, 200, { token_type: 'Bearer', expires_in: String(lifetime), ext_expires_in: String(lifetime), expires_on: String(tk.exp), not_before: String(tk.exp - lifetime), resource: aud, access_token: tk.token });
+}
+
+// ---- instance metadata -------------------------------------------------------------------------
+function localVm() { return get(seed.localVm || ''); }
+function imdsInstance() {
+    const vm = localVm(), p = parse(vm.id), sp = vm.properties.storageProfile || {}, img = sp.imageReference || {};
+    const disk = d => d && { name: d.name, caching: d.caching || 'None', createOption: d.createOption, diskSizeGB: String(d.diskSizeGB || ((get((d.managedDisk || {}).id) || { properties: {} }).properties.diskSizeGB) || ''), lun: d.lun === undefined ? undefined : String(d.lun), managedDisk: { id: (d.managedDisk || {}).id || '', storageAccountType: (d.managedDisk || {}).storageAccountType || '' }, osType: d.osType, vhd: { uri: (d.vhd || {}).uri || '' }, writeAcceleratorEnabled: String(!!d.writeAcceleratorEnabled) };
+    const tags = vm.tags || {};
+    const interfaces = ((vm.properties.networkProfile || {}).networkInterfaces || []).map(n => get(n.id)).filter(Boolean).map(nic => ({
+        ipv4: {
+            ipAddress: (nic.properties.ipConfigurations || []).map(c => ({ privateIpAddress: (c.properties || {}).privateIPAddress || '', publicIpAddress: ((get(((c.properties || {}).publicIPAddress || {}).id) || { properties: {} }).properties.ipAddress) || '' })),
+            subnet: (nic.properties.ipConfigurations || []).map(c => get(((c.properties || {}).subnet || {}).id)).filter(Boolean).map(s => { const [address, prefix] = String(s.properties.addressPrefix || '/').split('/'); return { address, prefix }; }),
+        },
+        ipv6: { ipAddress: [] }, macAddress: String(nic.properties.macAddress || '').replace(/-/g, ''),
+    }));
+    return {
+        compute: {
+            azEnvironment: 'AzurePublicCloud', location: vm.location, name: vm.name, offer: img.offer || '', osType: (sp.osDisk || {}).osType || '', placementGroupId: '', plan: vm.plan || { name: '', product: '', publisher: '' },
+            platformFaultDomain: '0', platformUpdateDomain: '0', provider: 'Microsoft.Compute', publisher: img.publisher || '', resourceGroupName: p.rg, resourceId: vm.id, sku: img.sku || '',
+            storageProfile: { imageReference: { id: img.id || '', offer: img.offer || '', publisher: img.publisher || '', sku: img.sku || '', version: img.version || '' }, osDisk: disk(sp.osDisk), dataDisks: (sp.dataDisks || []).map(disk) },
+            subscriptionId: p.sub, tags: Object.entries(tags).map(([k, v]) => `${k}:${v}`).join(';'), tagsList: Object.entries(tags).map(([name, value]) => ({ name, value })),
+            version: img.exactVersion || img.version || '', vmId: vm.properties.vmId, vmScaleSetName: '', vmSize: (vm.properties.hardwareProfile || {}).vmSize, zone: (vm.zones || []).join(','),
+        },
+        network: { interface: interfaces },
+    };
+}
+
+// ---- SAS URLs on the blob stand-in -------------------------------------------------------------
+function sasUrl(container, blob, perms, seconds) {
+    const base = settings.blobBaseUrl.replace(/\/$/, ''), account = new URL(base).pathname.split('/').filter(Boolean)[0] || new URL(base).hostname.split('.')[0];
+    const iso = d => d.toISOString().replace(/\.\d{3}Z$/, 'Z');
+    const st = iso(new Date(Date.now() - 300000)), se = iso(new Date(Date.now() + seconds * 1000)), sv = '2019-07-07';
+    const toSign = [perms, st, se, `/blob/${account}/${container}/${blob}`, '', '', '', sv, 'b', '', '', '', '', '', ''].join('\n');
+    const sig = crypto.createHmac('sha256', Buffer.from(settings.blobAccountKey, 'base64')).update(toSign, 'utf8').digest('base64');
+    const q = new URLSearchParams({ sv, sr: 'b', sp: perms, st, se, sig });
+    return `${base}/${container}/${encodeURIComponent(blob)}?${q}`;
+}
+
+// ---- POST actions ------------------------------------------------------------------------------
+/** Runs one action on a stored resource; returns [status, body, operationOutput] or an error tuple. */
+function action(r, name, body, apiVersion) {
+    const t = lc(r.type), s = sideOf(r.id), a = lc(name);
+    if (t === 'microsoft.compute/virtualmachines' && ['start', 'poweroff', 'deallocate', 'restart'].includes(a)) {
+        if (a === 'restart' && s.power !== undefined && s.power !== 'running') return armError(409, 'OperationNotAllowed', `Operation 'restart' is not allowed on VM '${r.name}' since the VM is ${s.power}.`);
+        s.power = { start: 'running', poweroff: 'stopped', deallocate: 'deallocated', restart: 'running' }[a];
+        vmDisks(r);
+        return [202];
+    }
+    if (t === 'microsoft.compute/virtualmachines' && a === 'runcommand') {
+        if ((s.power || 'running') !== 'running') return armError(409, 'OperationNotAllowed', `Cannot run command since VM '${r.name}' is not running.`);
+        return [202, null, { value: [{ code: 'ComponentStatus/StdOut/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded', message: '' }, { code: 'ComponentStatus/StdErr/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded', message: '' }] }];
+    }
+    if (['microsoft.compute/disks', 'microsoft.compute/snapshots', 'microsoft.compute/restorepointcollections/restorepoints/diskrestorepoints'].includes(t) && (a === 'begingetaccess' || a === 'endgetaccess')) {
+        const st = r.properties.diskState;
+        if (a === 'begingetaccess') {
+            if (st === 'Attached') return armError(409, 'OperationNotAllowed', `Disk '${r.name}' is attached to VM '${r.managedBy}'.`);
+            const write = lc(body.access) === 'write';
+            if (st !== undefined) { if (st !== 'ActiveSAS' && st !== 'ActiveUpload') s.stateBeforeSas = st; r.properties.diskState = write && st === 'ReadyToUpload' ? 'ActiveUpload' : 'ActiveSAS'; }
+            const container = t.split('/').pop();
+            return [202, null, { accessSAS: sasUrl(container, `${parse(r.id).rg}-${r.name}`.toLowerCase(), write ? 'rcw' : 'r', Number(body.durationInSeconds) || 3600) }];
+        }
+        const before = s.stateBeforeSas; delete s.stateBeforeSas;
+        if (st !== undefined) r.properties.diskState = before === 'ReadyToUpload' ? 'Unattached' : (before || (r.managedBy ? 'Reserved' : 'Unattached'));
+        return [202];
+    }
+    if (t === 'microsoft.storage/storageaccounts' && a === 'listkeys') // api-versions before 2016-01-01 answer key1/key2, later ones a keys array
+        return [200, apiVersion < '2016-01-01' ? { key1: s.keys[0], key2: s.keys[1] } : { keys: s.keys.map((value, i) => ({ keyName: `key${i + 1}`, value, permissions: 'FULL' })) }];
+    return armError(400, 'InvalidResourceType', `The stand-in does not serve action '${name}' on resource type '${r.type}'.`);
+}
+const armError = (status, code, message) => [status, { error: { code, message } }];
+
+// ---- HTTP ----------------------------------------------------------------------------------------
+function send(res, status, body, headers) {
+    const text = body === undefined || body === null ? '' : JSON.stringify(body);
+    res.writeHead(status, Object.assign(text ? { 'Content-Type': 'application/json; charset=utf-8' } : {}, { 'x-ms-request-id': guid() }, headers || {}));
+    res.end(text);
+}
+function startOperation(req, res, status, output, body) {
+    const id = guid(), base = `http://${req.headers.host}/subscriptions/${parse(new URL(req.url, 'http://h').pathname).sub}/providers/Microsoft.Compute/locations/standin/`;
+    operations.set(id, { status: 'Succeeded', startTime: now(), endTime: now(), output });
+    send(res, status, body, { 'Azure-AsyncOperation': `${base}operations/${id}?api-version=2022-08-01`, Location: `${base}operationresults/${id}?api-version=2022-08-01`, 'Retry-After': '0' });
+}
+
+function listQuery(rows, q) {
+    const f = q.get('$filter');
+    if (!f) return rows;
+    const clauses = f.split(/\s+and\s+/i).map(c => /^\s*(\w+)\s+eq\s+'(.*)'\s*$/i.exec(c)).filter(Boolean);
+    return rows.filter(r => clauses.every(([, k, v]) => {
+        switch (lc(k)) {
+            case 'resourcetype': return lc(r.type) === lc(v);
+            case 'location': return lc(r.location) === lc(v);
+            case 'name': return lc(r.name) === lc(v);
+            case 'resourcegroup': return lc(parse(r.id).rg) === lc(v);
+            case 'tagname': return Object.keys(r.tags || {}).some(t => lc(t) === lc(v));
+            case 'tagvalue': { const tn = clauses.find(c => lc(c[1]) === 'tagname'); return Object.entries(r.tags || {}).some(([tk, tv]) => (!tn || lc(tk) === lc(tn[2])) && tv === v); }
+            default: return true;
+        }
+    }));
+}
+
+function arm(req, res, path, q, body) {
+    const p = parse(path), m = req.method;
+    const sub = subscriptions.find(s => lc(s.subscriptionId) === lc(p.sub));
+    if (!sub) return send(res, 404, { error: { code: 'SubscriptionNotFound', message: `The subscription '${p.sub}' could not be found.` } });
+    if (p.segs.length === 2 && m === 'GET') return send(res, 200, subscriptionView(sub));
+    if (p.segs.length === 3 && lc(p.segs[2]) === 'locations') {
+        const names = seed.locations || [...new Set([...store.values()].map(r => r.location).filter(Boolean).map(lc))];
+        return send(res, 200, { value: names.map(n => ({ id: `/subscriptions/${sub.subscriptionId}/locations/${n}`, name: n, displayName: n, regionalDisplayName: n, metadata: {} })) });
+    }
+    const opMatch = /\/(operations|operationresults)\/([0-9a-f-]{36})$/i.exec(path);
+    if (opMatch && m === 'GET') {
+        const op = operations.get(opMatch[2]);
+        if (!op) return send(res, 404, { error: { code: 'NotFound', message: `Operation '${opMatch[2]}' was not found.` } });
+        if (lc(opMatch[1]) === 'operationresults') return op.output ? send(res, 200, op.output) : send(res, 204);
+        return send(res, 200, Object.assign({ startTime: op.startTime, endTime: op.endTime, status: op.status, name: opMatch[2] }, op.output ? { properties: { output: op.output } } : {}));
+    }
+    if (!q.get('api-version')) return send(res, 400, { error: { code: 'MissingApiVersionParameter', message: "The api-version query parameter (?api-version=) is required for all requests." } });
+    if (p.rg && p.segs.length > 4) {
+        const rg = get(`/subscriptions/${p.sub}/resourceGroups/${p.rg}`);
+        if (!rg) return send(res, 404, { error: { code: 'ResourceGroupNotFound', message: `Resource group '${p.rg}' could not be found.` } });
+    }
+    // POST <resource>/<action>
+    if (m === 'POST') {
+        const target = get('/' + p.segs.slice(0, -1).join('/'));
+        if (!target) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.segs.slice(0, -1).join('/')}' was not found.` } });
+        const [status, out, output] = action(target, p.segs[p.segs.length - 1], body || {}, q.get('api-version'));
+        return status === 202 ? startOperation(req, res, 202, output) : send(res, status, out);
+    }
+    // GET .../virtualMachines/{vm}/instanceView
+    if (m === 'GET' && lc(p.segs[p.segs.length - 1]) === 'instanceview') {
+        const vm = get('/' + p.segs.slice(0, -1).join('/'));
+        if (vm && lc(vm.type) === 'microsoft.compute/virtualmachines') return send(res, 200, instanceView(vm));
+    }
+    if (m === 'GET' && p.collection) {
+        let rows;
+        if (lc(p.segs[p.segs.length - 1]) === 'resources' && !p.ns) rows = [...store.values()].filter(r => lc(parse(r.id).sub) === lc(p.sub) && (!p.rg || lc(parse(r.id).rg) === lc(p.rg)) && parse(r.id).type && r.type.split('/').length === 2 && lc(r.type) !== 'microsoft.resources/resourcegroups');
+        else if (p.rg || p.segs.length === 3 || lc(p.segs[2]) !== 'providers') rows = childrenOf(path);
+        else if (lc(p.segs[4]) === 'locations' && p.segs.length === 7) rows = ofType(`${p.ns}/${p.segs[6]}`, p.sub).filter(r => lc(r.location) === lc(p.segs[5]));
+        else if (p.segs.length === 5) rows = ofType(`${p.ns}/${p.segs[4]}`, p.sub);
+        else rows = childrenOf(path);
+        return send(res, 200, { value: listQuery(rows, q).map(r => view(r, q.get('$expand'))) });
+    }
+    if (!p.type) return send(res, 400, { error: { code: 'InvalidResourceType', message: `The stand-in does not serve '${m} ${path}'.` } });
+    const existing = get(path);
+    switch (m) {
+        case 'GET': case 'HEAD':
+            if (!existing) return m === 'HEAD' ? send(res, 404) : send(res, 404, { error: { code: lc(p.type) === 'microsoft.resources/resourcegroups' ? 'ResourceGroupNotFound' : 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
+            return m === 'HEAD' ? send(res, 204) : send(res, 200, view(existing, q.get('$expand')));
+        case 'PUT': case 'PATCH': {
+            if (!body || typeof body !== 'object') return send(res, 400, { error: { code: 'InvalidRequestContent', message: 'The request content was invalid and could not be deserialized.' } });
+            if (p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
+            if (m === 'PATCH' && !existing) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
+            const r = storeResource(path, m === 'PATCH' ? merge(clone(existing), body) : body);
+            if (lc(p.type) === 'microsoft.resources/resourcegroups') return send(res, existing ? 200 : 201, view(r));
+            return startOperation(req, res, existing ? 200 : 201, null, view(r));
+        }
+        case 'DELETE':
+            if (!existing) return send(res, 204);
+            deleteResource(path);
+            return startOperation(req, res, 202, null);
+    }
+    send(res, 405, { error: { code: 'MethodNotAllowed', message: `${m} is not served by the stand-in.` } });
+}
+const subscriptionView = s => ({ id: `/subscriptions/${s.subscriptionId}`, subscriptionId: s.subscriptionId, tenantId: s.tenantId, displayName: s.displayName || s.subscriptionId, state: s.state || 'Enabled', subscriptionPolicies: { locationPlacementId: 'Public_2014-09-01', quotaId: 'PayAsYouGo_2014-09-01', spendingLimit: 'Off' }, authorizationSource: 'RoleBased' });
+
+function graph(res, body) {
+    const subs = (body.subscriptions || subscriptions.map(s => s.subscriptionId)).map(lc);
+    const resources = [...store.values()].filter(r => r.type.split('/').length === 2 && lc(r.type) !== 'microsoft.resources/resourcegroups' && subs.includes(lc(parse(r.id).sub))).map(graphRow);
+    const containers = [...store.values()].filter(r => lc(r.type) === 'microsoft.resources/resourcegroups' && subs.includes(lc(parse(r.id).sub))).map(graphRow);
+    let rows;
+    try { rows = kql.run(String(body.query || ''), { resources, resourcecontainers: containers }); }
+    catch (e) { return send(res, 400, { error: { code: 'BadRequest', message: 'Please provide below info when asking for support: timestamp = ' + now(), details: [{ code: 'InvalidQuery', message: e.message }] } }); }
+    const opts = body.options || {}, top = Math.min(Number(opts.$top) || 1000, 1000);
+    const skip = opts.$skipToken ? JSON.parse(Buffer.from(opts.$skipToken, 'base64').toString()).skip : (Number(opts.$skip) || 0);
+    const page = rows.slice(skip, skip + top);
+    const reply = { totalRecords: rows.length, count: page.length, data: page, facets: [], resultTruncated: 'false' };
+    if (skip + top < rows.length) reply.$skipToken = Buffer.from(JSON.stringify({ skip: skip + top })).toString('base64');
+    send(res, 200, reply);
+}
+
+function keyVault(req, res, path, body) {
+    const m = /^\/(keys|secrets)\/([^/]+)\/backup$/i.exec(path);
+    const host = lc(req.headers.host);
+    const pick = (kind, name) => vaults.find(v => lc(new URL(v.url).host) === host && v[kind][name]) || vaults.find(v => v[kind][name]);
+    if (/^\/(keys|secrets)\/restore$/i.test(path)) {
+        const kind = lc(path.split('/')[1]);
+        let item; try { item = JSON.parse(Buffer.from(body.value || '', 'base64').toString()); } catch (e) { item = null; }
+        if (!item || !item.name) return send(res, 400, { error: { code: 'BadParameter', message: 'Backup blob contains invalid or corrupt version.' } });
+        const v = vaults.find(x => lc(new URL(x.url).host) === host) || vaults[0];
+        v[kind][item.name] = item.value;
+        const id = `${v.url.replace(/\/$/, '')}/${kind}/${item.name}`;
+        return send(res, 200, kind === 'keys' ? { key: Object.assign({ kid: id }, item.value.key || {}), attributes: item.value.attributes || {} } : { id, attributes: (item.value || {}).attributes || {} });
+    }
+    if (!m || req.method !== 'POST') return send(res, 400, { error: { code: 'BadParameter', message: `The stand-in does not serve '${req.method} ${path}'.` } });
+    const kind = lc(m[1]), v = pick(kind, m[2]);
+    if (!v) return send(res, 404, { error: { code: kind === 'keys' ? 'KeyNotFound' : 'SecretNotFound', message: `A ${kind.slice(0, -1)} with (name/id) ${m[2]} was not found in this key vault.` } });
+    send(res, 200, { value: Buffer.from(JSON.stringify({ name: m[2], value: v[kind][m[2]] })).toString('base64url') });
+}
+
+const server = http.createServer((req, res) => {
+    const chunks = [];
+    req.on('data', c => chunks.push(c));
+    req.on('end', () => {
+        const started = Date.now(), url = new URL(req.url, 'http://h');
+        const path = decodeURIComponent(url.pathname).replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString();
+        res.on('finish', () => console.log(`${now()} ${req.method} ${req.url} ${res.statusCode} ${Date.now() - started}ms`));
+        try {
+            let body = null;
+            if (raw && !/\/oauth2\//.test(path)) { try { body = JSON.parse(raw); } catch (e) { return send(res, 400, { error: { code: 'InvalidRequestContent', message: 'The request content is not valid JSON: ' + e.message } }); } }
+            let mt;
+            if (req.method === 'POST' && (mt = /^\/([^/]+)\/oauth2\/(v2\.0\/)?token$/i.exec(path))) return tokenEndpoint(res, mt[1], Object.fromEntries(new URLSearchParams(raw)), !!mt[2]);
+            if (path.startsWith('/metadata/')) {
+                if (lc(req.headers.metadata) !== 'true') return send(res, 400, { error: 'invalid_request', error_description: 'Required metadata header not specified' });
+                const vm = localVm();
+                if (!vm) return send(res, 404, { error: 'not_found', error_description: 'The instance metadata service is not available: no local VM in the store.' });
+                if (path === '/metadata/instance') return send(res, 200, imdsInstance());
+                if (path === '/metadata/identity/oauth2/token') {
+                    if (!vm.identity || !/systemassigned|userassigned/i.test(vm.identity.type || '')) return send(res, 400, { error: 'invalid_request', error_description: 'Identity not found' });
+                    const resource = q.get('resource'), lifetime = 86399;
+                    if (!resource) return send(res, 400, { error: 'invalid_request', error_description: 'Required query variable resource is missing' });
+                    const oid = vm.identity.principalId || principalOid(vm.properties.vmId), tid = vm.identity.tenantId || (subscriptions.find(s => lc(s.subscriptionId) === lc(parse(vm.id).sub)) || {}).tenantId;
+                    const tk = makeToken({ aud: resource, iss: `https://sts.windows.net/${tid}/`, oid, sub: oid, tid, xms_mirid: vm.id, idtyp: 'app' }, lifetime);
+                    return send(res, 200, { access_token: tk.token, client_id: vm.identity.clientId || oid, expires_in: String(lifetime), expires_on: String(tk.exp), ext_expires_in: String(lifetime), not_before: String(tk.exp - lifetime), resource, token_type: 'Bearer' });
+                }
+                return send(res, 404, { error: 'not_found', error_description: `'${path}' is not an instance metadata path.` });
+            }
+            if (!/^Bearer \S+/.test(req.headers.authorization || '')) return send(res, 401, { error: { code: 'AuthenticationFailed', message: "Authentication failed. The 'Authorization' header is missing." } });
+            if (/^\/(keys|secrets)\//i.test(path)) return keyVault(req, res, path, body || {});
+            if (req.method === 'POST' && lc(path) === '/providers/microsoft.resourcegraph/resources') return graph(res, body || {});
+            if (lc(path) === '/tenants') return send(res, 200, { value: tenants.map(t => ({ id: `/tenants/${t.tenantId}`, tenantId: t.tenantId, countryCode: t.countryCode || 'US', displayName: t.displayName || t.tenantId, domains: t.domains || [t.defaultDomain].filter(Boolean), tenantCategory: 'Home', defaultDomain: t.defaultDomain, tenantType: 'AAD' })) });
+            if (lc(path) === '/subscriptions') return send(res, 200, { value: subscriptions.map(subscriptionView) });
+            if (lc(path).startsWith('/subscriptions/')) return arm(req, res, path, q, body);
+            send(res, 404, { error: { code: 'NotFound', message: `The stand-in does not serve '${req.method} ${path}'.` } });
+        } catch (e) {
+            console.error(e);
+            send(res, 500, { error: { code: 'InternalServerError', message: String(e.message) } });
+        }
+    });
+});
+
+// ---- seed --------------------------------------------------------------------------------------
+function loadSeed() {
+    const items = (seed.resources || []).map(x => x.body ? Object.assign({}, x.body, { id: x.id || x.body.id, powerState: x.powerState, keys: x.keys }) : x);
+    const rgIds = new Set(items.filter(r => parse(r.id).rg).map(r => `/subscriptions/${parse(r.id).sub}/resourceGroups/${parse(r.id).rg}`));
+    for (const id of rgIds) if (!items.some(r => lc(r.id) === lc(id))) items.unshift({ id, location: (items.find(r => lc(r.id).startsWith(lc(id) + '/')) || {}).location });
+    items.sort((a, b) => a.id.split('/').length - b.id.split('/').length);
+    const vms = [];
+    for (const x of items) {
+        const { id, powerState, keys } = x, body = clone(x);
+        delete body.powerState; delete body.keys;
+        if (powerState) sideOf(id).power = powerState;
+        if (keys) sideOf(id).keys = keys;
+        const r = storeResource(id, body, true);
+        if (lc(r.type) === 'microsoft.compute/virtualmachines') vms.push(r);
+    }
+    vms.forEach(vmDisks);
+}
+loadSeed();
+
+server.listen(port, '127.0.0.1', () => console.log(`${now()} Azure stand-in listening on http://127.0.0.1:${port}/ (${store.size} resources from ${seedPath})`));
+for (const sig of ['SIGTERM', 'SIGINT']) process.on(sig, () => { console.log(`${now()} ${sig}: stopping`); server.close(() => process.exit(0)); server.closeAllConnections(); });
