@@ -67,6 +67,8 @@ const parentId = id => { const s = id.split('/'); s.splice(-2, 2); return s.join
 const childrenOf = (prefix) => [...store.keys()].filter(k => k.startsWith(lc(prefix) + '/')).filter(k => !k.slice(prefix.length + 1).includes('/')).map(k => store.get(k));
 const ofType = (type, sub) => [...store.values()].filter(r => lc(r.type) === lc(type) && lc(parse(r.id).sub) === lc(sub));
 const get = id => store.get(lc(id));
+/** A resource of a resource group that Resource Graph's Resources table and the /resources lists hold. */
+const isTopLevel = r => { const p = parse(r.id); return !!p.rg && r.id.split('/').length === 9 && lc(r.type) !== 'microsoft.resources/resourcegroups'; };
 
 // ---- resource writes: what ARM fills in and keeps in step -----------------------------------------
 const INLINE = { 'microsoft.network/virtualnetworks': 'subnets', 'microsoft.network/networksecuritygroups': 'securityRules', 'microsoft.network/networkinterfaces': 'ipConfigurations' };
@@ -116,6 +118,7 @@ function storeResource(id, body, fromSeed) {
     if (parent && INLINE[lc(parent.type)] === kind) parent.properties[kind] = childrenOf(`${parent.id}/${kind}`).map(c => { const o = clone(c); delete o.type; return o; });
     if (t === 'microsoft.network/networkinterfaces') for (const ipc of r.properties.ipConfigurations || []) { const pip = get(ipc.properties && ipc.properties.publicIPAddress && ipc.properties.publicIPAddress.id); if (pip) pip.properties.ipConfiguration = { id: ipc.id }; }
     if (t === 'microsoft.compute/restorepointcollections/restorepoints' && !fromSeed) makeDiskRestorePoints(r);
+    if (t === 'microsoft.marketplaceordering/offertypes/publishers/offers/plans/agreements') store.set(key, Object.assign(r, agreementTerms(id, !!r.properties.accepted), { properties: Object.assign(agreementTerms(id, false).properties, r.properties) }));
     return r;
 }
 
@@ -178,6 +181,33 @@ function merge(target, patch) {
     }
     return target;
 }
+
+/** Terms of a marketplace plan: .../offertypes/{type}/publishers/{p}/offers/{o}/plans/{plan}/agreements/current */
+function agreementTerms(id, accepted) {
+    const s = id.split('/'), at = k => s[s.map(lc).lastIndexOf(k) + 1];
+    const link = `https://storeterms.example/${at('publishers')}/${at('offers')}/${at('plans')}`;
+    return { id, name: at('plans'), type: 'Microsoft.MarketplaceOrdering/offertypes', properties: { publisher: at('publishers'), product: at('offers'), plan: at('plans'), licenseTextLink: link + '/license', privacyPolicyLink: link + '/privacy', marketplaceTermsLink: link + '/terms', retrieveDatetime: now(), signature: crypto.createHash('sha256').update(lc(id)).digest('hex').toUpperCase(), accepted } };
+}
+
+/** A provider namespace as ARM lists it: its resource types with the locations in use and the api-versions the seed names or the callers used. */
+function providerView(ns, sub) {
+    const types = new Map();
+    const add = (full, ver, loc) => {
+        const [n, ...rest] = String(full).split('/');
+        if (lc(n) !== lc(ns) || !rest.length) return;
+        const k = lc(rest.join('/'));
+        if (!types.has(k)) types.set(k, { resourceType: rest.join('/'), locations: new Set(), apiVersions: new Set(), ns: n });
+        if (ver) types.get(k).apiVersions.add(ver);
+        if (loc) types.get(k).locations.add(loc);
+    };
+    for (const [t, vs] of Object.entries(seed.providers || {})) vs.forEach(v => add(t, v));
+    for (const [t, vs] of apiVersionsSeen) vs.forEach(v => add(t, v));
+    for (const r of store.values()) if (lc(parse(r.id).sub) === lc(sub)) add(r.type, null, r.location);
+    if (!types.size) return null;
+    const name = [...types.values()][0].ns;
+    return { id: `/subscriptions/${sub}/providers/${name}`, namespace: name, registrationState: 'Registered', registrationPolicy: 'RegistrationRequired', resourceTypes: [...types.values()].map(e => ({ resourceType: e.resourceType, locations: [...e.locations], apiVersions: [...e.apiVersions].sort().reverse() })) };
+}
+const apiVersionsSeen = new Map(); // provider type -> api-versions callers sent
 
 // ---- computed views ----------------------------------------------------------------------------
 const POWER = { running: 'VM running', stopped: 'VM stopped', deallocated: 'VM deallocated', starting: 'VM starting' };
@@ -354,6 +384,13 @@ function arm(req, res, path, q, body) {
         if (lc(opMatch[1]) === 'operationresults') return op.output ? send(res, 200, op.output) : send(res, 204);
         return send(res, 200, Object.assign({ startTime: op.startTime, endTime: op.endTime, status: op.status, name: opMatch[2] }, op.output ? { properties: { output: op.output } } : {}));
     }
+    if (p.segs.length <= 5 && lc(p.segs[2]) === 'providers' && (p.segs.length < 5 || (m === 'POST' && lc(p.segs[4]) === 'register'))) {
+        const nss = p.segs.length === 3 ? [...new Set([...Object.keys(seed.providers || {}), ...apiVersionsSeen.keys(), ...[...store.values()].map(r => r.type)].map(t => t.split('/')[0]))] : [p.segs[3]];
+        const list = nss.map(n => providerView(n, p.sub)).filter(Boolean);
+        if (p.segs.length === 3) return send(res, 200, { value: list });
+        return list.length ? send(res, 200, list[0]) : send(res, 404, { error: { code: 'InvalidResourceNamespace', message: `The resource namespace '${p.segs[3]}' is invalid.` } });
+    }
+    if (p.type && q.get('api-version')) { if (!apiVersionsSeen.has(p.type)) apiVersionsSeen.set(p.type, new Set()); apiVersionsSeen.get(p.type).add(q.get('api-version')); }
     if (!q.get('api-version')) return send(res, 400, { error: { code: 'MissingApiVersionParameter', message: "The api-version query parameter (?api-version=) is required for all requests." } });
     if (p.rg && p.segs.length > 4) {
         const rg = get(`/subscriptions/${p.sub}/resourceGroups/${p.rg}`);
@@ -373,22 +410,26 @@ function arm(req, res, path, q, body) {
     }
     if (m === 'GET' && p.collection) {
         let rows;
-        if (lc(p.segs[p.segs.length - 1]) === 'resources' && !p.ns) rows = [...store.values()].filter(r => lc(parse(r.id).sub) === lc(p.sub) && (!p.rg || lc(parse(r.id).rg) === lc(p.rg)) && parse(r.id).type && r.type.split('/').length === 2 && lc(r.type) !== 'microsoft.resources/resourcegroups');
+        if (lc(p.segs[p.segs.length - 1]) === 'resources' && !p.ns) rows = [...store.values()].filter(isTopLevel).filter(r => lc(parse(r.id).sub) === lc(p.sub) && (!p.rg || lc(parse(r.id).rg) === lc(p.rg)));
+        else if (lc(p.type) === 'microsoft.compute/skus' && !p.rg) rows = (seed.skus || []).filter(k => !/location eq/i.test(q.get('$filter') || '') || (k.locations || []).map(lc).includes(lc(/location eq '([^']*)'/i.exec(q.get('$filter'))[1])));
+        else if (lc(p.type) === 'microsoft.marketplaceordering/agreements' && !p.rg) rows = [...store.values()].filter(r => lc(r.type) === 'microsoft.marketplaceordering/offertypes' && lc(parse(r.id).sub) === lc(p.sub));
         else if (p.rg || p.segs.length === 3 || lc(p.segs[2]) !== 'providers') rows = childrenOf(path);
         else if (lc(p.segs[4]) === 'locations' && p.segs.length === 7) rows = ofType(`${p.ns}/${p.segs[6]}`, p.sub).filter(r => lc(r.location) === lc(p.segs[5]));
         else if (p.segs.length === 5) rows = ofType(`${p.ns}/${p.segs[4]}`, p.sub);
         else rows = childrenOf(path);
+        if (lc(p.type) === 'microsoft.compute/skus') return send(res, 200, { value: rows });
         return send(res, 200, { value: listQuery(rows, q).map(r => view(r, q.get('$expand'))) });
     }
     if (!p.type) return send(res, 400, { error: { code: 'InvalidResourceType', message: `The stand-in does not serve '${m} ${path}'.` } });
-    const existing = get(path);
+    let existing = get(path);
+    if (!existing && m === 'GET' && lc(p.type) === 'microsoft.marketplaceordering/offertypes/publishers/offers/plans/agreements') existing = agreementTerms(path, false);
     switch (m) {
         case 'GET': case 'HEAD':
             if (!existing) return m === 'HEAD' ? send(res, 404) : send(res, 404, { error: { code: lc(p.type) === 'microsoft.resources/resourcegroups' ? 'ResourceGroupNotFound' : 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
             return m === 'HEAD' ? send(res, 204) : send(res, 200, view(existing, q.get('$expand')));
         case 'PUT': case 'PATCH': {
             if (!body || typeof body !== 'object') return send(res, 400, { error: { code: 'InvalidRequestContent', message: 'The request content was invalid and could not be deserialized.' } });
-            if (p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
+            if (p.rg && p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
             if (m === 'PATCH' && !existing) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
             const r = storeResource(path, m === 'PATCH' ? merge(clone(existing), body) : body);
             if (lc(p.type) === 'microsoft.resources/resourcegroups') return send(res, existing ? 200 : 201, view(r));
@@ -405,7 +446,7 @@ const subscriptionView = s => ({ id: `/subscriptions/${s.subscriptionId}`, subsc
 
 function graph(res, body) {
     const subs = (body.subscriptions || subscriptions.map(s => s.subscriptionId)).map(lc);
-    const resources = [...store.values()].filter(r => r.type.split('/').length === 2 && lc(r.type) !== 'microsoft.resources/resourcegroups' && subs.includes(lc(parse(r.id).sub))).map(graphRow);
+    const resources = [...store.values()].filter(isTopLevel).filter(r => subs.includes(lc(parse(r.id).sub))).map(graphRow);
     const containers = [...store.values()].filter(r => lc(r.type) === 'microsoft.resources/resourcegroups' && subs.includes(lc(parse(r.id).sub))).map(graphRow);
     let rows;
     try { rows = kql.run(String(body.query || ''), { resources, resourcecontainers: containers }); }
