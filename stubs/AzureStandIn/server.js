@@ -102,6 +102,7 @@ function storeResource(id, body, fromSeed) {
         if (r.properties.diskSizeGB === undefined && cd.uploadSizeBytes) r.properties.diskSizeGB = Math.ceil((cd.uploadSizeBytes - 512) / 1073741824);
         if (r.properties.diskSizeGB !== undefined) r.properties.diskSizeBytes = Number(r.properties.diskSizeGB) * 1073741824;
         r.properties.diskState = r.properties.diskState || (cd.createOption === 'Upload' ? 'ReadyToUpload' : (r.managedBy ? 'Attached' : 'Unattached'));
+        if (!old) provisionBlob(r, src || (/^https?:/.test(cd.sourceUri || '') ? cd.sourceUri : null), fromSeed);
     }
     if (t === 'microsoft.storage/storageaccounts') {
         r.properties.primaryEndpoints = r.properties.primaryEndpoints || Object.fromEntries(['blob', 'queue', 'table', 'file'].map(s => [s, `https://${p.name}.${s}.core.windows.net/`]));
@@ -153,7 +154,9 @@ function makeDiskRestorePoints(rp) {
     for (const d of [sp.osDisk, ...(sp.dataDisks || [])].filter(d => d && d.managedDisk && !excluded.has(lc(d.managedDisk.id)))) {
         const disk = get(d.managedDisk.id) || { properties: {} };
         const drpId = `${rp.id}/diskRestorePoints/${d.name}_${guid()}`;
-        store.set(lc(drpId), { id: drpId, name: drpId.split('/').pop(), type: 'Microsoft.Compute/restorePointCollections/restorePoints/diskRestorePoints', properties: { timeCreated: now(), sourceResourceId: disk.id || d.managedDisk.id, sourceUniqueId: disk.properties.uniqueId, osType: disk.properties.osType, hyperVGeneration: disk.properties.hyperVGeneration, familyId: disk.properties.uniqueId, supportedCapabilities: disk.properties.supportedCapabilities, diskSizeGB: disk.properties.diskSizeGB, provisioningState: 'Succeeded' } });
+        const drp = { id: drpId, name: drpId.split('/').pop(), type: 'Microsoft.Compute/restorePointCollections/restorePoints/diskRestorePoints', properties: { timeCreated: now(), sourceResourceId: disk.id || d.managedDisk.id, sourceUniqueId: disk.properties.uniqueId, osType: disk.properties.osType, hyperVGeneration: disk.properties.hyperVGeneration, familyId: disk.properties.uniqueId, supportedCapabilities: disk.properties.supportedCapabilities, diskSizeGB: disk.properties.diskSizeGB, provisioningState: 'Succeeded' } };
+        store.set(lc(drpId), drp);
+        provisionBlob(drp, disk.id ? disk : null);
         d.diskRestorePoint = { id: drpId };
     }
     rp.properties.timeCreated = rp.properties.timeCreated || now();
@@ -163,7 +166,7 @@ function makeDiskRestorePoints(rp) {
 
 function deleteResource(id) {
     const key = lc(id), r = store.get(key);
-    for (const k of [...store.keys()]) if (k === key || k.startsWith(key + '/')) { store.delete(k); side.delete(k); }
+    for (const k of [...store.keys()]) if (k === key || k.startsWith(key + '/')) { if (hasBlob(store.get(k))) deleteBlob(store.get(k)); store.delete(k); side.delete(k); }
     if (!r) return;
     if (lc(r.type) === 'microsoft.compute/virtualmachines') {
         for (const d of store.values()) if (lc(d.managedBy) === key) { delete d.managedBy; d.properties.diskState = 'Unattached'; }
@@ -296,8 +299,10 @@ function imdsInstance() {
 }
 
 // ---- SAS URLs on the blob stand-in -------------------------------------------------------------
+const blobBase = settings.blobBaseUrl.replace(/\/$/, '');
+const blobAccount = settings.blobAccountName || new URL(blobBase).pathname.split('/').filter(Boolean)[0] || new URL(blobBase).hostname.split('.')[0];
 function sasUrl(container, blob, perms, seconds) {
-    const base = settings.blobBaseUrl.replace(/\/$/, ''), account = new URL(base).pathname.split('/').filter(Boolean)[0] || new URL(base).hostname.split('.')[0];
+    const base = blobBase, account = blobAccount;
     const iso = d => d.toISOString().replace(/\.\d{3}Z$/, 'Z');
     const st = iso(new Date(Date.now() - 300000)), se = iso(new Date(Date.now() + seconds * 1000)), sv = '2019-07-07';
     const toSign = [perms, st, se, `/blob/${account}/${container}/${blob}`, '', '', '', sv, 'b', '', '', '', '', '', ''].join('\n');
@@ -305,6 +310,65 @@ function sasUrl(container, blob, perms, seconds) {
     const q = new URLSearchParams({ sv, sr: 'b', sp: perms, st, se, sig });
     return `${base}/${container}/${encodeURIComponent(blob)}?${q}`;
 }
+
+/*
+ * The data of managed disks, snapshots and disk restore points lives on the blob stand-in as page
+ * blobs <container>/<resource group>-<name> (containers disks, snapshots, diskrestorepoints), kept
+ * in step with the store the way the service keeps a disk's data: a new disk or snapshot is a copy
+ * of its source's blob, or an empty page blob of its size; deleting the resource deletes the blob.
+ * Requests are signed with the account key (Shared Key). When the blob stand-in cannot be
+ * reached, a line is logged and the ARM side goes on.
+ */
+const blobWork = [];
+const blobOf = r => ({ container: lc(r.type).split('/').pop(), blob: `${lc(parse(r.id).rg)}-${lc(r.name)}` });
+async function blobCall(method, container, blob, query, headers, body) {
+    const h = Object.assign({ 'x-ms-date': new Date().toUTCString(), 'x-ms-version': '2019-07-07' }, headers);
+    const path = `/${container}${blob ? '/' + encodeURIComponent(blob) : ''}`;
+    const canonH = Object.keys(h).filter(k => k.startsWith('x-ms-')).sort().map(k => `${k}:${h[k]}`).join('\n');
+    const canonR = `/${blobAccount}${new URL(blobBase + path).pathname}` + Object.keys(query).sort().map(k => `\n${k}:${query[k]}`).join('');
+    const toSign = [method, '', '', body ? String(body.length) : '', '', '', '', '', '', h['If-None-Match'] || '', '', '', canonH, canonR].join('\n');
+    h.Authorization = `SharedKey ${blobAccount}:` + crypto.createHmac('sha256', Buffer.from(settings.blobAccountKey, 'base64')).update(toSign, 'utf8').digest('base64');
+    const qs = new URLSearchParams(query).toString();
+    return fetch(`${blobBase}${path}${qs ? '?' + qs : ''}`, { method, headers: h, body });
+}
+/** Copies the written pages of one page blob into a new one (a server-side copy would make the blob stand-in read every empty page). */
+async function copyPages(src, dst, minSize) {
+    const head = await blobCall('HEAD', src.container, src.blob, {}, {});
+    if (!head.ok) return false;
+    const size = Math.max(Number(head.headers.get('content-length')), minSize || 0);
+    const c = await blobCall('PUT', dst.container, dst.blob, {}, { 'x-ms-blob-type': 'PageBlob', 'x-ms-blob-content-length': String(size) });
+    if (!c.ok) throw new Error(`PUT ${dst.container}/${dst.blob} answered ${c.status}`);
+    const list = await (await blobCall('GET', src.container, src.blob, { comp: 'pagelist' }, {})).text();
+    const CHUNK = 4 * 1048576;
+    for (const [, a, b] of list.matchAll(/<Start>(\d+)<\/Start>\s*<End>(\d+)<\/End>/g)) {
+        for (let o = Number(a); o <= Number(b); o += CHUNK) {
+            const range = `bytes=${o}-${Math.min(Number(b), o + CHUNK - 1)}`;
+            const data = Buffer.from(await (await blobCall('GET', src.container, src.blob, {}, { 'x-ms-range': range })).arrayBuffer());
+            const w = await blobCall('PUT', dst.container, dst.blob, { comp: 'page' }, { 'x-ms-page-write': 'update', 'x-ms-range': range }, data);
+            if (!w.ok) throw new Error(`PUT page ${dst.container}/${dst.blob} answered ${w.status}`);
+        }
+    }
+    return true;
+}
+/** Gives r its page blob: a copy of source's blob when there is one, else an empty blob of r's size. */
+function provisionBlob(r, source, keepExisting) {
+    const { container, blob } = blobOf(r);
+    blobWork.push((async () => {
+        await blobCall('PUT', container, null, { restype: 'container' }, {});
+        const cd = r.properties.creationData || {};
+        const size = cd.uploadSizeBytes || Number(r.properties.diskSizeBytes || Number(r.properties.diskSizeGB || 0) * 1073741824);
+        let src = source && source.properties ? blobOf(source) : null;
+        if (typeof source === 'string' && source.startsWith(blobBase + '/')) { const [c, ...b] = source.slice(blobBase.length + 1).split('?')[0].split('/'); src = { container: c, blob: decodeURIComponent(b.join('/')) }; }
+        if (src && await copyPages(src, { container, blob }, size)) return;
+        const c = await blobCall('PUT', container, blob, {}, Object.assign({ 'x-ms-blob-type': 'PageBlob', 'x-ms-blob-content-length': String(size) }, keepExisting ? { 'If-None-Match': '*' } : {}));
+        if (!c.ok && c.status !== 409) throw new Error(`PUT ${container}/${blob} answered ${c.status}`);
+    })().catch(e => console.log(`${now()} blob stand-in ${blobBase}: ${e.cause ? e.cause.message || e.cause.code : e.message}`)));
+}
+function deleteBlob(r) {
+    const { container, blob } = blobOf(r);
+    blobWork.push(blobCall('DELETE', container, blob, {}, { 'x-ms-delete-snapshots': 'include' }).catch(e => console.log(`${now()} blob stand-in ${blobBase}: ${e.cause ? e.cause.message || e.cause.code : e.message}`)));
+}
+const hasBlob = r => r && /^microsoft\.compute\/(disks|snapshots|restorepointcollections\/restorepoints\/diskrestorepoints)$/.test(lc(r.type));
 
 // ---- POST actions ------------------------------------------------------------------------------
 /** Runs one action on a stored resource; returns [status, body, operationOutput] or an error tuple. */
@@ -368,7 +432,7 @@ function listQuery(rows, q) {
     }));
 }
 
-function arm(req, res, path, q, body) {
+async function arm(req, res, path, q, body) {
     const p = parse(path), m = req.method;
     const sub = subscriptions.find(s => lc(s.subscriptionId) === lc(p.sub));
     if (!sub) return send(res, 404, { error: { code: 'SubscriptionNotFound', message: `The subscription '${p.sub}' could not be found.` } });
@@ -401,6 +465,7 @@ function arm(req, res, path, q, body) {
         const target = get('/' + p.segs.slice(0, -1).join('/'));
         if (!target) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.segs.slice(0, -1).join('/')}' was not found.` } });
         const [status, out, output] = action(target, p.segs[p.segs.length - 1], body || {}, q.get('api-version'));
+        await Promise.all(blobWork.splice(0));
         return status === 202 ? startOperation(req, res, 202, output) : send(res, status, out);
     }
     // GET .../virtualMachines/{vm}/instanceView
@@ -432,12 +497,14 @@ function arm(req, res, path, q, body) {
             if (p.rg && p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
             if (m === 'PATCH' && !existing) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
             const r = storeResource(path, m === 'PATCH' ? merge(clone(existing), body) : body);
+            await Promise.all(blobWork.splice(0));
             if (lc(p.type) === 'microsoft.resources/resourcegroups') return send(res, existing ? 200 : 201, view(r));
             return startOperation(req, res, existing ? 200 : 201, null, view(r));
         }
         case 'DELETE':
             if (!existing) return send(res, 204);
             deleteResource(path);
+            await Promise.all(blobWork.splice(0));
             return startOperation(req, res, 202, null);
     }
     send(res, 405, { error: { code: 'MethodNotAllowed', message: `${m} is not served by the stand-in.` } });
@@ -510,7 +577,7 @@ const server = http.createServer((req, res) => {
             if (req.method === 'POST' && lc(path) === '/providers/microsoft.resourcegraph/resources') return graph(res, body || {});
             if (lc(path) === '/tenants') return send(res, 200, { value: tenants.map(t => ({ id: `/tenants/${t.tenantId}`, tenantId: t.tenantId, countryCode: t.countryCode || 'US', displayName: t.displayName || t.tenantId, domains: t.domains || [t.defaultDomain].filter(Boolean), tenantCategory: 'Home', defaultDomain: t.defaultDomain, tenantType: 'AAD' })) });
             if (lc(path) === '/subscriptions') return send(res, 200, { value: subscriptions.map(subscriptionView) });
-            if (lc(path).startsWith('/subscriptions/')) return arm(req, res, path, q, body);
+            if (lc(path).startsWith('/subscriptions/')) return arm(req, res, path, q, body).catch(e => { console.error(e); send(res, 500, { error: { code: 'InternalServerError', message: String(e.message) } }); });
             send(res, 404, { error: { code: 'NotFound', message: `The stand-in does not serve '${req.method} ${path}'.` } });
         } catch (e) {
             console.error(e);
