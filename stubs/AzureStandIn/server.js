@@ -535,10 +535,13 @@ function keyVault(req, res, path, body) {
         let item; try { item = JSON.parse(Buffer.from(body.value || '', 'base64').toString()); } catch (e) { item = null; }
         if (!item || !item.name) return send(res, 400, { error: { code: 'BadParameter', message: 'Backup blob contains invalid or corrupt version.' } });
         const v = vaults.find(x => lc(new URL(x.url).host) === host) || vaults[0];
+        if (v[kind][item.name] !== undefined) return send(res, 409, { error: { code: 'Conflict', message: `There is another object with the same name '${item.name}' in this key vault.` } });
         v[kind][item.name] = item.value;
         const id = `${v.url.replace(/\/$/, '')}/${kind}/${item.name}`;
         return send(res, 200, kind === 'keys' ? { key: Object.assign({ kid: id }, item.value.key || {}), attributes: item.value.attributes || {} } : { id, attributes: (item.value || {}).attributes || {} });
     }
+    const del = /^\/deleted(keys|secrets)\/([^/]+)\/recover$/i.exec(path);
+    if (del) return send(res, 404, { error: { code: del[1] === 'keys' ? 'KeyNotFound' : 'SecretNotFound', message: `A deleted ${del[1].slice(0, -1)} with (name/id) ${del[2]} was not found in this key vault (the stand-in keeps no deleted items).` } });
     if (!m || req.method !== 'POST') return send(res, 400, { error: { code: 'BadParameter', message: `The stand-in does not serve '${req.method} ${path}'.` } });
     const kind = lc(m[1]), v = pick(kind, m[2]);
     if (!v) return send(res, 404, { error: { code: kind === 'keys' ? 'KeyNotFound' : 'SecretNotFound', message: `A ${kind.slice(0, -1)} with (name/id) ${m[2]} was not found in this key vault.` } });
@@ -573,7 +576,7 @@ const server = http.createServer((req, res) => {
                 return send(res, 404, { error: 'not_found', error_description: `'${path}' is not an instance metadata path.` });
             }
             if (!/^Bearer \S+/.test(req.headers.authorization || '')) return send(res, 401, { error: { code: 'AuthenticationFailed', message: "Authentication failed. The 'Authorization' header is missing." } });
-            if (/^\/(keys|secrets)\//i.test(path)) return keyVault(req, res, path, body || {});
+            if (/^\/(deleted)?(keys|secrets)\//i.test(path)) return keyVault(req, res, path, body || {});
             if (req.method === 'POST' && lc(path) === '/providers/microsoft.resourcegraph/resources') return graph(res, body || {});
             if (lc(path) === '/tenants') return send(res, 200, { value: tenants.map(t => ({ id: `/tenants/${t.tenantId}`, tenantId: t.tenantId, countryCode: t.countryCode || 'US', displayName: t.displayName || t.tenantId, domains: t.domains || [t.defaultDomain].filter(Boolean), tenantCategory: 'Home', defaultDomain: t.defaultDomain, tenantType: 'AAD' })) });
             if (lc(path) === '/subscriptions') return send(res, 200, { value: subscriptions.map(subscriptionView) });
