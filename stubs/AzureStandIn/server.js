@@ -5,13 +5,18 @@
  * resources with the long-running-operation protocol and the POST actions the library calls,
  * Azure Resource Graph (KQL subset in kql.js) and the Key Vault key/secret backup and restore
  * calls. It is not Azure: nothing here manages a machine. State starts from a JSON seed file and
- * lives in memory; every reply is computed from that state. Blob data stays on the blob stand-in
- * (Azurite): SAS URLs handed out here point at <blobBaseUrl>/<container>/<blob>, signed with the
- * blob account key so that Azurite accepts them.
+ * lives in memory; every reply is computed from that state. The data of managed disks, snapshots
+ * and disk restore points lives on the blob stand-in (Azurite) as page blobs; the SAS URLs handed
+ * out point there, signed with the blob account key so that Azurite accepts them.
  *
  *   node server.js <seed.json> [port]      (port also from AZURE_STANDIN_PORT, default 8090)
- *   settings (seed "settings" or env): blobBaseUrl / AZURE_STANDIN_BLOB_BASE_URL,
- *   blobAccountKey / AZURE_STANDIN_BLOB_ACCOUNT_KEY (defaults: Azurite's devstoreaccount1).
+ *   settings: seed "settings" {blobBaseUrl, blobAccountName, blobAccountKey}, overridden by
+ *   AZURE_STANDIN_BLOB_BASE_URL / _BLOB_ACCOUNT_NAME / _BLOB_ACCOUNT_KEY (defaults: Azurite's
+ *   http://127.0.0.1:10000/devstoreaccount1 and its well-known key).
+ * Seed (see seed.example.json): tenants, subscriptions, servicePrincipals {appId, secret, tenant},
+ * resources [{id, body, powerState?, keys?}], localVm (ARM id), keyVaults [{name, url, keys,
+ * secrets}], and the service's catalogue: providers {"<ns>/<type>": [api-versions]}, skus [...],
+ * locations [...] (else the locations in use).
  * Each request is logged to stdout in one line; SIGTERM / SIGINT close the server.
  */
 'use strict';
@@ -23,10 +28,11 @@ const kql = require('./kql');
 const seedPath = process.argv[2];
 if (!seedPath) { console.error('usage: node server.js <seed.json> [port]'); process.exit(2); }
 const seed = JSON.parse(fs.readFileSync(seedPath, 'utf8'));
+const env = k => process.env['AZURE_STANDIN_' + k];
 const settings = Object.assign({
-    blobBaseUrl: process.env.AZURE_STANDIN_BLOB_BASE_URL || 'http://127.0.0.1:10000/devstoreaccount1',
-    blobAccountKey: process.env.AZURE_STANDIN_BLOB_ACCOUNT_KEY || 'Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==',
-}, seed.settings || {});
+    blobBaseUrl: 'http://127.0.0.1:10000/devstoreaccount1',
+    blobAccountKey: 'Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==',
+}, seed.settings || {}, JSON.parse(JSON.stringify({ blobBaseUrl: env('BLOB_BASE_URL'), blobAccountName: env('BLOB_ACCOUNT_NAME'), blobAccountKey: env('BLOB_ACCOUNT_KEY') })));
 const port = Number(process.argv[3] || process.env.AZURE_STANDIN_PORT || 8090);
 
 // ---- state -------------------------------------------------------------------------------------
@@ -553,7 +559,7 @@ const server = http.createServer((req, res) => {
     req.on('data', c => chunks.push(c));
     req.on('end', () => {
         const started = Date.now(), url = new URL(req.url, 'http://h');
-        const path = decodeURIComponent(url.pathname).replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString();
+        const path = decodeURIComponent(url.pathname).replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString().replace(/^\uFEFF/, '');
         res.on('finish', () => console.log(`${now()} ${req.method} ${req.url} ${res.statusCode} ${Date.now() - started}ms`));
         try {
             let body = null;
