@@ -16,7 +16,8 @@
  * Seed (see seed.example.json): tenants, subscriptions, servicePrincipals {appId, secret, tenant},
  * resources [{id, body, powerState?, keys?}], localVm (ARM id), keyVaults [{name, url, keys,
  * secrets}], and the service's catalogue: providers {"<ns>/<type>": [api-versions]}, skus [...],
- * locations [...] (else the locations in use).
+ * locations [...] (else the locations in use); users / groups [{id, displayName, mail}] answer
+ * Microsoft Graph's /v1.0/users|groups/{id}.
  * Each request is logged to stdout in one line; SIGTERM / SIGINT close the server.
  */
 'use strict';
@@ -583,6 +584,10 @@ const server = http.createServer((req, res) => {
             }
             if (!/^Bearer \S+/.test(req.headers.authorization || '')) return send(res, 401, { error: { code: 'AuthenticationFailed', message: "Authentication failed. The 'Authorization' header is missing." } });
             if (/^\/(deleted)?(keys|secrets)\//i.test(path)) return keyVault(req, res, path, body || {});
+            if ((mt = /^\/v1\.0\/(users|groups)\/([^/]+)$/i.exec(path)) && req.method === 'GET') { // Microsoft Graph: directory users and groups of the seed
+                const o = (seed[lc(mt[1])] || []).find(x => lc(x.id) === lc(mt[2]) || lc(x.userPrincipalName) === lc(mt[2]));
+                return o ? send(res, 200, Object.assign({ '@odata.context': `https://graph.microsoft.com/v1.0/$metadata#${lc(mt[1])}/$entity` }, o)) : send(res, 404, { error: { code: 'Request_ResourceNotFound', message: `Resource '${mt[2]}' does not exist or one of its queried reference-property objects are not present.` } });
+            }
             if (req.method === 'POST' && lc(path) === '/providers/microsoft.resourcegraph/resources') return graph(res, body || {});
             if (lc(path) === '/tenants') return send(res, 200, { value: tenants.map(t => ({ id: `/tenants/${t.tenantId}`, tenantId: t.tenantId, countryCode: t.countryCode || 'US', displayName: t.displayName || t.tenantId, domains: t.domains || [t.defaultDomain].filter(Boolean), tenantCategory: 'Home', defaultDomain: t.defaultDomain, tenantType: 'AAD' })) });
             if (lc(path) === '/subscriptions') return send(res, 200, { value: subscriptions.map(subscriptionView) });
