@@ -188,7 +188,7 @@ class Parser {
 
 function autoName(e, i) {
     if (e.k === 'col') return e.name;
-    if (e.k === 'mem' && e.key.k === 'lit') return String(e.key.v);
+    if (e.k === 'mem' && e.key.k === 'lit' && typeof e.key.v === 'string') return e.key.v;
     if (e.k === 'call' && AGGS[e.f]) return AGGS[e.f].name(e.args[0] && autoName(e.args[0], i));
     if (e.k === 'call' && e.args.length === 1) return autoName(e.args[0], i);
     return 'Column' + (i + 1);
@@ -317,9 +317,9 @@ function expand(rows, op) {
             const v = ev(it.e, row);
             if (Array.isArray(v)) return v;
             if (v && typeof v === 'object') return Object.keys(v).map(k => op.bag === 'array' ? [k, v[k]] : { [k]: v[k] });
-            return [];
+            return [v ?? null]; // null gives one row with null; an empty array or bag gives none
         });
-        const n = Math.min(op.limit, Math.max(1, ...lists.map(l => l.length)));
+        const n = Math.min(op.limit, Math.max(0, ...lists.map(l => l.length)));
         for (let i = 0; i < n; i++) {
             const r = { ...row };
             op.items.forEach((it, j) => { r[it.name] = lists[j][i] ?? null; });
