@@ -115,6 +115,11 @@ function storeResource(id, body, fromSeed) {
         r.properties.primaryEndpoints = r.properties.primaryEndpoints || Object.fromEntries(['blob', 'queue', 'table', 'file'].map(s => [s, `https://${p.name}.${s}.core.windows.net/`]));
         const s = sideOf(id); s.keys = s.keys || [1, 2].map(() => crypto.randomBytes(64).toString('base64'));
     }
+    const dbSuffix = { 'microsoft.dbforpostgresql': 'postgres.database.azure.com', 'microsoft.dbformysql': 'mysql.database.azure.com', 'microsoft.dbformariadb': 'mariadb.database.azure.com', 'microsoft.sql': 'database.windows.net' }[t.split('/')[0]];
+    if (dbSuffix && /^[^/]+\/(servers|flexibleservers)$/.test(t)) { // database servers: the host name and state the service gives
+        r.properties.fullyQualifiedDomainName = r.properties.fullyQualifiedDomainName || `${lc(p.name)}.${dbSuffix}`;
+        if (t.endsWith('flexibleservers')) r.properties.state = 'Ready'; else if (t.startsWith('microsoft.sql')) r.properties.state = 'Ready'; else r.properties.userVisibleState = 'Ready';
+    }
     if (INLINE[t] && Array.isArray(r.properties[INLINE[t]])) {
         const kind = INLINE[t];
         for (const k of [...store.keys()]) if (k.startsWith(key + '/' + lc(kind) + '/')) store.delete(k);
