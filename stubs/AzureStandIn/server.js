@@ -118,6 +118,7 @@ function storeResource(id, body, fromSeed) {
     const dbSuffix = { 'microsoft.dbforpostgresql': 'postgres.database.azure.com', 'microsoft.dbformysql': 'mysql.database.azure.com', 'microsoft.dbformariadb': 'mariadb.database.azure.com', 'microsoft.sql': 'database.windows.net' }[t.split('/')[0]];
     if (dbSuffix && /^[^/]+\/(servers|flexibleservers)$/.test(t)) { // database servers: the host name and state the service gives
         r.properties.fullyQualifiedDomainName = r.properties.fullyQualifiedDomainName || `${lc(p.name)}.${dbSuffix}`;
+        delete r.properties.administratorLoginPassword; // never returned
         if (t.endsWith('flexibleservers')) r.properties.state = 'Ready'; else if (t.startsWith('microsoft.sql')) r.properties.state = 'Ready'; else r.properties.userVisibleState = 'Ready';
     }
     if (INLINE[t] && Array.isArray(r.properties[INLINE[t]])) {
