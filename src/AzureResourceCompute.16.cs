@@ -832,8 +832,8 @@ namespace AzureSDKWrapper
                 // The default is 30000. The registry value, when present, replaces it and is
                 // assigned straight to HttpWebRequest.Timeout, which counts milliseconds.
                 int timeOut = 30000; // in milli seconds
-                string azureLocalInstanceUrl = string.Format("{0}?api-version={1}",
-                    AZURE_IMDS_INSTANCE_ENDPOINT, REST_API_IMDS_VERSION_2020);
+                string azureLocalInstanceUrl = string.Format("{0}{1}?api-version={2}",
+                    AzureUtils.GetInstanceMetadataEndpointURI(), AZURE_IMDS_INSTANCE_ENDPOINT, REST_API_IMDS_VERSION_2020);
                 // The range passed is the whole int range.
                 PIWrapper.getRegistryValue(AZURE_INSTANCE_METADATA_TIMEOUT_SEC, ref timeOut,
                     int.MinValue, int.MaxValue);

@@ -129,7 +129,7 @@ namespace AzureSDKWrapper
         /// </summary>
         private readonly string m_SnapshotResourceGroup;
         private const string AZURE_IMDS_SERVER = "http://169.254.169.254";
-        private const string AZURE_IMDS_INSTANCE_ENDPOINT = "http://169.254.169.254/metadata/instance";
+        private const string AZURE_IMDS_INSTANCE_ENDPOINT = "/metadata/instance";
         private const string AZURE_INSTANCE_METADATA_TIMEOUT_SEC = "nAzureInstanceMetadataTimeOutSec";
         // Subnet Constants...
         private const string IP_ALLOCATION_METHOD_STATIC = "Static";

@@ -58,7 +58,7 @@ namespace AzureSDKWrapper
         /// plain HTTP, and RequestAzureMSIToken adds the Metadata header that the endpoint
         /// requires.
         /// </summary>
-        const string AZURE_MSI_TOKEN_URL = @"http://169.254.169.254/metadata/identity/oauth2/token?api-version=2018-02-01&resource={0}";
+        const string AZURE_MSI_TOKEN_URL = @"{1}/metadata/identity/oauth2/token?api-version=2018-02-01&resource={0}";
         const string AZURE_SKIP_WEB_PROXY_FOR_STORAGE_REQ = "bAzureSkipWebProxyForStorageReq";
         const string AZURE_URL_PATTERN_TO_SKIP_WEB_PROXY = "AzureUrlPatternToSkipWebProxy";
         const string AZURE_STORAGE_HOSTNAME_REGEX = @"[-0-z]+\.blob.core\.[a-z]+";
@@ -136,6 +136,118 @@ namespace AzureSDKWrapper
             {
                 ExceptionRetryDelegate = new RESTAPIExceptionRetryDelegate(new AzureRESTExceptionDelegate(null).CommonExceptionRetryDelegate)
             };
+        }
+
+        /// <summary>
+        /// Connect to Azure subscription
+        /// </summary>
+        /// <param name="subscriptionTenantId">Azure subscription id and tenant id separated by a backslash</param>
+        /// <param name="clientId">Azure AD client id; empty for the managed identity</param>
+        /// <param name="password">Azure AD password</param>
+        /// <returns>True on Success, False otherwise</returns>
+        public bool Connect(string subscriptionTenantId, string clientId, string password)
+        {
+            try
+            {
+                CVVSWrapperLibManaged.TalleVik cvSettingsClass = new CVVSWrapperLibManaged.TalleVik();
+
+                // The proxy stored by SetProxy becomes the process default, with the bypass
+                // entries given there and those of the settings.
+                if (!string.IsNullOrEmpty(m_proxyServer))
+                {
+                    string szProxyAddress = string.Format("http://{0}", m_proxyServer);
+                    AzureLogger.debug("Connecting to Azure using proxy, server [{0}], user name [{1}]", szProxyAddress, m_proxyUsername);
+                    WebProxy webProxy = new WebProxy(szProxyAddress, true);
+                    if (!string.IsNullOrEmpty(m_proxyUsername) && !string.IsNullOrEmpty(m_proxyPassword))
+                    {
+                        webProxy.Credentials = new NetworkCredential(m_proxyUsername, m_proxyPassword);
+                    }
+
+                    List<string> bypassUrlHosts = new List<string>(m_proxyBypassList ?? new string[0]);
+                    bool bSkipWebProxyForStorageReq = false;
+                    cvSettingsClass.getRegistryValue(AZURE_SKIP_WEB_PROXY_FOR_STORAGE_REQ, ref bSkipWebProxyForStorageReq);
+                    if (bSkipWebProxyForStorageReq)
+                    {
+                        bypassUrlHosts.Add(AZURE_STORAGE_HOSTNAME_REGEX);
+                        bypassUrlHosts.Add(AZURE_BLOB_STORAGE_SERVICE_REGEX);
+                    }
+
+                    string newUrlListToSkipWebProxy = cvSettingsClass.getRegistryValue(AZURE_URL_PATTERN_TO_SKIP_WEB_PROXY, "");
+                    if (!string.IsNullOrEmpty(newUrlListToSkipWebProxy))
+                    {
+                        bypassUrlHosts.AddRange(newUrlListToSkipWebProxy.Split(','));
+                    }
+
+                    webProxy.BypassList = bypassUrlHosts.ToArray();
+                    WebRequest.DefaultWebProxy = webProxy;
+                }
+
+                /// Set cert validation handler
+                ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
+
+                /// Check if any additional setting exists to override default endpoint region
+                m_cloudEndpointRegion = cvSettingsClass.getRegistryValue("AzureRegion", "");
+                if (!string.IsNullOrEmpty(m_cloudEndpointRegion))
+                {
+                    AzureLogger.debug("Additonal setting [AzureRegion] detected with value [{0}]", m_cloudEndpointRegion);
+                }
+
+                /// API call performance
+                int nDefaultConnectionLimit = 20;
+                cvSettingsClass.getRegistryValue("nDefaultConnectionLimit", ref nDefaultConnectionLimit, int.MinValue, int.MaxValue);
+                if (nDefaultConnectionLimit == 0) /// if its set to zero (returned from registry), set it to default
+                {
+                    nDefaultConnectionLimit = 20;
+                }
+                ServicePointManager.DefaultConnectionLimit = nDefaultConnectionLimit;
+
+                string[] subscriptionTenantIdParts = subscriptionTenantId.Split(new string[] { "\\" }, StringSplitOptions.None);
+                if (subscriptionTenantIdParts.Length > 1)
+                {
+                    m_subscriptionId = subscriptionTenantIdParts[0];
+                    m_tenantId = subscriptionTenantIdParts[1];
+                }
+
+                m_appId = clientId;
+                m_appPassword = password;
+
+                // A new connection fetches a new management token whatever the cached one holds.
+                m_tokenExpiresOn = DateTimeOffset.Now;
+                m_keyVaultTokenExpiresOn = DateTimeOffset.Now;
+                if (!RefreshAccessToken())
+                {
+                    m_lastErrorString = "Failed to get access token. Connection failed. " + m_lastErrorString;
+                    AzureLogger.error("Failed to connect to Azure. Please check Azure credentials");
+                    return false;
+                }
+
+                /// We need atleast one tenant info in list for validating connection
+                if (!GetTenantsList(out List<Tenant> tenants) || tenants == null || tenants.Count == 0)
+                {
+                    AzureLogger.error("Failed to get tenant list to verify connection");
+                    m_lastErrorString = "Failed to connect to Azure. Please check credentials and verify application has contributor role permission to subscription.";
+                    return false;
+                }
+
+                /// Connection is valid now. The key vault needs a token of its own.
+                if (!RefreshKeyVaultAccessToken())
+                {
+                    return false;
+                }
+
+                // A missing subscription leaves the name empty rather than failing the connection.
+                new SubscriptionRESTOps(this).GetSubscription(m_subscriptionId, out AzureCommon.Subscriptions.Subscription sub);
+                m_subscriptionName = sub?.DisplayName;
+
+                AzureLogger.debug("Connected to subscription {0} [{1}]", m_subscriptionName, m_subscriptionId);
+                return true;
+            }
+            catch (Exception exp)
+            {
+                AzureLogger.error("Connection failed - {0}", exp.ToString());
+                m_lastErrorString = exp.Message;
+                return false;
+            }
         }
 
         #region IAzureConnection interface implementation
@@ -477,7 +589,7 @@ namespace AzureSDKWrapper
                 var description = (string)obj["id"];
                 var tenantId = (string)obj["tenantId"];
 
-                TenantIdDescription tenantDescription = new TenantIdDescription(description, tenantId, null);
+                TenantIdDescription tenantDescription = new TenantIdDescription(description, tenantId);
                 result.Add(tenantDescription);
             }
 
@@ -540,7 +652,7 @@ namespace AzureSDKWrapper
                  * NOTE also that Azure MSI throttling has been observed down to 10 seconds (although not documented).
                  */
                 string endpoint = AzureUtils.GetAzureEndpointURI(endpointType, m_cloudEndpointRegion, EAzureDeploymentModel.ARM);
-                string requestUri = string.Format(AZURE_MSI_TOKEN_URL, endpoint);
+                string requestUri = string.Format(AZURE_MSI_TOKEN_URL, endpoint, AzureUtils.GetInstanceMetadataEndpointURI());
 
                 AzureLogger.debug("MSI auth token endpoint URI [{0}]", requestUri);
 

@@ -124,6 +124,14 @@ namespace AzureSDKWrapper
                 : pagePathWithoutQueryString;
         }
 
+        public static string GetInstanceMetadataEndpointURI()
+        {
+            // A non-empty registry value sCustomAzureInstanceMetadataEndpointURI replaces the
+            // instance metadata address, used exactly as stored, with no trailing slash.
+            string customEndpointURI = new TalleVik().getRegistryValue("sCustomAzureInstanceMetadataEndpointURI", "");
+            return customEndpointURI.Length > 0 ? customEndpointURI : "http://169.254.169.254";
+        }
+
         /// <summary>
         /// Picks an address or host suffix first by endpoint type, then by region. The region is
         /// compared with case-sensitive equality to the AzureConstants values, and any other region
@@ -171,7 +179,14 @@ namespace AzureSDKWrapper
             }
             else if (type == EAzureEndpointType.Authorization)
             {
-                if (strEndpointRegion == AzureConstants.AZURE_CHINA)
+                // A non-empty registry value sCustomAzureAuthorizationEndpointURI replaces the
+                // sign-in address in the same way.
+                string customEndpointURI = new TalleVik().getRegistryValue("sCustomAzureAuthorizationEndpointURI", "");
+                if (customEndpointURI.Length > 0)
+                {
+                    strEndpointURL = customEndpointURI;
+                }
+                else if (strEndpointRegion == AzureConstants.AZURE_CHINA)
                 {
                     strEndpointURL = "https://login.chinacloudapi.cn/";
                 }

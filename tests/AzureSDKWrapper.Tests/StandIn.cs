@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+
+namespace AzureSDKWrapper.Tests
+{
+    /// <summary>
+    /// Starts the Azure stand-in (stubs/AzureStandIn) on a free port of 127.0.0.1 with the example
+    /// seed, points the wrapper's settings at it, and runs jobs as the example host does.
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        public const string Subscription = "6f1c2a3b-4d5e-4f60-8a7b-9c0d1e2f3a4b";
+        public const string Tenant = "0a1b2c3d-4e5f-4a6b-8c7d-9e0f1a2b3c4d";
+        public const string AppId = "3c9e8a71-5b2d-4e6f-9a1b-2c3d4e5f6a7b";
+        public const string Secret = "demo-client-secret";
+
+        readonly Process server;
+        public string BaseUrl { get; }
+
+        public static string RepoRoot
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "README.md")))
+                    dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+                return dir;
+            }
+        }
+
+        public StandIn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+
+            string folder = Path.Combine(RepoRoot, "stubs", "AzureStandIn");
+            server = Process.Start(new ProcessStartInfo("node", string.Format("server.js seed.example.json {0}", port))
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            server.OutputDataReceived += (s, e) => { };
+            server.ErrorDataReceived += (s, e) => { };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", port)) break;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+
+            SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
+            SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
+            SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
+        }
+
+        public static void SetSetting(string name, string value)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(CVVSWrapperLibManaged.TalleVik.RootKey))
+            {
+                if (value == null)
+                    key.DeleteValue(name, false);
+                else
+                    key.SetValue(name, value);
+            }
+        }
+
+        /// <summary>Runs one job through the example host with the seeded service principal.</summary>
+        public JObject Run(string job, params object[] args)
+        {
+            return RunAs(Secret, job, args);
+        }
+
+        public JObject RunAs(string secret, string job, params object[] args)
+        {
+            var options = new Dictionary<string, string>
+            {
+                { "subscription", Subscription + "\\" + Tenant },
+                { "app", AppId },
+                { "secret", secret }
+            };
+            string[] jobArgs = Array.ConvertAll(args, a => JToken.FromObject(a ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None));
+            return ExampleHost.Program.Run(options, job, jobArgs);
+        }
+
+        public void Dispose()
+        {
+            if (!server.HasExited)
+                server.Kill();
+            server.Dispose();
+        }
+    }
+}
+
+namespace AzureSDKWrapper.Tests
+{
+    [Xunit.CollectionDefinition("StandIn")]
+    public class StandInCollection : Xunit.ICollectionFixture<StandIn> { }
+}
