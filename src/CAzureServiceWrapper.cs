@@ -145,7 +145,7 @@ namespace AzureSDKWrapper
             AzureLogger.DebugLow("GetVMInfoByGUID", "Getting info for VM GUID [{0}]", vmGUID);
             // Looks the VM up by id alone after logging the GUID at low debug level. The not-found
             // rule that follows is the same as in GetVMInfoByName.
-            SVMInfoLib vmInfo = m_compute.GetVMInfoForVMByID(vmGUID, nBasicPropFlags, nExPropFlags);
+            SVMInfoLib vmInfo = m_compute.GetVMInfoForVMByID(vmNameHint, vmGUID, nBasicPropFlags, nExPropFlags);
             if (string.IsNullOrEmpty(vmInfo?.strName))
             {
                 outWrapperErrorCode = 0x0008; // SnErr_NotFound
@@ -274,8 +274,8 @@ namespace AzureSDKWrapper
             string vmName,
             string vmID)
         {
-            // All three identifiers are forwarded in the order they are received.
-            if (!m_compute.StartVM(resourceGroup, vmName, vmID))
+            // The compute helper finds the cloud service from the id, so only name and id go on.
+            if (!m_compute.StartVM(vmName, vmID))
             {
                 m_lastErrorString = m_compute.GetLastErrorString();
                 return false;
