@@ -12,7 +12,6 @@ using Microsoft.WindowsAzure.Management.Compute;
 using Microsoft.WindowsAzure.Management.Compute.Models;
 using Microsoft.WindowsAzure.Management.Storage.Models;
 using Microsoft.WindowsAzure.Management.Storage;
-using Microsoft.WindowsAzure.Management.Compute.ExtensionModels;
 using Hyak.Common;
 using Microsoft.WindowsAzure;
 using AzureSDKWrapper;
