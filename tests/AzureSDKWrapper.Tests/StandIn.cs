@@ -22,7 +22,9 @@ namespace AzureSDKWrapper.Tests
         public const string Secret = "demo-client-secret";
 
         readonly Process server;
+        readonly Process blobServer;
         public string BaseUrl { get; }
+        public string BlobUrl { get; }
 
         public static string RepoRoot
         {
@@ -37,39 +39,58 @@ namespace AzureSDKWrapper.Tests
 
         public StandIn()
         {
+            string stubs = Path.Combine(RepoRoot, "stubs");
+            int blobPort = FreePort();
+            BlobUrl = "http://127.0.0.1:" + blobPort + "/devstoreaccount1";
+            blobServer = Start(stubs, Path.Combine("node_modules", "azurite", "dist", "src", "blob", "main.js"),
+                string.Format("--blobHost 127.0.0.1 --blobPort {0} --inMemoryPersistence --skipApiVersionCheck --loose", blobPort), blobPort);
+
+            int port = FreePort();
+            BaseUrl = "http://127.0.0.1:" + port + "/";
+            server = Start(Path.Combine(stubs, "AzureStandIn"), "server.js", "seed.example.json " + port, port, BlobUrl);
+
+            SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
+            SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
+            SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
+        }
+
+        static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            BaseUrl = "http://127.0.0.1:" + port + "/";
+            return port;
+        }
 
-            string folder = Path.Combine(RepoRoot, "stubs", "AzureStandIn");
-            server = Process.Start(new ProcessStartInfo("node", string.Format("server.js seed.example.json {0}", port))
+        static Process Start(string folder, string script, string arguments, int port, string blobUrl = null)
+        {
+            var info = new ProcessStartInfo("node", script + " " + arguments)
             {
                 WorkingDirectory = folder,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
-            });
-            server.OutputDataReceived += (s, e) => { };
-            server.ErrorDataReceived += (s, e) => { };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
+            };
+            if (blobUrl != null)
+                info.EnvironmentVariables["AZURE_STANDIN_BLOB_BASE_URL"] = blobUrl;
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (var client = new TcpClient("127.0.0.1", port)) break;
+                    using (new TcpClient("127.0.0.1", port)) break;
                 }
                 catch (SocketException)
                 {
                     Thread.Sleep(100);
                 }
             }
-
-            SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
-            SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
-            SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
+            return process;
         }
 
         public static void SetSetting(string name, string value)
@@ -103,9 +124,12 @@ namespace AzureSDKWrapper.Tests
 
         public void Dispose()
         {
-            if (!server.HasExited)
-                server.Kill();
-            server.Dispose();
+            foreach (Process process in new[] { server, blobServer })
+            {
+                if (!process.HasExited)
+                    process.Kill();
+                process.Dispose();
+            }
         }
     }
 }
