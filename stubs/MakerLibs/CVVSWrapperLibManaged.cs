@@ -3,8 +3,9 @@
  * host loads beside this assembly and which no registry serves. Only the members the wrapper
  * calls are here:
  *  - TalleVik / ITalleVik read and write the wrapper's settings. The store is the registry
- *    through Microsoft.Win32 (under Mono, a per-user file store) below HKCU\Software\AzureSDKWrapper;
- *    a run or a test sets values there, and an unset value leaves the caller's default.
+ *    through Microsoft.Win32 (under Mono, a per-user file store) below HKCU\Software\AzureSDKWrapper,
+ *    or the key that the environment variable AZURESDKWRAPPER_SETTINGS_KEY names; a run or a test
+ *    sets values there, and an unset value leaves the caller's default.
  *  - EvDebugWrapperNative appends the log lines to <temp>/<appName>.log (or to the folder the
  *    environment variable AZURESDKWRAPPER_LOG_DIR names).
  *  - CVVSVMInfoCallback answers IsJobCancelled for the job handle that the host gave.
@@ -30,7 +31,7 @@ namespace CVVSWrapperLibManaged
 
     public class TalleVik : ITalleVik
     {
-        public const string RootKey = @"Software\AzureSDKWrapper";
+        public static readonly string RootKey = Environment.GetEnvironmentVariable("AZURESDKWRAPPER_SETTINGS_KEY") ?? @"Software\AzureSDKWrapper";
 
         static object Read(string section, string name)
         {
