@@ -207,8 +207,14 @@ namespace AzureSDKWrapper
             else if (type == EAzureEndpointType.StorageSuffix)
             {
                 // Suffix types return only a domain part meant to follow an account name, with no
-                // scheme and no slash.
-                if (strEndpointRegion == AzureConstants.AZURE_CHINA)
+                // scheme and no slash. A non-empty registry value sCustomAzureStorageEndpointSuffix
+                // replaces it.
+                string customEndpointSuffix = new TalleVik().getRegistryValue("sCustomAzureStorageEndpointSuffix", "");
+                if (customEndpointSuffix.Length > 0)
+                {
+                    strEndpointURL = customEndpointSuffix;
+                }
+                else if (strEndpointRegion == AzureConstants.AZURE_CHINA)
                 {
                     strEndpointURL = "core.chinacloudapi.cn";
                 }
@@ -230,7 +236,12 @@ namespace AzureSDKWrapper
             {
                 // Same domain as the storage suffix with a blob label in front, so it can follow
                 // an account name directly.
-                if (strEndpointRegion == AzureConstants.AZURE_CHINA)
+                string customEndpointSuffix = new TalleVik().getRegistryValue("sCustomAzureStorageEndpointSuffix", "");
+                if (customEndpointSuffix.Length > 0)
+                {
+                    strEndpointURL = "blob." + customEndpointSuffix;
+                }
+                else if (strEndpointRegion == AzureConstants.AZURE_CHINA)
                 {
                     strEndpointURL = "blob.core.chinacloudapi.cn";
                 }

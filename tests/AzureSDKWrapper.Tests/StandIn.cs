@@ -37,18 +37,28 @@ namespace AzureSDKWrapper.Tests
             }
         }
 
+        /// <summary>Blob account of the managed disks' SAS URLs; the code takes an "md-" account as managed.</summary>
+        public const string ManagedBlobAccount = "md-standin";
+        const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
+        /// <summary>Storage accounts of the seed, with their keys; each also needs a hosts entry (.ci/run).</summary>
+        static readonly string[] StorageAccounts = { "demostorage01:RGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTE=:RGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTI=" };
+
         public StandIn()
         {
             string stubs = Path.Combine(RepoRoot, "stubs");
+            string certificate = TrustedCertificate(stubs);
             int blobPort = FreePort();
-            BlobUrl = "http://127.0.0.1:" + blobPort + "/devstoreaccount1";
+            BlobUrl = string.Format("https://{0}.blob.localhost:{1}", ManagedBlobAccount, blobPort);
             blobServer = Start(stubs, Path.Combine("node_modules", "azurite", "dist", "src", "blob", "main.js"),
-                string.Format("--blobHost 127.0.0.1 --blobPort {0} --inMemoryPersistence --skipApiVersionCheck --loose", blobPort), blobPort);
+                string.Format("--blobHost 127.0.0.1 --blobPort {0} --inMemoryPersistence --skipApiVersionCheck --loose --cert {1}.pem --key {1}.key", blobPort, certificate), blobPort,
+                new Dictionary<string, string> { { "AZURITE_ACCOUNTS", ManagedBlobAccount + ":" + AzuriteKey + ";" + string.Join(";", StorageAccounts) } });
 
             int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
-            server = Start(Path.Combine(stubs, "AzureStandIn"), "server.js", "seed.example.json " + port, port, BlobUrl);
+            server = Start(Path.Combine(stubs, "AzureStandIn"), "server.js", "seed.example.json " + port, port,
+                new Dictionary<string, string> { { "AZURE_STANDIN_BLOB_BASE_URL", BlobUrl }, { "AZURE_STANDIN_BLOB_ACCOUNT_KEY", AzuriteKey }, { "NODE_EXTRA_CA_CERTS", certificate + ".pem" } });
 
+            SetSetting("sCustomAzureStorageEndpointSuffix", "localhost:" + blobPort);
             SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
             SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
             SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
@@ -63,7 +73,36 @@ namespace AzureSDKWrapper.Tests
             return port;
         }
 
-        static Process Start(string folder, string script, string arguments, int port, string blobUrl = null)
+        /// <summary>
+        /// A self-signed certificate for the blob stand-in's host names, made once with openssl
+        /// and added to Mono's trust store of this user, so that the wrapper's HTTPS checks pass.
+        /// </summary>
+        static string TrustedCertificate(string stubs)
+        {
+            string certificate = Path.Combine(stubs, ".tls", "blob");
+            if (!File.Exists(certificate + ".pem"))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(certificate));
+                string names = "DNS:" + ManagedBlobAccount + ".blob.localhost";
+                foreach (string account in StorageAccounts)
+                    names += ",DNS:" + account.Split(':')[0] + ".blob.localhost";
+                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=blob.localhost -addext subjectAltName={0} -keyout {1}.key -out {1}.pem", names, certificate));
+                Run("cert-sync", "--user " + certificate + ".pem");
+            }
+            return certificate;
+        }
+
+        static void Run(string program, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.StandardError.ReadToEnd();
+                process.WaitForExit();
+            }
+        }
+
+        static Process Start(string folder, string script, string arguments, int port, IDictionary<string, string> environment)
         {
             var info = new ProcessStartInfo("node", script + " " + arguments)
             {
@@ -72,8 +111,8 @@ namespace AzureSDKWrapper.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            if (blobUrl != null)
-                info.EnvironmentVariables["AZURE_STANDIN_BLOB_BASE_URL"] = blobUrl;
+            foreach (var variable in environment)
+                info.EnvironmentVariables[variable.Key] = variable.Value;
             Process process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
