@@ -136,7 +136,7 @@ function storeResource(id, body, fromSeed) {
     return r;
 }
 
-/** Keeps disks and NICs in step with the VM that names them, as ARM does. */
+/** Keeps disks, NICs, availability sets and proximity placement groups in step with the VM that names them, as ARM does. */
 function vmDisks(vm) {
     const sp = vm.properties.storageProfile || {}, p = parse(vm.id);
     if (Array.isArray(sp.dataDisks)) sp.dataDisks = sp.dataDisks.filter(d => !d.toBeDetached);
@@ -157,6 +157,7 @@ function vmDisks(vm) {
         else if (lc(r.managedBy) === lc(vm.id)) { delete r.managedBy; r.properties.diskState = 'Unattached'; }
     }
     for (const n of (vm.properties.networkProfile || {}).networkInterfaces || []) { const nic = get(n.id); if (nic) nic.properties.virtualMachine = { id: vm.id }; }
+    for (const k of ['availabilitySet', 'proximityPlacementGroup']) { const g = get((vm.properties[k] || {}).id); if (g && !(g.properties.virtualMachines || []).some(v => lc(v.id) === lc(vm.id))) g.properties.virtualMachines = [...(g.properties.virtualMachines || []), { id: vm.id }]; }
 }
 
 function makeDiskRestorePoints(rp) {
@@ -625,5 +626,12 @@ function loadSeed() {
 }
 loadSeed();
 
-server.listen(port, '127.0.0.1', () => console.log(`${now()} Azure stand-in listening on http://127.0.0.1:${port}/ (${store.size} resources from ${seedPath})`));
-for (const sig of ['SIGTERM', 'SIGINT']) process.on(sig, () => { console.log(`${now()} ${sig}: stopping`); server.close(() => process.exit(0)); server.closeAllConnections(); });
+/*
+ * The port also speaks TLS, for the Key Vault calls (the library turns a key URL's vault into
+ * https://host/): a connection that opens with a TLS handshake goes to an https server with the
+ * self-signed certificate tls-cert.pem (127.0.0.1), which the tests trust, and the same handler.
+ */
+const tlsServer = require('https').createServer({ key: fs.readFileSync(__dirname + '/tls-key.pem'), cert: fs.readFileSync(__dirname + '/tls-cert.pem') }, (req, res) => server.emit('request', req, res));
+const front = require('net').createServer(sock => sock.once('data', b => { sock.pause(); sock.unshift(b); (b[0] === 22 ? tlsServer : server).emit('connection', sock); process.nextTick(() => sock.resume()); }));
+front.listen(port, '127.0.0.1', () => console.log(`${now()} Azure stand-in listening on http(s)://127.0.0.1:${port}/ (${store.size} resources from ${seedPath})`));
+for (const sig of ['SIGTERM', 'SIGINT']) process.on(sig, () => { console.log(`${now()} ${sig}: stopping`); front.close(() => process.exit(0)); server.closeAllConnections(); tlsServer.closeAllConnections(); });

@@ -131,6 +131,45 @@ namespace AzureSDKWrapper.Tests
                 process.Dispose();
             }
         }
+
+        /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource) and returns the status.</summary>
+        public HttpStatusCode Arm(string method, string path, object body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
+            request.Method = method;
+            request.Headers["Authorization"] = "Bearer test";
+            if (body != null)
+            {
+                request.ContentType = "application/json";
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                    writer.Write(JToken.FromObject(body).ToString());
+            }
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse())
+                    return response.StatusCode;
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse response)
+            {
+                return response.StatusCode;
+            }
+        }
+
+        /// <summary>
+        /// Makes this process trust the stand-in's TLS certificate (stubs/AzureStandIn/tls-cert.pem),
+        /// for the https calls the library makes to it (Key Vault), through Mono's TLS trust anchors.
+        /// </summary>
+        public static void TrustCertificate()
+        {
+            Type settingsType = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security", true);
+            object settings = settingsType.GetProperty("DefaultSettings").GetValue(null);
+            var anchors = (System.Security.Cryptography.X509Certificates.X509CertificateCollection)settingsType.GetProperty("TrustAnchors").GetValue(settings)
+                ?? new System.Security.Cryptography.X509Certificates.X509CertificateCollection();
+            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(RepoRoot, "stubs", "AzureStandIn", "tls-cert.pem"));
+            if (!anchors.Contains(certificate))
+                anchors.Add(certificate);
+            settingsType.GetProperty("TrustAnchors").SetValue(settings, anchors);
+        }
     }
 }
 
