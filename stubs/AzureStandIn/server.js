@@ -629,9 +629,9 @@ loadSeed();
 /*
  * The port also speaks TLS, for the Key Vault calls (the library turns a key URL's vault into
  * https://host/): a connection that opens with a TLS handshake goes to an https server with the
- * self-signed certificate tls-cert.pem (127.0.0.1), which the tests trust, and the same handler.
+ * certificate and key that AZURE_STANDIN_TLS_CERT / AZURE_STANDIN_TLS_KEY name, and the same handler.
  */
-const tlsServer = require('https').createServer({ key: fs.readFileSync(__dirname + '/tls-key.pem'), cert: fs.readFileSync(__dirname + '/tls-cert.pem') }, (req, res) => server.emit('request', req, res));
+const tlsServer = env('TLS_CERT') ? require('https').createServer({ key: fs.readFileSync(env('TLS_KEY')), cert: fs.readFileSync(env('TLS_CERT')) }, (req, res) => server.emit('request', req, res)) : server;
 const front = require('net').createServer(sock => sock.once('data', b => { sock.pause(); sock.unshift(b); (b[0] === 22 ? tlsServer : server).emit('connection', sock); process.nextTick(() => sock.resume()); }));
 front.listen(port, '127.0.0.1', () => console.log(`${now()} Azure stand-in listening on http(s)://127.0.0.1:${port}/ (${store.size} resources from ${seedPath})`));
 for (const sig of ['SIGTERM', 'SIGINT']) process.on(sig, () => { console.log(`${now()} ${sig}: stopping`); front.close(() => process.exit(0)); server.closeAllConnections(); tlsServer.closeAllConnections(); });

@@ -56,7 +56,8 @@ namespace AzureSDKWrapper.Tests
             int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
             server = Start(Path.Combine(stubs, "AzureStandIn"), "server.js", "seed.example.json " + port, port,
-                new Dictionary<string, string> { { "AZURE_STANDIN_BLOB_BASE_URL", BlobUrl }, { "AZURE_STANDIN_BLOB_ACCOUNT_KEY", AzuriteKey }, { "NODE_EXTRA_CA_CERTS", certificate + ".pem" } });
+                new Dictionary<string, string> { { "AZURE_STANDIN_BLOB_BASE_URL", BlobUrl }, { "AZURE_STANDIN_BLOB_ACCOUNT_KEY", AzuriteKey }, { "NODE_EXTRA_CA_CERTS", certificate + ".pem" },
+                    { "AZURE_STANDIN_TLS_CERT", certificate + ".pem" }, { "AZURE_STANDIN_TLS_KEY", certificate + ".key" } });
 
             SetSetting("sCustomAzureStorageEndpointSuffix", "localhost:" + blobPort);
             SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
@@ -74,31 +75,35 @@ namespace AzureSDKWrapper.Tests
         }
 
         /// <summary>
-        /// A self-signed certificate for the blob stand-in's host names, made once with openssl
-        /// and added to Mono's trust store of this user, so that the wrapper's HTTPS checks pass.
+        /// A self-signed certificate for 127.0.0.1 and the blob stand-in's host names, made once with
+        /// openssl and put into this user's Mono trust store (the hashed folder that Mono's TLS
+        /// reads), so that the wrapper's HTTPS checks pass.
         /// </summary>
         static string TrustedCertificate(string stubs)
         {
-            string certificate = Path.Combine(stubs, ".tls", "blob");
+            string certificate = Path.Combine(stubs, ".tls", "standin");
             if (!File.Exists(certificate + ".pem"))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(certificate));
-                string names = "DNS:" + ManagedBlobAccount + ".blob.localhost";
+                string names = "IP:127.0.0.1,DNS:127.0.0.1,DNS:" + ManagedBlobAccount + ".blob.localhost";
                 foreach (string account in StorageAccounts)
                     names += ",DNS:" + account.Split(':')[0] + ".blob.localhost";
-                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=blob.localhost -addext subjectAltName={0} -keyout {1}.key -out {1}.pem", names, certificate));
-                Run("cert-sync", "--user " + certificate + ".pem");
+                Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1/O=standin-{2} -addext subjectAltName={0} -keyout {1}.key -out {1}.pem", names, certificate, Guid.NewGuid()));
             }
+            string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            Directory.CreateDirectory(trust);
+            File.Copy(certificate + ".pem", Path.Combine(trust, Run("openssl", "x509 -hash -noout -in " + certificate + ".pem").Trim() + ".0"), true);
             return certificate;
         }
 
-        static void Run(string program, string arguments)
+        static string Run(string program, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
-                process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
                 process.StandardError.ReadToEnd();
                 process.WaitForExit();
+                return output;
             }
         }
 
@@ -192,22 +197,6 @@ namespace AzureSDKWrapper.Tests
             {
                 return response.StatusCode;
             }
-        }
-
-        /// <summary>
-        /// Makes this process trust the stand-in's TLS certificate (stubs/AzureStandIn/tls-cert.pem),
-        /// for the https calls the library makes to it (Key Vault), through Mono's TLS trust anchors.
-        /// </summary>
-        public static void TrustCertificate()
-        {
-            Type settingsType = Type.GetType("Mono.Security.Interface.MonoTlsSettings, Mono.Security", true);
-            object settings = settingsType.GetProperty("DefaultSettings").GetValue(null);
-            var anchors = (System.Security.Cryptography.X509Certificates.X509CertificateCollection)settingsType.GetProperty("TrustAnchors").GetValue(settings)
-                ?? new System.Security.Cryptography.X509Certificates.X509CertificateCollection();
-            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(RepoRoot, "stubs", "AzureStandIn", "tls-cert.pem"));
-            if (!anchors.Contains(certificate))
-                anchors.Add(certificate);
-            settingsType.GetProperty("TrustAnchors").SetValue(settings, anchors);
         }
     }
 }

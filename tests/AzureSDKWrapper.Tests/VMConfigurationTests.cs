@@ -24,7 +24,6 @@ namespace AzureSDKWrapper.Tests
         public VMConfigurationTests(StandIn standIn)
         {
             this.standIn = standIn;
-            StandIn.TrustCertificate();
             vault = standIn.BaseUrl.Replace("http://", "https://").TrimEnd('/');
             standIn.Arm("PUT", group, new { location = "eastus" });
             Put("Microsoft.Network/networkSecurityGroups/nsg-cfg", new { properties = new { securityRules = new[] { new { name = "allow-ssh", properties = new { protocol = "Tcp", access = "Allow", direction = "Inbound", priority = 100, sourceAddressPrefix = "*", sourcePortRange = "*", destinationAddressPrefix = "*", destinationPortRange = "22" } } } } });
