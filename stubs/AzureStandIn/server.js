@@ -16,7 +16,8 @@
  * Seed (see seed.example.json): tenants, subscriptions, servicePrincipals {appId, secret, tenant},
  * resources [{id, body, powerState?, keys?}], localVm (ARM id), keyVaults [{name, url, keys,
  * secrets}], and the service's catalogue: providers {"<ns>/<type>": [api-versions]}, skus [...],
- * locations [...] (else the locations in use); users / groups [{id, displayName, mail}] answer
+ * locations [...] (else the locations in use), vmImages [{publisher, offer, sku, version, osType,
+ * hyperVGeneration, locations}] (the marketplace image catalogue); users / groups [{id, displayName, mail}] answer
  * Microsoft Graph's /v1.0/users|groups/{id}.
  * Each request is logged to stdout in one line; SIGTERM / SIGINT close the server.
  */
@@ -481,6 +482,8 @@ async function arm(req, res, path, q, body) {
         await Promise.all(blobWork.splice(0));
         return status === 202 ? startOperation(req, res, 202, output) : send(res, status, out);
     }
+    // GET {s}/providers/Microsoft.Compute/locations/{loc}/publishers[/{p}/artifacttypes/vmimage/offers[/{o}/skus[/{sku}/versions[/{v}]]]]
+    if (m === 'GET' && p.segs.length >= 7 && lc(p.segs[3]) === 'microsoft.compute' && lc(p.segs[4]) === 'locations' && lc(p.segs[6]) === 'publishers') return vmImages(res, p.segs);
     // GET .../virtualMachines/{vm}/instanceView
     if (m === 'GET' && lc(p.segs[p.segs.length - 1]) === 'instanceview') {
         const vm = get('/' + p.segs.slice(0, -1).join('/'));
@@ -521,6 +524,16 @@ async function arm(req, res, path, q, body) {
             return startOperation(req, res, 202, null);
     }
     send(res, 405, { error: { code: 'MethodNotAllowed', message: `${m} is not served by the stand-in.` } });
+}
+/** The seed's marketplace image catalogue, vmImages [{publisher, offer, sku, version, osType, hyperVGeneration, locations}], as ARM lists it: a bare array of {location, name, id} per level, one image for a version. */
+function vmImages(res, segs) {
+    const keys = ['publisher', 'offer', 'sku', 'version'], at = [7, 11, 13, 15], level = { 7: 0, 11: 1, 13: 2, 15: 3, 16: 4 }[segs.length];
+    const rows = (seed.vmImages || []).filter(i => (i.locations || []).map(lc).includes(lc(segs[5])) && keys.every((k, n) => !segs[at[n]] || lc(i[k]) === lc(segs[at[n]])));
+    if (level === undefined || (level > 0 && !rows.length)) return send(res, 404, { error: { code: 'NotFound', message: `Artifact: VMImage was not found.` } });
+    const id = i => `/Subscriptions/${segs[1]}/Providers/Microsoft.Compute/Locations/${segs[5]}/Publishers/${i.publisher}` + ['', `/ArtifactTypes/VMImage/Offers/${i.offer}`, `/Skus/${i.sku}`, `/Versions/${i.version}`].slice(0, Math.min(level, 3) + 1).join('');
+    const item = i => ({ location: lc(segs[5]), name: i[keys[Math.min(level, 3)]], id: id(i) });
+    if (level === 4) return send(res, 200, Object.assign(item(rows[0]), { properties: { hyperVGeneration: rows[0].hyperVGeneration || 'V1', architecture: 'x64', osDiskImage: { operatingSystem: rows[0].osType }, dataDiskImages: [] } }));
+    send(res, 200, [...new Map(rows.map(i => [lc(i[keys[level]]), item(i)])).values()]);
 }
 const subscriptionView = s => ({ id: `/subscriptions/${s.subscriptionId}`, subscriptionId: s.subscriptionId, tenantId: s.tenantId, displayName: s.displayName || s.subscriptionId, state: s.state || 'Enabled', subscriptionPolicies: { locationPlacementId: 'Public_2014-09-01', quotaId: 'PayAsYouGo_2014-09-01', spendingLimit: 'Off' }, authorizationSource: 'RoleBased' });
 
