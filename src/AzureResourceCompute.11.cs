@@ -744,7 +744,7 @@ namespace AzureSDKWrapper
                     @"resources
                         | where type =~ 'microsoft.compute/virtualmachines'
                         | where isnotnull(tags)
-                        | mv-expand tags
+                        | mv-expand bagexpansion=array tags
                         | project tagPair = tags
                         | extend tagPair = dynamic_to_json(tagPair)
                         | distinct tagPair

@@ -801,7 +801,7 @@ namespace AzureSDKWrapper
                     // case still finds its entry.
                     if (string.Equals(vmSizeInfo.Id, vmSize, StringComparison.OrdinalIgnoreCase))
                     {
-                        maxDataDisks = vmSizeInfo.numOfDisks;
+                        maxDataDisks = vmSizeInfo.numOfDisks - 1; // numOfDisks counts the OS disk too
                         return true;
                     }
                 }

@@ -21,9 +21,9 @@ namespace RalroNix
     public enum VMInfoRequestProperty : ulong
     {
         VM_INFO_SIZE = 0x4,
-        VM_INFO_HOST_VMINFOLIST = 0x10,
+        VM_INFO_HOST_VMINFOLIST = 0x20000000,
         VM_INFO_HOST_NWINFOLIST = 0x20,
-        VM_INFO_HOST_STORAGEACCOUNT = 0x40,
+        VM_INFO_HOST_STORAGEACCOUNT = 0x2000000,
         VM_INFO_DC_NWINFOLIST = 0x80,
         VM_INFO_DC_STORAGEACCOUNT = 0x100
     }
