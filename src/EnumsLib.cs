@@ -188,16 +188,17 @@ namespace AzureSDKWrapper
 
   /// <summary>
   /// Bits of the basic property flags a VM discovery call passes in; each bit turns on a costly
-  /// lookup while the VM information is filled.
+  /// lookup while the VM information is filled. DeleteVM asks for 48 (disks and NICs) and the
+  /// older classic wrapper for 16 (the disk list), which fixes DISK_INFO and NETWORK_INFO.
   /// </summary>
   [System.Flags]
   public enum EVMDiscoveryFlags : ulong
   {
-    NETWORK_INFO = 0x1,
+    NETWORK_INFO = 0x20,
     IP_ADDRESSES = 0x2,
-    DISK_INFO = 0x4,
+    DISK_INFO = 0x10,
     DISK_METADATA = 0x8,
-    ALL_PROPERTIES = 0x10,
+    ALL_PROPERTIES = 0x1,
   }
 
   /// <summary>

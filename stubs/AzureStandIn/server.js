@@ -148,6 +148,7 @@ function vmDisks(vm) {
             storeResource(id, { location: vm.location, sku: { name: (d.managedDisk && d.managedDisk.storageAccountType) || 'Standard_LRS' }, properties: { diskSizeGB: d.diskSizeGB || 30, creationData: { createOption: d.createOption === 'Empty' ? 'Empty' : 'FromImage' }, osType: d === sp.osDisk ? (d.osType || 'Linux') : undefined } });
             d.name = name; d.managedDisk = Object.assign(d.managedDisk || {}, { id });
         }
+        if (!d.name && d.managedDisk && d.managedDisk.id) d.name = d.managedDisk.id.split('/').pop(); // ARM names an attached disk after it
     }
     const attached = new Set(disks.map(d => lc(d.managedDisk && d.managedDisk.id)).filter(Boolean));
     const state = sideOf(vm.id).power === 'deallocated' ? 'Reserved' : 'Attached';
@@ -395,6 +396,8 @@ function action(r, name, body, apiVersion) {
     }
     if (t === 'microsoft.compute/virtualmachines' && a === 'runcommand') {
         if ((s.power || 'running') !== 'running') return armError(409, 'OperationNotAllowed', `Cannot run command since VM '${r.name}' is not running.`);
+        const os = ((r.properties.storageProfile || {}).osDisk || {}).osType || '', shell = { runpowershellscript: 'windows', runshellscript: 'linux' }[lc(body.commandId)];
+        if (shell && shell !== lc(os)) return armError(400, 'BadRequest', `Run command '${body.commandId}' is not supported for ${os} VM '${r.name}'.`); // the built-in script commands are per OS
         return [202, null, { value: [{ code: 'ComponentStatus/StdOut/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded', message: '' }, { code: 'ComponentStatus/StdErr/succeeded', level: 'Info', displayStatus: 'Provisioning succeeded', message: '' }] }];
     }
     if (['microsoft.compute/disks', 'microsoft.compute/snapshots', 'microsoft.compute/restorepointcollections/restorepoints/diskrestorepoints'].includes(t) && (a === 'begingetaccess' || a === 'endgetaccess')) {

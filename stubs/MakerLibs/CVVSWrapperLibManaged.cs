@@ -193,9 +193,9 @@ namespace CVVSWrapperLibManaged
     [Flags]
     public enum InfoLevel : ulong
     {
-        InfoLevel_Disks = 0x1,
-        InfoLevel_NICs = 0x2,
-        InfoLevel_PublicIPs = 0x4
+        InfoLevel_Disks = 0x10,
+        InfoLevel_NICs = 0x20,
+        InfoLevel_PublicIPs = 0x2
     }
 
     public enum EPowerStateLib

@@ -251,7 +251,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.Subnets
 
         /// <summary>
         /// Creates a subnet at the URL built from resourceGroup, vnetName and subnetName, sending
-        /// subnetSpec.ToString() as the body. A null subnetSpec throws inside the try and gives
+        /// subnetSpec.ToJSON() as the body. A null subnetSpec throws inside the try and gives
         /// false.
         /// </summary>
         internal bool CreateSubnet(
@@ -269,7 +269,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.Subnets
                 string url = GenerateSubnetURL(resourceGroup, vnetName, subnetName);
 
                 bRet = ARMRESTOps.CreateResource(
-                    url, subnetSpec.ToString(), out string resultJSON,
+                    url, subnetSpec.ToJSON(), out string resultJSON,
                     out AzureRESTAPIErrorResponse azureError);
 
                 if (bRet)
