@@ -45,9 +45,19 @@ namespace ExampleHost
 
         public static JObject Run(IDictionary<string, string> options, string job, string[] jobArgs)
         {
+            return Run(options, new[] { new KeyValuePair<string, string[]>(job, jobArgs) })[0];
+        }
+
+        /// <summary>
+        /// Runs the jobs one after another on the same connected wrapper, as the host does when one
+        /// job reads what an earlier one kept (a Refresh...List, then its Get...List); one output per
+        /// job. The jobs are taken one at a time, so a caller may act between them.
+        /// </summary>
+        public static List<JObject> Run(IDictionary<string, string> options, IEnumerable<KeyValuePair<string, string[]>> jobs)
+        {
             string value;
             CAzureWrapper wrapper = options.ContainsKey("classic") ? (CAzureWrapper)new CAzureServiceWrapper() : new CAzureResourceWrapper();
-            var output = new JObject();
+            var outputs = new List<JObject>();
             try
             {
                 wrapper.Initialize("ExampleHost", "AzureSDKWrapperExample", 1);
@@ -58,18 +68,24 @@ namespace ExampleHost
                 options.TryGetValue("subscription", out string subscription);
                 options.TryGetValue("app", out string app);
                 options.TryGetValue("secret", out string secret);
-                output["connected"] = wrapper.Connect(subscription, app ?? "", secret ?? "");
-                if ((bool)output["connected"])
-                    Invoke(wrapper, job, jobArgs, output);
-                output["lastError"] = wrapper.GetLastErrorString();
-                output["lastErrorCode"] = wrapper.GetLastErrorCode();
-                output["warnings"] = JArray.FromObject(wrapper.GetWarningList() ?? new List<string>());
+                bool connected = wrapper.Connect(subscription, app ?? "", secret ?? "");
+                foreach (KeyValuePair<string, string[]> job in jobs)
+                {
+                    var output = new JObject();
+                    outputs.Add(output);
+                    output["connected"] = connected;
+                    if (connected)
+                        Invoke(wrapper, job.Key, job.Value, output);
+                    output["lastError"] = wrapper.GetLastErrorString();
+                    output["lastErrorCode"] = wrapper.GetLastErrorCode();
+                    output["warnings"] = JArray.FromObject(wrapper.GetWarningList() ?? new List<string>());
+                }
             }
             finally
             {
                 wrapper.Dispose();
             }
-            return output;
+            return outputs;
         }
 
         static void Invoke(CAzureWrapper wrapper, string job, string[] jobArgs, JObject output)

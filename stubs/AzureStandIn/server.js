@@ -566,7 +566,7 @@ const server = http.createServer((req, res) => {
     req.on('data', c => chunks.push(c));
     req.on('end', () => {
         const started = Date.now(), url = new URL(req.url, 'http://h');
-        const path = decodeURIComponent(url.pathname).replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString().replace(/^\uFEFF/, '');
+        const path = decodeURIComponent(url.pathname).replace(/\/{2,}/g, '/').replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString().replace(/^\uFEFF/, '');
         res.on('finish', () => console.log(`${now()} ${req.method} ${req.url} ${res.statusCode} ${Date.now() - started}ms`));
         try {
             let body = null;

@@ -131,6 +131,51 @@ namespace AzureSDKWrapper.Tests
                 process.Dispose();
             }
         }
+
+        /// <summary>
+        /// Runs several jobs on one connected wrapper, as the host does. Each step is a job,
+        /// {name, args...}, or an Action run between the jobs (e.g. a change to the stand-in).
+        /// </summary>
+        public List<JObject> RunAll(params object[] steps)
+        {
+            var options = new Dictionary<string, string> { { "subscription", Subscription + "\\" + Tenant }, { "app", AppId }, { "secret", Secret } };
+            IEnumerable<KeyValuePair<string, string[]>> Jobs()
+            {
+                foreach (object step in steps)
+                {
+                    if (step is Action action) { action(); continue; }
+                    object[] job = (object[])step;
+                    string[] args = new string[job.Length - 1];
+                    for (int i = 1; i < job.Length; i++)
+                        args[i - 1] = JToken.FromObject(job[i] ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None);
+                    yield return new KeyValuePair<string, string[]>((string)job[0], args);
+                }
+            }
+            return ExampleHost.Program.Run(options, Jobs());
+        }
+
+        /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource) and returns the status.</summary>
+        public HttpStatusCode Arm(string method, string path, object body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
+            request.Method = method;
+            request.Headers["Authorization"] = "Bearer test";
+            if (body != null)
+            {
+                request.ContentType = "application/json";
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                    writer.Write(JToken.FromObject(body).ToString());
+            }
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse())
+                    return response.StatusCode;
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse response)
+            {
+                return response.StatusCode;
+            }
+        }
     }
 }
 
