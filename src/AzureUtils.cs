@@ -312,8 +312,17 @@ namespace AzureSDKWrapper
             }
             else if (type == EAzureEndpointType.MicrosoftGraph)
             {
-                // MicrosoftGraph and RDBMS ignore the region and always return the same address.
-                strEndpointURL = "https://graph.microsoft.com/";
+                // MicrosoftGraph and RDBMS ignore the region. A non-empty registry value
+                // sCustomAzureMicrosoftGraphEndpointURI replaces the Graph address as stored.
+                string customEndpointURI = new TalleVik().getRegistryValue("sCustomAzureMicrosoftGraphEndpointURI", "");
+                if (customEndpointURI.Length > 0)
+                {
+                    strEndpointURL = customEndpointURI;
+                }
+                else
+                {
+                    strEndpointURL = "https://graph.microsoft.com/";
+                }
             }
             else if (type == EAzureEndpointType.RDBMS)
             {

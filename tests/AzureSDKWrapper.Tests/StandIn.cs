@@ -52,6 +52,7 @@ namespace AzureSDKWrapper.Tests
             SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
             SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
             SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
+            SetSetting("sCustomAzureMicrosoftGraphEndpointURI", BaseUrl);
         }
 
         static int FreePort()
@@ -129,6 +130,28 @@ namespace AzureSDKWrapper.Tests
                 if (!process.HasExited)
                     process.Kill();
                 process.Dispose();
+            }
+        }
+
+        /// <summary>Sends one request to the Azure stand-in (path below BaseUrl, optional JSON body); returns the HTTP status.</summary>
+        public int Send(string method, string path, string json = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path);
+            request.Method = method;
+            request.Headers["Authorization"] = "Bearer test";
+            if (json != null)
+            {
+                request.ContentType = "application/json";
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                    writer.Write(JToken.Parse(json).ToString());
+            }
+            try
+            {
+                using (var response = (HttpWebResponse)request.GetResponse()) return (int)response.StatusCode;
+            }
+            catch (WebException e) when (e.Response is HttpWebResponse response)
+            {
+                return (int)response.StatusCode;
             }
         }
     }
