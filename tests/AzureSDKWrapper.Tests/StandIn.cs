@@ -63,6 +63,7 @@ namespace AzureSDKWrapper.Tests
             SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
             SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
             SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
+            SetSetting("sCustomAzureMicrosoftGraphEndpointURI", BaseUrl);
         }
 
         static int FreePort()
@@ -198,7 +199,7 @@ namespace AzureSDKWrapper.Tests
             return ExampleHost.Program.Run(options, Jobs());
         }
 
-        /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource) and returns the status.</summary>
+        /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource; the body an object or JSON text) and returns the status.</summary>
         public HttpStatusCode Arm(string method, string path, object body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
@@ -208,7 +209,7 @@ namespace AzureSDKWrapper.Tests
             {
                 request.ContentType = "application/json";
                 using (var writer = new StreamWriter(request.GetRequestStream()))
-                    writer.Write(JToken.FromObject(body).ToString());
+                    writer.Write((body is string json ? JToken.Parse(json) : JToken.FromObject(body)).ToString());
             }
             try
             {
