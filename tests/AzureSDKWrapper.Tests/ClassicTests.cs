@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace AzureSDKWrapper.Tests
+{
+    /// <summary>
+    /// Jobs through CAzureServiceWrapper (the example host's --classic) on the classic store seeded
+    /// from stubs/ClassicSDK/seed.example.json. Each test puts a management certificate into the
+    /// current user's store and takes it out again; tests that change the store use their own VMs.
+    /// </summary>
+    [Collection("StandIn")]
+    public class ClassicTests : IDisposable
+    {
+        const string Subscription = "00000000-0000-0000-0000-000000000000";
+        const string CertificateDer = "MIIBtzCCASCgAwIBAgIQfam4jnp2iUKNJsf3R64y6jANBgkqhkiG9w0BAQ0FADAaMRgwFgYDVQQDEw9jbGFzc2ljLXN0YW5kaW4wHhcNMjYxMjE4MTEzNTMzWhcNMzkxMjMxMTg1OTU5WjAaMRgwFgYDVQQDEw9jbGFzc2ljLXN0YW5kaW4wgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJAoGBAO0m+5MNu3ODMryZqPPvjBriw63ju0B4ZTLVlQuxr4D94yZXJHBYczkLVHh+qKN1o5LhHFmakm7AguVdY7/RY2CTz627a/YA42ahsfwIhSJUAgFCDYMc00JXxK9oLbuprJHFLz9j6KC4QGnMZrhOs8brRmrtfGsnGhx9RP2jMvN7AgMBAAEwDQYJKoZIhvcNAQENBQADgYEAWwZMvaKOamgmwYFiRrSvc3kLgyZIdr3XaXMMi8jSKJxpeAn0rZR7OThgb4Ku35flRyHvK1f+gIJcXR6/3vylh/f7G77uKbWzmLMGR8520XeA5YNtPrcHFo60WtM6aJsJrEFr9f/pal/OQ/pPGqhWdJbmXuKrolqP/zQenz7XhFM=";
+        const string Web01 = "web01#0f6c1c2a3d6e4b0b9d0c1a2b3c4d5e6f";
+        const string App01 = "app01#7a8b9c0d1e2f4a5b8c6d7e8f9a0b1c2d";
+
+        readonly X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(CertificateDer));
+        readonly string oldSeed = Environment.GetEnvironmentVariable("AZURE_CLASSIC_STANDIN_SEED");
+
+        public ClassicTests()
+        {
+            Environment.SetEnvironmentVariable("AZURE_CLASSIC_STANDIN_SEED", Path.Combine(StandIn.RepoRoot, "stubs", "ClassicSDK", "seed.example.json"));
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(certificate);
+            }
+        }
+
+        public void Dispose()
+        {
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(certificate);
+            }
+            Environment.SetEnvironmentVariable("AZURE_CLASSIC_STANDIN_SEED", oldSeed);
+        }
+
+        JObject RunWith(string thumbprint, string job, params object[] args)
+        {
+            var options = new Dictionary<string, string> { { "classic", "true" }, { "app", Subscription }, { "secret", thumbprint } };
+            string[] jobArgs = Array.ConvertAll(args, a => JToken.FromObject(a).ToString(Newtonsoft.Json.Formatting.None));
+            return ExampleHost.Program.Run(options, job, jobArgs);
+        }
+
+        JObject Run(string job, params object[] args) => RunWith(certificate.Thumbprint, job, args);
+
+        JObject VM(string service, string name) => (JObject)Run("GetVMInfoByName", service, name, 0xFFFF, 0)["result"];
+
+        /// <summary>Deploys a VM of the given name into a cloud service of that name from a registered OS disk.</summary>
+        JObject Deploy(string name, string osDisk)
+        {
+            Assert.True((bool)Run("DeployVMFromOSDisk", new JObject { ["strName"] = name, ["strGuestOSName"] = "Linux" }, osDisk, false, false)["result"]);
+            return VM(name, name);
+        }
+
+        static string[] Names(JToken list) => list.Select(v => (string)v["strName"]).ToArray();
+
+        [Fact]
+        public void ConnectFindsTheCertificateByThumbprintAndFailsForAnUnknownOne()
+        {
+            var output = Run("GetSize", "Small");
+            Assert.True((bool)output["connected"]);
+            Assert.Equal("Small [1 core(s) : 1 GB : 2 Data Disk(s)]", (string)output["result"]);
+
+            var bad = RunWith(new string('0', 40), "GetSize", "Small");
+            Assert.False((bool)bad["connected"]);
+            Assert.Contains("Certificate with thumbprint [0000000000000000000000000000000000000000]", (string)bad["lastError"]);
+        }
+
+        [Fact]
+        public void VMInfoByNameComesFromRoleInstanceDisksAndSize()
+        {
+            var output = Run("GetVMInfoByName", "websvc", "web01", 0xFFFF, 0);
+            Assert.Equal(Web01, (string)output["result"]["strID"]);
+            Assert.Equal("websvc.cloudapp.net:8001", (string)output["result"]["strRDPAddress"]);
+            Assert.Equal(new long[] { 127, 64 }, output["result"]["diskList"].Select(d => (long)d["diskSizeInGB"]));
+            Assert.Equal(1792, (int)output["result"]["memorySizeInMB"]);
+            Assert.Equal("backup-vnet", (string)output["result"]["networkCards"][0]["networkName"]);
+
+            Assert.Equal(8, (int)Run("GetVMInfoByName", "websvc", "nosuch", 0, 0)["out"]["outWrapperErrorCode"]);
+        }
+
+        [Fact]
+        public void VMInfoByGUIDFindsTheDeploymentByItsPrivateIdAndRejectsOthers()
+        {
+            var output = Run("GetVMInfoByGUID", App01, "", 0, 0);
+            Assert.Equal("linuxsvc", (string)output["result"]["strHostedService"]);
+            Assert.Equal("linuxsvc.cloudapp.net:22", (string)output["result"]["strSSHAddress"]);
+
+            Assert.Equal(8, (int)Run("GetVMInfoByGUID", "app01#ffff", "", 0, 0)["out"]["outWrapperErrorCode"]);
+            Assert.Equal(8, (int)Run("GetVMInfoByGUID", "app01", "", 0, 0)["out"]["outWrapperErrorCode"]);
+        }
+
+        [Fact]
+        public void HostListTakesLocationFromAffinityGroupAndNetworkFromDeployment()
+        {
+            var hosts = Run("GetHostInfoList", 7, 0)["out"]["hostInfoList"].ToDictionary(h => (string)h["strName"]);
+            Assert.Equal("East US", (string)hosts["linuxsvc"]["strLocation"]);
+            Assert.Equal(new[] { "app01" }, Names(hosts["linuxsvc"]["vmInfoList"]));
+            Assert.Equal("backup-vnet", (string)hosts["websvc"]["nwList"].Single()["strNetworkName"]);
+            Assert.Empty(hosts["linuxsvc"]["nwList"]);
+            Assert.Equal("backupsa", (string)hosts["websvc"]["storageAccountList"].Single()["strName"]);
+        }
+
+        [Fact]
+        public void VMListsFilterByRegionAndStorageAccount()
+        {
+            Assert.Subset(new HashSet<string>(Names(Run("GetVMInfoListForRegion", "East US", 0, 0)["result"])), new HashSet<string> { "web01", "app01" });
+            Assert.Empty(Run("GetVMInfoListForRegion", "West US", 0, 0)["result"]);
+            Assert.Subset(new HashSet<string>(Names(Run("GetVMInfoListForStorageAccount", "backupsa", 0, 0)["result"])), new HashSet<string> { "web01", "app01" });
+            Assert.Empty(Run("GetVMInfoListForStorageAccount", "nosa", 0, 0)["result"]);
+        }
+
+        [Fact]
+        public void SizesCountTheOSDiskAndAnUnknownSizeIsEmpty()
+        {
+            var sizes = Run("GetAvailableVMSizesInLocation", "any")["result"];
+            Assert.Equal(new[] { "Small", "Medium" }, sizes.Select(s => (string)s["Id"]));
+            Assert.Equal(new[] { 3, 5 }, sizes.Select(s => (int)s["numOfDisks"]));
+            Assert.Equal(2, (int)Run("GetVMSizeInfoForSize", "Medium", "East US")["result"]["numOfCpu"]);
+            Assert.Equal("", (string)Run("GetVMSizeInfoForSize", "Huge", "East US")["result"]["Id"]);
+        }
+
+        [Fact]
+        public void DeployFromOSDiskCreatesCloudServiceAndRunningVM()
+        {
+            var vm = Deploy("cdep01", "restored-os-1");
+            Assert.Equal(1, (int)vm["poweredState"]);
+            Assert.Equal("cdep01", (string)vm["strHostedService"]);
+            Assert.Equal("restored-os-1", (string)vm["diskList"].Single()["strDiskLabel"]);
+
+            Assert.False((bool)Run("DeployVMFromOSDisk", new JObject { ["strName"] = "cdep02" }, "no-such-disk", false, false)["result"]);
+        }
+
+        [Fact]
+        public void UpdateAttachesANewDataDiskAndDeleteDisksDetachesIt()
+        {
+            var vm = Deploy("cupd01", "restored-os-3");
+            ((JArray)vm["diskList"]).Add(new JObject { ["strStorageAccount"] = "backupsa", ["diskSizeInGB"] = 8, ["nUnitNumber"] = 1 });
+            Assert.True((bool)Run("UpdateVM", vm)["result"]);
+            var disks = VM("cupd01", "cupd01")["diskList"];
+            var dataDisk = disks.Single(d => !(bool)d["isOSDisk"]);
+            Assert.Equal(8, (int)dataDisk["diskSizeInGB"]);
+
+            Assert.True((bool)Run("DeleteDisksFromVM", vm, new JArray(dataDisk))["result"]);
+            Assert.Single(VM("cupd01", "cupd01")["diskList"]);
+        }
+
+        [Fact]
+        public void StartAndShutdownChangeThePowerStateOfTheVMWithThatId()
+        {
+            Assert.True((bool)Run("StartVM", "linuxsvc", "app01", App01)["result"]);
+            Assert.Equal(1, (int)VM("linuxsvc", "app01")["poweredState"]);
+            Assert.True((bool)Run("ShutdownVM", "app01", App01, true)["result"]);
+            Assert.Equal(0, (int)VM("linuxsvc", "app01")["poweredState"]);
+
+            Assert.False((bool)Run("StartVM", "linuxsvc", "app01", "app01#ffff")["result"]);
+        }
+
+        [Fact]
+        public void DeleteRemovesTheVM()
+        {
+            var vm = Deploy("cdel01", "restored-os-2");
+            Assert.True((bool)Run("DeleteVM", "cdel01", (string)vm["strID"], "cdel01", false, false)["result"]);
+            Assert.Equal(8, (int)Run("GetVMInfoByName", "cdel01", "cdel01", 0, 0)["out"]["outWrapperErrorCode"]);
+            Assert.False((bool)Run("DeleteVM", "cdel01", (string)vm["strID"], "cdel01", false, false)["result"]);
+        }
+    }
+}
