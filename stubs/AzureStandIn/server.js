@@ -582,7 +582,7 @@ const server = http.createServer((req, res) => {
     const chunks = [];
     req.on('data', c => chunks.push(c));
     req.on('end', () => {
-        const started = Date.now(), url = new URL(req.url, 'http://h');
+        const started = Date.now(), url = new URL(req.url.replace(/^\/+/, '/'), 'http://h');
         const path = decodeURIComponent(url.pathname).replace(/\/{2,}/g, '/').replace(/\/+$/, '') || '/', q = url.searchParams, raw = Buffer.concat(chunks).toString().replace(/^\uFEFF/, '');
         res.on('finish', () => console.log(`${now()} ${req.method} ${req.url} ${res.statusCode} ${Date.now() - started}ms`));
         try {

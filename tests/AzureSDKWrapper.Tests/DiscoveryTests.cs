@@ -1,3 +1,4 @@
+using RalroNix;
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -15,6 +16,8 @@ namespace AzureSDKWrapper.Tests
     {
         const string Group = "subscriptions/" + StandIn.Subscription + "/resourceGroups/rg-disc10";
         readonly StandIn standIn;
+        const ulong HostFlags = (ulong)(VMInfoRequestProperty.VM_INFO_HOST_VMINFOLIST | VMInfoRequestProperty.VM_INFO_HOST_NWINFOLIST | VMInfoRequestProperty.VM_INFO_HOST_STORAGEACCOUNT);
+
         public DiscoveryTests(StandIn standIn) { this.standIn = standIn; }
 
         public void Dispose() { standIn.Arm("DELETE", Group); }
@@ -97,12 +100,12 @@ namespace AzureSDKWrapper.Tests
         public void VMIsFoundByGUID()
         {
             string guid = (string)standIn.Run("GetVMInfoByName", "rg-demo", "vm-app01", 0, 0)["result"]["strID"];
-            var output = standIn.Run("GetVMInfoByGUID", guid, "", 0x7, 0);
+            var output = standIn.Run("GetVMInfoByGUID", guid, "", (ulong)(EVMDiscoveryFlags.NETWORK_INFO | EVMDiscoveryFlags.IP_ADDRESSES | EVMDiscoveryFlags.DISK_INFO), 0);
             Assert.Equal(0, (int)output["out"]["outWrapperErrorCode"]);
             Assert.Equal(new[] { "vm-app01", "rg-demo" }, new[] { (string)output["result"]["strName"], (string)output["result"]["strHostedService"] });
             Assert.Equal(3, output["result"]["diskList"].Count());
 
-            var missing = standIn.Run("GetVMInfoByGUID", Guid.NewGuid().ToString(), "", 0x7, 0);
+            var missing = standIn.Run("GetVMInfoByGUID", Guid.NewGuid().ToString(), "", (ulong)EVMDiscoveryFlags.DISK_INFO, 0);
             Assert.Equal(JTokenType.Null, missing["result"].Type);
             Assert.Equal((int)WrapperErrorCode.ERR_RESOURCE_NOT_FOUND, (int)missing["out"]["outWrapperErrorCode"]);
         }
@@ -111,7 +114,7 @@ namespace AzureSDKWrapper.Tests
         public void HostListGivesEachGroupWithItsResources()
         {
             AddDiscoveryGroup();
-            var output = standIn.Run("GetHostInfoList", 0x70, 0);
+            var output = standIn.Run("GetHostInfoList", HostFlags, 0);
             Assert.True((bool)output["result"]);
             var demo = Host(output, "rg-demo");
             Assert.Equal(new[] { "vm-app01", "vm-proxy01" }, Names(demo["vmInfoList"]));
@@ -128,7 +131,7 @@ namespace AzureSDKWrapper.Tests
         public void HostInfoForOneGroup()
         {
             AddDiscoveryGroup();
-            var host = standIn.Run("GetHostInfoForHost", "rg-disc10", 0x70, 0)["result"];
+            var host = standIn.Run("GetHostInfoForHost", "rg-disc10", HostFlags, 0)["result"];
             Assert.Equal("westus2", (string)host["strLocation"]);
             Assert.Equal(new[] { "vm-disc10" }, Names(host["vmInfoList"]));
             Assert.Equal(new[] { "discstore10" }, Names(host["storageAccountList"]));
@@ -140,7 +143,7 @@ namespace AzureSDKWrapper.Tests
         public void RegionInfoHoldsOnlyTheRegionsResources()
         {
             AddDiscoveryGroup();
-            var dc = standIn.Run("GetDCInfoForDC", "westus2", 0x180, 0)["result"];
+            var dc = standIn.Run("GetDCInfoForDC", "westus2", (ulong)(VMInfoRequestProperty.VM_INFO_DC_NWINFOLIST | VMInfoRequestProperty.VM_INFO_DC_STORAGEACCOUNT), 0)["result"];
             Assert.Equal(new[] { "vnet-disc10" }, Names(dc["nwList"], "strNetworkName"));
             Assert.Equal(new[] { "default" }, Names(dc["nwList"].Single()["subnets"]));
             Assert.Equal(new[] { "nsg-disc10" }, Names(dc["nsgList"]));
@@ -151,7 +154,7 @@ namespace AzureSDKWrapper.Tests
         public void VMListForRegionHoldsOnlyTheRegionsVMs()
         {
             AddDiscoveryGroup();
-            var vms = standIn.Run("GetVMInfoListForRegion", "eastus", 0x3, 0)["result"];
+            var vms = standIn.Run("GetVMInfoListForRegion", "eastus", (ulong)(EVMDiscoveryFlags.NETWORK_INFO | EVMDiscoveryFlags.IP_ADDRESSES), 0)["result"];
             Assert.Equal(new[] { "vm-app01", "vm-proxy01" }, Names(vms));
             Assert.Equal(new[] { "10.0.0.4", "10.0.0.5" }, Names(vms, "strIPAddress"));
         }
