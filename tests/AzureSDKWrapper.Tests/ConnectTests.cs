@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Xunit;
 
 namespace AzureSDKWrapper.Tests
@@ -18,6 +20,17 @@ namespace AzureSDKWrapper.Tests
             var bad = standIn.RunAs("wrong-secret", "GetStorageAccessToken");
             Assert.False((bool)bad["connected"]);
             Assert.Contains("Failed to get access token", (string)bad["lastError"]);
+        }
+
+        [Fact]
+        public void WithoutAppIdTheManagedIdentityGivesTheTokens()
+        {
+            var options = new Dictionary<string, string> { { "subscription", StandIn.Subscription + "\\" + StandIn.Tenant } };
+            var output = ExampleHost.Program.Run(options, "GetAccessTokenForResource", new[] { "\"" + StandIn.Tenant + "\"", "\"\"", "\"\"", ((int)EAzureEndpointType.KeyVault).ToString() });
+            Assert.True((bool)output["connected"]);
+            Assert.True((bool)output["result"]);
+            Assert.False(string.IsNullOrEmpty((string)output["out"]["strAccessToken"]));
+            Assert.True((long)output["out"]["expiresOn"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         }
     }
 }
