@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -61,8 +62,9 @@ namespace AzureSDKWrapper.Tests
         public void MarketplaceImagesAreListedAsTemplatesAndFiltered()
         {
             JToken templates = Result("GetTemplateInfoList", 0, 0);
-            Assert.Equal(new[] { "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202401100", "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202402010", "MicrosoftWindowsServer:WindowsServer:2022-datacenter:20348.2227.240104" }, Values(templates, "strID"));
-            Assert.Equal("Windows", (string)templates[2]["strGuestOSName"]);
+            // The images are gathered in parallel, so their order is not fixed.
+            Assert.Equal(new[] { "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202401100", "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202402010", "MicrosoftWindowsServer:WindowsServer:2022-datacenter:20348.2227.240104" }, Values(templates, "strID").OrderBy(id => id, StringComparer.Ordinal));
+            Assert.Equal("Windows", (string)templates.First(t => ((string)t["strID"]).StartsWith("MicrosoftWindowsServer"))["strGuestOSName"]);
 
             // The filter is "Publisher\SKU-pattern OS": the pattern (spaces dropped) must match the SKU's start, the word after the space the OS type.
             var found = standIn.Run("GetLocationFilteredImages", "eastus", "Canonical\\22_04-lts.*| Linux", "Linux", new JArray());
