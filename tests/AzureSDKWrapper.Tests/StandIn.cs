@@ -49,7 +49,7 @@ namespace AzureSDKWrapper.Tests
             string certificate = TrustedCertificate(stubs);
             int blobPort = FreePort();
             BlobUrl = string.Format("https://{0}.blob.localhost:{1}", ManagedBlobAccount, blobPort);
-            blobServer = Start(stubs, Path.Combine("node_modules", "azurite", "dist", "src", "blob", "main.js"),
+            blobServer = Start(stubs, Path.Combine("BlobStandIn", "azurite.js"),
                 string.Format("--blobHost 127.0.0.1 --blobPort {0} --inMemoryPersistence --skipApiVersionCheck --loose --cert {1}.pem --key {1}.key", blobPort, certificate), blobPort,
                 new Dictionary<string, string> { { "AZURITE_ACCOUNTS", ManagedBlobAccount + ":" + AzuriteKey + ";" + string.Join(";", StorageAccounts) } });
 
