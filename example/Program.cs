@@ -7,7 +7,8 @@
  *   mono ExampleHost.exe [--classic] [--callback HANDLE] [--proxy SERVER] --subscription "SUB\TENANT"
  *        [--app APPID] [--secret SECRET] JOB [ARG ...]
  *
- * Each ARG is JSON (a string may be given bare); out parameters take no ARG.
+ * Each ARG is JSON (a string may be given bare); out parameters take no ARG. Of overloads taking
+ * as many ARGs, the one whose string parameters meet the JSON strings is taken.
  */
 using System;
 using System.Collections.Generic;
@@ -76,7 +77,8 @@ namespace ExampleHost
         {
             MethodInfo method = wrapper.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                 .Where(m => m.Name == job && m.GetParameters().Count(p => !p.IsOut) == jobArgs.Length)
-                .OrderBy(m => m.DeclaringType == wrapper.GetType() ? 0 : 1)
+                .OrderBy(m => m.GetParameters().Where(p => !p.IsOut).Zip(jobArgs, (p, a) => (p.ParameterType == typeof(string)) != (ParseArgument(a).Type == JTokenType.String)).Count(mismatch => mismatch))
+                .ThenBy(m => m.DeclaringType == wrapper.GetType() ? 0 : 1)
                 .FirstOrDefault();
             if (method == null)
                 throw new ArgumentException(string.Format("No public job {0} taking {1} arguments", job, jobArgs.Length));
@@ -105,7 +107,8 @@ namespace ExampleHost
         {
             try
             {
-                return JToken.Parse(text);
+                // Dates stay strings (a blob snapshot time is an argument, not a date to reformat).
+                return JToken.ReadFrom(new JsonTextReader(new System.IO.StringReader(text)) { DateParseHandling = DateParseHandling.None });
             }
             catch (JsonReaderException)
             {

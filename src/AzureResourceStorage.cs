@@ -284,10 +284,10 @@ namespace AzureSDKWrapper
                 // The suffix depends on the connection's region, so the same account name gives
                 // different endpoints in different clouds.
                 string endpointSuffix = AzureUtils.GetAzureEndpointURI(EAzureEndpointType.StorageSuffix, m_connection.GetEndPointRegion(), EAzureDeploymentModel.ARM);
-                // Invariant culture keeps the connection string free of culture-specific
-                // formatting; for account acct it reads
-                // DefaultEndpointsProtocol=https;AccountName=acct;AccountKey=key;EndpointSuffix=suffix.
-                return CloudStorageAccount.Parse(string.Format(CultureInfo.InvariantCulture, "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1};EndpointSuffix={2}", storageAccountName, accountKey, endpointSuffix));
+                // The account of the connection string
+                // DefaultEndpointsProtocol=https;AccountName=acct;AccountKey=key;EndpointSuffix=suffix,
+                // built without parsing one, which would refuse a suffix with a port.
+                return new CloudStorageAccount(new Microsoft.WindowsAzure.Storage.Auth.StorageCredentials(storageAccountName, accountKey), endpointSuffix, true);
             }
             catch(Exception ex)
             {

@@ -1213,7 +1213,7 @@ namespace AzureSDKWrapper
 
                 using (var fileStream = new System.IO.FileStream(localFileName, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(pageSize));
+                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(pageSize), null, BlobRequestDownloadOptions);
                 }
 
                 return true;
@@ -1241,7 +1241,7 @@ namespace AzureSDKWrapper
 
                 using (var fileStream = new System.IO.FileStream(localFileName, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(sizeInBytes));
+                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(sizeInBytes), null, BlobRequestDownloadOptions);
                 }
 
                 return true;
@@ -1274,7 +1274,7 @@ namespace AzureSDKWrapper
 
                 using (var fileStream = new System.IO.FileStream(localFileName, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(pageSize));
+                    pageBlob.DownloadRangeToStream(fileStream, new Nullable<long>(offset), new Nullable<long>(pageSize), null, BlobRequestDownloadOptions);
                 }
 
                 return true;
@@ -3638,6 +3638,7 @@ namespace AzureSDKWrapper
                 CloudBlobContainer container = blobClient.GetContainerReference(containerName);
 
                 CloudBlockBlob blob = container.GetBlockBlobReference(blobName);
+                blob.FetchAttributes();
 
                 return blob.Properties.Length;
             }
