@@ -5,7 +5,8 @@
  * the same stand-in, as managed disk snapshots do). Azurite answers such a request as a plain page
  * list; here the answer is computed from the two blobs instead: a page written in the current blob
  * is a PageRange when the previous one lacks it or holds other bytes, a page written only in the
- * previous one is a ClearRange. The previous URL's own SAS is not checked.
+ * previous one is a ClearRange. The previous URL's own SAS is not checked. The tests' fixture starts
+ * this file in place of azurite's blob/main.js.
  */
 const PageBlobHandler = require('azurite/dist/src/blob/handlers/PageBlobHandler').default;
 const BlobStorageContext = require('azurite/dist/src/blob/context/BlobStorageContext').default;

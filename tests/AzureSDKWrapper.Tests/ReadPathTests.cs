@@ -42,7 +42,16 @@ namespace AzureSDKWrapper.Tests
 
         static byte[] Bytes(int count, int seed) => Enumerable.Range(0, count).Select(i => (byte)(i * 7 + seed)).ToArray();
 
-        static string Ranges(JToken list) => string.Join(",", list.Select(r => (long)r["start"] + "-" + (long)r["end"]));
+        /// <summary>The out values of a job that must have succeeded.</summary>
+        static JToken Out(JObject output)
+        {
+            Assert.True((bool)output["result"], (string)output["lastError"]);
+            return output["out"];
+        }
+
+        static string Ranges(JObject output) => string.Join(",", Out(output)["blobPageRanges"].Select(r => (long)r["start"] + "-" + (long)r["end"]));
+
+        static string SnapshotTime(string uri) => Uri.UnescapeDataString(uri.Split('=')[1]);
 
         void Seed()
         {
@@ -101,104 +110,61 @@ namespace AzureSDKWrapper.Tests
         [Fact]
         public void ManagedSnapshotPageRangesAndChanges()
         {
-            var full = standIn.Run("GetPageRangesForManagedSnapshot", Sas(SnapshotId("rp-snap2"), "Read"), Rg, "rp-disk", 0);
-            Assert.True((bool)full["result"], (string)full["lastError"]);
-            Assert.Equal("0-511,4096-4607,8192-9215", Ranges(full["out"]["blobPageRanges"]));
+            string sas1 = Sas(SnapshotId("rp-snap1"), "Read"), sas2 = Sas(SnapshotId("rp-snap2"), "Read");
+            Assert.Equal("0-511,4096-4607,8192-9215", Ranges(standIn.Run("GetPageRangesForManagedSnapshot", sas2, Rg, "rp-disk", 0)));
+            Assert.Equal("4096-4607,8192-9215", Ranges(standIn.Run("GetBlobPageRangesForBlobURI", sas2, 4096, true)));
+            Assert.Equal("0-511,8192-9215", Ranges(standIn.Run("GetManagedDiskPageRanges", Rg, "rp-snap1", 0)));
+            Assert.Equal("0-511,4096-4607", Ranges(standIn.Run("GetBlobPageRangesDiffForManagedDiskURIs", sas2, sas1, 0)));
+            Assert.Equal("0-511,4096-4607", Ranges(standIn.Run("GetBlobPageRangesDiffForManagedDisks", SnapshotId("rp-snap2"), SnapshotId("rp-snap1"), 0)));
 
-            var changed = standIn.Run("GetBlobPageRangesDiffForManagedDiskURIs", Sas(SnapshotId("rp-snap2"), "Read"), Sas(SnapshotId("rp-snap1"), "Read"), 0);
-            Assert.True((bool)changed["result"], (string)changed["lastError"]);
-            Assert.Equal("0-511,4096-4607", Ranges(changed["out"]["blobPageRanges"]));
-
-            var byId = standIn.Run("GetBlobPageRangesDiffForManagedDisks", SnapshotId("rp-snap2"), SnapshotId("rp-snap1"), 0);
-            Assert.True((bool)byId["result"], (string)byId["lastError"]);
-            Assert.Equal("0-511,4096-4607", Ranges(byId["out"]["blobPageRanges"]));
-        }
-
-        [Fact]
-        public void ManagedSnapshotPageRangesByNameAndByURI()
-        {
-            var byName = standIn.Run("GetManagedDiskPageRanges", Rg, "rp-snap1", 0);
-            Assert.True((bool)byName["result"], (string)byName["lastError"]);
-            Assert.Equal("0-511,8192-9215", Ranges(byName["out"]["blobPageRanges"]));
-
-            var byUri = standIn.Run("GetBlobPageRangesForBlobURI", Sas(SnapshotId("rp-snap2"), "Read"), 4096, true);
-            Assert.True((bool)byUri["result"], (string)byUri["lastError"]);
-            Assert.Equal("4096-4607,8192-9215", Ranges(byUri["out"]["blobPageRanges"]));
-
-            var missing = standIn.Run("GetManagedDiskPageRanges", Rg, "rp-no-such-snap", 0);
-            Assert.False((bool)missing["result"]);
+            Assert.False((bool)standIn.Run("GetManagedDiskPageRanges", Rg, "rp-no-such-snap", 0)["result"]);
         }
 
         [Fact]
         public void UnmanagedBlobPageRangesAndChanges()
         {
-            string snapshot1 = vhdSnapshot1.Split('=')[1];
-            var ranges = standIn.Run("GetBlobPageRanges", Account, Container, Vhd, Uri.UnescapeDataString(snapshot1), 0);
-            Assert.True((bool)ranges["result"], (string)ranges["lastError"]);
-            Assert.Equal("0-511,8192-9215", Ranges(ranges["out"]["blobPageRanges"]));
+            Assert.Equal("0-511,8192-9215", Ranges(standIn.Run("GetBlobPageRanges", Account, Container, Vhd, SnapshotTime(vhdSnapshot1), 0)));
+            Assert.Equal("0-511,4096-4607,8192-9215", Ranges(standIn.Run("GetBlobPageRangesForBlobURI", vhdUrl, 0, false)));
+            Assert.Equal("0-511,4096-4607", Ranges(standIn.Run("GetBlobPageRangesDiff", vhdSnapshot2, vhdSnapshot1, 0)));
 
-            var byUrl = standIn.Run("GetBlobPageRangesForBlobURI", vhdUrl, 0, false);
-            Assert.True((bool)byUrl["result"], (string)byUrl["lastError"]);
-            Assert.Equal("0-511,4096-4607,8192-9215", Ranges(byUrl["out"]["blobPageRanges"]));
-
-            var changed = standIn.Run("GetBlobPageRangesDiff", vhdSnapshot2, vhdSnapshot1, 0);
-            Assert.True((bool)changed["result"], (string)changed["lastError"]);
-            Assert.Equal("0-511,4096-4607", Ranges(changed["out"]["blobPageRanges"]));
-
-            var missing = standIn.Run("GetBlobPageRanges", Account, Container, "rp-missing.vhd", "", 0);
-            Assert.False((bool)missing["result"]);
+            Assert.False((bool)standIn.Run("GetBlobPageRanges", Account, Container, "rp-missing.vhd", "", 0)["result"]);
         }
 
         [Fact]
         public void PageReadsGiveBackTheWrittenBytes()
         {
             string sas = Sas(SnapshotId("rp-snap2"), "Read");
-            var bySas = standIn.Run("DownloadBlobPageToBufferForURI", sas, 16, 1024, new byte[0]);
-            Assert.True((bool)bySas["result"], (string)bySas["lastError"]);
-            Assert.Equal(B, (byte[])bySas["out"]["buffer"]);
-
-            var current = standIn.Run("DownloadBlobPageToBuffer", Account, Container, Vhd, 8, 512, new byte[0]);
-            Assert.Equal(C, (byte[])current["out"]["buffer"]);
-            var earlier = standIn.Run("DownloadBlobPageToBuffer", Account, Container, Vhd, Uri.UnescapeDataString(vhdSnapshot1.Split('=')[1]), 0, 512, new byte[0]);
-            Assert.Equal(A, (byte[])earlier["out"]["buffer"]);
+            Assert.Equal(B, (byte[])Out(standIn.Run("DownloadBlobPageToBufferForURI", sas, 16, 1024, new byte[0]))["buffer"]);
+            Assert.Equal(C, (byte[])Out(standIn.Run("DownloadBlobPageToBuffer", Account, Container, Vhd, 8, 512, new byte[0]))["buffer"]);
+            Assert.Equal(A, (byte[])Out(standIn.Run("DownloadBlobPageToBuffer", Account, Container, Vhd, SnapshotTime(vhdSnapshot1), 0, 512, new byte[0]))["buffer"]);
 
             string file = Path.GetTempFileName();
-            var toFile = standIn.Run("DownloadBlobPageToFile", Rg, Account, Container, Vhd, 0, file);
-            Assert.True((bool)toFile["result"], (string)toFile["lastError"]);
+            Out(standIn.Run("DownloadBlobPageToFile", Rg, Account, Container, Vhd, 0, file)); // a page of the file download is 4 MiB: the whole blob
             byte[] written = File.ReadAllBytes(file);
             Assert.Equal(1 << 20, written.Length);
             Assert.Equal(B, written.Skip(8192).Take(1024));
-            var range = standIn.Run("DownloadBlobPageToFile", Account, Container, Vhd, 8192, 1024, file);
-            Assert.True((bool)range["result"], (string)range["lastError"]);
+            Out(standIn.Run("DownloadBlobPageToFile", Account, Container, Vhd, 8192, 1024, file));
             Assert.Equal(B, File.ReadAllBytes(file));
-            var managed = standIn.Run("DownloadManagedDiskPageToFile", Rg, "rp-snap1", 0, file);
-            Assert.True((bool)managed["result"], (string)managed["lastError"]);
+            Out(standIn.Run("DownloadManagedDiskPageToFile", Rg, "rp-snap1", 0, file));
             Assert.Equal(A, File.ReadAllBytes(file).Take(512));
             File.Delete(file);
 
-            Assert.Equal(1L << 30, (long)standIn.Run("GetBlobSizeInBytes", sas, 0)["out"]["blobSizeInBytes"]);
-            Assert.Equal(1L << 20, (long)standIn.Run("GetBlobSizeInBytes", vhdUrl, 0)["out"]["blobSizeInBytes"]);
+            Assert.Equal(1L << 30, (long)Out(standIn.Run("GetBlobSizeInBytes", sas, 0))["blobSizeInBytes"]);
+            Assert.Equal(1L << 20, (long)Out(standIn.Run("GetBlobSizeInBytes", vhdUrl, 0))["blobSizeInBytes"]);
         }
 
         [Fact]
         public void ContainersBlobsAndSnapshotsAreListed()
         {
-            var containers = standIn.Run("GetStorageAccountContainers", Rg, Account)["result"];
-            Assert.Contains(Container, containers.Select(c => (string)c["name"]));
-
+            Assert.Contains(Container, standIn.Run("GetStorageAccountContainers", Rg, Account)["result"].Select(c => (string)c["name"]));
             var blobs = standIn.Run("GetBlobsOnStorageAccount", Rg, Account, Container, "")["result"];
             Assert.Equal("rp-notes.txt:12,rp.vhd:1048576", string.Join(",", blobs.Select(b => (string)b["name"] + ":" + (long)b["size"]).OrderBy(n => n, StringComparer.Ordinal)));
-
             var snapshots = standIn.Run("GetBlobSnapshots", Account, Container, Vhd)["result"];
             Assert.Equal(new[] { vhdSnapshot1, vhdSnapshot2 }, snapshots.Select(b => (string)b["uri"]).OrderBy(u => u));
-            var byInfo = standIn.Run("GetBlobSnapshots", new { uri = vhdUrl })["result"];
-            Assert.Equal(2, byInfo.Count());
+            Assert.Equal(2, standIn.Run("GetBlobSnapshots", new { uri = vhdUrl })["result"].Count());
 
-            var info = standIn.Run("GetBlobInfo", Account, Container, Vhd, new { });
-            Assert.True((bool)info["result"]);
-            Assert.Equal(vhdUrl, (string)info["out"]["blobRef"]["strMediaLink"]);
+            Assert.Equal(vhdUrl, (string)Out(standIn.Run("GetBlobInfo", Account, Container, Vhd, new { }))["blobRef"]["strMediaLink"]);
             Assert.False((bool)standIn.Run("GetBlobInfo", Account, Container, "rp-missing.vhd", new { })["result"]);
-
             Assert.True((bool)standIn.Run("DoesBlobExist", Rg, Account, Container, Vhd)["result"]);
             Assert.False((bool)standIn.Run("DoesBlobExist", Rg, Account, Container, "rp-missing.vhd")["result"]);
             Assert.Equal(12L, (long)standIn.Run("GetBlockBlobSize", Account, Container, "rp-notes.txt")["result"]);
