@@ -1017,7 +1017,7 @@ namespace AzureSDKWrapper
                             {
                                 var snapshotId = oneSnapshot.strManagedDiskID;
 
-                                if (!m_compute.DeleteManagedDiskSnapshotById(snapshotId, true))
+                                if (!m_compute.DeleteManagedDiskSnapshotById(snapshotId, isSnapBackup))
                                 {
                                     lock (sync)
                                     {

@@ -508,6 +508,8 @@ async function arm(req, res, path, q, body) {
         case 'PUT': case 'PATCH': {
             if (!body || typeof body !== 'object') return send(res, 400, { error: { code: 'InvalidRequestContent', message: 'The request content was invalid and could not be deserialized.' } });
             if (p.rg && p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
+            const props = body.properties || {}, source = (/^copy$/i.test((props.creationData || {}).createOption || '') && (props.creationData.sourceResourceId || props.creationData.sourceUri)) || (lc(p.type) === 'microsoft.compute/restorepointcollections' && (props.source || {}).id);
+            if (source && source.startsWith('/') && !get(source)) return send(res, 404, { error: { code: 'NotFound', message: `Resource ${source} is not found.` } }); // a copy of a missing disk or snapshot, restore points of a missing VM
             if (m === 'PATCH' && !existing) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
             const r = storeResource(path, m === 'PATCH' ? merge(clone(existing), body) : body);
             await Promise.all(blobWork.splice(0));

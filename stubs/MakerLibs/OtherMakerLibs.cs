@@ -40,5 +40,5 @@ namespace CVVSWrapper
 [System.Flags]
 public enum SVMInfoFlag : ulong
 {
-    PROP_DISK_LIST = 0x1
+    PROP_DISK_LIST = 0x4
 }
