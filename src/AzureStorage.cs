@@ -3667,6 +3667,7 @@ namespace AzureSDKWrapper
                     return false;
                 }
                 var blob = blobClient.GetContainerReference(container).GetBlobReference(blobName);
+                blob.FetchAttributes();
                 var metadata = blob?.Metadata as Dictionary<string, string>;
 
                 // Do not delete the blob if its metadata holds a live sync key
