@@ -17,6 +17,8 @@ namespace AzureSDKWrapper.Tests
         readonly StandIn standIn;
         public SnapshotTests(StandIn standIn) { this.standIn = standIn; }
 
+        void Ok(string job, params object[] args) { var o = standIn.Run(job, args); Assert.True((bool)o["result"], job + ": " + o["lastError"]); }
+
         /// <summary>Seeds a VM whose OS and data disk are VHD page blobs in demostorage01/vhds.</summary>
         internal static void SeedUnmanagedVM(StandIn standIn, string name)
         {
@@ -47,10 +49,10 @@ namespace AzureSDKWrapper.Tests
 
             string id = (string)disks[0]["strManagedDiskID"], name = id.Split('/').Last();
             Assert.Equal((string)disks[0]["strMediaLink"], (string)standIn.Run("GetSASTokenURIById", id)["out"]["strSASTokenURI"]);
-            { var r = standIn.Run("RevokeSASTokenById", id); Assert.True((bool)r["result"], r.ToString()); }
+            Ok("RevokeSASTokenById", id);
             Assert.StartsWith(standIn.BlobUrl + "/snapshots/rg-demo-" + name.ToLowerInvariant() + "?", (string)standIn.Run("GetSASTokenURI", "rg-demo", name)["out"]["strSASTokenURI"]);
-            { var r = standIn.Run("RevokeSASToken", "rg-demo", name); Assert.True((bool)r["result"], r.ToString()); }
-            { var r = standIn.Run("DeleteVMSnapshot", "vm-app01", "", setId, (string)o["out"]["strSnapshotMetadata"], false); Assert.True((bool)r["result"], r.ToString()); }
+            Ok("RevokeSASToken", "rg-demo", name);
+            Ok("DeleteVMSnapshot", "vm-app01", "", setId, (string)o["out"]["strSnapshotMetadata"], false);
         }
 
         [Fact]
@@ -79,7 +81,7 @@ namespace AzureSDKWrapper.Tests
             var set = JObject.Parse((string)o["out"]["snapshotSetId"]);
             Assert.Equal((string)o["out"]["snapshotSetGUID"], (string)set["setGUID"]);
             Assert.Equal(2, set["associations"].Count());
-            { var r = standIn.Run("DeleteDiskSnapshots", (string)o["out"]["snapshotSetId"], o["out"]["snapshotDiskList"], "rg-demo", false); Assert.True((bool)r["result"], r.ToString()); }
+            Ok("DeleteDiskSnapshots", (string)o["out"]["snapshotSetId"], o["out"]["snapshotDiskList"], "rg-demo", false);
 
             o = standIn.Run("CreateVMRestorePoint", new[] { Rg + "disks/vm-app01_data1" }, "eastus", "rg-demo", "rg-demo", "vm-app01", 3, 9, false, false, null);
             string rp = (string)o["out"]["restorePointId"];
@@ -88,14 +90,14 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(new[] { "vm-app01_OsDisk", "vm-app01_data0" }, o["out"]["snapshotDiskList"].Select(d => (string)d["strName"]));
             Assert.All(o["out"]["snapshotDiskList"], d => Assert.StartsWith(rp + "/diskRestorePoints/", (string)d["strManagedDiskID"]));
             Assert.All(o["out"]["snapshotDiskList"], d => Assert.StartsWith(standIn.BlobUrl + "/diskrestorepoints/", (string)d["strMediaLink"]));
-            { var r = standIn.Run("DeleteRestorePoint", rp); Assert.True((bool)r["result"], r.ToString()); }
+            Ok("DeleteRestorePoint", rp);
         }
 
         [Fact]
         public void FailedSnapshotSetLeavesNothingAndRevokeByIdNeedsASnapshotId()
         {
             var o = standIn.Run("CreateVMSnapshot", "vm-none", "", "rg-demo", false, "rg-demo", "", 7, null);
-            Assert.False((bool)o["result"], o.ToString());
+            Assert.False((bool)o["result"]);
             Assert.Empty(o["out"]["snapshotDiskList"]);
 
             // vm-rb13's data disk is gone: its snapshot fails, and the OS disk's snapshot made beside it is removed.
@@ -103,15 +105,15 @@ namespace AzureSDKWrapper.Tests
             standIn.Arm("PUT", Rg + "virtualMachines/vm-rb13", JObject.Parse("{'location':'eastus','properties':{'storageProfile':{'osDisk':{'name':'vm-rb13_os','osType':'Linux','createOption':'Attach','diskSizeGB':4,'managedDisk':{'id':'" + Rg + "disks/vm-rb13_os'}}," +
                 "'dataDisks':[{'lun':0,'name':'vm-rb13_gone','createOption':'Attach','diskSizeGB':4,'managedDisk':{'id':'" + Rg + "disks/vm-rb13_gone'}}]}}}"));
             o = standIn.Run("CreateVMSnapshot", "vm-rb13", "", "rg-demo", false, "rg-demo", "", 7, null);
-            Assert.False((bool)o["result"], o.ToString());
+            Assert.False((bool)o["result"]);
             Assert.Empty(o["out"]["snapshotDiskList"]);
             Assert.Equal(System.Net.HttpStatusCode.NotFound, standIn.Arm("GET", Rg + "snapshots/vm-rb13_os_ide_0_7_GXMD_" + ((string)o["out"]["snapshotSetId"]).Substring(0, 6)));
 
             o = standIn.Run("CreateVMRestorePoint", new string[0], "eastus", "rg-demo", "rg-demo", "vm-none", 3, 9, false, false, null);
-            Assert.False((bool)o["result"], o.ToString());
+            Assert.False((bool)o["result"]);
 
             o = standIn.Run("RevokeSASTokenById", Rg + "disks/vm-app01_data0");
-            Assert.False((bool)o["result"], o.ToString());
+            Assert.False((bool)o["result"]);
             Assert.Contains("Unrecognized or malformed resource ID", (string)o["lastError"]);
         }
     }
