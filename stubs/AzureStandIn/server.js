@@ -106,6 +106,7 @@ function storeResource(id, body, fromSeed) {
         if (src) {
             for (const k of ['diskSizeGB', 'osType', 'hyperVGeneration', 'supportedCapabilities']) if (r.properties[k] === undefined && src.properties[k] !== undefined) r.properties[k] = clone(src.properties[k]);
             cd.sourceUniqueId = src.properties.uniqueId;
+            if (/^copy$/i.test(cd.createOption || '') && !cd.sourceResourceId) cd.sourceResourceId = src.id; // a copy given by sourceUri names its source as ARM does
         }
         if (r.properties.diskSizeGB === undefined && cd.uploadSizeBytes) r.properties.diskSizeGB = Math.ceil((cd.uploadSizeBytes - 512) / 1073741824);
         if (r.properties.diskSizeGB !== undefined) r.properties.diskSizeBytes = Number(r.properties.diskSizeGB) * 1073741824;
@@ -515,6 +516,8 @@ async function arm(req, res, path, q, body) {
         case 'PUT': case 'PATCH': {
             if (!body || typeof body !== 'object') return send(res, 400, { error: { code: 'InvalidRequestContent', message: 'The request content was invalid and could not be deserialized.' } });
             if (p.rg && p.type.split('/').length > 2 && !get(parentId(path))) return send(res, 404, { error: { code: 'ParentResourceNotFound', message: `Can not perform requested operation on nested resource. Parent resource '${parentId(path).split('/').pop()}' not found.` } });
+            const props = body.properties || {}, source = (/^copy$/i.test((props.creationData || {}).createOption || '') && (props.creationData.sourceResourceId || props.creationData.sourceUri)) || (lc(p.type) === 'microsoft.compute/restorepointcollections' && (props.source || {}).id);
+            if (source && source.startsWith('/') && !get(source)) return send(res, 404, { error: { code: 'NotFound', message: `Resource ${source} is not found.` } }); // a copy of a missing disk or snapshot, restore points of a missing VM
             if (m === 'PATCH' && !existing) return send(res, 404, { error: { code: 'ResourceNotFound', message: `The Resource '${p.type}/${p.name}' under resource group '${p.rg}' was not found.` } });
             const r = storeResource(path, m === 'PATCH' ? merge(clone(existing), body) : body);
             await Promise.all(blobWork.splice(0));
