@@ -5,7 +5,6 @@
  * Disks are made in rg-demo under names ending in 16b and deleted again; blobs go to containers
  * named up16b*.
  */
-using System;
 using System.IO;
 using System.Linq;
 using System.Net;
