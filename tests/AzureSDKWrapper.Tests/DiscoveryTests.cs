@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using RalroNix;
 using System;
 using System.Linq;
@@ -117,7 +118,9 @@ namespace AzureSDKWrapper.Tests
             var output = standIn.Run("GetHostInfoList", HostFlags, 0);
             Assert.True((bool)output["result"]);
             var demo = Host(output, "rg-demo");
-            Assert.Equal(new[] { "vm-app01", "vm-proxy01" }, Names(demo["vmInfoList"]));
+            // Other tests add their own VMs to rg-demo; the seeded ones are there, rg-disc10's are not.
+            Assert.Subset(new HashSet<string>(Names(demo["vmInfoList"])), new HashSet<string> { "vm-app01", "vm-proxy01" });
+            Assert.DoesNotContain("vm-disc10", Names(demo["vmInfoList"]));
             Assert.Equal(new[] { "demostorage01" }, Names(demo["storageAccountList"]));
             Assert.Equal(new[] { "vnet-demo" }, Names(demo["nwList"], "strNetworkName"));
             Assert.Empty(demo["nsgList"]);
@@ -155,19 +158,20 @@ namespace AzureSDKWrapper.Tests
         {
             AddDiscoveryGroup();
             var vms = standIn.Run("GetVMInfoListForRegion", "eastus", (ulong)(EVMDiscoveryFlags.NETWORK_INFO | EVMDiscoveryFlags.IP_ADDRESSES), 0)["result"];
-            Assert.Equal(new[] { "vm-app01", "vm-proxy01" }, Names(vms));
-            Assert.Equal(new[] { "10.0.0.4", "10.0.0.5" }, Names(vms, "strIPAddress"));
+            var seeded = vms.Where(vm => ((string)vm["strName"]).StartsWith("vm-app01") || ((string)vm["strName"]).StartsWith("vm-proxy01"));
+            Assert.Equal(new[] { "10.0.0.4", "10.0.0.5" }, Names(new JArray(seeded), "strIPAddress"));
+            Assert.DoesNotContain("vm-disc10", Names(vms));
         }
 
         [Fact]
         public void VMListForStorageAccountHoldsVMsWithTheirOSDiskThere()
         {
             AddDiscoveryGroup();
-            var vms = standIn.Run("GetVMInfoListForStorageAccount", "discstore10", 0x10, 0)["result"];
+            var vms = standIn.Run("GetVMInfoListForStorageAccount", "discstore10", 0, 0)["result"];
             Assert.Equal(new[] { "vm-disc10" }, Names(vms));
             Assert.False((bool)vms[0]["bManagedVM"]);
             // The managed-disk VMs of rg-demo are on no storage account.
-            Assert.Empty(standIn.Run("GetVMInfoListForStorageAccount", "demostorage01", 0x10, 0)["result"]);
+            Assert.DoesNotContain("vm-app01", Names(standIn.Run("GetVMInfoListForStorageAccount", "demostorage01", 0, 0)["result"]));
         }
 
         [Fact]

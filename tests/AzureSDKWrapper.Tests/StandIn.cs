@@ -167,29 +167,6 @@ namespace AzureSDKWrapper.Tests
             return ExampleHost.Program.Run(options, job, jobArgs);
         }
 
-        /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource) and returns the status.</summary>
-        public HttpStatusCode Arm(string method, string path, object body = null)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
-            request.Method = method;
-            request.Headers["Authorization"] = "Bearer test";
-            if (body != null)
-            {
-                request.ContentType = "application/json";
-                using (var writer = new StreamWriter(request.GetRequestStream()))
-                    writer.Write(JToken.FromObject(body).ToString());
-            }
-            try
-            {
-                using (var response = (HttpWebResponse)request.GetResponse())
-                    return response.StatusCode;
-            }
-            catch (WebException e) when (e.Response is HttpWebResponse response)
-            {
-                return response.StatusCode;
-            }
-        }
-
         /// <summary>A container (made if missing) of a seeded storage account on the blob stand-in, with the account's key.</summary>
         public Microsoft.WindowsAzure.Storage.Blob.CloudBlobContainer BlobContainer(string account, string container)
         {
