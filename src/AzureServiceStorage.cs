@@ -24,7 +24,6 @@ using System.Xml.Serialization;
 using Newtonsoft.Json;
 
 using static System.String;
-using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using Microsoft.Azure.KeyVault;
@@ -232,22 +231,17 @@ namespace AzureSDKWrapper
                 // Keys are fetched again on each attempt, so a key regenerated between attempts is
                 // picked up.
                 var accessKeys = m_storageClient.StorageAccounts.GetKeys(storageAccountName);
-                string connString =String.Format(CultureInfo.InvariantCulture, 
-                    "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1};EndpointSuffix={2}",
-                    storageAccountName, accessKeys.PrimaryKey, endpointSuffix);
-
-                string connStringSecondary = String.Format(CultureInfo.InvariantCulture,
-                    "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1};EndpointSuffix={2}",
-                    storageAccountName, accessKeys.SecondaryKey, endpointSuffix);
 
                 // Reset so that the null checks below reflect only this attempt's parse.
                 cloudStorageAccount = null;
                 try
                 {
-                    // Parse only builds the account object from the string and does not contact
-                    // the service, so a failure here means the string or key could not be parsed.
-                    cloudStorageAccount = Microsoft.WindowsAzure.Storage.CloudStorageAccount.Parse(
-                        connString);
+                    // The account of the connection string
+                    // DefaultEndpointsProtocol=https;AccountName=acct;AccountKey=key;EndpointSuffix=suffix,
+                    // built without parsing one, which would refuse a suffix with a port. This does
+                    // not contact the service, so a failure here means the key could not be read.
+                    cloudStorageAccount = new Microsoft.WindowsAzure.Storage.CloudStorageAccount(
+                        new Microsoft.WindowsAzure.Storage.Auth.StorageCredentials(storageAccountName, accessKeys.PrimaryKey), endpointSuffix, true);
                 }
                 catch (Exception e)
                 {
@@ -264,8 +258,8 @@ namespace AzureSDKWrapper
                     Thread.Sleep(2000);
                     try
                     {
-                        cloudStorageAccount = Microsoft.WindowsAzure.Storage.CloudStorageAccount.Parse(
-                            connStringSecondary);
+                        cloudStorageAccount = new Microsoft.WindowsAzure.Storage.CloudStorageAccount(
+                            new Microsoft.WindowsAzure.Storage.Auth.StorageCredentials(storageAccountName, accessKeys.SecondaryKey), endpointSuffix, true);
                     }
                     catch (Exception e)
                     {

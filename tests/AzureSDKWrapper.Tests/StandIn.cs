@@ -41,7 +41,8 @@ namespace AzureSDKWrapper.Tests
         public const string ManagedBlobAccount = "md-standin";
         const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
         /// <summary>Storage accounts of the seed, with their keys; each also needs a hosts entry (.ci/run).</summary>
-        static readonly string[] StorageAccounts = { "demostorage01:RGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTE=:RGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTI=" };
+        static readonly string[] StorageAccounts = { "demostorage01:RGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTE=:RGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTI=",
+            "backupsa:cHJpbWFyeS1rZXktZm9yLXRoZS1zdGFuZC1pbg==:c2Vjb25kYXJ5LWtleS1mb3ItdGhlLXN0YW5kLWlu" };
 
         public StandIn()
         {
