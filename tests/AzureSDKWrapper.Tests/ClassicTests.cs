@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -12,6 +13,7 @@ namespace AzureSDKWrapper.Tests
     /// Jobs through CAzureServiceWrapper (the example host's --classic) on the classic store seeded
     /// from stubs/ClassicSDK/seed.example.json. Each test puts a management certificate into the
     /// current user's store and takes it out again; tests that change the store use their own VMs.
+    /// Blob jobs reach the seed's storage account backupsa (account-key path) on the blob stand-in.
     /// </summary>
     [Collection("StandIn")]
     public class ClassicTests : IDisposable
@@ -23,9 +25,11 @@ namespace AzureSDKWrapper.Tests
 
         readonly X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(CertificateDer));
         readonly string oldSeed = Environment.GetEnvironmentVariable("AZURE_CLASSIC_STANDIN_SEED");
+        readonly StandIn standIn;
 
-        public ClassicTests()
+        public ClassicTests(StandIn standIn)
         {
+            this.standIn = standIn;
             Environment.SetEnvironmentVariable("AZURE_CLASSIC_STANDIN_SEED", Path.Combine(StandIn.RepoRoot, "stubs", "ClassicSDK", "seed.example.json"));
             using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
             {
@@ -63,6 +67,28 @@ namespace AzureSDKWrapper.Tests
         }
 
         static string[] Names(JToken list) => list.Select(v => (string)v["strName"]).ToArray();
+
+        /// <summary>backupsa/vhds with the seeded VMs' VHDs and the given blobs: 1 MB page blobs written with 7s at 4096-5119 when made.</summary>
+        CloudBlobContainer Vhds(params string[] blobs)
+        {
+            var vhds = standIn.BlobContainer("backupsa", "vhds");
+            foreach (string name in blobs.Concat(new[] { "websvc-web01-os", "websvc-web01-data1", "linuxsvc-app01-os" }))
+            {
+                var blob = vhds.GetPageBlobReference(name + ".vhd");
+                if (blob.Exists()) continue;
+                blob.Create(1 << 20);
+                blob.WritePages(new MemoryStream(Enumerable.Repeat((byte)7, 1024).ToArray()), 4096);
+            }
+            return vhds;
+        }
+
+        static JArray Disks(params string[] blobs) => new JArray(blobs.Select(b => new JObject { ["strName"] = b + ".vhd", ["strStorageAccount"] = "backupsa\\vhds" }));
+
+        JObject SnapshotDisks(params string[] blobs) => Run("CreateDiskSnapshots", Disks(blobs), "", "", "", "", 1, 1, "", "", new JArray());
+
+        static string[] Ranges(JObject output) => output["out"]["blobPageRanges"].Select(r => r["start"] + "-" + r["end"]).ToArray();
+
+        string[] Ranges(string blob) => Ranges(Run("GetBlobPageRanges", "backupsa", "vhds", blob + ".vhd", "", 0));
 
         [Fact]
         public void ConnectFindsTheCertificateByThumbprintAndFailsForAnUnknownOne()
@@ -173,6 +199,98 @@ namespace AzureSDKWrapper.Tests
             Assert.True((bool)Run("DeleteVM", "cdel01", (string)vm["strID"], "cdel01", false, false)["result"]);
             Assert.Equal(8, (int)Run("GetVMInfoByName", "cdel01", "cdel01", 0, 0)["out"]["outWrapperErrorCode"]);
             Assert.False((bool)Run("DeleteVM", "cdel01", (string)vm["strID"], "cdel01", false, false)["result"]);
+        }
+
+        [Fact]
+        public void StorageListsContainersAndBlobsThroughTheAccountKeys()
+        {
+            Vhds();
+            Assert.Contains("vhds", Run("GetStorageAccountContainers", "", "backupsa")["result"].Select(c => (string)c["name"]));
+            Assert.Subset(new HashSet<string>(Run("GetBlobsOnStorageAccount", "", "backupsa", "vhds", "")["result"].Select(b => (string)b["name"])),
+                new HashSet<string> { "websvc-web01-os.vhd", "websvc-web01-data1.vhd", "linuxsvc-app01-os.vhd" });
+            Assert.True((bool)Run("DoesBlobExist", "", "backupsa", "vhds", "linuxsvc-app01-os.vhd")["result"]);
+            Assert.False((bool)Run("DoesBlobExist", "", "backupsa", "vhds", "nosuch.vhd")["result"]);
+            Assert.True((bool)Run("DoesContainerExist", "", "backupsa", "vhds")["result"]);
+
+            var bad = Run("GetStorageAccountContainers", "", "nosa");
+            Assert.Equal(JTokenType.Null, bad["result"].Type);
+            Assert.Contains("'nosa' does not exist", (string)bad["lastError"]);
+        }
+
+        [Fact]
+        public void VMSnapshotSetTagsEachVhdAndIsFoundCountedAndDeletedById()
+        {
+            const string osVhd = "https://backupsa.blob.core.windows.net/vhds/websvc-web01-os.vhd";
+            Vhds();
+            var output = Run("CreateVMSnapshot", "web01", "", "websvc", false, "", "", 1, new JArray());
+            string id = (string)output["out"]["snapshotId"];
+            var links = output["out"]["snapshotDiskList"].Select(d => (string)d["strMediaLink"]).ToArray();
+            Assert.Equal(2, links.Length);
+            Assert.Equal(links[0], (string)Run("GetSnapshotURI", osVhd, id, false)["out"]["strSnapshotURI"]);
+            Assert.Equal(links[0], (string)Run("GetBlobSnapshots", "backupsa", "vhds", "websvc-web01-os.vhd")["result"].Single(b => (string)b["metadata"]["__GX_BACKUP__"] == id)["uri"]);
+            Assert.Equal(1, (int)Run("GetVMSnapshotCount", Web01, "web01")["out"]["snapshotCount"]);
+
+            Assert.True((bool)Run("DeleteVMSnapshot", "web01", Web01, id, "", false)["result"]);
+            Assert.Equal(0, (int)Run("GetVMSnapshotCount", Web01, "web01")["out"]["snapshotCount"]);
+            Assert.Contains("no snapshots with SnapshotID " + id, (string)Run("GetSnapshotURI", osVhd, id, false)["lastError"]);
+            Assert.False((bool)Run("CreateVMSnapshot", "nosuch", "", "websvc", false, "", "", 1, new JArray())["result"]);
+        }
+
+        [Fact]
+        public void PageRangesReadsWritesAndSnapshotDiffsOfAVhd()
+        {
+            Vhds("cpage01");
+            Assert.Equal(new[] { "4096-5119" }, Ranges("cpage01"));
+            var page = Run("DownloadBlobPageToBuffer", "backupsa", "vhds", "cpage01.vhd", 8, 512, new byte[0]);
+            Assert.Equal(Enumerable.Repeat((byte)7, 512), Convert.FromBase64String((string)page["out"]["buffer"]));
+
+            string first = (string)SnapshotDisks("cpage01")["out"]["snapshotDiskList"][0]["strMediaLink"];
+            Assert.True((bool)Run("UploadBlobPageFromBuffer", "backupsa", "vhds", "cpage01.vhd", 0, Enumerable.Repeat((byte)3, 512).ToArray(), false)["result"]);
+            string second = (string)SnapshotDisks("cpage01")["out"]["snapshotDiskList"][0]["strMediaLink"];
+            Assert.Equal(new[] { "0-511" }, Ranges(Run("GetBlobPageRangesDiff", second, first, 0)));
+            Assert.Equal(new[] { "0-511", "4096-5119" }, Ranges(Run("GetBlobPageRangesForBlobURI", second, 0, false)));
+            Assert.Equal(1 << 20, (long)Run("GetBlobSizeInBytes", second, 0)["out"]["blobSizeInBytes"]);
+
+            Assert.False((bool)Run("GetBlobPageRanges", "backupsa", "vhds", "nosuch.vhd", "", 0)["result"]);
+        }
+
+        [Fact]
+        public void DiskSnapshotSetRevertsAndCopiesByIdAndIsDeleted()
+        {
+            var vhds = Vhds("crev01", "crev02");
+            var snapshots = SnapshotDisks("crev01", "crev02");
+            string id = (string)snapshots["out"]["snapshotSetGUID"];
+            Assert.Equal(2, snapshots["out"]["snapshotDiskList"].Count());
+            vhds.GetPageBlobReference("crev01.vhd").ClearPages(0, 1 << 20);
+            Assert.True((bool)Run("RevertBlobSnapshots", new JArray(new JObject { ["strName"] = "crev01.vhd", ["strStorageAccount"] = "backupsa", ["strContainer"] = "vhds" }), id)["result"]);
+            Assert.Equal(new[] { "4096-5119" }, Ranges("crev01"));
+
+            vhds.GetPageBlobReference("ccopy01.vhd").Create(512);
+            const string source = "https://backupsa.blob.core.windows.net/vhds/crev02.vhd";
+            Assert.True((bool)Run("CreateDiskFromSnapshot", source, "backupsa", "vhds", "ccopy01.vhd", id, false, false)["result"]);
+            Assert.Equal(new[] { "4096-5119" }, Ranges("ccopy01"));
+            Assert.False((bool)Run("CreateDiskFromSnapshot", source, "backupsa", "vhds", "ccopy01.vhd", "no-such-set", false, false)["result"]);
+
+            Assert.True((bool)Run("DeleteDiskSnapshots", id, Disks("crev01", "crev02"), "", false)["result"]);
+            Assert.Equal(0, (int)Run("GetBlobSnapshotCount", "backupsa", "vhds", "crev02.vhd", false)["result"]);
+            Assert.True((bool)Run("DeletePageBlob", "", "backupsa", "vhds", "ccopy01.vhd")["result"]);
+            Assert.False((bool)Run("DoesBlobExist", "", "backupsa", "vhds", "ccopy01.vhd")["result"]);
+        }
+
+        [Fact]
+        public void RestoreRegistersTheVhdAsOSDiskAndDeploysWithTheSavedConfiguration()
+        {
+            Vhds("crst01-os");
+            string configuration = (string)Run("GetVMConfigurationForVM", "linuxsvc", "app01")["out"]["vmConfigurationJson"];
+            JObject Restore(string name, string osDisk) => Run("RestoreVM", new JObject { ["strName"] = name, ["strHostedService"] = name, ["strStorageAccount"] = "backupsa", ["strGuestOSName"] = "Linux", ["strLocation"] = "East US", ["diskList"] = new JArray() },
+                osDisk, configuration, false, false, false, false, "", "", false, false, false);
+            Assert.True((bool)Restore("crst01", "crst01-os.vhd")["result"]);
+            var vm = VM("crst01", "crst01");
+            Assert.Equal("Medium", (string)vm["strSize"]);
+            Assert.Equal("crst01.cloudapp.net:22", (string)vm["strSSHAddress"]);
+            Assert.Equal("https://backupsa.blob.core.windows.net/vhds/crst01-os.vhd", (string)vm["diskList"].Single()["strMediaLink"]);
+
+            Assert.Equal("Could not find blob [nosuch-os.vhd] on storage account[backupsa] container [vhds]", (string)Restore("crst02", "nosuch-os.vhd")["lastError"]);
         }
     }
 }
