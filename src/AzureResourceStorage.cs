@@ -284,10 +284,10 @@ namespace AzureSDKWrapper
                 // The suffix depends on the connection's region, so the same account name gives
                 // different endpoints in different clouds.
                 string endpointSuffix = AzureUtils.GetAzureEndpointURI(EAzureEndpointType.StorageSuffix, m_connection.GetEndPointRegion(), EAzureDeploymentModel.ARM);
-                // Invariant culture keeps the connection string free of culture-specific
-                // formatting; for account acct it reads
-                // DefaultEndpointsProtocol=https;AccountName=acct;AccountKey=key;EndpointSuffix=suffix.
-                return CloudStorageAccount.Parse(string.Format(CultureInfo.InvariantCulture, "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1};EndpointSuffix={2}", storageAccountName, accountKey, endpointSuffix));
+                // Built from name, key and suffix over https, as the connection string
+                // DefaultEndpointsProtocol=https;AccountName=acct;AccountKey=key;EndpointSuffix=suffix
+                // would be, but also for a suffix with a port, which the connection-string parser rejects.
+                return new CloudStorageAccount(new Microsoft.WindowsAzure.Storage.Auth.StorageCredentials(storageAccountName, accountKey), endpointSuffix, true);
             }
             catch(Exception ex)
             {

@@ -253,8 +253,8 @@ namespace AzureSDKWrapper
 
             
             // Set UseV1MD5 to false to enable storage service to compute MD5 hash while writing blob.
-            
-            CloudStorageAccount.UseV1MD5 = false;
+            // Under Mono the library's native MD5 (advapi32) is missing, so its managed MD5 is kept there.
+            CloudStorageAccount.UseV1MD5 = AzureUtils.IsLinuxEnvironment();
             
             // One wrapper object serves all the settings read below.
             CVVSWrapperLibManaged.TalleVik wrapper = new CVVSWrapperLibManaged.TalleVik();

@@ -106,6 +106,7 @@ function storeResource(id, body, fromSeed) {
         if (src) {
             for (const k of ['diskSizeGB', 'osType', 'hyperVGeneration', 'supportedCapabilities']) if (r.properties[k] === undefined && src.properties[k] !== undefined) r.properties[k] = clone(src.properties[k]);
             cd.sourceUniqueId = src.properties.uniqueId;
+            if (/^copy$/i.test(cd.createOption || '') && !cd.sourceResourceId) cd.sourceResourceId = src.id; // a copy given by sourceUri names its source as ARM does
         }
         if (r.properties.diskSizeGB === undefined && cd.uploadSizeBytes) r.properties.diskSizeGB = Math.ceil((cd.uploadSizeBytes - 512) / 1073741824);
         if (r.properties.diskSizeGB !== undefined) r.properties.diskSizeBytes = Number(r.properties.diskSizeGB) * 1073741824;

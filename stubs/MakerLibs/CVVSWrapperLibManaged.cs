@@ -33,9 +33,12 @@ namespace CVVSWrapperLibManaged
     {
         public static readonly string RootKey = Environment.GetEnvironmentVariable("AZURESDKWRAPPER_SETTINGS_KEY") ?? @"Software\AzureSDKWrapper";
 
+        static readonly object RegistryLock = new object();
+
         static object Read(string section, string name)
         {
             string path = string.IsNullOrEmpty(section) ? RootKey : RootKey + "\\" + section;
+            lock (RegistryLock) // Mono's file-backed registry is not safe for threads that open keys at once
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(path))
             {
                 return key?.GetValue(name);
@@ -86,6 +89,7 @@ namespace CVVSWrapperLibManaged
 
         public void setRegistryValueInSection(string section, string name, string value)
         {
+            lock (RegistryLock)
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RootKey + "\\" + section))
             {
                 key.SetValue(name, value);
