@@ -688,6 +688,7 @@ namespace AzureSDKWrapper
             strStorageAccountType = d.strStorageAccountType;
             strDiskLabel = d.strDiskLabel;
             strResourceGroup = d.strResourceGroup;
+            strSourceDiskName = d.strSourceDiskName;
             encryptionSettings = d.encryptionSettings;
             isEncrypted = d.isEncrypted;
             strGuid = d.strGuid;

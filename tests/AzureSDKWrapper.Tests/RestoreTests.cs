@@ -120,7 +120,7 @@ namespace AzureSDKWrapper.Tests
             var snap = Ok("CreateVMSnapshot", "vm-rst", "", Rg, false, Rg, "", 16, null);
             var o = Ok("CreateManagedDiskFromSnapshot", os, "eastus", (string)snap["out"]["snapshotSetId"], "vm-rst-fromsnap", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
             System.IO.File.WriteAllText("/tmp/rst-C.json", o.ToString());
-            Assert.Equal(Id("Microsoft.Compute/disks/vm-rst-fromsnap"), (string)o["out"]["strManagedDiskID"]);
+            Assert.StartsWith(Id("Microsoft.Compute/disks/vm-rst-fromsnap_OsDisk_"), (string)o["out"]["strManagedDiskID"]);
 
             var rp = Ok("CreateVMRestorePoint", new string[0], "eastus", Rg, Rg, "vm-rst", 16, 17, false, false, null);
             o = Ok("CreateManagedDiskFromSnapshot", os, "eastus", (string)rp["out"]["restorePointId"], "vm-rst-fromrp", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
@@ -148,6 +148,71 @@ namespace AzureSDKWrapper.Tests
             System.IO.File.WriteAllText("/tmp/rst-D3.json", o.ToString());
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-later"));
             Assert.False((bool)standIn.Run("IsCrossSubscriptionRestore", config)["result"]);
+        }
+
+        [Fact]
+        public void ClonedStagingResourcesDeployAsAClone()
+        {
+            string config = Backup();
+            var staged = StagedVM("vm-rst-src");
+            staged["strStorageAccount"] = "demostorage01";
+            Ok("DelayVMDeployment", staged, "vm-rst_OsDisk.vhd", config, false, false, true, "", "", "rst16-src.json");
+            var o = Ok("CloneStagingResources", "demostorage01", "vhds", "rst16-src.json", "Rst16-Clone.json", new { strName = "vm-rst-clone" });
+            System.IO.File.WriteAllText("/tmp/rst-F.json", o.ToString());
+            var request = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-clone.json", new JObject())["out"]["vmConfig"];
+            Assert.Equal(new[] { "vm-rst_OsDisk-clone.vhd", "vm-rst_data0-clone.vhd" }, request["virtualMachine"]["diskList"].Select(d => (string)d["strName"]));
+            o = Ok("CloneVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new { strName = "vm-rst-clone" });
+            System.IO.File.WriteAllText("/tmp/rst-F2.json", o.ToString());
+            Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-clone"));
+        }
+
+        [Fact]
+        public void BlobSnapshotsMakeDisksBlobsAndRevertTheirBase()
+        {
+            string blobs = standIn.BlobUrl.Replace(StandIn.ManagedBlobAccount, "demostorage01") + "/vhds/";
+            Ok("CreateStorageContainer", "rg-demo", "demostorage01", "vhds");
+            foreach (string disk in new[] { "vm-vhd16_os", "vm-vhd16_data0" })
+                Ok("CreatePageBlob", "rg-demo", "demostorage01", "vhds", disk + ".vhd", 1L << 20);
+            Put("Microsoft.Compute/virtualMachines/vm-vhd16", "{'properties':{'hardwareProfile':{'vmSize':'Standard_D2s_v3'},'storageProfile':{'osDisk':{'name':'vm-vhd16_os','osType':'Linux','createOption':'Attach','vhd':{'uri':'" + blobs + "vm-vhd16_os.vhd'}}," +
+                "'dataDisks':[{'lun':0,'name':'vm-vhd16_data0','createOption':'Attach','vhd':{'uri':'" + blobs + "vm-vhd16_data0.vhd'}}]}}}");
+            string set = (string)Ok("CreateVMSnapshot", "vm-vhd16", "", Rg, false, Rg, "", 16, null)["out"]["snapshotSetId"];
+
+            var o = Ok("CreateDiskFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_os-copy.vhd", set, false, false);
+            Assert.Equal(blobs + "vm-vhd16_os-copy.vhd", (string)o["out"]["destinationUri"]);
+            o = Ok("CreateManagedDiskFromSnapshot", blobs + "vm-vhd16_data0.vhd", "eastus", set, "vm-vhd16-md", Rg, "eastus", "Standard_D2s_v3", "", "", false, false, false, false, "", "", "");
+            System.IO.File.WriteAllText("/tmp/rst-E.json", o.ToString());
+            Ok("RevertBlobSnapshots", new[] { "vm-vhd16_os.vhd", "vm-vhd16_data0.vhd" }.Select(b => new { strName = b, strStorageAccount = "demostorage01", strContainer = "vhds" }), set);
+            o = standIn.Run("RevertBlobSnapshots", new[] { new { strName = "vm-vhd16_os.vhd", strStorageAccount = "demostorage01", strContainer = "vhds" } }, "no-such-set");
+            System.IO.File.WriteAllText("/tmp/rst-E2.json", o.ToString());
+            Assert.False((bool)o["result"]);
+
+            // A backup blob is copied only into a premium account: for a standard one the source link comes back.
+            o = standIn.Run("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_bk.vhd");
+            Assert.False((bool)o["result"]);
+            Assert.Equal(blobs + "vm-vhd16_os.vhd", (string)o["out"]["destinationUri"]);
+        }
+
+        [Fact]
+        public void DeployFromDisksAndConvertOfAMissingDisk()
+        {
+            foreach (string disk in new[] { "vm-rst-dep_OsDisk", "vm-rst-os_OsDisk" })
+                Put("Microsoft.Compute/disks/" + disk, "{'sku':{'name':'Standard_LRS'},'properties':{'diskSizeGB':1,'osType':'Linux','creationData':{'createOption':'Empty'}}}");
+            object Vm(string name) => new
+            {
+                strName = name, strHostedService = Rg, strLocation = "eastus", strSize = "Standard_D2s_v3", strGuestOSName = "Linux", bManagedVM = true,
+                diskList = new[] { new { strName = name + "_OsDisk", isOSDisk = true, isManagedDisk = true, strManagedDiskID = Id("Microsoft.Compute/disks/" + name + "_OsDisk") } },
+                networkCards = new[] { new { subnet = "/subscriptions/" + StandIn.Subscription + "/resourceGroups/rg-demo/providers/Microsoft.Network/virtualNetworks/vnet-demo/subnets/default", isPrimary = true } }
+            };
+            var o = standIn.Run("DeployVM", Vm("vm-rst-dep"), "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202401100", false);
+            System.IO.File.WriteAllText("/tmp/rst-G.json", o.ToString());
+            o = standIn.Run("DeployVMFromOSDisk", Vm("vm-rst-os"), "vm-rst-os_OsDisk", false, true);
+            System.IO.File.WriteAllText("/tmp/rst-G2.json", o.ToString());
+            Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-dep"));
+            Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-os"));
+
+            o = standIn.Run("ConvertManagedDiskToStagingBlob", Rg, "demostorage01", "vhds", "vm-rst-none.vhd", new { strName = "vm-rst-none" });
+            System.IO.File.WriteAllText("/tmp/rst-G3.json", o.ToString());
+            Assert.False((bool)o["result"]);
         }
     }
 }
