@@ -3762,7 +3762,7 @@ namespace AzureSDKWrapper
             vmInfo = m_compute.GetVMInfoForVMByName(resourceGroup, vmName, (ulong) SVMInfoFlag.PROP_DISK_LIST, 
                                                     0, out wrapperErrorCode);
         
-            bool bResult = (vmInfo != null);
+            bool bResult = !string.IsNullOrEmpty(vmInfo?.strName);
             if (bResult)
             {
                 // Delete any remaining snapshot resources

@@ -110,6 +110,13 @@ namespace AzureSDKWrapper.Tests
             System.IO.File.WriteAllText("/tmp/rst-B2.json", o.ToString());
             Assert.False((bool)o["result"]);
             Assert.Equal(HttpStatusCode.NotFound, Get("Microsoft.Compute/virtualMachines/vm-rst-bad"));
+
+            // An unmanaged restore onto a VM that exists fails, and the OS disk's staging blob goes with it.
+            staged = StagedVM("vm-rst");
+            staged["strStorageAccount"] = "demostorage01";
+            o = standIn.Run("RestoreVM", staged, "vm-rst_OsDisk.vhd", config, false, false, false, true, "", "", false, false, true);
+            Assert.Equal("VM already exists", (string)o["lastError"]);
+            Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_OsDisk.vhd")["result"]);
         }
 
         [Fact]
@@ -144,10 +151,20 @@ namespace AzureSDKWrapper.Tests
             o = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject());
             System.IO.File.WriteAllText("/tmp/rst-D2.json", o.ToString());
             var request = o["out"]["vmConfig"];
-            o = Ok("DeployVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new JObject(), false);
-            System.IO.File.WriteAllText("/tmp/rst-D3.json", o.ToString());
+            var disks = Ok("DeployVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new JObject(), false)["out"]["vm"]["diskList"].Select(d => (string)d["strManagedDiskID"]).ToList();
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-later"));
             Assert.False((bool)standIn.Run("IsCrossSubscriptionRestore", config)["result"]);
+
+            // Staging cleanup: the disks made from a blob, the blobs behind a VM's disks, one blob by its link.
+            Ok("DeleteDisksOriginatingFromBlob", Rg, "demostorage01", "vhds", "vm-rst_data0.vhd");
+            Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.NotFound }, disks.Select(d => standIn.Arm("GET", d)).ToArray());
+            Ok("CleanupStagingResources", "vm-rst-later", Rg);
+            Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_OsDisk.vhd")["result"]);
+            standIn.Run("CleanupStagingBlobs", standIn.BlobUrl.Replace(StandIn.ManagedBlobAccount, "demostorage01") + "/vhds/vm-rst_data0.vhd");
+            Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_data0.vhd")["result"]);
+            var o2 = standIn.Run("CleanupStagingResources", "vm-rst-none", Rg);
+            System.IO.File.WriteAllText("/tmp/rst-D4.json", o2.ToString());
+            Assert.False((bool)o2["result"]);
         }
 
         [Fact]
