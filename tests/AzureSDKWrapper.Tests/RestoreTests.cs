@@ -81,7 +81,6 @@ namespace AzureSDKWrapper.Tests
         {
             string config = Backup();
             var vm = (JObject)Ok("RestoreVM", StagedVM("vm-rst-new"), "vm-rst_OsDisk.vhd", config, true, false, true, true, "", "", false, false, true)["out"]["vm"];
-            System.IO.File.WriteAllText("/tmp/rst-A.json", vm.ToString());
             Assert.Equal(Id("Microsoft.Compute/virtualMachines/vm-rst-new"), (string)vm["resourceId"]);
             Assert.Equal(Id("Microsoft.Compute/availabilitySets/avset-rst"), (string)vm["strAvailabilitySetId"]);
             Assert.Equal("Standard_D2s_v3", (string)vm["strSize"]);
@@ -100,14 +99,12 @@ namespace AzureSDKWrapper.Tests
             string config = Backup();
             standIn.Arm("DELETE", Id("Microsoft.Compute/virtualMachines/vm-rst"));
             var vm = (JObject)Ok("RestoreVM", StagedVM("vm-rst"), "vm-rst_OsDisk.vhd", config, false, true, true, true, "", "", false, false, true)["out"]["vm"];
-            System.IO.File.WriteAllText("/tmp/rst-B.json", vm.ToString());
             Assert.Equal(new[] { Id("Microsoft.Compute/disks/vm-rst_OsDisk"), Id("Microsoft.Compute/disks/vm-rst_data0") }, vm["diskList"].Select(d => (string)d["strManagedDiskID"]));
             Assert.Equal(Id("Microsoft.Network/networkInterfaces/nic-rst"), (string)vm["networkCards"][0]["id"]);
 
             var staged = StagedVM("vm-rst-bad");
             staged["diskList"][1]["strSourceDiskName"] = "vm-rst_other";
             var o = standIn.Run("RestoreVM", staged, "vm-rst_OsDisk.vhd", config, false, false, true, true, "", "", false, false, true);
-            System.IO.File.WriteAllText("/tmp/rst-B2.json", o.ToString());
             Assert.False((bool)o["result"]);
             Assert.Equal(HttpStatusCode.NotFound, Get("Microsoft.Compute/virtualMachines/vm-rst-bad"));
 
@@ -126,17 +123,14 @@ namespace AzureSDKWrapper.Tests
             string os = Id("Microsoft.Compute/disks/vm-rst_OsDisk");
             var snap = Ok("CreateVMSnapshot", "vm-rst", "", Rg, false, Rg, "", 16, null);
             var o = Ok("CreateManagedDiskFromSnapshot", os, "eastus", (string)snap["out"]["snapshotSetId"], "vm-rst-fromsnap", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
-            System.IO.File.WriteAllText("/tmp/rst-C.json", o.ToString());
             Assert.StartsWith(Id("Microsoft.Compute/disks/vm-rst-fromsnap_OsDisk_"), (string)o["out"]["strManagedDiskID"]);
 
             var rp = Ok("CreateVMRestorePoint", new string[0], "eastus", Rg, Rg, "vm-rst", 16, 17, false, false, null);
             o = Ok("CreateManagedDiskFromSnapshot", os, "eastus", (string)rp["out"]["restorePointId"], "vm-rst-fromrp", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
-            System.IO.File.WriteAllText("/tmp/rst-C2.json", o.ToString());
             Assert.Equal(Id("Microsoft.Compute/disks/vm-rst-fromrp"), (string)o["out"]["strManagedDiskID"]);
 
             o = standIn.Run("CreateManagedDiskFromSnapshot", os, "eastus", "no-such-set", "vm-rst-none", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
-            Assert.False((bool)o["result"]);
-            System.IO.File.WriteAllText("/tmp/rst-C3.json", o.ToString());
+            Assert.StartsWith("No snapshots for disk [vm-rst_OsDisk]", (string)o["lastError"]);
         }
 
         [Fact]
@@ -146,11 +140,10 @@ namespace AzureSDKWrapper.Tests
             var staged = StagedVM("vm-rst-later");
             staged["strStorageAccount"] = "demostorage01";
             Ok("DelayVMDeployment", staged, "vm-rst_OsDisk.vhd", config, false, false, true, "", "", "Rst16-Later.json");
-            var o = Ok("BuildVMInfoFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject());
-            System.IO.File.WriteAllText("/tmp/rst-D.json", o.ToString());
-            o = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject());
-            System.IO.File.WriteAllText("/tmp/rst-D2.json", o.ToString());
-            var request = o["out"]["vmConfig"];
+            Assert.Equal("vm-rst-later", (string)Ok("BuildVMInfoFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vm"]["strName"]);
+            var request = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vmConfig"];
+            Assert.Equal(config, (string)request["sourceVMConfiguration"]);
+            Assert.False((bool)standIn.Run("DownloadVMConfig", "demostorage01", "vhds", "rst16-none.json", new JObject())["result"]);
             var disks = Ok("DeployVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new JObject(), false)["out"]["vm"]["diskList"].Select(d => (string)d["strManagedDiskID"]).ToList();
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-later"));
             Assert.False((bool)standIn.Run("IsCrossSubscriptionRestore", config)["result"]);
@@ -162,9 +155,7 @@ namespace AzureSDKWrapper.Tests
             Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_OsDisk.vhd")["result"]);
             standIn.Run("CleanupStagingBlobs", standIn.BlobUrl.Replace(StandIn.ManagedBlobAccount, "demostorage01") + "/vhds/vm-rst_data0.vhd");
             Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_data0.vhd")["result"]);
-            var o2 = standIn.Run("CleanupStagingResources", "vm-rst-none", Rg);
-            System.IO.File.WriteAllText("/tmp/rst-D4.json", o2.ToString());
-            Assert.False((bool)o2["result"]);
+            Assert.Equal((int)WrapperErrorCode.ERR_RESOURCE_NOT_FOUND, (int)standIn.Run("CleanupStagingResources", "vm-rst-none", Rg)["lastErrorCode"]);
         }
 
         [Fact]
@@ -174,12 +165,10 @@ namespace AzureSDKWrapper.Tests
             var staged = StagedVM("vm-rst-src");
             staged["strStorageAccount"] = "demostorage01";
             Ok("DelayVMDeployment", staged, "vm-rst_OsDisk.vhd", config, false, false, true, "", "", "rst16-src.json");
-            var o = Ok("CloneStagingResources", "demostorage01", "vhds", "rst16-src.json", "Rst16-Clone.json", new { strName = "vm-rst-clone" });
-            System.IO.File.WriteAllText("/tmp/rst-F.json", o.ToString());
+            Ok("CloneStagingResources", "demostorage01", "vhds", "rst16-src.json", "Rst16-Clone.json", new { strName = "vm-rst-clone" });
             var request = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-clone.json", new JObject())["out"]["vmConfig"];
             Assert.Equal(new[] { "vm-rst_OsDisk-clone.vhd", "vm-rst_data0-clone.vhd" }, request["virtualMachine"]["diskList"].Select(d => (string)d["strName"]));
-            o = Ok("CloneVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new { strName = "vm-rst-clone" });
-            System.IO.File.WriteAllText("/tmp/rst-F2.json", o.ToString());
+            Assert.Equal("vm-rst-clone", (string)Ok("CloneVMFromConfig", request.ToString(Newtonsoft.Json.Formatting.None), new { strName = "vm-rst-clone" })["out"]["vmInfo"]["strName"]);
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-clone"));
         }
 
@@ -197,11 +186,10 @@ namespace AzureSDKWrapper.Tests
             var o = Ok("CreateDiskFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_os-copy.vhd", set, false, false);
             Assert.Equal(blobs + "vm-vhd16_os-copy.vhd", (string)o["out"]["destinationUri"]);
             o = Ok("CreateManagedDiskFromSnapshot", blobs + "vm-vhd16_data0.vhd", "eastus", set, "vm-vhd16-md", Rg, "eastus", "Standard_D2s_v3", "", "", false, false, false, false, "", "", "");
-            System.IO.File.WriteAllText("/tmp/rst-E.json", o.ToString());
+            Assert.StartsWith(Id("Microsoft.Compute/disks/vm-vhd16-md_"), (string)o["out"]["strManagedDiskID"]);
             Ok("RevertBlobSnapshots", new[] { "vm-vhd16_os.vhd", "vm-vhd16_data0.vhd" }.Select(b => new { strName = b, strStorageAccount = "demostorage01", strContainer = "vhds" }), set);
             o = standIn.Run("RevertBlobSnapshots", new[] { new { strName = "vm-vhd16_os.vhd", strStorageAccount = "demostorage01", strContainer = "vhds" } }, "no-such-set");
-            System.IO.File.WriteAllText("/tmp/rst-E2.json", o.ToString());
-            Assert.False((bool)o["result"]);
+            Assert.Equal("Snapshot is missing for blob [vm-vhd16_os.vhd]", (string)o["lastError"]);
 
             // A backup blob is copied only into a premium account: for a standard one the source link comes back.
             o = standIn.Run("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_bk.vhd");
@@ -220,16 +208,15 @@ namespace AzureSDKWrapper.Tests
                 diskList = new[] { new { strName = name + "_OsDisk", isOSDisk = true, isManagedDisk = true, strManagedDiskID = Id("Microsoft.Compute/disks/" + name + "_OsDisk") } },
                 networkCards = new[] { new { subnet = "/subscriptions/" + StandIn.Subscription + "/resourceGroups/rg-demo/providers/Microsoft.Network/virtualNetworks/vnet-demo/subnets/default", isPrimary = true } }
             };
-            var o = standIn.Run("DeployVM", Vm("vm-rst-dep"), "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202401100", false);
-            System.IO.File.WriteAllText("/tmp/rst-G.json", o.ToString());
-            o = standIn.Run("DeployVMFromOSDisk", Vm("vm-rst-os"), "vm-rst-os_OsDisk", false, true);
-            System.IO.File.WriteAllText("/tmp/rst-G2.json", o.ToString());
+            Assert.Equal("Template is invalid or not available", (string)standIn.Run("DeployVM", Vm("vm-rst-dep"), "no-such-image", false)["lastError"]);
+            Ok("DeployVM", Vm("vm-rst-dep"), "Canonical:0001-com-ubuntu-server-jammy:22_04-lts-gen2:22.04.202401100", false);
+            Ok("DeployVMFromOSDisk", Vm("vm-rst-os"), "vm-rst-os_OsDisk", false, true);
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-dep"));
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-os"));
 
-            o = standIn.Run("ConvertManagedDiskToStagingBlob", Rg, "demostorage01", "vhds", "vm-rst-none.vhd", new { strName = "vm-rst-none" });
-            System.IO.File.WriteAllText("/tmp/rst-G3.json", o.ToString());
-            Assert.False((bool)o["result"]);
+            // The copy of an existing disk needs a cross-account copy, which the blob stand-in only makes on one host name.
+            var o = standIn.Run("ConvertManagedDiskToStagingBlob", Rg, "demostorage01", "vhds", "vm-rst-none.vhd", new { strName = "vm-rst-none" });
+            Assert.StartsWith("Failed to fetch a Valid SAS Token.", (string)o["lastError"]);
         }
     }
 }
