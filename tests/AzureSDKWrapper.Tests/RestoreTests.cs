@@ -191,10 +191,21 @@ namespace AzureSDKWrapper.Tests
             o = standIn.Run("RevertBlobSnapshots", new[] { new { strName = "vm-vhd16_os.vhd", strStorageAccount = "demostorage01", strContainer = "vhds" } }, "no-such-set");
             Assert.Equal("Snapshot is missing for blob [vm-vhd16_os.vhd]", (string)o["lastError"]);
 
-            // A backup blob is copied only into a premium account: for a standard one the source link comes back.
+            // A backup blob is copied only into a premium account; for a standard one the source link comes back.
             o = standIn.Run("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_bk.vhd");
             Assert.False((bool)o["result"]);
             Assert.Equal(blobs + "vm-vhd16_os.vhd", (string)o["out"]["destinationUri"]);
+            string account = "/subscriptions/" + StandIn.Subscription + "/resourceGroups/rg-demo/providers/Microsoft.Storage/storageAccounts/demostorage01";
+            standIn.Arm("PATCH", account, new { sku = new { name = "Premium_LRS", tier = "Premium" } });
+            try
+            {
+                o = Ok("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_bk.vhd");
+                Assert.Equal(blobs + "vm-vhd16_bk.vhd", (string)o["out"]["destinationUri"]);
+            }
+            finally
+            {
+                standIn.Arm("PATCH", account, new { sku = new { name = "Standard_LRS", tier = "Standard" } });
+            }
         }
 
         [Fact]
