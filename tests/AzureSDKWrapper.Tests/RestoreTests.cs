@@ -80,7 +80,7 @@ namespace AzureSDKWrapper.Tests
         public void RestoreOutOfPlaceBuildsANewVMAndCleanupRemovesItsDisks()
         {
             string config = Backup();
-            var vm = (JObject)Ok("RestoreVM", StagedVM("vm-rst-new"), "vm-rst_OsDisk.vhd", config, true, false, true, true, "", "", false, false, true)["out"]["vm"];
+            var vm = (JObject)Ok("RestoreVM", StagedVM("vm-rst-new"), "vm-rst_OsDisk.vhd", config, true, false, true, true, "", "", true, false, true)["out"]["vm"];
             Assert.Equal(Id("Microsoft.Compute/virtualMachines/vm-rst-new"), (string)vm["resourceId"]);
             Assert.Equal(Id("Microsoft.Compute/availabilitySets/avset-rst"), (string)vm["strAvailabilitySetId"]);
             Assert.Equal("Standard_D2s_v3", (string)vm["strSize"]);
@@ -88,6 +88,7 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(2, disks.Count);
             Assert.All(disks, d => Assert.Equal(HttpStatusCode.OK, standIn.Arm("GET", d)));
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Network/networkInterfaces/vm-rst-new"));
+            Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_data0.vhd")["result"]);
 
             Ok("CleanupRestoreVM", vm, vm["diskList"], true, false);
             Assert.All(disks, d => Assert.Equal(HttpStatusCode.NotFound, standIn.Arm("GET", d)));
