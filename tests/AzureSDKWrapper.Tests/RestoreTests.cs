@@ -1,8 +1,9 @@
 /*
  * Restore and disk creation (J29-J31, J34-J36): a VM of its own group (rg-rst16) with a managed OS
  * and data disk, a NIC with a public IP, an availability set and tags; its configuration JSON from
- * GetVMConfigurationForVM, its disks' snapshots from CreateVMSnapshot, staging blobs in
- * demostorage01/vhds, and VMs, disks and blobs rebuilt from them.
+ * GetVMConfigurationForVM, its snapshots and restore point from the snapshot jobs, staging blobs in
+ * demostorage01/vhds, and VMs, disks and blobs rebuilt from them. The group is made before each
+ * test and deleted after it; the blobs have names no other test uses.
  */
 using System;
 using System.Linq;
