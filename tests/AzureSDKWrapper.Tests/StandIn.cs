@@ -216,6 +216,7 @@ namespace AzureSDKWrapper.Tests
         {
             var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
             request.Method = method;
+            request.ConnectionGroupName = "StandInTests"; // apart from the connections the wrapper opens and closes
             request.Headers["Authorization"] = "Bearer test";
             if (body != null)
             {
