@@ -214,26 +214,15 @@ namespace AzureSDKWrapper.Tests
         /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource; the body an object or JSON text) and returns the status.</summary>
         public HttpStatusCode Arm(string method, string path, object body = null)
         {
-            var request = (HttpWebRequest)WebRequest.Create(BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
-            request.Method = method;
-            request.ConnectionGroupName = "StandInTests"; // apart from the connections the wrapper opens and closes
-            request.Headers["Authorization"] = "Bearer test";
+            var request = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method), BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer test");
             if (body != null)
-            {
-                request.ContentType = "application/json";
-                using (var writer = new StreamWriter(request.GetRequestStream()))
-                    writer.Write((body is string json ? JToken.Parse(json) : JToken.FromObject(body)).ToString());
-            }
-            try
-            {
-                using (var response = (HttpWebResponse)request.GetResponse())
-                    return response.StatusCode;
-            }
-            catch (WebException e) when (e.Response is HttpWebResponse response)
-            {
+                request.Content = new System.Net.Http.StringContent((body is string json ? JToken.Parse(json) : JToken.FromObject(body)).ToString(), System.Text.Encoding.UTF8, "application/json");
+            using (var response = Http.SendAsync(request).Result)
                 return response.StatusCode;
-            }
         }
+
+        static readonly System.Net.Http.HttpClient Http = new System.Net.Http.HttpClient();
     }
 }
 
