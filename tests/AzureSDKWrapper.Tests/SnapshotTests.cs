@@ -48,7 +48,8 @@ namespace AzureSDKWrapper.Tests
             Assert.Contains(setId, (string)o["out"]["strSnapshotMetadata"]);
 
             string id = (string)disks[0]["strManagedDiskID"], name = id.Split('/').Last();
-            Assert.Equal((string)disks[0]["strMediaLink"], (string)standIn.Run("GetSASTokenURIById", id)["out"]["strSASTokenURI"]);
+            // A new SAS for the same snapshot: same blob, its own times.
+            Assert.Equal(((string)disks[0]["strMediaLink"]).Split('?')[0], ((string)standIn.Run("GetSASTokenURIById", id)["out"]["strSASTokenURI"]).Split('?')[0]);
             Ok("RevokeSASTokenById", id);
             Assert.StartsWith(standIn.BlobUrl + "/snapshots/rg-demo-" + name.ToLowerInvariant() + "?", (string)standIn.Run("GetSASTokenURI", "rg-demo", name)["out"]["strSASTokenURI"]);
             Ok("RevokeSASToken", "rg-demo", name);
