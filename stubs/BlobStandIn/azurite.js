@@ -5,9 +5,13 @@
  * the same stand-in, as managed disk snapshots do). Azurite answers such a request as a plain page
  * list; here the answer is computed from the two blobs instead: a page written in the current blob
  * is a PageRange when the previous one lacks it or holds other bytes, a page written only in the
- * previous one is a ClearRange. The previous URL's own SAS is not checked. The tests' fixture starts
- * this file in place of azurite's blob/main.js.
+ * previous one is a ClearRange. The previous URL's own SAS is not checked. It also copies a blob
+ * (Copy Blob, x-ms-copy-source) from another account of the same stand-in, as a managed disk's SAS
+ * URL names one: Azurite refuses a source on another host name; here a source host that differs
+ * only in its account is read from that account's store, its SAS not checked. The tests' fixture
+ * starts this file in place of azurite's blob/main.js.
  */
+const BlobHandler = require('azurite/dist/src/blob/handlers/BlobHandler').default;
 const PageBlobHandler = require('azurite/dist/src/blob/handlers/PageBlobHandler').default;
 const BlobStorageContext = require('azurite/dist/src/blob/context/BlobStorageContext').default;
 const { deserializePageBlobRangeHeader } = require('azurite/dist/src/blob/utils/utils');
@@ -50,6 +54,14 @@ PageBlobHandler.prototype.readPage = async function (blob, page, context) {
     const chunks = [];
     for await (const chunk of await this.extentStore.readExtents(ranges.map(r => r.persistency), 0, PAGE, context.contextId)) chunks.push(chunk);
     return Buffer.concat(chunks);
+};
+
+const validateCopySource = BlobHandler.prototype.validateCopySource;
+
+BlobHandler.prototype.validateCopySource = async function (copySource, sourceAccount, context) {
+    const host = new BlobStorageContext(context).request.getHeader('Host') || '', source = this.NewUriFromCopySource(copySource, context).host;
+    if (source !== host && source.replace(/^[^.]*/, '') === host.replace(/^[^.]*/, '')) return; // another account of this stand-in
+    return validateCopySource.call(this, copySource, sourceAccount, context);
 };
 
 require('azurite/dist/src/blob/main');

@@ -227,9 +227,23 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-dep"));
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Compute/virtualMachines/vm-rst-os"));
 
-            // The copy of an existing disk needs a cross-account copy, which the blob stand-in only makes on one host name.
+            // A disk that doesn't exist has no read SAS to copy from.
             var o = standIn.Run("ConvertManagedDiskToStagingBlob", Rg, "demostorage01", "vhds", "vm-rst-none.vhd", new { strName = "vm-rst-none" });
             Assert.StartsWith("Failed to fetch a Valid SAS Token.", (string)o["lastError"]);
+        }
+
+        [Fact]
+        public void ConvertManagedDiskCopiesItsBytesIntoAStagingBlobAndDeletesIt()
+        {
+            byte[] bytes = Enumerable.Range(0, 1024).Select(i => (byte)(i * 5 + 1)).ToArray(), read = new byte[1024];
+            string sas = (string)Ok("CreateDirectUploadManagedDisk", Rg, "vm-rst-conv", "eastus", (1L << 20) + 512, false, "Standard_D2s_v3", "bios", "", "", "", "Upload", "Standard_LRS", true, "", "", "")["out"]["sasToken"];
+            Ok("UploadBlobPageFromBufferForOffsetForURI", sas, 4096L, bytes);
+            Ok("ClosePageBlobForURI", "vm-rst-conv", Rg, sas);
+            var blob = standIn.BlobContainer("demostorage01", "vhds").GetPageBlobReference("vm-rst-conv.vhd");
+            Ok("ConvertManagedDiskToStagingBlob", Rg, "demostorage01", "vhds", "vm-rst-conv.vhd", new { strName = "vm-rst-conv" });
+            blob.DownloadRangeToByteArray(read, 0, 4096, 1024);
+            Assert.Equal(bytes, read);
+            Assert.Equal(HttpStatusCode.NotFound, Get("Microsoft.Compute/disks/vm-rst-conv"));
         }
     }
 }
