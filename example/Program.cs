@@ -91,9 +91,10 @@ namespace ExampleHost
 
         static void Invoke(CAzureWrapper wrapper, string job, string[] jobArgs, JObject output)
         {
+            JToken[] arguments = jobArgs.Select(ParseArgument).ToArray();
             MethodInfo method = wrapper.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                .Where(m => m.Name == job && m.GetParameters().Count(p => !p.IsOut) == jobArgs.Length)
-                .OrderBy(m => m.GetParameters().Where(p => !p.IsOut).Zip(jobArgs, (p, a) => (p.ParameterType == typeof(string)) != (ParseArgument(a).Type == JTokenType.String)).Count(mismatch => mismatch))
+                .Where(m => m.Name == job && m.GetParameters().Count(p => !p.IsOut) == arguments.Length)
+                .OrderBy(m => m.GetParameters().Where(p => !p.IsOut).Zip(arguments, (p, a) => (p.ParameterType == typeof(string)) != (a.Type == JTokenType.String)).Count(mismatch => mismatch))
                 .ThenBy(m => m.DeclaringType == wrapper.GetType() ? 0 : 1)
                 .FirstOrDefault();
             if (method == null)
@@ -106,7 +107,7 @@ namespace ExampleHost
                 if (parameters[i].IsOut)
                     continue;
                 Type type = parameters[i].ParameterType.IsByRef ? parameters[i].ParameterType.GetElementType() : parameters[i].ParameterType;
-                values[i] = ParseArgument(jobArgs[a++]).ToObject(type);
+                values[i] = arguments[a++].ToObject(type);
             }
             object result = method.Invoke(wrapper, values);
             output["result"] = result == null ? JValue.CreateNull() : JToken.FromObject(result);

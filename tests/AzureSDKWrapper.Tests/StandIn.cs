@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -158,14 +159,19 @@ namespace AzureSDKWrapper.Tests
 
         public JObject RunAs(string secret, string job, params object[] args)
         {
-            var options = new Dictionary<string, string>
-            {
-                { "subscription", Subscription + "\\" + Tenant },
-                { "app", AppId },
-                { "secret", secret }
-            };
-            string[] jobArgs = Array.ConvertAll(args, a => JToken.FromObject(a ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None));
-            return ExampleHost.Program.Run(options, job, jobArgs);
+            return ExampleHost.Program.Run(Options(secret), job, JsonArguments(args));
+        }
+
+        /// <summary>The example host's options for the seeded service principal.</summary>
+        static Dictionary<string, string> Options(string secret)
+        {
+            return new Dictionary<string, string> { { "subscription", Subscription + "\\" + Tenant }, { "app", AppId }, { "secret", secret } };
+        }
+
+        /// <summary>Each argument as the JSON text the example host takes.</summary>
+        static string[] JsonArguments(IEnumerable<object> args)
+        {
+            return args.Select(a => JToken.FromObject(a ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None)).ToArray();
         }
 
         /// <summary>A container (made if missing) of a seeded storage account on the blob stand-in, with the account's key.</summary>
@@ -195,20 +201,16 @@ namespace AzureSDKWrapper.Tests
         /// </summary>
         public List<JObject> RunAll(params object[] steps)
         {
-            var options = new Dictionary<string, string> { { "subscription", Subscription + "\\" + Tenant }, { "app", AppId }, { "secret", Secret } };
             IEnumerable<KeyValuePair<string, string[]>> Jobs()
             {
                 foreach (object step in steps)
                 {
                     if (step is Action action) { action(); continue; }
                     object[] job = (object[])step;
-                    string[] args = new string[job.Length - 1];
-                    for (int i = 1; i < job.Length; i++)
-                        args[i - 1] = JToken.FromObject(job[i] ?? JValue.CreateNull()).ToString(Newtonsoft.Json.Formatting.None);
-                    yield return new KeyValuePair<string, string[]>((string)job[0], args);
+                    yield return new KeyValuePair<string, string[]>((string)job[0], JsonArguments(job.Skip(1)));
                 }
             }
-            return ExampleHost.Program.Run(options, Jobs());
+            return ExampleHost.Program.Run(Options(Secret), Jobs());
         }
 
         /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource; the body an object or JSON text) and returns the status.</summary>
