@@ -712,9 +712,9 @@ namespace AzureSDKWrapper
             if (tags.Count == 0)
                 return true;
 
-            // The result is the fetch's success flag. Tags are merged into the fetched disk
-            // object's dictionary: existing keys are replaced, and a later entry with the same
-            // name overwrites an earlier one.
+            // Tags are merged into the fetched disk object's dictionary (existing keys are
+            // replaced, and a later entry with the same name overwrites an earlier one), then sent
+            // back; the result is the update's success.
             bool bSuccess = false;
             try
             {
@@ -737,6 +737,7 @@ namespace AzureSDKWrapper
                     // set tags
                     managedDisk.Tags[tag.name] = tag.Id;
                 }
+                bSuccess = bSuccess && ManagedDiskOps.UpdateManagedDiskTags(resourceGroup, diskName, managedDisk.Tags, out managedDisk);
             }
             catch (Exception e)
             {

@@ -101,7 +101,7 @@ namespace AzureSDKWrapper
                         // own new reference without fetching attributes.
                         if (pageBlob != null && !m_cloudPageBlobReferenceCache.ContainsKey(mediaLink))
                         {
-                            if (pageBlob.Properties == null || pageBlob.Properties.Length == 0)
+                            if (pageBlob.Properties == null || pageBlob.Properties.Length <= 0)
                             {
                                 pageBlob.FetchAttributes();
                             }
@@ -1536,7 +1536,8 @@ namespace AzureSDKWrapper
 
         /// <summary>
         /// Downloads pageSize bytes starting at page × 512 into a new buffer. Ranges over 4 MiB are
-        /// split into 4 MiB segments fetched concurrently, at most m_MaxBlobParallelDownloadThreads
+        /// split into 4 MiB segments (the last one shorter when pageSize is not a whole number of
+        /// them) fetched concurrently, at most m_MaxBlobParallelDownloadThreads
         /// at a time, each into its own array that is then copied to its place; the offsets are
         /// disjoint, so the copies never overlap. Example: pageSize 16 MiB gives segments at 0, 4,
         /// 8 and 12 MiB. A range of 4 MiB or less is one request straight into the buffer. Any
@@ -1561,7 +1562,7 @@ namespace AzureSDKWrapper
                 // The lambda captures this local because C# does not allow a ref parameter to be
                 // used inside a lambda.
                 var localBufferRef = buffer;
-                var segCount = pageSize / segSize;
+                var segCount = (pageSize + segSize - 1) / segSize;
                 for (var segment = 0; segment < segCount; segment++)
                 {
                     long segmentOffset = segment * segSize;
@@ -1575,14 +1576,14 @@ namespace AzureSDKWrapper
                     var BlobSize = pageBlob.Properties.Length;
                     Parallel.ForEach(downloadSegments, new ParallelOptions{MaxDegreeOfParallelism = m_MaxBlobParallelDownloadThreads}, (sOffset) =>
                     {
-                        byte[] localBuffer = new byte[segSize];
+                        byte[] localBuffer = new byte[Math.Min(segSize, pageSize - sOffset)];
 
                         // DownloadRangeToByteArrayAsync executes with size > 68719476736 and startRange == null || size < 0
                         // due to above criteria, it makes Storage SDK pass this on x-ms-range header
                         // due to size limit, request gets rejected by Azure
                         if (BlobSize >= offset + sOffset)
                         {
-                            var task = pageBlob.DownloadRangeToByteArrayAsync(localBuffer, 0, new Nullable<long>(offset + sOffset), new Nullable<long>(segSize), null, BlobRequestDownloadOptions, null, CancellationTokenSource.Token);
+                            var task = pageBlob.DownloadRangeToByteArrayAsync(localBuffer, 0, new Nullable<long>(offset + sOffset), new Nullable<long>(localBuffer.Length), null, BlobRequestDownloadOptions, null, CancellationTokenSource.Token);
                             var result = task.Result;
                         }
 

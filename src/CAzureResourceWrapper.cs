@@ -717,7 +717,7 @@ namespace AzureSDKWrapper
                 // the list read in Connect.
                 if(vmInfo?.diskList?[0] != null && vmInfo.diskList[0].isManagedDisk && m_bAzureCopyVMTagsToSnapshot)
                 {
-                    tagList = m_compute.GetVMTags(vmInfo.strHostedService, vmName, m_vmTagsToCopy);
+                    tagList = m_compute.GetVMTags(vmInfo.strHostedService, vmInfo.strName, m_vmTagsToCopy);
                 }
 
                 // Custom tags are merged after the VM tags through the indexer, so a custom tag
@@ -2658,7 +2658,8 @@ namespace AzureSDKWrapper
                 if (snapshotSetIDsToSkip?.Count > 0)
                 {
                     // Skip IDs may be plain GUIDs or canonical set IDs, and both are reduced to
-                    // GUIDs before being passed down.
+                    // GUIDs for the snapshot deletion; the restore point deletion takes the
+                    // caller's list, whose restore point ids it compares.
                     foreach (var snapshotSetId in snapshotSetIDsToSkip)
                     {
                         // snapshotSetId is in the CCanonicalSnapshot ID format, extract guid from it
@@ -2721,7 +2722,7 @@ namespace AzureSDKWrapper
                                                         snapshotSetGUIDsToSkip);
 
                     bool bComputeRestorePointsDeleted =  m_compute.DeleteExpiredRestorePoints(resourceGroup, vmName, nSnapshotExpiryInHours,
-                                                        snapshotSetGUIDsToSkip);
+                                                        snapshotSetIDsToSkip);
 
                     m_compute.CleanupEmptyRestorePointsCollections(nSnapshotExpiryInHours, false);
 

@@ -419,9 +419,10 @@ namespace AzureSDKWrapper
                     return false;
                 }
 
-                // On each disk, snapshots are matched where the __GX_BACKUP__ key equals
-                // snapshotId, and every match found is deleted.
-                var metadata = new Tuple<string, string>("__GX_BACKUP__", snapshotId);
+                // On each disk, snapshots are matched where the backup key (__GX_BACKUP__SNAP__
+                // for a snap backup, else __GX_BACKUP__) equals snapshotId, and every match found
+                // is deleted.
+                var metadata = new Tuple<string, string>(isSnapBackup ? "__GX_BACKUP__SNAP__" : "__GX_BACKUP__", snapshotId);
                 foreach (SDiskInfoLib disk in vmInfo.diskList)
                 {
                     var blobSnapshots = m_storage.GetBlobSnapshots(disk.strMediaLink, metadata);

@@ -808,17 +808,11 @@ namespace AzureSDKWrapper.ResourceGraph
                 {
                     var resourceList = cache.Data.Values.ToList();
 
-                    if (!string.IsNullOrEmpty(tagName))
-                    {
-                        // Resources with no Tags are excluded through the == true comparison,
-                        // because the null-conditional gives null instead of false.
-                        resourceList = resourceList.Where(resource => resource.Tags?.Any(tag => tag.Key.ToLower() == tagName.ToLower()) == true).ToList();
-                    }
-
-                    if (!string.IsNullOrEmpty(tagValue))
-                    {
-                        resourceList = resourceList.Where(resource => resource.Tags?.Any(tag => tag.Value.ToLower() == tagValue.ToLower()) == true).ToList();
-                    }
+                    // Resources with no Tags are excluded through the == true comparison,
+                    // because the null-conditional gives null instead of false. The name and the
+                    // value, each where given, must belong to one tag, as in the query below.
+                    resourceList = resourceList.Where(resource => resource.Tags?.Any(tag => (string.IsNullOrEmpty(tagName) || tag.Key.ToLower() == tagName.ToLower())
+                        && (string.IsNullOrEmpty(tagValue) || tag.Value.ToLower() == tagValue.ToLower())) == true).ToList();
 
                     return resourceList.ConvertAll(resource => { return ConvertToWrapperType(resource); });
                 }

@@ -233,6 +233,10 @@ namespace AzureSDKWrapper.Tests
             Assert.True((bool)Run("DeleteVMSnapshot", "web01", Web01, id, "", false)["result"]);
             Assert.Equal(0, (int)Run("GetVMSnapshotCount", Web01, "web01")["out"]["snapshotCount"]);
             Assert.Contains("no snapshots with SnapshotID " + id, (string)Run("GetSnapshotURI", osVhd, id, false)["lastError"]);
+
+            string snapId = (string)Run("CreateVMSnapshot", "web01", "", "websvc", true, "", "", 1, new JArray())["out"]["snapshotId"];
+            Assert.True((bool)Run("DeleteVMSnapshot", "web01", Web01, snapId, "", true)["result"]);
+            Assert.Contains("no snapshots with SnapshotID " + snapId, (string)Run("GetSnapshotURI", osVhd, snapId, true)["lastError"]);
             Assert.False((bool)Run("CreateVMSnapshot", "nosuch", "", "websvc", false, "", "", 1, new JArray())["result"]);
         }
 

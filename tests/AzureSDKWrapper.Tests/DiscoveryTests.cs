@@ -180,6 +180,12 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(new[] { "vm-app01" }, Names(standIn.Run("GetVMInfoListForTag", "env", "prod", 0, 0)["result"]));
             Assert.Empty(standIn.Run("GetVMInfoListForTag", "env", "test", 0, 0)["result"]);
             Assert.Equal(new[] { "vm-proxy01" }, Names(standIn.Run("GetVMInfoListForTag", "role", "", 0, 0)["result"]));
+
+            // From the Resource Graph cache the name and the value must match on one tag as well.
+            var cached = standIn.RunAll(new object[] { "ToggleResourceGraphCaching", true }, new object[] { "GetVMInfoListForTag", "env", "prod", 0, 0 },
+                new object[] { "GetVMInfoListForTag", "env", "web", 0, 0 }, new object[] { "ToggleResourceGraphCaching", false });
+            Assert.Equal(new[] { "vm-app01" }, Names(cached[1]["result"]));
+            Assert.Empty(cached[2]["result"]);
         }
     }
 }

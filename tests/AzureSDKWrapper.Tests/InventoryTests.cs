@@ -128,6 +128,7 @@ namespace AzureSDKWrapper.Tests
             JToken tags = standIn.Run("GetDiskTagInfo", "rg-demo", managed, new JArray())["out"]["tags"];
             Assert.Equal(new[] { "origin=vhd-import", "owner=ops" }, tags.Select(t => t["name"] + "=" + t["Id"]).ToArray());
             Assert.True((bool)Result("SetDiskTagInfo", "rg-demo", managed, JArray.Parse("[{\"name\":\"k\",\"Id\":\"v\"}]")));
+            Assert.Contains("k=v", standIn.Run("GetDiskTagInfo", "rg-demo", managed, new JArray())["out"]["tags"].Select(t => t["name"] + "=" + t["Id"]));
             Assert.False((bool)Result("GetDiskTagInfo", "rg-demo", new JObject { ["strName"] = "nodisk01", ["isManagedDisk"] = true }, new JArray()));
 
             Assert.Equal(2, (int)standIn.Run("GetVMDataDisksCount", "rg-demo", "vm-app01")["out"]["dataDisksCount"]);

@@ -153,6 +153,29 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(1L << 20, (long)Out(standIn.Run("GetBlobSizeInBytes", vhdUrl, 0))["blobSizeInBytes"]);
         }
 
+        /// <summary>Reads of more than two 4 MiB segments, not a whole number of them, on a SAS not read before and on a blob snapshot.</summary>
+        [Fact]
+        public void LargePageReadsGiveBackTheWrittenBytes()
+        {
+            byte[] data = Bytes((8 << 20) + 1024, 4);
+            void Write(CloudPageBlob blob)
+            {
+                for (int at = 0; at < data.Length; at += 4 << 20)
+                    blob.WritePages(new MemoryStream(data, at, Math.Min(4 << 20, data.Length - at)), at);
+            }
+            string diskId = DiskId + "-large";
+            Arm(HttpMethod.Put, diskId, "{\"location\":\"eastus\",\"properties\":{\"diskSizeGB\":1,\"creationData\":{\"createOption\":\"Empty\"}}}");
+            Write(new CloudPageBlob(new Uri(Sas(diskId, "Write"))));
+            Arm(HttpMethod.Post, diskId + "/endGetAccess", "{}");
+            Assert.Equal(data, (byte[])Out(standIn.Run("DownloadBlobPageToBufferForURI", Sas(diskId, "Read"), 0, data.Length, new byte[0]))["buffer"]);
+
+            var vhd = standIn.BlobContainer(Account, "rp-large").GetPageBlobReference(Vhd);
+            vhd.Create(data.Length);
+            Write(vhd);
+            string snapshot = SnapshotTime(vhd.Snapshot().SnapshotQualifiedUri.ToString());
+            Assert.Equal(data, (byte[])Out(standIn.Run("DownloadBlobPageToBuffer", Account, "rp-large", Vhd, snapshot, 0, data.Length, new byte[0]))["buffer"]);
+        }
+
         [Fact]
         public void ContainersBlobsAndSnapshotsAreListed()
         {

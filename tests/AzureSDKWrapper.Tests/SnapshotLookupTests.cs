@@ -120,10 +120,13 @@ namespace AzureSDKWrapper.Tests
             standIn.Arm("PUT", Rg + "virtualMachines/vm-exp15", JObject.Parse("{'location':'eastus','properties':{'storageProfile':{'osDisk':{'name':'vm-exp15_os','osType':'Linux','createOption':'FromImage'}," +
                 "'dataDisks':[{'lun':0,'name':'vm-exp15_data0','createOption':'Empty','diskSizeGB':8}]}}}"));
             var sets = new[] { 1, 2 }.Select(i => standIn.Run("CreateVMSnapshot", "vm-exp15", "", "rg-demo", false, "rg-demo", "", 15 + i, null)["out"]).ToList();
+            var points = new[] { 1, 2 }.Select(i => (string)Out("CreateVMRestorePoint", new string[0], "eastus", "rg-demo", "rg-demo", "vm-exp15", 15 + i, 15 + i, false, false, null)["restorePointId"]).ToList();
             Assert.Equal(2, Count("GetManagedDiskSnapshotCount", Rg + "disks/vm-exp15_data0", false));
-            Out("DeleteExpiredSnapshots", "rg-demo", "vm-exp15", 0, new[] { (string)sets[1]["strSnapshotMetadata"] });
+            Out("DeleteExpiredSnapshots", "rg-demo", "vm-exp15", 0, new[] { (string)sets[1]["strSnapshotMetadata"], points[1] });
             Assert.Equal(1, Count("GetManagedDiskSnapshotCount", Rg + "disks/vm-exp15_data0", false));
             Assert.Equal(System.Net.HttpStatusCode.OK, standIn.Arm("GET", Rg + "snapshots/vm-exp15_data0_scsi_0_17_GXMD_" + ((string)sets[1]["snapshotSetId"]).Substring(0, 6)));
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, standIn.Arm("GET", points[0]));
+            Assert.Equal(System.Net.HttpStatusCode.OK, standIn.Arm("GET", points[1]));
 
             var vhds = standIn.BlobContainer("demostorage01", "vhds");
             foreach (string name in new[] { "exp15-old.vhd", "exp15-leased.vhd" })

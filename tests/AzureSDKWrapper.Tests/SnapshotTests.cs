@@ -57,6 +57,25 @@ namespace AzureSDKWrapper.Tests
         }
 
         [Fact]
+        public void VMGivenByIdHasItsTagsCopiedToTheSnapshots()
+        {
+            string vmId = (string)standIn.Run("GetVMInfoByName", "rg-demo", "vm-app01", 0xFFFF, 0)["result"]["strID"];
+            StandIn.SetSetting("bAzureCopyVMTagsToSnapshot", "1");
+            try
+            {
+                var o = standIn.Run("CreateVMSnapshot", "", vmId, "", false, "rg-demo", "", 8, null);
+                Assert.True((bool)o["result"], (string)o["lastError"]);
+                string snapshot = (string)o["out"]["snapshotDiskList"][0]["strManagedDiskID"];
+                Assert.Equal("prod", (string)standIn.ArmGet(snapshot)["tags"]["env"]);
+                Ok("DeleteVMSnapshot", "vm-app01", vmId, (string)o["out"]["snapshotSetId"], (string)o["out"]["strSnapshotMetadata"], false);
+            }
+            finally
+            {
+                StandIn.SetSetting("bAzureCopyVMTagsToSnapshot", null);
+            }
+        }
+
+        [Fact]
         public void UnmanagedVMSnapshotSetIsBlobSnapshotsTaggedWithTheSetId()
         {
             SeedUnmanagedVM(standIn, "vm-vhd13");

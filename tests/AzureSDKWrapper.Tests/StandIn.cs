@@ -216,12 +216,24 @@ namespace AzureSDKWrapper.Tests
         /// <summary>Sends one request to the Azure stand-in's ARM (e.g. PUT or DELETE of a resource; the body an object or JSON text) and returns the status.</summary>
         public HttpStatusCode Arm(string method, string path, object body = null)
         {
+            using (var response = Send(method, path, body))
+                return response.StatusCode;
+        }
+
+        /// <summary>A resource of the Azure stand-in's ARM, as JSON.</summary>
+        public JObject ArmGet(string path)
+        {
+            using (var response = Send("GET", path, null))
+                return JObject.Parse(response.Content.ReadAsStringAsync().Result);
+        }
+
+        System.Net.Http.HttpResponseMessage Send(string method, string path, object body)
+        {
             var request = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method), BaseUrl + path.TrimStart('/') + (path.Contains("?") ? "&" : "?") + "api-version=2022-01-01");
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer test");
             if (body != null)
                 request.Content = new System.Net.Http.StringContent((body is string json ? JToken.Parse(json) : JToken.FromObject(body)).ToString(), System.Text.Encoding.UTF8, "application/json");
-            using (var response = Http.SendAsync(request).Result)
-                return response.StatusCode;
+            return Http.SendAsync(request).Result;
         }
 
         static readonly System.Net.Http.HttpClient Http = new System.Net.Http.HttpClient();
