@@ -551,7 +551,7 @@ namespace AzureSDKWrapper
                 // in a slash.
                 string strAuthenticationEndpoint = string.Format("{0}{1}/oauth2/authorize?", authorizationEndpoint, tenantId);
                 AzureLogger.debugLow("Authentication Endpoint URL [{0}]", strAuthenticationEndpoint);
-                var authenticationContext = new AuthenticationContext(strAuthenticationEndpoint);
+                var authenticationContext = new AuthenticationContext(strAuthenticationEndpoint, new CVVSWrapperLibManaged.TalleVik().getRegistryValue("sCustomAzureAuthorizationEndpointURI", "").Length == 0);
                 var appCreds = new ClientCredential(appId, password);
                 AuthenticationResult authenticationResult = null;
                 // The resource URI is passed as returned, with any trailing slash kept, unlike the

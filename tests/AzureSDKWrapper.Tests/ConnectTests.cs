@@ -32,5 +32,22 @@ namespace AzureSDKWrapper.Tests
             Assert.False(string.IsNullOrEmpty((string)output["out"]["strAccessToken"]));
             Assert.True((long)output["out"]["expiresOn"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         }
+
+        [Fact]
+        public void TheServicePrincipalGivesTokensForManagementAndKeyVaultAndAWrongSecretGivesFalse()
+        {
+            // The wrong secret first: ADAL's shared cache would give it the token fetched with the right one.
+            var outputs = standIn.RunAll(new object[] { "GetAccessTokenForResource", StandIn.Tenant, StandIn.AppId, "wrong-secret", (int)EAzureEndpointType.Management },
+                new object[] { "GetAccessTokenForResource", StandIn.Tenant, StandIn.AppId, StandIn.Secret, (int)EAzureEndpointType.Management },
+                new object[] { "GetAccessTokenForResource", StandIn.Tenant, StandIn.AppId, StandIn.Secret, (int)EAzureEndpointType.KeyVault });
+            Assert.False((bool)outputs[0]["result"]);
+            Assert.True(string.IsNullOrEmpty((string)outputs[0]["out"]["strAccessToken"]));
+            foreach (var good in outputs.GetRange(1, 2))
+            {
+                Assert.True((bool)good["result"], (string)good["lastError"]);
+                Assert.False(string.IsNullOrEmpty((string)good["out"]["strAccessToken"]));
+                Assert.True((long)good["out"]["expiresOn"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            }
+        }
     }
 }

@@ -63,7 +63,7 @@ namespace AzureSDKWrapper.Tests
 
             SetSetting("sCustomAzureStorageEndpointSuffix", "localhost:" + blobPort);
             SetSetting("sCustomAzureManagementEndpointURI", BaseUrl);
-            SetSetting("sCustomAzureAuthorizationEndpointURI", BaseUrl);
+            SetSetting("sCustomAzureAuthorizationEndpointURI", "https://127.0.0.1:" + port + "/");
             SetSetting("sCustomAzureInstanceMetadataEndpointURI", BaseUrl.TrimEnd('/'));
             SetSetting("sCustomAzureMicrosoftGraphEndpointURI", BaseUrl);
         }
