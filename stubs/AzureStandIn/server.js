@@ -377,6 +377,10 @@ function provisionBlob(r, source, keepExisting) {
         let src = source && source.properties ? blobOf(source) : null;
         if (typeof source === 'string' && source.startsWith(blobBase + '/')) { const [c, ...b] = source.slice(blobBase.length + 1).split('?')[0].split('/'); src = { container: c, blob: decodeURIComponent(b.join('/')) }; }
         if (src && await copyPages(src, { container, blob }, size)) return;
+        if (!src && typeof source === 'string' && (await blobCall('PUT', container, blob, {}, { 'x-ms-copy-source': source })).ok) { // a blob of another account of the blob stand-in, which copies it
+            if (Number((await blobCall('HEAD', container, blob, {}, {})).headers.get('content-length')) < size) await blobCall('PUT', container, blob, { comp: 'properties' }, { 'x-ms-blob-content-length': String(size) });
+            return;
+        }
         const c = await blobCall('PUT', container, blob, {}, Object.assign({ 'x-ms-blob-type': 'PageBlob', 'x-ms-blob-content-length': String(size) }, keepExisting ? { 'If-None-Match': '*' } : {}));
         if (!c.ok && c.status !== 409) throw new Error(`PUT ${container}/${blob} answered ${c.status}`);
     })().catch(e => console.log(`${now()} blob stand-in ${blobBase}: ${e.cause ? e.cause.message || e.cause.code : e.message}`)));

@@ -81,6 +81,8 @@ namespace AzureSDKWrapper.Tests
         public void RestoreOutOfPlaceBuildsANewVMAndCleanupRemovesItsDisks()
         {
             string config = Backup();
+            byte[] bytes = Enumerable.Range(0, 512).Select(i => (byte)(i * 3 + 7)).ToArray(), read = new byte[512];
+            standIn.BlobContainer("demostorage01", "vhds").GetPageBlobReference("vm-rst_data0.vhd").WritePages(new System.IO.MemoryStream(bytes), 4096);
             var vm = (JObject)Ok("RestoreVM", StagedVM("vm-rst-new"), "vm-rst_OsDisk.vhd", config, true, false, true, true, "", "", true, false, true)["out"]["vm"];
             Assert.Equal(Id("Microsoft.Compute/virtualMachines/vm-rst-new"), (string)vm["resourceId"]);
             Assert.Equal(Id("Microsoft.Compute/availabilitySets/avset-rst"), (string)vm["strAvailabilitySetId"]);
@@ -88,6 +90,9 @@ namespace AzureSDKWrapper.Tests
             var disks = vm["diskList"].Select(d => (string)d["strManagedDiskID"]).ToList();
             Assert.Equal(2, disks.Count);
             Assert.All(disks, d => Assert.Equal(HttpStatusCode.OK, standIn.Arm("GET", d)));
+            standIn.Arm("POST", (string)vm["resourceId"] + "/deallocate"); // a read SAS needs the disks off a running VM
+            new Microsoft.WindowsAzure.Storage.Blob.CloudPageBlob(new Uri((string)Ok("GetSASTokenURIById", disks[1])["out"]["strSASTokenURI"])).DownloadRangeToByteArray(read, 0, 4096, 512);
+            Assert.Equal(bytes, read); // the restored data disk holds its staging blob's bytes
             Assert.Equal(HttpStatusCode.OK, Get("Microsoft.Network/networkInterfaces/vm-rst-new"));
             Assert.False((bool)standIn.Run("DoesBlobExist", "rg-demo", "demostorage01", "vhds", "vm-rst_data0.vhd")["result"]);
 
