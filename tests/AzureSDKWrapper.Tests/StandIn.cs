@@ -43,6 +43,7 @@ namespace AzureSDKWrapper.Tests
         const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
         /// <summary>Storage accounts of the seed, with their keys; each also needs a hosts entry (.ci/run).</summary>
         static readonly string[] StorageAccounts = { "demostorage01:RGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTE=:RGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTI=",
+            "demostorage02:RGVtb0tleTNEZW1vS2V5M0RlbW9LZXkzRGVtb0tleTNEZW1vS2V5M0RlbW9LZXkzRGVtb0tleTM=:RGVtb0tleTREZW1vS2V5NERlbW9LZXk0RGVtb0tleTREZW1vS2V5NERlbW9LZXk0RGVtb0tleTQ=",
             "backupsa:cHJpbWFyeS1rZXktZm9yLXRoZS1zdGFuZC1pbg==:c2Vjb25kYXJ5LWtleS1mb3ItdGhlLXN0YW5kLWlu" };
 
         public StandIn()
@@ -78,19 +79,20 @@ namespace AzureSDKWrapper.Tests
         }
 
         /// <summary>
-        /// A self-signed certificate for 127.0.0.1 and the blob stand-in's host names, made once with
-        /// openssl and put into this user's Mono trust store (the hashed folder that Mono's TLS
-        /// reads), so that the wrapper's HTTPS checks pass.
+        /// A self-signed certificate for 127.0.0.1 and the blob stand-in's host names, made with
+        /// openssl when there is none or it lacks a name, and put into this user's Mono trust store
+        /// (the hashed folder that Mono's TLS reads), so that the wrapper's HTTPS checks pass.
         /// </summary>
         static string TrustedCertificate(string stubs)
         {
             string certificate = Path.Combine(stubs, ".tls", "standin");
-            if (!File.Exists(certificate + ".pem"))
+            string names = "IP:127.0.0.1,DNS:127.0.0.1,DNS:" + ManagedBlobAccount + ".blob.localhost";
+            foreach (string account in StorageAccounts)
+                names += ",DNS:" + account.Split(':')[0] + ".blob.localhost";
+            if (!File.Exists(certificate + ".pem") || names.Split(',').Skip(1)
+                .Except(Run("openssl", "x509 -noout -ext subjectAltName -in " + certificate + ".pem").Split(' ', ',', '\n')).Any())
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(certificate));
-                string names = "IP:127.0.0.1,DNS:127.0.0.1,DNS:" + ManagedBlobAccount + ".blob.localhost";
-                foreach (string account in StorageAccounts)
-                    names += ",DNS:" + account.Split(':')[0] + ".blob.localhost";
                 Run("openssl", string.Format("req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1/O=standin-{2} -addext subjectAltName={0} -keyout {1}.key -out {1}.pem", names, certificate, Guid.NewGuid()));
             }
             string trust = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
