@@ -8,7 +8,7 @@
  * AZURE_CLASSIC_STANDIN_SEED (an empty store when the variable is unset); see seed.example.json.
  * Every operation completes before it returns: it records a request id, which GetOperationStatus
  * then reports as Succeeded. A missing item raises Hyak.Common.CloudException with the error code
- * ResourceNotFound. Readers get copies, so changing a returned object does not change the store.
+ * ResourceNotFound, a role whose name the hosted service already holds ConflictError. Readers get copies, so changing a returned object does not change the store.
  */
 using System;
 using System.Collections.Generic;
@@ -200,6 +200,11 @@ namespace AzureSDKStubs
         /// </summary>
         public void AddRole(string serviceName, DeploymentRecord deployment, Role role)
         {
+            if (HostedService(serviceName).Deployments.Append(deployment).Any(d => d.Roles.Any(r => string.Equals(r.RoleName, role.RoleName, StringComparison.OrdinalIgnoreCase))))
+            {
+                string message = string.Format("A virtual machine with the name '{0}' already exists in the deployment.", role.RoleName);
+                throw new CloudException("ConflictError: " + message) { Error = new CloudError { Code = "ConflictError", Message = message } };
+            }
             OSVirtualHardDisk osDisk = role.OSVirtualHardDisk ?? new OSVirtualHardDisk();
             string stamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
             if (!string.IsNullOrEmpty(role.VMImageName))

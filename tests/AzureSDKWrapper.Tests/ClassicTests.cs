@@ -168,6 +168,15 @@ namespace AzureSDKWrapper.Tests
         }
 
         [Fact]
+        public void DeployRefusesANameTheCloudServiceHolds()
+        {
+            // web01's deployment is named websvc, not web01, so the service itself must refuse the second web01.
+            var vm = new JObject { ["strName"] = "web01", ["strHostedService"] = "websvc", ["strStorageAccount"] = "backupsa" };
+            Assert.False((bool)Run("DeployVM", vm, "ubuntu-14_04-lts", false)["result"]);
+            Assert.Single(Names(Run("GetVMInfoListForRegion", "East US", 0, 0)["result"]), name => name == "web01");
+        }
+
+        [Fact]
         public void UpdateAttachesANewDataDiskAndDeleteDisksDetachesIt()
         {
             var vm = Deploy("cupd01", "restored-os-3");
