@@ -8,7 +8,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p .run .tls
-if [ "${1:-}" = stop ]; then kill $(cat .run/pids) || true; rm .run/pids; exit; fi
+# stop: SIGKILL, as the tests do (Azurite closes on SIGTERM but its process lingers)
+if [ "${1:-}" = stop ]; then kill -KILL $(cat .run/pids) || true; rm .run/pids; exit; fi
 
 BLOB_PORT=10000 PORT=8090
 MD_KEY=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==
