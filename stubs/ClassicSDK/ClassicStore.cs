@@ -8,7 +8,8 @@
  * AZURE_CLASSIC_STANDIN_SEED (an empty store when the variable is unset); see seed.example.json.
  * Every operation completes before it returns: it records a request id, which GetOperationStatus
  * then reports as Succeeded. A missing item raises Hyak.Common.CloudException with the error code
- * ResourceNotFound, a role whose name the hosted service already holds ConflictError. Readers get copies, so changing a returned object does not change the store.
+ * ResourceNotFound, a role whose name the hosted service already holds ConflictError. Readers get
+ * copies, so changing a returned object does not change the store.
  */
 using System;
 using System.Collections.Generic;
