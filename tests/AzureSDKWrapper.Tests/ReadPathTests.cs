@@ -55,8 +55,7 @@ namespace AzureSDKWrapper.Tests
 
         void Seed()
         {
-            Arm(HttpMethod.Put, DiskId, "{\"location\":\"eastus\",\"properties\":{\"diskSizeGB\":1,\"creationData\":{\"createOption\":\"Empty\"}}}");
-            var disk = new CloudPageBlob(new Uri(Sas(DiskId, "Write")));
+            var disk = NewDisk(DiskId);
             disk.WritePages(new MemoryStream(A), 0);
             disk.WritePages(new MemoryStream(B), 8192);
             Snapshot("rp-snap1");
@@ -79,6 +78,13 @@ namespace AzureSDKWrapper.Tests
             vhd.WritePages(new MemoryStream(C), 4096);
             vhdSnapshot2 = vhd.Snapshot().SnapshotQualifiedUri.ToString();
             container.GetBlockBlobReference("rp-notes.txt").UploadText("twelve bytes");
+        }
+
+        /// <summary>An empty 1 GiB managed disk, open for writing through its SAS.</summary>
+        CloudPageBlob NewDisk(string id)
+        {
+            Arm(HttpMethod.Put, id, "{\"location\":\"eastus\",\"properties\":{\"diskSizeGB\":1,\"creationData\":{\"createOption\":\"Empty\"}}}");
+            return new CloudPageBlob(new Uri(Sas(id, "Write")));
         }
 
         void Snapshot(string name) => Arm(HttpMethod.Put, SnapshotId(name), "{\"location\":\"eastus\",\"properties\":{\"creationData\":{\"createOption\":\"Copy\",\"sourceResourceId\":\"" + DiskId + "\"}}}");
@@ -164,8 +170,7 @@ namespace AzureSDKWrapper.Tests
                     blob.WritePages(new MemoryStream(data, at, Math.Min(4 << 20, data.Length - at)), at);
             }
             string diskId = DiskId + "-large";
-            Arm(HttpMethod.Put, diskId, "{\"location\":\"eastus\",\"properties\":{\"diskSizeGB\":1,\"creationData\":{\"createOption\":\"Empty\"}}}");
-            Write(new CloudPageBlob(new Uri(Sas(diskId, "Write"))));
+            Write(NewDisk(diskId));
             Arm(HttpMethod.Post, diskId + "/endGetAccess", "{}");
             Assert.Equal(data, (byte[])Out(standIn.Run("DownloadBlobPageToBufferForURI", Sas(diskId, "Read"), 0, data.Length, new byte[0]))["buffer"]);
 

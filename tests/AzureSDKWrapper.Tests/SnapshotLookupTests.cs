@@ -25,7 +25,7 @@ namespace AzureSDKWrapper.Tests
 
         int Count(string job, params object[] args) => (int)Out(job, args).First;
 
-        string VmId(string name) => (string)standIn.Run("GetVMInfoByName", "rg-demo", name, 0xFFFF, 0)["result"]["strID"];
+        string VmId(string name) => SnapshotTests.VmId(standIn, name);
 
         [Fact]
         public void ManagedSnapshotSetIsFoundByDiskAndSetAndDeletedByVM()

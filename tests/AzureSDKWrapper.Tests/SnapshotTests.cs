@@ -19,6 +19,9 @@ namespace AzureSDKWrapper.Tests
 
         void Ok(string job, params object[] args) { var o = standIn.Run(job, args); Assert.True((bool)o["result"], job + ": " + o["lastError"]); }
 
+        /// <summary>The GUID of a VM of rg-demo, as discovery gives it.</summary>
+        internal static string VmId(StandIn standIn, string name) => (string)standIn.Run("GetVMInfoByName", "rg-demo", name, 0xFFFF, 0)["result"]["strID"];
+
         /// <summary>Seeds a VM whose OS and data disk are VHD page blobs in demostorage01/vhds.</summary>
         internal static void SeedUnmanagedVM(StandIn standIn, string name)
         {
@@ -59,7 +62,7 @@ namespace AzureSDKWrapper.Tests
         [Fact]
         public void VMGivenByIdHasItsTagsCopiedToTheSnapshots()
         {
-            string vmId = (string)standIn.Run("GetVMInfoByName", "rg-demo", "vm-app01", 0xFFFF, 0)["result"]["strID"];
+            string vmId = VmId(standIn, "vm-app01");
             StandIn.SetSetting("bAzureCopyVMTagsToSnapshot", "1");
             try
             {
