@@ -1,6 +1,6 @@
 #!/bin/bash
 # Starts what the example host needs, as the tests' fixture (tests/AzureSDKWrapper.Tests/StandIn.cs)
-# does, on fixed ports: the blob stand-in on 10000 and, once it listens, the Azure stand-in with the
+# does, on fixed ports: the blob stand-in on 8091 and, once it listens, the Azure stand-in with the
 # example seed on 8090; a certificate for both, trusted by Mono; the blob host names in /etc/hosts;
 # and the wrapper's settings (under AZURESDKWRAPPER_SETTINGS_KEY when set).
 #   bash stubs/start-standins.sh         start them (PIDs and logs in stubs/.run/)
@@ -11,7 +11,7 @@ mkdir -p .run .tls
 # stop: SIGKILL, as the tests do (Azurite closes on SIGTERM but its process lingers)
 if [ "${1:-}" = stop ]; then kill -KILL $(cat .run/pids) || true; rm .run/pids; exit; fi
 
-BLOB_PORT=10000 PORT=8090
+BLOB_PORT=8091 PORT=8090
 MD_KEY=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==
 ACCOUNTS="md-standin:$MD_KEY"
 ACCOUNTS+=";demostorage01:RGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTFEZW1vS2V5MURlbW9LZXkxRGVtb0tleTE=:RGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTJEZW1vS2V5MkRlbW9LZXkyRGVtb0tleTI="
