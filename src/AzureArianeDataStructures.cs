@@ -700,6 +700,9 @@ namespace AzureSDKWrapper
             diskSecurityType = d.diskSecurityType;
             secureVMDiskEncryptionSetId = d.secureVMDiskEncryptionSetId;
             createFromImage = d.createFromImage;
+            caching = d.caching;
+            snapshotId = d.snapshotId;
+            strArchitecture = d.strArchitecture;
         }
 
         /// <summary>
