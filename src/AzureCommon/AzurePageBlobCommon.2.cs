@@ -294,6 +294,16 @@ namespace AzureSDKWrapper.AzureCommon
 
                         } while (currentOffset < blobSizeinBytes);
                     }
+                    else
+                    {
+                        AzureLogger.error("Failed to get the blob size for URI [{0}]", strCurrentSnapshotURL);
+                        return false;
+                    }
+                }
+                else
+                {
+                    AzureLogger.error("Invalid segment size [{0}]", segmentSize);
+                    return false;
                 }
             }
             catch (Exception exp)
