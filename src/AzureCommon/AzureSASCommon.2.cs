@@ -212,8 +212,13 @@ namespace AzureSDKWrapper.AzureCommon
 				if (this._uriCache.TryGetValue(strResourceGroup, strSnapshotName, out strSASTokenURI) &&
 				    !string.IsNullOrEmpty(strSASTokenURI))
 				{
-					return true;
+					if (this._uriCache.IsValid(strResourceGroup, strSnapshotName, accessDuration))
+					{
+						return true;
+					}
+					this._uriCache.Remove(strResourceGroup, strSnapshotName);
 				}
+				strSASTokenURI = "";
 
 				string resourceRelatveURI = string.Format(
 					"resourceGroups/{0}/providers/Microsoft.Compute/snapshots/{1}/beginGetAccess", strResourceGroup, strSnapshotName);
@@ -222,6 +227,7 @@ namespace AzureSDKWrapper.AzureCommon
 					            $"{this.AzConnection.GetSubscriptionId()}/{resourceRelatveURI}?api-version={this.SASRestAPIVersion}";
 				this.AzureLogger.debug("Fetching SAS Token URI for url [{0}]", strURI);
 
+				DateTime requestTime = DateTime.UtcNow;
 				bool invokeSucceeded = false;
 				RESTResponseInfo responseInfo = null;
 				try
@@ -278,6 +284,7 @@ namespace AzureSDKWrapper.AzureCommon
 							{
 								strSASTokenURI = (string) properties["accessSAS"];
 								this._uriCache.Add(strResourceGroup, strSnapshotName, strSASTokenURI);
+								this._uriCache.SetExpiry(strResourceGroup, strSnapshotName, accessDuration, requestTime);
 								this.AzureLogger.Debug("GetSASTokenURI Common", "Generated SAS Token");
 							}
 						}
@@ -343,6 +350,36 @@ namespace AzureSDKWrapper.AzureCommon
 			private Dictionary<Tuple<string,string>, string> _uriDict {get;} = new Dictionary<Tuple<string,string>, string>();
 
 			/// <summary>
+			/// Access duration and expiry time of each cached SAS URI.
+			/// </summary>
+			private Dictionary<Tuple<string,string>, Tuple<int,DateTime>> _expiryDict = new Dictionary<Tuple<string,string>, Tuple<int,DateTime>>();
+
+			/// <summary>
+			/// Records the access duration and expiry time of a cached SAS URI.
+			/// </summary>
+			public void SetExpiry(string resourceGroupName, string snapshotName, int accessDuration, DateTime requestTime)
+			{
+				lock (this._lock)
+				{
+					this._expiryDict[new Tuple<string,string>(resourceGroupName, snapshotName)] =
+						new Tuple<int,DateTime>(accessDuration, requestTime.AddSeconds(accessDuration));
+				}
+			}
+
+			/// <summary>
+			/// Returns true if the cached SAS URI has the given duration and has not expired.
+			/// </summary>
+			public bool IsValid(string resourceGroupName, string snapshotName, int accessDuration)
+			{
+				lock (this._lock)
+				{
+					Tuple<int,DateTime> info;
+					return this._expiryDict.TryGetValue(new Tuple<string,string>(resourceGroupName, snapshotName), out info) &&
+					       info.Item1 == accessDuration && DateTime.UtcNow < info.Item2;
+				}
+			}
+
+			/// <summary>
 			/// Logger, may be null.
 			/// </summary>
 			public IAzureLogger AzureLogger {get;set;}
@@ -402,6 +439,7 @@ namespace AzureSDKWrapper.AzureCommon
 				lock (this._lock)
 				{
 					Tuple<string,string> key = new Tuple<string,string>(resourceGroupName, snapshotName);
+					this._expiryDict.Remove(key);
 					if (this._uriDict.ContainsKey(key))
 					{
 						this.AzureLogger?.debug("Removing snapshot [{0}] from resource group [{1}] from SAS URI cache.", snapshotName, resourceGroupName);
