@@ -168,17 +168,19 @@ namespace AzureSDKWrapper.AzureCommon
                 AzureLogger.debugLow("Fetching SAS Token URI for [{0}] in Resource Group [{1}] for [{2}] seconds", qualifiedResource, resourceGroup, accessDuration);
 
                 // The key holds only the group and resource, so a hit is returned whatever access
-                // level or duration this call asks for; an empty cached value falls through to a
-                // new request.
+                // level this call asks for, if it has the same duration and has not expired; an
+                // empty, expired or other-duration cached value falls through to a new request.
                 if (this._uriCache.TryGetValue(resourceGroup, qualifiedResource, out strSASTokenURI))
                 {
-                    if (!String.IsNullOrEmpty(strSASTokenURI))
+                    if (!String.IsNullOrEmpty(strSASTokenURI) && this._uriCache.IsValid(resourceGroup, qualifiedResource, accessDuration))
                     {
                         // Got a possibly preexisting SAS token that we can reuse
                         // from the cache
                         return true;
                     }
+                    this._uriCache.Remove(resourceGroup, qualifiedResource);
                 }
+                strSASTokenURI = "";
 
                 // The management endpoint is joined directly before "subscriptions", so it has to
                 // end with a path separator; qualifiedResource supplies the text after
@@ -194,6 +196,7 @@ namespace AzureSDKWrapper.AzureCommon
 
                 AzureLogger.debug("Fetching SAS Token URI for url [{0}]", strAPIUri);
 
+                DateTime requestTime = DateTime.UtcNow;
                 bool success = false;
                 RESTResponseInfo responseInfo = null;
 
@@ -277,6 +280,7 @@ namespace AzureSDKWrapper.AzureCommon
                                 // group and resource reuse this URI until
                                 // RevokeSASTokenForResource removes it.
                                 this._uriCache.Add(resourceGroup, qualifiedResource, strSASTokenURI);
+                                this._uriCache.SetExpiry(resourceGroup, qualifiedResource, accessDuration, requestTime);
                                 AzureLogger.Debug("GetSASTokenURIForResource", "Generated SAS Token for [{0}]", qualifiedResource);
                             }
                         }
@@ -391,7 +395,7 @@ namespace AzureSDKWrapper.AzureCommon
                         // The request was cancelled while we are not quitting, retry after a delay
                         TaskCanceledException tex = ex as TaskCanceledException;
 
-                        AzureLogger.error("RevokeSASToken Exception when revoking SAS URL for [{0}],  [{1}] Task Info [{2}]", qualifiedResource, ex.ToString(), tex.Task.ToString());
+                        AzureLogger.error("RevokeSASToken Exception when revoking SAS URL for [{0}],  [{1}] Task Info [{2}]", qualifiedResource, ex.ToString(), tex.Task?.ToString());
                         // The sleep is skipped on the last attempt, since the loop ends anyway.
                         if (attempt < maxAttempts)
                         {
@@ -466,6 +470,35 @@ namespace AzureSDKWrapper.AzureCommon
             private Dictionary<Tuple<string, string>, string> _uriDict { get;  } =  new Dictionary<Tuple<string, string>, string>();
 
             /// <summary>
+            /// Access duration and expiry time of each cached SAS URI
+            /// </summary>
+            private Dictionary<Tuple<string, string>, Tuple<int, DateTime>> _expiryDict = new Dictionary<Tuple<string, string>, Tuple<int, DateTime>>();
+
+            /// <summary>
+            /// Record the access duration and expiry time of a cached SAS URI
+            /// </summary>
+            public void SetExpiry(string resourceGroupName, string resourceName, int accessDuration, DateTime requestTime)
+            {
+                lock (_lock)
+                {
+                    _expiryDict[new Tuple<string, string>(resourceGroupName, resourceName)] = new Tuple<int, DateTime>(accessDuration, requestTime.AddSeconds(accessDuration));
+                }
+            }
+
+            /// <summary>
+            /// true if the cached SAS URI has the given duration and has not expired
+            /// </summary>
+            public bool IsValid(string resourceGroupName, string resourceName, int accessDuration)
+            {
+                lock (_lock)
+                {
+                    Tuple<int, DateTime> info;
+                    return _expiryDict.TryGetValue(new Tuple<string, string>(resourceGroupName, resourceName), out info) &&
+                           info.Item1 == accessDuration && DateTime.UtcNow < info.Item2;
+                }
+            }
+
+            /// <summary>
             /// Try to get a SAS URI from the resource group name and resource name
             /// </summary>
             /// <param name="resourceGroupName">resource group for managed disks</param>
@@ -528,6 +561,7 @@ namespace AzureSDKWrapper.AzureCommon
                 lock (_lock)
                 {
                     var key = new Tuple<string, string>(resourceGroupName, resourceName);
+                    _expiryDict.Remove(key);
                     // Returns false when the key is absent, so removing twice is harmless.
                     if (_uriDict.ContainsKey(key))
                     {
