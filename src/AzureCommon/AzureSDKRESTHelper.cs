@@ -586,6 +586,7 @@ namespace AzureSDKWrapper.AzureCommon
         // Cleared at the start of each pass, so the loop ends unless this pass's exception leads
         // the delegate to return true.
         bRetryOnException = false;
+        this.LastErrorString = "";
         try
         {
           AzureLogger.DebugLvl(this.RequestURLLogLevel, "InvokeRESTAPI", "Calling [{0}]:[{1}]",
@@ -769,7 +770,7 @@ namespace AzureSDKWrapper.AzureCommon
         {
           // Fetch the status of async operation
 
-          if (!InvokeRESTAPI(requestInfo, out responseInfo))
+          if (!InvokeRESTAPI(requestInfo, out responseInfo, cancellationToken))
           {
             LastErrorString = String.Format("Failed to fetch the status of Async operation using REST API URL [{0}]. {1}",
                                        requestInfo.Uri, LastErrorString);
