@@ -227,12 +227,15 @@ namespace AzureSDKWrapper.AzureCommon
                                     AzureLogger.Error(MethodName,
                                         "Failed to get VM Owner details for {0}",
                                         principalOrGroupId);
-                                    return false;
+                                    continue;
                                 }
                             }
-                            lock (c_lock)
+                            if (!string.IsNullOrEmpty(owner.name))
                             {
-                                c_ownerMap[principalOrGroupId] = owner;
+                                lock (c_lock)
+                                {
+                                    c_ownerMap[principalOrGroupId] = owner;
+                                }
                             }
                        }
 
