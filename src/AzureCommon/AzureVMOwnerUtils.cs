@@ -97,8 +97,8 @@ namespace AzureSDKWrapper.AzureCommon
 
         /// <summary>
         /// vmOwners is always assigned. It starts empty and is replaced only when the assignments
-        /// parse successfully. A failed role load, a failed REST call, a failed typed principal
-        /// lookup or any exception therefore leaves the caller with an empty list.
+        /// parse successfully. A failed role load, a failed REST call or any exception therefore
+        /// leaves the caller with an empty list.
         /// </summary>
         public void GetVMOwners(string vmName, string resourceGroup, out List<SVMOwnerInfoLib> vmOwners, string REST_API_VERSION_ROLE_ASSIGN = "2020-04-01-preview")
         {
@@ -166,10 +166,9 @@ namespace AzureSDKWrapper.AzureCommon
 
         /// <summary>
         /// Adds each principal from the assignment list in strJSON to ownerMap along with its
-        /// access flags, then returns true. It returns false when the JSON has no value array, or
-        /// when a principal with a stated type cannot be resolved; entries added before that point
-        /// stay in ownerMap. Malformed JSON, or an assignment without properties, throws to the
-        /// caller.
+        /// access flags, then returns true. It returns false when the JSON has no value array; a
+        /// principal with a stated type that cannot be resolved is skipped. Malformed JSON, or an
+        /// assignment without properties, throws to the caller.
         /// </summary>
         public bool ProcessRoleAssignmentsFromJSON(string strJSON, ref Dictionary<string, SVMOwnerInfoLib> ownerMap)
         {
@@ -200,8 +199,17 @@ namespace AzureSDKWrapper.AzureCommon
                     if (ownerMap.Keys.Contains(strUserOrGroupId))
                     {
                         // A principal already in ownerMap keeps the entry from its earlier
-                        // assignment; later assignments for the same principal change nothing.
+                        // assignment; a later admin assignment raises it to full access.
                         owner = ownerMap[strUserOrGroupId];
+                        lock (c_lock)
+                        {
+                            if (c_adminOwnerRoles.Contains(strRoleDefinitionId))
+                            {
+                                owner.fullAccess = true;
+                                owner.readAccess = true;
+                            }
+                        }
+                        ownerMap[strUserOrGroupId] = owner;
                     }
                     else
                     {
@@ -222,7 +230,7 @@ namespace AzureSDKWrapper.AzureCommon
                         if (!boolInCache)
                         {
                             // With no principalType, the ID is tried first as a user and then as a
-                            // group. If both lookups fail, the owner keeps only its ID, is still
+                            // group. If both lookups fail, the owner keeps only its ID, is not
                             // cached, and is skipped below because it has no name.
                             if (string.IsNullOrEmpty(strUserType))
                             {
@@ -237,23 +245,25 @@ namespace AzureSDKWrapper.AzureCommon
                             }
                             else
                             {
-                                // If a stated type fails to resolve, the whole parse stops with
-                                // false, and GetVMOwners returns no owners. Types other than User
-                                // or Group resolve to true with no name.
+                                // If a stated type fails to resolve, that principal is skipped and
+                                // not cached. Types other than User or Group resolve to true with
+                                // no name.
                                 if (!GetVMOwnerDetails(strUserOrGroupId, strUserType, ref owner))
                                 {
                                     AzureLogger.Error(functionName, "Failed to get VM Owner details for {0}", new object[] { strUserOrGroupId });
-                                    return false;
+                                    continue;
                                 }
                             }
                             
                             // Add it to the cache
                             lock (c_lock)
                             {
-                                // The entry is stored before the access flags are set and whether
-                                // or not a name was found, so an unresolved ID is not looked up
-                                // again.
-                                c_ownerMap[strUserOrGroupId] = owner;
+                                // The entry is stored before the access flags are set, and only
+                                // with a name, so an unresolved ID is looked up again next time.
+                                if (!string.IsNullOrEmpty(owner.name))
+                                {
+                                    c_ownerMap[strUserOrGroupId] = owner;
+                                }
                             }
                         }
 
@@ -538,7 +548,7 @@ namespace AzureSDKWrapper.AzureCommon
                     responseInfo.RequestException = requestException;
                 }
 
-                if (responseInfo.StatusCode == HttpStatusCode.NotFound)
+                if (responseInfo != null && responseInfo.StatusCode == HttpStatusCode.NotFound)
                 {
                     AzureLogger.debugLvl(AzureLoggerLevel.LOG_TRACE, "Resource not found exception has thrown for the object, ignoring it");
                 }
