@@ -294,11 +294,10 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ManagedDisks
                 if (bOperationStatus)
                 {
                     // An empty reply is followed by a read-back through GetManagedDisk. That
-                    // read's status is not used, so the method still returns true, and
-                    // newManagedDisk stays null if the read fails.
+                    // read's status becomes the result, so a failed read returns false.
                     if (String.IsNullOrEmpty(createManagedDiskResponseJSON))
                     {
-                        this.GetManagedDisk(resourceGroup, managedDiskName, out newManagedDisk);
+                        bOperationStatus = this.GetManagedDisk(resourceGroup, managedDiskName, out newManagedDisk);
                     }
                     else
                     {
@@ -343,10 +342,10 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ManagedDisks
                 if (bOperationStatus)
                 {
                     // Same rule as create: an empty reply triggers a read-back, and if that read
-                    // fails, updatedManagedDisk stays null while the result is still true.
+                    // fails, updatedManagedDisk stays null and the result is false.
                     if (String.IsNullOrEmpty(updatedManagedDiskResponseJSON))
                     {
-                        this.GetManagedDisk(resourceGroup, managedDiskName, out updatedManagedDisk);
+                        bOperationStatus = this.GetManagedDisk(resourceGroup, managedDiskName, out updatedManagedDisk);
                     }
                     else
                     {
