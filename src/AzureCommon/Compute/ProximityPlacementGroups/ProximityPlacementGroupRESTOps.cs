@@ -252,11 +252,10 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
                 if (bOperationStatus)
                 {
                     // When the service replies with no body, the group is read back with Get. That
-                    // read's status is not used, so the method still returns true, and
-                    // newProximityPlacementGroup stays null if the read fails.
+                    // read's status becomes the result, so a failed read returns false.
                     if (String.IsNullOrEmpty(availabilitySetJSON))
                     {
-                        Get(resourceGroup, proximityPlacementGroupName, out newProximityPlacementGroup);
+                        bOperationStatus = Get(resourceGroup, proximityPlacementGroupName, out newProximityPlacementGroup);
                     }
                     else
                     {
