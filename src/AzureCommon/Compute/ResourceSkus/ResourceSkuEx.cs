@@ -10,6 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
+using System.Globalization;
 
 namespace AzureSDKWrapper.AzureCommon.Compute.ResourceSkus
 {
@@ -47,7 +48,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ResourceSkus
             {
                 // MemoryGB may be fractional, so it is parsed as a float, scaled and truncated:
                 // "3.5" gives 3.5 × 1024 = 3584, and "0.75" gives 768.
-                return (int)((float.Parse(Capabilities.Where(cap => cap.Name == "MemoryGB").FirstOrDefault()?.Value ?? "0")) * 1024);
+                return (int)((float.Parse(Capabilities.Where(cap => cap.Name == "MemoryGB").FirstOrDefault()?.Value ?? "0", CultureInfo.InvariantCulture)) * 1024);
             }
             catch (Exception)
             {
