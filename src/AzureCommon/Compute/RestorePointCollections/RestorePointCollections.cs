@@ -352,7 +352,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.RestorePointCollections
                     // response text.
                     if (String.IsNullOrEmpty(jsonRestorePointCollection))
                     {
-                        GetRestorePointCollection(resourceGroup, restorePointCollectionName, false, out newRestorePointCollection);
+                        bSuccess = GetRestorePointCollection(resourceGroup, restorePointCollectionName, false, out newRestorePointCollection);
                     }
                     else
                     {
