@@ -251,11 +251,11 @@ namespace AzureSDKWrapper.AzureCommon.Compute.Snapshots
                 bSuccess = ARMRESTOps.CreateResource(url, snapshotCreateSpec, out string snapshotJSON, out errorResponse);
                 if (bSuccess)
                 {
-                    // An empty create reply triggers a read-back GET whose result is not checked,
-                    // so the method can return true with newSnapshot still null.
+                    // An empty create reply triggers a read-back GET whose result becomes the
+                    // result, so a failed read returns false.
                     if(string.IsNullOrEmpty(snapshotJSON))
                     {
-                        GetSnapshot(resourceGroup, snapshotName, out newSnapshot);
+                        bSuccess = GetSnapshot(resourceGroup, snapshotName, out newSnapshot);
                     }
                     else
                     {
@@ -294,11 +294,11 @@ namespace AzureSDKWrapper.AzureCommon.Compute.Snapshots
                 bSuccess = ARMRESTOps.UpdateResource(url, snapshotUpdateSpec, out string snapshotJSON, out var errorResponse);
                 if (bSuccess)
                 {
-                    // As with create, a failed read-back leaves updatedSnapshot null while the
-                    // method still returns true.
+                    // As with create, a failed read-back leaves updatedSnapshot null and the
+                    // method returns false.
                     if(string.IsNullOrEmpty(snapshotJSON))
                     {
-                        GetSnapshot(resourceGroup, snapshotName, out updatedSnapshot);
+                        bSuccess = GetSnapshot(resourceGroup, snapshotName, out updatedSnapshot);
                     }
                     else
                     {
