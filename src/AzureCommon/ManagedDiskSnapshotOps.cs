@@ -161,7 +161,9 @@ namespace AzureSDKWrapper.AzureCommon
             this.AzCompute = compute;
             this.AzConnection = connection;
             this.AzStorage = storage;
+            this.AzResource = resource;
             this.AzureLogger = logger;
+            this.RestAPIHelper = restHelper;
             CancellationTokenSource = compute.CancellationTokenSource;
         }
 
