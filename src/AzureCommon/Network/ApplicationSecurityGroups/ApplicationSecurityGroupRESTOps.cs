@@ -276,15 +276,15 @@ namespace AzureSDKWrapper.AzureCommon.Network.ApplicationSecurityGroups
                     {
                         // The follow-up GET supplies the created group when the create call
                         // returned no body.
-                        GetApplicationSecurityGroup(resourceGroup, asgName, out newApplicationSecurityGroup);
+                        bOK = GetApplicationSecurityGroup(resourceGroup, asgName, out newApplicationSecurityGroup);
                     }
                     else
                     {
                         newApplicationSecurityGroup = Models.ApplicationSecurityGroup.FromJSON(jsonResponse);
                     }
-                    // The logged name and resource group are read from the returned model, whose
-                    // ResourceGroup is derived from its Id.
-                    AzureLogger.Debug("CreateApplicationSecurityGroup", "Created application security group [{0}] in resource group [{1}]", newApplicationSecurityGroup.Name, newApplicationSecurityGroup.ResourceGroup);
+                    // The logged name and resource group are read from the returned model when there
+                    // is one, otherwise from the arguments. ResourceGroup in the model is derived from its Id.
+                    AzureLogger.Debug("CreateApplicationSecurityGroup", "Created application security group [{0}] in resource group [{1}]", newApplicationSecurityGroup?.Name ?? asgName, newApplicationSecurityGroup?.ResourceGroup ?? resourceGroup);
                 }
                 else
                 {
