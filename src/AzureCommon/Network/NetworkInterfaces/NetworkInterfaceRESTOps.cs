@@ -210,11 +210,11 @@ namespace AzureSDKWrapper.AzureCommon.Network.NetworkInterfaces
                 if (bSuccess)
                 {
                     // An empty response body triggers a plain, unexpanded read of the new
-                    // interface. The read's return value is not checked, so true can come back
-                    // with newNetworkInterface null.
+                    // interface. The read's return value becomes the result, so a failed read
+                    // returns false.
                     if (string.IsNullOrEmpty(payload))
                     {
-                        this.GetNetworkInterface(resourceGroup, niName, false, out newNetworkInterface);
+                        bSuccess = this.GetNetworkInterface(resourceGroup, niName, false, out newNetworkInterface);
                     }
                     else
                     {
@@ -263,11 +263,11 @@ namespace AzureSDKWrapper.AzureCommon.Network.NetworkInterfaces
                 if (bSuccess)
                 {
                     // The read-back rule is the same as for create: an empty body means a separate
-                    // unexpanded GET, and a failed read leaves networkInterface null while the
-                    // method still returns true.
+                    // unexpanded GET, and a failed read leaves networkInterface null and makes the
+                    // method return false.
                     if (string.IsNullOrEmpty(payload))
                     {
-                        this.GetNetworkInterface(resourceGroup, niName, false, out networkInterface);
+                        bSuccess = this.GetNetworkInterface(resourceGroup, niName, false, out networkInterface);
                     }
                     else
                     {
