@@ -293,15 +293,15 @@ namespace AzureSDKWrapper.AzureCommon.Network.NetworkSecurityGroups
                     {
                         // Reads the group back by name, so the caller still receives a model when
                         // the create response has no body.
-                        GetNetworkSecurityGroup(resourceGroup, nsgName, false, out newNetworkSecurityGroup);
+                        bOK = GetNetworkSecurityGroup(resourceGroup, nsgName, false, out newNetworkSecurityGroup);
                     }
                     else
                     {
                         newNetworkSecurityGroup = Models.NetworkSecurityGroup.FromJSON(jsonResponse);
                     }
-                    // The logged name and resource group come from the returned model, not from
-                    // the arguments. ResourceGroup in the model is derived from its Id.
-                    AzureLogger.Debug("CreateNetworkSecurityGroup", "Created Network Security Group [{0}] in resource group [{1}]", newNetworkSecurityGroup.Name, newNetworkSecurityGroup.ResourceGroup);
+                    // The logged name and resource group come from the returned model when there
+                    // is one, otherwise from the arguments. ResourceGroup in the model is derived from its Id.
+                    AzureLogger.Debug("CreateNetworkSecurityGroup", "Created Network Security Group [{0}] in resource group [{1}]", newNetworkSecurityGroup?.Name ?? nsgName, newNetworkSecurityGroup?.ResourceGroup ?? resourceGroup);
                 }
                 else
                 {
