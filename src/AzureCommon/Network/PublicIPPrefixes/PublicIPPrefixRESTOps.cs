@@ -332,7 +332,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.PublicIPPrefixes
                     // group and name through GetPublicIPPrefix.
                     if (string.IsNullOrEmpty(resultJSON))
                     {
-                        GetPublicIPPrefix(resourceGroup, publicIPPrefixName, false, out newPublicIPPrefix);
+                        bRet = GetPublicIPPrefix(resourceGroup, publicIPPrefixName, false, out newPublicIPPrefix);
                     }
                     else
                     {
@@ -383,7 +383,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.PublicIPPrefixes
                 {
                     if (string.IsNullOrEmpty(resultJSON))
                     {
-                        GetPublicIPPrefix(resourceGroup, publicIPPrefixName, false, out publicIPPrefix);
+                        bRet = GetPublicIPPrefix(resourceGroup, publicIPPrefixName, false, out publicIPPrefix);
                     }
                     else
                     {
