@@ -274,12 +274,12 @@ namespace AzureSDKWrapper.AzureCommon.Network.Subnets
 
                 if (bRet)
                 {
-                    // With an empty reply body the subnet is read back through GetSubnet. That
-                    // read-back and the log lines take the group and name from subnetSpec, not
-                    // from the resourceGroup and subnetName parameters.
+                    // With an empty reply body the subnet is read back through GetSubnet. The
+                    // log lines take the group and name from subnetSpec, not from the
+                    // resourceGroup and subnetName parameters.
                     if (string.IsNullOrEmpty(resultJSON))
                     {
-                        GetSubnet(subnetSpec.ResourceGroup, vnetName, subnetSpec.Name, out newSubnet);
+                        bRet = GetSubnet(resourceGroup, vnetName, subnetName, out newSubnet);
                     }
                     else
                     {
