@@ -337,7 +337,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.VirtualNetworks
                     // by group and name through GetVirtualNetwork.
                     if (string.IsNullOrEmpty(resultJSON))
                     {
-                        GetVirtualNetwork(resourceGroup, vNetName, false, out newVirtualNetwork);
+                        bRet = GetVirtualNetwork(resourceGroup, vNetName, false, out newVirtualNetwork);
                     }
                     else
                     {
@@ -345,7 +345,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.VirtualNetworks
                     }
 
                     AzureLogger.Debug(nameof(CreateVirtualNetwork), "Created Virtual Network [{0}] in resource group [{1}]",
-                        newVirtualNetwork.Name, newVirtualNetwork.ResourceGroup);
+                        vNetName, resourceGroup);
                 }
                 else
                 {
@@ -389,7 +389,7 @@ namespace AzureSDKWrapper.AzureCommon.Network.VirtualNetworks
                 {
                     if (string.IsNullOrEmpty(resultJSON))
                     {
-                        GetVirtualNetwork(resourceGroup, vnetName, false, out virtualNetwork);
+                        bRet = GetVirtualNetwork(resourceGroup, vnetName, false, out virtualNetwork);
                     }
                     else
                     {
