@@ -897,9 +897,13 @@ namespace AzureSDKWrapper.AzureCommon
         {
             // Logs receipt of the signal before the flag changes.
             AzureLogger.debug("NetworkRESTOps SignalTimeToQuit: Received time to quit signal");
-            // This only raises the flag; the shared m_cancellationTokenSource is not cancelled
-            // here. Nothing in this class sets TimeToQuit back to false.
+            // Raises the flag and, when cancelOperations is true, also cancels the shared
+            // m_cancellationTokenSource. Nothing in this class sets TimeToQuit back to false.
             TimeToQuit = true;
+            if (cancelOperations)
+            {
+                m_cancellationTokenSource?.Cancel();
+            }
         }
     }
 }
