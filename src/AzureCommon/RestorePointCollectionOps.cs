@@ -121,6 +121,7 @@ namespace AzureSDKWrapper.AzureCommon
 
             AzCompute = compute;
             AzureLogger = logger;
+            ParentLastErrorInfoCallback = compute.ComputeLastErrorInfoCallback;
         }
         #endregion
 
@@ -158,7 +159,7 @@ namespace AzureSDKWrapper.AzureCommon
                         {
                             // A collection belongs to the VM when its source ID equals
                             // vmResourceId, ignoring case.
-                            return string.Compare(rpc.Properties.Source.Id, vmResourceId, true) == 0;
+                            return string.Compare(rpc.Properties.Source.Id, vmResourceId, StringComparison.OrdinalIgnoreCase) == 0;
                         }
                         );
                 }
@@ -263,7 +264,7 @@ namespace AzureSDKWrapper.AzureCommon
                         diskRestorePoint = apiDiskRestorePoints.Find(
                             (drpItem) =>
                             {
-                                return string.Compare(drpItem.Properties.SourceResourceId, sourceDiskId, true) == 0;
+                                return string.Compare(drpItem.Properties.SourceResourceId, sourceDiskId, StringComparison.OrdinalIgnoreCase) == 0;
                             }
                             );
                     }
