@@ -193,7 +193,7 @@ namespace AzureSDKWrapper.AzureCommon
                     // The name match ignores case, so a machine named "Web01" matches a schedule
                     // named "shutdown-computevm-web01".
                     var vmSchedule = scheduleList.Find(schedule =>
-                        string.Compare(schedule.Name, vmScheduleName, true) == 0);
+                        string.Compare(schedule.Name, vmScheduleName, StringComparison.OrdinalIgnoreCase) == 0);
 
                     if (vmSchedule != null)
                     {
@@ -343,7 +343,7 @@ namespace AzureSDKWrapper.AzureCommon
         {
             availabilitySet = availabilitySets.
                 Where(oneGroup => oneGroup.Properties.VirtualMachines.Find(innerElement =>
-                                      string.Compare(innerElement.Id, vmResourceId, true) == 0
+                                      string.Compare(innerElement.Id, vmResourceId, StringComparison.OrdinalIgnoreCase) == 0
                     ) != null).FirstOrDefault();
         }
 
@@ -356,7 +356,7 @@ namespace AzureSDKWrapper.AzureCommon
         {
             group = groups.
                 Where(oneGroup => oneGroup.Properties.VirtualMachines.Find(innerElement =>
-                                      string.Compare(innerElement.Id, vmResourceId, true) == 0
+                                      string.Compare(innerElement.Id, vmResourceId, StringComparison.OrdinalIgnoreCase) == 0
                     ) != null).FirstOrDefault();
         }
 
@@ -724,10 +724,10 @@ namespace AzureSDKWrapper.AzureCommon
                     return true;
                 }
 
-                // The name match uses current-culture, case-insensitive comparison, so "web01"
+                // The name match uses ordinal, case-insensitive comparison, so "web01"
                 // finds "WEB01"; the first match wins.
                 virtualMachine = virtualMachinesInGroup.
-                    Where(vmItem => vmItem.Name.Equals(vmName, StringComparison.CurrentCultureIgnoreCase)).
+                    Where(vmItem => vmItem.Name.Equals(vmName, StringComparison.OrdinalIgnoreCase)).
                     FirstOrDefault();
 
                 if (string.IsNullOrEmpty(virtualMachine?.Name))
@@ -763,6 +763,11 @@ namespace AzureSDKWrapper.AzureCommon
             // calls allow for helpers that were not built.
             VMRESTOps?.SignalTimeToQuit(cancelOperations);
             ScheduleRESTOps?.SignalTimeToQuit(cancelOperations);
+            // Cancelling this object's own source cuts WaitForVMAgentReady's sleep short.
+            if (cancelOperations)
+            {
+                CancellationTokenSource?.Cancel();
+            }
         }
 
         /// <summary>
