@@ -930,6 +930,7 @@ namespace AzureSDKWrapper
             string strBlobCoreURL = GetBlobCoreURL();
             foreach (SDiskInfoLib disk in vmInfo.diskList)
             {
+                if (disk.isOSDisk) continue;
                 DataVirtualHardDisk dataDisk = new DataVirtualHardDisk
                 {
                     HostCaching = disk.caching,
@@ -1158,6 +1159,16 @@ namespace AzureSDKWrapper
                 bool bResult = GetOperationStatus(deployResponse.RequestId);
 
                 // Update vmInfo.strID only if deployment creation successful
+                if (bResult && deploymentGetResponse == null)
+                {
+                    try
+                    {
+                        deploymentGetResponse = m_computeClient.Deployments.GetByName(vmInfo.strHostedService, vmInfo.strDeployment);
+                    }
+                    catch
+                    {
+                    }
+                }
                 if (bResult && deploymentGetResponse != null && deploymentGetResponse.PrivateId!=null)
                 {
                     vmInfo.strID = FormVMID(vmInfo.strName, deploymentGetResponse.PrivateId);
@@ -2019,7 +2030,7 @@ namespace AzureSDKWrapper
 
             foreach (var disk in diskListToDelete)
             {
-                if (!DeleteDisk(disk.strName, 0))
+                if (!DeleteDisk(disk.strDiskLabel, 0))
                 {
                     // failures already logged in function..
                     return false;
@@ -2068,6 +2079,12 @@ namespace AzureSDKWrapper
                 {
                     AzureLogger.Debug(functionTag, "Disk [{0}] was not found.", diskName);
                     return true;
+                }
+                else
+                {
+                    m_lastErrorString = e.Message;
+                    AzureLogger.error("Exception in deleting disk [{0}]", e.ToString());
+                    return false;
                 }
             }
             catch (Exception e)
