@@ -131,6 +131,7 @@ namespace AzureSDKWrapper
                         proxyObject.Credentials = new NetworkCredential(m_proxyUsername, m_proxyPassword);
                     }
                     WebRequest.DefaultWebProxy = proxyObject;
+                    ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                     ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 }
 
