@@ -146,6 +146,7 @@ namespace AzureSDKWrapper
                         proxy.Credentials = new NetworkCredential(m_proxyUsername, m_proxyPassword);
                     }
                     WebRequest.DefaultWebProxy = proxy;
+                    ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
                     ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
                 }
 
