@@ -132,7 +132,7 @@ namespace AzureSDKWrapper
                     {
                         if (size.MemoryInMb > 1024)
                         {
-                            vmSize = String.Format("{0} [{1} core(s) : {2} GB : {3} Data Disk(s)]", size.Name, size.Cores, size.MemoryInMb / 1024, size.MaxDataDiskCount);
+                            vmSize = String.Format("{0} [{1} core(s) : {2} GB : {3} Data Disk(s)]", size.Name, size.Cores, size.MemoryInMb / 1024.0, size.MaxDataDiskCount);
                         }
                         else
                         {

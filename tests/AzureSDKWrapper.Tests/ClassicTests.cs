@@ -95,7 +95,7 @@ namespace AzureSDKWrapper.Tests
         {
             var output = Run("GetSize", "Small");
             Assert.True((bool)output["connected"]);
-            Assert.Equal("Small [1 core(s) : 1 GB : 2 Data Disk(s)]", (string)output["result"]);
+            Assert.Equal("Small [1 core(s) : 1.75 GB : 2 Data Disk(s)]", (string)output["result"]);
 
             var bad = RunWith(new string('0', 40), "GetSize", "Small");
             Assert.False((bool)bad["connected"]);
