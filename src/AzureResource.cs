@@ -106,6 +106,7 @@ namespace AzureSDKWrapper
                 // helper lets out reaches the catch below.
                 RetryOnThrottle(() =>
                 {
+                    hostList.Clear();
                     IPage<ResourceGroup> resourceGroupsList = null;
                     string strNextRequest;
 
@@ -307,10 +308,11 @@ namespace AzureSDKWrapper
             try
             {
                 // The id is split by parseResourceID. Its base type is mapped back to the
-                // namespace/type string, and the name is the id's last segment. An id the parser
+                // namespace/type string, of which only the type is passed beside the namespace,
+                // and the name is the id's last segment. An id the parser
                 // cannot read leaves the fields unset, and GetResource then returns null.
                 resInfo = parseResourceID(resourceId);
-                resource = GetResource(resInfo.resourceGroup, GetResourceTypeNameForId(resInfo.baseType), resInfo.resourcename, resInfo.provider, resourceProviderApiVersion);
+                resource = GetResource(resInfo.resourceGroup, GetResourceTypeNameForId(resInfo.baseType).Split('/').Last(), resInfo.resourcename, resInfo.provider, resourceProviderApiVersion);
             }
             catch (Exception ex)
             {
@@ -594,7 +596,10 @@ namespace AzureSDKWrapper
                         {
                             // The body is read so that the vault's JSON error can be checked for
                             // the specific codes handled below.
-                            sResponseBody = new StreamReader(wexResponse.GetResponseStream()).ReadToEnd();
+                            using (StreamReader responseReader = new StreamReader(wexResponse.GetResponseStream()))
+                            {
+                                sResponseBody = responseReader.ReadToEnd();
+                            }
                         }
 
                         if (null != sResponseBody && sResponseBody.Length > 0)
@@ -709,7 +714,10 @@ namespace AzureSDKWrapper
                     }
 
                     // Get response
-                    sResponseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
+                    {
+                        sResponseBody = responseReader.ReadToEnd();
+                    }
                     if (null == sResponseBody || sResponseBody.Length == 0)
                     {
                         AzureLogger.Error(LogSig, "Received empty response.");
@@ -1504,10 +1512,10 @@ namespace AzureSDKWrapper
                 {
                     if (!string.IsNullOrEmpty(schedule.Name))
                     {
-                        // The match is a case-sensitive substring test, so any schedule whose name
-                        // contains the VM name is taken, such as the "shutdown-computevm-" names
-                        // built by CreateSchedulesForVM.
-                        if (schedule.Name.Contains(vmName))
+                        // The match is a case-sensitive suffix test, so a schedule is taken when
+                        // its name ends with "-computevm-" and the VM name, such as the
+                        // "shutdown-computevm-" names built by CreateSchedulesForVM.
+                        if (schedule.Name.EndsWith("-computevm-" + vmName, StringComparison.Ordinal))
                         {
                             // The provider's API versions are fetched again for each matching
                             // schedule, and the first one listed is used. An empty list skips that
@@ -1523,7 +1531,7 @@ namespace AzureSDKWrapper
                                     result = GetResoureClient().Resources.Get(resourceGroupName,
                                                                       resourceInfo.provider,
                                                                       "",
-                                                                      GetResourceTypeNameForId(EResourceType.DevTestLabsSchedule),
+                                                                      GetResourceTypeNameForId(EResourceType.DevTestLabsSchedule).Split('/')[1],
                                                                       schedule.Name,
                                                                       apiVersionList[0]);
                                 }
@@ -1718,7 +1726,7 @@ namespace AzureSDKWrapper
                         continue;
                     }
                     // For a VM named V this gives "shutdown-computevm-V", which GetSchedulesForVM
-                    // later finds through its VM-name substring test.
+                    // later finds through its VM-name suffix test.
                     scheduleNameInTargetVault += "-computevm-" + vmName;
 
 
@@ -1759,9 +1767,9 @@ namespace AzureSDKWrapper
                             bRetVal = false;
                         }
                     }
-                    catch (Hyak.Common.CloudException ex)
+                    catch (Microsoft.Rest.Azure.CloudException ex)
                     {
-                        // Only Hyak.Common.CloudException is handled per schedule. Any other
+                        // Only Microsoft.Rest.Azure.CloudException is handled per schedule. Any other
                         // exception reaches the outer catch, which stops the remaining schedules
                         // and returns false.
                         AzureLogger.Error(logSig, "Exception during creation of schedule [{0}] - [{1}]", scheduleNameInTargetVault, ex.Message);
@@ -1878,7 +1886,10 @@ namespace AzureSDKWrapper
 
                         if (null != wexResponse.GetResponseStream())
                         {
-                            responseBody = new StreamReader(wexResponse.GetResponseStream()).ReadToEnd();
+                            using (StreamReader responseReader = new StreamReader(wexResponse.GetResponseStream()))
+                            {
+                                responseBody = responseReader.ReadToEnd();
+                            }
                         }
 
                         // When the body holds a vault error, its formatted text becomes the last
@@ -1953,7 +1964,10 @@ namespace AzureSDKWrapper
                     }
 
                     // Get response
-                    responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
+                    {
+                        responseBody = responseReader.ReadToEnd();
+                    }
                     if (null == responseBody || responseBody.Length == 0)
                     {
                         AzureLogger.Error(LogSig, "Received empty response.");
@@ -2077,7 +2091,10 @@ namespace AzureSDKWrapper
 
                         if (null != wexResponse.GetResponseStream())
                         {
-                            responseBody = new StreamReader(wexResponse.GetResponseStream()).ReadToEnd();
+                            using (StreamReader responseReader = new StreamReader(wexResponse.GetResponseStream()))
+                            {
+                                responseBody = responseReader.ReadToEnd();
+                            }
                         }
 
                         if (!string.IsNullOrEmpty(responseBody))
@@ -2090,7 +2107,7 @@ namespace AzureSDKWrapper
                             {
                                 if ((string)responseBodyAsJObject.SelectToken("error.code") == "MethodNotAllowed" || // Special case for secret. If the key is already present the error code is this.
                                     (string)responseBodyAsJObject.SelectToken("error.innererror.code") == "RequestNotAllowedOnNonDeletedObject" || // Recoverable key is not in deleted state anymore which is fine (maybe another request had recovered it already).
-                                    ((string)responseBodyAsJObject.SelectToken("error.message"))?.Contains("exists already") == true) // Key already exists (maybe another request had restored it already).
+                                    ((string)responseBodyAsJObject.SelectToken("error.message"))?.Contains("already exists") == true) // Key already exists (maybe another request had restored it already).
                                 {
                                     // Return keyUrl as it is identical for backup and restored versions.
                                     AzureLogger.Debug(LogSig, "Recover operation not required as {0} already exists in the vault with URL [{1}]", keyType, keyUrl);
@@ -2143,7 +2160,10 @@ namespace AzureSDKWrapper
                     }
 
                     // Get response
-                    responseBody = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                    using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
+                    {
+                        responseBody = responseReader.ReadToEnd();
+                    }
                     if (null == responseBody || responseBody.Length == 0)
                     {
                         AzureLogger.Error(LogSig, "Received empty response.");
