@@ -155,8 +155,10 @@ namespace AzureSDKWrapper
             }
 
             Uri fullUri = new Uri(blobUri);
-            string[] bloblUriSegments = fullUri.OriginalString.Split('/');
-            string[] paths = fullUri.GetComponents(UriComponents.PathAndQuery, UriFormat.SafeUnescaped).Split('/');
+            int queryStart = fullUri.OriginalString.IndexOf('?');
+            string query = (queryStart >= 0) ? fullUri.OriginalString.Substring(queryStart) : "";
+            string[] bloblUriSegments = ((queryStart >= 0) ? fullUri.OriginalString.Substring(0, queryStart) : fullUri.OriginalString).Split('/');
+            string[] paths = fullUri.GetComponents(UriComponents.Path, UriFormat.SafeUnescaped).Split('/');
 
             if (paths != null && paths.Length != 0)
             {
@@ -164,7 +166,7 @@ namespace AzureSDKWrapper
             }
 
             bloblUriSegments[bloblUriSegments.Length - 1] = Uri.EscapeDataString(bloblUriSegments[bloblUriSegments.Length - 1]);
-            fullUri = new Uri(string.Join("/", bloblUriSegments));
+            fullUri = new Uri(string.Join("/", bloblUriSegments) + query);
             return fullUri.ToString();
         }
 
@@ -274,7 +276,7 @@ namespace AzureSDKWrapper
                     }
 
                     // rethrow the exception
-                    if(throwException)
+                    if(throwException || retryCount >= limit)
                     {
                         throw exception;
                     }
