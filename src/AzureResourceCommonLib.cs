@@ -363,17 +363,19 @@ namespace AzureSDKWrapper
             }
 
             System.Uri uri = new System.Uri(blobUri);
-            string[] oldpath = uri.OriginalString.Split('/');           //(somehow) will contain space. uri.ToString(); must should contain most space
+            int queryStart = uri.OriginalString.IndexOf('?');
+            string query = (queryStart >= 0) ? uri.OriginalString.Substring(queryStart) : "";
+            string[] oldpath = ((queryStart >= 0) ? uri.OriginalString.Substring(0, queryStart) : uri.OriginalString).Split('/');           //(somehow) will contain space. uri.ToString(); must should contain most space
             // For a URI ending in /vhds/my%20disk.vhd, the original last segment is my%20disk.vhd.
             // The last element of this split is my disk.vhd, which replaces it and is then escaped
             // back to my%20disk.vhd.
-            string[] newpath = uri.GetComponents(UriComponents.PathAndQuery, UriFormat.SafeUnescaped).Split('/');       //cannot contain space
+            string[] newpath = uri.GetComponents(UriComponents.Path, UriFormat.SafeUnescaped).Split('/');       //cannot contain space
 
             if (newpath != null && newpath.Length > 0)
                 oldpath[oldpath.Length - 1] = newpath[newpath.Length - 1];
 
             oldpath[oldpath.Length - 1] = System.Uri.EscapeDataString(oldpath[oldpath.Length - 1]);          //pad back whatever must pad-back
-            uri = new System.Uri(string.Join("/", oldpath));
+            uri = new System.Uri(string.Join("/", oldpath) + query);
             return uri.ToString();
         }
 
@@ -564,8 +566,9 @@ namespace AzureSDKWrapper
 
 
                     // The flattened inner exception is thrown rather than the wrapper, so callers
-                    // see, for example, the CloudException instead of an AggregateException.
-                    if (bThrowException == true)
+                    // see, for example, the CloudException instead of an AggregateException. The
+                    // last attempt's exception is thrown too.
+                    if (bThrowException == true || currentRetryCount >= retryAttemptsLimit)
                     {
                         throw inner;
                     }
