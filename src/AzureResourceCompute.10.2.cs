@@ -41,7 +41,7 @@ namespace AzureSDKWrapper
                     if (resourceList != null)
                     {
                         var result = resourceList.Where(r => string.Compare(r.Name, strResourceName) == 0);
-                        if (result != null && result.First() != null)
+                        if (result != null && result.FirstOrDefault() != null)
                         {
                             SResourceInfoLib resourceInfo = AzureResourceManagement.parseResourceID(result.First().Id);
                             if (!String.IsNullOrEmpty(resourceInfo.resourceGroup))
@@ -146,7 +146,7 @@ namespace AzureSDKWrapper
                         else if (exc is TaskCanceledException)
                         {
                             TaskCanceledException TaskExc = exc as TaskCanceledException;
-                            AzureLogger.error("GetSASTokenURI, Task exception [{0}], Task Info [{1}], CancellationToken [{2}]", TaskExc.ToString(), TaskExc.Task.ToString(), TaskExc.CancellationToken.ToString());
+                            AzureLogger.error("GetSASTokenURI, Task exception [{0}], Task Info [{1}], CancellationToken [{2}]", TaskExc.ToString(), TaskExc.Task?.ToString(), TaskExc.CancellationToken.ToString());
                             sleepSeconds = 30;
                             continue;
                         }
@@ -542,7 +542,7 @@ namespace AzureSDKWrapper
         {
             try
             {
-                if (GetResoureClient().ResourceGroups.CheckExistence(resourceGroup).StatusCode != HttpStatusCode.NoContent)
+                if (!string.IsNullOrEmpty(resourceGroup) && GetResoureClient().ResourceGroups.CheckExistence(resourceGroup).StatusCode != HttpStatusCode.NoContent)
                 {
                     AzureLogger.Error("GetAllManagedSnapshots", "Resource Group [{0}] is not found. Unable to fetch snapshots.", resourceGroup);
                     return null;
@@ -556,6 +556,7 @@ namespace AzureSDKWrapper
 
             string strResGroup_SSCacheKey = resourceGroup;
             bool bLockToken = false;
+            ResourceGroupSnapshotObj ownedCacheObj = null;
 
             if (string.IsNullOrEmpty(strResGroup_SSCacheKey))
             {
@@ -617,10 +618,11 @@ namespace AzureSDKWrapper
                     }
 
                     //Add a new entry in cache
-                    c_ResGroupSnapCache[strResGroup_SSCacheKey] = new ResourceGroupSnapshotObj();
+                    ownedCacheObj = new ResourceGroupSnapshotObj();
+                    c_ResGroupSnapCache[strResGroup_SSCacheKey] = ownedCacheObj;
 
                     //Block this resource until cache sync is finished.
-                    Monitor.Enter(c_ResGroupSnapCache[strResGroup_SSCacheKey].lockObj);
+                    Monitor.Enter(ownedCacheObj.lockObj);
                     bLockToken = true;
                 }
 
@@ -637,13 +639,13 @@ namespace AzureSDKWrapper
                 //enter lock
                 lock (c_ResGroupSnapCacheLock)
                 {
-                    c_ResGroupSnapCache[strResGroup_SSCacheKey].snapshotList = snapshotList;
-                    c_ResGroupSnapCache[strResGroup_SSCacheKey].lastSyncedTime = DateTime.Now;
+                    ownedCacheObj.snapshotList = snapshotList;
+                    ownedCacheObj.lastSyncedTime = DateTime.Now;
 
                     //we are done with cache update. unlock
-                    Monitor.Exit(c_ResGroupSnapCache[strResGroup_SSCacheKey].lockObj);
+                    Monitor.Exit(ownedCacheObj.lockObj);
                     bLockToken = false;
-                    return c_ResGroupSnapCache[strResGroup_SSCacheKey].snapshotList;
+                    return ownedCacheObj.snapshotList;
                 }
             }
             catch (Exception exc)
@@ -655,11 +657,11 @@ namespace AzureSDKWrapper
                     {
                         ResourceGroupSnapshotObj cacheObj = c_ResGroupSnapCache[strResGroup_SSCacheKey];
                         c_ResGroupSnapCache.Remove(strResGroup_SSCacheKey);
-                        if (bLockToken)
-                        {
-                            Monitor.Exit(cacheObj.lockObj);
-                            bLockToken = false;
-                        }
+                    }
+                    if (bLockToken)
+                    {
+                        Monitor.Exit(ownedCacheObj.lockObj);
+                        bLockToken = false;
                     }
                 }
                 return null;
