@@ -105,6 +105,11 @@ namespace AzureSDKWrapper
                 vmInfo.strSize = "Standard_A1";
             }
 
+            if (String.IsNullOrEmpty(vmInfo.strLocation))
+            {
+                vmInfo.strLocation = m_resourceManagement.GetResourceGroupLocation(vmInfo.strHostedService);
+            }
+
             bool isAcceleratedNetworkingRequired = false;
             List<SVMSizeInfoLib> availableVMSizes = new List<SVMSizeInfoLib>();
             availableVMSizes = GetAvailableVMSizesInLocation(vmInfo.strLocation);
@@ -120,11 +125,6 @@ namespace AzureSDKWrapper
                 {
                     return x.Id.Equals(vmSize) && x.bAcceleratedNetworkingCompatible;
                 });
-            }
-
-            if (String.IsNullOrEmpty(vmInfo.strLocation))
-            {
-                vmInfo.strLocation = m_resourceManagement.GetResourceGroupLocation(vmInfo.strHostedService);
             }
 
             if (CheckVMExists(vmInfo.strName, vmInfo.strHostedService))
@@ -485,7 +485,13 @@ namespace AzureSDKWrapper
 
         public bool DeleteDisksOriginatingFromBlob(string resourceGroup, string blobMediaLink)
         {
-            List<Disk> allmDisks = this.GetComputeClient().Disks.List().ToList();
+            IPage<Disk> diskPage = this.GetComputeClient().Disks.List();
+            List<Disk> allmDisks = diskPage.ToList();
+            while (!string.IsNullOrEmpty(diskPage.NextPageLink))
+            {
+                diskPage = this.GetComputeClient().Disks.ListNext(diskPage.NextPageLink);
+                allmDisks.AddRange(diskPage);
+            }
             if (allmDisks == null)
             {
                 return false;
@@ -656,6 +662,8 @@ namespace AzureSDKWrapper
                 {
                     inMemoryDiskInstance.Tags[tag.name] = tag.Id;
                 }
+
+                this.GetComputeClient().Disks.Update(resourceGroup, diskName, new DiskUpdate { Tags = inMemoryDiskInstance.Tags });
             }
             catch (Exception e)
             {
@@ -703,7 +711,7 @@ namespace AzureSDKWrapper
                 Disk disk = new Disk(
                     strLocation,
                     creationData: new CreationData("Upload"),
-                    diskSizeGB: (int)(sizeBytes / (1024) / (1024) / (1024)),
+                    diskSizeGB: (int)((sizeBytes + (1024L * 1024 * 1024) - 1) / (1024) / (1024) / (1024)),
                     sku: diskSku,
                     hyperVGeneration: hyperVGeneration
                     );
