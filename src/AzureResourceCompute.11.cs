@@ -59,8 +59,8 @@ namespace AzureSDKWrapper
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    // Decodes the body with the charset the server declared in the response.
-                    Encoding encoding = Encoding.GetEncoding(response.CharacterSet);
+                    // Decodes the body with the charset the server declared in the response, or UTF-8 when none is declared.
+                    Encoding encoding = Encoding.GetEncoding(string.IsNullOrEmpty(response.CharacterSet) ? "utf-8" : response.CharacterSet);
                     using (var reader = new StreamReader(response.GetResponseStream(), encoding))
                     {
                         strOutput = reader.ReadToEnd();
@@ -160,7 +160,7 @@ namespace AzureSDKWrapper
                             return false;
                         }
 
-                        // Unlike InvokeRESTAPI, this path falls back to UTF-8 when the server
+                        // Like InvokeRESTAPI, this path falls back to UTF-8 when the server
                         // names no charset, since Encoding.GetEncoding needs a name.
                         string characterSet = response.CharacterSet;
                         if (string.IsNullOrEmpty(characterSet))
@@ -752,7 +752,7 @@ namespace AzureSDKWrapper
 
                 if (result == null || !result.Success)
                 {
-                    AzureLogger.Debug(methodName, "Failed to get tag list from Resource Graph. Error [{0}]", result.Error);
+                    AzureLogger.Debug(methodName, "Failed to get tag list from Resource Graph. Error [{0}]", result?.Error);
                     return outputList;
                 }
 
