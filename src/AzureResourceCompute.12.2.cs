@@ -562,19 +562,19 @@ namespace AzureSDKWrapper
                     string script1 = @"{{
                                     'commandId': '{2}',
                                     'parameters' : {1},
-                                    'script': ['{0}']
+                                    'script': [{0}]
                                     
                                 }}";
-                    strPayLoad = string.Format(script1, script, paramInputJson, strRunShellCommand);
+                    strPayLoad = string.Format(script1, JsonConvert.ToString(script), paramInputJson, strRunShellCommand);
 
                 }
                 else
                 {
                     string strScript = @"{{
                                     'commandId': '{1}',
-                                    'script': ['{0}']
+                                    'script': [{0}]
                                 }}";
-                    strPayLoad = string.Format(strScript, script, strRunShellCommand);
+                    strPayLoad = string.Format(strScript, JsonConvert.ToString(script), strRunShellCommand);
                 }
 
                 // Execute API
