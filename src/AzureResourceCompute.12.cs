@@ -88,7 +88,7 @@ namespace AzureSDKWrapper
                     // The description records the job ID, the local time on a 12-hour clock and
                     // the local host name.
                     tags["Description"] = string.Format("Created by jobID [{0}] at [{1}] from [{2}]",
-                                                        createSnapshotCtx.strJobID, DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"),
+                                                        createSnapshotCtx.strJobID, DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"),
                                                         System.Net.Dns.GetHostName());
 
                     if (createSnapshotCtx.nSubclientId != 0)
@@ -385,6 +385,11 @@ namespace AzureSDKWrapper
 
                             AzureLogger.debugLow("Waiting for status change for Async operation...");
                             Thread.Sleep(asyncWaitTimeInSecs * 1000);
+                        }
+                        else
+                        {
+                            AzureLogger.error("REST API response doesn't contain the status of Async operation!");
+                            return false;
                         }
                     }
                 }
