@@ -398,8 +398,12 @@ namespace AzureSDKWrapper
 
                 // Get snapshot guid tag value from managed snapshot
                 string strSnapshotGUID = snap.Tags?.ContainsKey("_GXMD_") ?? false ? snap.Tags["_GXMD_"] : "";
+                if (string.IsNullOrEmpty(strSnapshotGUID) && (snap.Tags?.ContainsKey("_PELVEVEL_GXMD_SNAP_") ?? false))
+                {
+                    strSnapshotGUID = snap.Tags["_PELVEVEL_GXMD_SNAP_"];
+                }
 
-                // Snapshots without a "_GXMD_" tag are always candidates. The skip list check uses
+                // Snapshots without a GUID tag are always candidates. The skip list check uses
                 // List.Contains, which compares strings exactly and with case.
                 if (string.IsNullOrEmpty(strSnapshotGUID) || !snapshotGUIDsToSkip.Contains(strSnapshotGUID))
                 {
@@ -500,7 +504,7 @@ namespace AzureSDKWrapper
                 if (!snapshot.strName.Contains("_PELVEVEL_GXMD_SNAP_"))
                 {
                     // Get snapshot guid tag value from managed snapshot
-                    foreach (STagInfoLib tagInfoLib in snapshot.diskTagList)
+                    foreach (STagInfoLib tagInfoLib in snapshot.diskTagList ?? Enumerable.Empty<STagInfoLib>())
                     {
                         if (string.Compare(tagInfoLib.strTagName, "_GXMD_", true) == 0)
                         {
@@ -516,10 +520,11 @@ namespace AzureSDKWrapper
                     {
                         // Get the time this snapshot was taken
                         // Skip deletion if snapshot has not expired
-                        if ((DateTime.Now.ToUniversalTime() - DateTime.Parse(snapshot.strCreatedTimestamp)).TotalHours >= intellisnapExpiry)
+                        DateTime markerCreatedTimestamp;
+                        if (DateTime.TryParse(snapshot.strCreatedTimestamp, out markerCreatedTimestamp) && (DateTime.Now.ToUniversalTime() - markerCreatedTimestamp).TotalHours >= intellisnapExpiry)
                         {
                             // Get snapshot guid tag value from managed snapshot
-                            foreach (STagInfoLib tagInfoLib in snapshot.diskTagList)
+                            foreach (STagInfoLib tagInfoLib in snapshot.diskTagList ?? Enumerable.Empty<STagInfoLib>())
                             {
                                 if (string.Compare(tagInfoLib.strTagName, "_PELVEVEL_GXMD_SNAP_", true) == 0)
                                 {
@@ -628,7 +633,7 @@ namespace AzureSDKWrapper
         {
             try
             {
-                if (!GetResoureClient().ResourceGroups.CheckExistence(resourceGroup))
+                if (!string.IsNullOrEmpty(resourceGroup) && !GetResoureClient().ResourceGroups.CheckExistence(resourceGroup))
                 {
                     AzureLogger.Error("GetAllManagedSnapshots", "Resource Group [{0}] is not found. Unable to fetch snapshots.", resourceGroup);
                     return null;
@@ -929,7 +934,10 @@ namespace AzureSDKWrapper
                 {
                     // Image data disks are merged only for managed restores that do not reuse an
                     // existing OS disk.
-                    PopulatePublicImageRequiredDataDisks(ref vmInfo, templateInfo);
+                    if (!PopulatePublicImageRequiredDataDisks(ref vmInfo, templateInfo))
+                    {
+                        return false;
+                    }
                 }
             }
 
