@@ -612,14 +612,14 @@ namespace AzureSDKWrapper
 
                     // The script text is placed as the single element of the script array, and the
                     // serialized parameter list is embedded as a JSON array.
-                    strScriptArgs = "\"commandId\": \"{2}\", \"parameters\": {1},\"script\": [\"{0}\"]";
+                    strScriptArgs = "\"commandId\": \"{2}\", \"parameters\": {1},\"script\": [{0}]";
 
-                    strJsonText = "{" + string.Format(strScriptArgs, script, listParameters, commandId) + "}";
+                    strJsonText = "{" + string.Format(strScriptArgs, JsonConvert.ToString(script), listParameters, commandId) + "}";
                 }
                 else
                 {
-                    strScriptArgs = "\"commandId\": \"{1}\", \"script\": [\"{0}\"]";
-                    strJsonText = "{" + string.Format(strScriptArgs, script, commandId) + "}";
+                    strScriptArgs = "\"commandId\": \"{1}\", \"script\": [{0}]";
+                    strJsonText = "{" + string.Format(strScriptArgs, JsonConvert.ToString(script), commandId) + "}";
                 }
 
                 HttpStatusCode status_code = HttpStatusCode.OK;
