@@ -620,9 +620,9 @@ namespace AzureSDKWrapper
                                 vmInfo.diskList.Add(oneDisk);
                             }
                         }
-                        // The count is data disks plus the OS disk: two data disks give 3. If
-                        // dataDisks is not an array, the null count makes the expression 0.
-                        vmInfo.numOfDisks = (oneVM.SelectToken("properties.storageProfile.dataDisks") as JArray)?.Count + 1 ?? 0;
+                        // The count is data disks plus the OS disk: two data disks give 3, and no
+                        // dataDisks array gives 1.
+                        vmInfo.numOfDisks = ((oneVM.SelectToken("properties.storageProfile.dataDisks") as JArray)?.Count ?? 0) + 1;
                     }
                 }
 
@@ -829,14 +829,16 @@ namespace AzureSDKWrapper
             try
             {
                 SVMInfoLib vmInfo = null;
-                // The default is 30000. The registry value, when present, replaces it and is
-                // assigned straight to HttpWebRequest.Timeout, which counts milliseconds.
+                // The default is 30000. The registry value, when present, is in seconds and is
+                // converted to milliseconds for HttpWebRequest.Timeout.
                 int timeOut = 30000; // in milli seconds
+                int timeOutSec = timeOut / 1000;
                 string azureLocalInstanceUrl = string.Format("{0}{1}?api-version={2}",
                     AzureUtils.GetInstanceMetadataEndpointURI(), AZURE_IMDS_INSTANCE_ENDPOINT, REST_API_IMDS_VERSION_2020);
                 // The range passed is the whole int range.
-                PIWrapper.getRegistryValue(AZURE_INSTANCE_METADATA_TIMEOUT_SEC, ref timeOut,
+                PIWrapper.getRegistryValue(AZURE_INSTANCE_METADATA_TIMEOUT_SEC, ref timeOutSec,
                     int.MinValue, int.MaxValue);
+                timeOut = (timeOutSec > 0) ? (int)Math.Min((long)timeOutSec * 1000, int.MaxValue) : timeOutSec;
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(azureLocalInstanceUrl);
                 // A WebProxy with no address makes the request go direct, so a system-wide proxy
                 // is not used for the link-local metadata endpoint.
