@@ -156,10 +156,11 @@ namespace AzureSDKWrapper
                         ret = UpdateManagedDiskADEEncryption(vmInfo, diskInfoLib);
                         if (!ret)
                         {
-                            // The warning text is m_lastErrorString, which this method sets only
-                            // in its own catch block.
-                            AzureLogger.debug(m_lastErrorString);
-                            AddWarning(m_lastErrorString);
+                            // The warning text names the disk whose encryption settings were not
+                            // applied.
+                            string warning = string.Format("Failed to update managed disk [{0}] with ADE encryption settings.", diskInfoLib.strName);
+                            AzureLogger.debug(warning);
+                            AddWarning(warning);
                         }
                     }
                 }
