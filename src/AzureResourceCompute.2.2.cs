@@ -392,11 +392,11 @@ namespace AzureSDKWrapper
                 }
 
                 // Owners are skipped when every flag bit is set (MaxValue), so an all-properties
-                // request does not trigger the owner query. The resourceGroup argument is passed
-                // exactly as the caller gave it.
+                // request does not trigger the owner query. The group passed is strHostedService,
+                // which holds the caller's group or the one parsed from the resource ID.
                 if (nBasicPropFlags != UInt64.MaxValue && (nBasicPropFlags & (UInt64)BasicProp.Owners) != 0)
                 {
-                    VMOwnerUtils.GetVMOwners(virtualMachine.Name, resourceGroup, out vmInfo.owners, "2020-04-01-preview");
+                    VMOwnerUtils.GetVMOwners(virtualMachine.Name, vmInfo.strHostedService, out vmInfo.owners, "2020-04-01-preview");
                 }
             }
             catch (Exception ex)
