@@ -292,7 +292,7 @@ namespace AzureSDKWrapper
                                 {
                                     // Normal case: disk size and strStorageAccountType will be obtained from _GetManagedDiskInfo API
                                     // Fallback case: If _GetManagedDiskInfo API is not able to return the disk size and storage account type, use this info from VM
-                                    diskInfo.diskSizeInGB = (int)osDisk.DiskSizeGB;
+                                    diskInfo.diskSizeInGB = (int)(osDisk.DiskSizeGB ?? 0);
                                     diskInfo.strStorageAccountType = osDisk.ManagedDisk.StorageAccountType;
                                 }
                                 vmInfo.strArchitecture = diskInfo.strArchitecture;
@@ -346,7 +346,7 @@ namespace AzureSDKWrapper
                                     {
                                         // Normal case: disk size and strStorageAccountType will be obtained from _GetManagedDiskInfo API
                                         // Fallback case: If _GetManagedDiskInfo API is not able to return the disk size and storage account type, use this info from VM
-                                        dataDiskInfo.diskSizeInGB = (int)dataDisk.DiskSizeGB;
+                                        dataDiskInfo.diskSizeInGB = (int)(dataDisk.DiskSizeGB ?? 0);
                                         dataDiskInfo.strStorageAccountType = dataDisk.ManagedDisk.StorageAccountType;
                                     }
                                 }
@@ -358,10 +358,9 @@ namespace AzureSDKWrapper
                                 vmInfo.diskList.Add(dataDiskInfo);
                             }
                         }
-                        // The count includes the OS disk only when DataDisks is non-null. For
-                        // example, two data disks give 3, and it is 0 when the DataDisks list is
-                        // null.
-                        vmInfo.numOfDisks = virtualMachine.Properties.StorageProfile.DataDisks == null ? 0 : 1 + virtualMachine.Properties.StorageProfile.DataDisks.Count;
+                        // The count includes the OS disk. For example, two data disks give 3, and
+                        // it is 1 when the DataDisks list is null.
+                        vmInfo.numOfDisks = virtualMachine.Properties.StorageProfile.DataDisks == null ? 1 : 1 + virtualMachine.Properties.StorageProfile.DataDisks.Count;
                         #endregion
                     }
                 }
@@ -451,10 +450,10 @@ namespace AzureSDKWrapper
                 // UInt64.MaxValue, so passing every bit skips it.
                 if ((nBasicPropFlags != UInt64.MaxValue) && ((nBasicPropFlags & (UInt64)EVMDiscoveryFlags.ALL_PROPERTIES) != 0))
                 {
-                    // Passes the resourceGroup argument as given, which can be empty when the
-                    // group was derived into strHostedService above.
+                    // Passes the resource group held in strHostedService, which was derived
+                    // above when the argument was empty.
                     VMOwnerUtils.GetVMOwners(virtualMachine.Name,
-                        resourceGroup,
+                        vmInfo.strHostedService,
                         out vmInfo.owners,
                         REST_API_VERSION_ROLE_ASSIGN: "2020-04-01-preview");
                 }
