@@ -505,7 +505,7 @@ namespace AzureSDKWrapper
                     success = true;
                 }
             }
-            AzureLogger.debug("Discovered {0} host services", hostInfoList.Count);
+            AzureLogger.debug("Discovered {0} host services", hostInfoList == null ? 0 : hostInfoList.Count);
             return hostInfoList;
         }
 
@@ -606,6 +606,7 @@ namespace AzureSDKWrapper
             }
             catch (Exception ex)
             {
+                m_lastErrorString = ex.Message;
                 AzureLogger.error("GetHostInfoForHost: Exception getting info for resource group [{0}], exception[{1}", resourceGroup, ex.ToString());
             }
 
