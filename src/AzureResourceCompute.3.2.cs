@@ -72,7 +72,7 @@ namespace AzureSDKWrapper
                 foreach (var imageDataDisk in image.StorageProfile.DataDisks)
                 {
                     int imageLUN = imageDataDisk.Lun;
-                    lun++;
+                    lun = System.Math.Max(lun, imageLUN + 1);
                     string diskName = string.Format("{0}_DataDisk_{1}", vmInfo.strName, imageLUN + 1);
 
                     var dataDisk = new DataDisk()
@@ -118,8 +118,8 @@ namespace AzureSDKWrapper
             {
                 if (!string.IsNullOrEmpty(nc.networkName) || !string.IsNullOrEmpty(nc.subnet))
                 {
-                    nc.networkName = nc.networkName.Replace(" ", "").ToLower();
-                    nc.subnet = nc.subnet.Replace(" ", "").ToLower();
+                    nc.networkName = (nc.networkName ?? "").Replace(" ", "").ToLower();
+                    nc.subnet = (nc.subnet ?? "").Replace(" ", "").ToLower();
                     if (!string.IsNullOrEmpty(nc.id) && bReuseNICs)
                     {
                         SResourceInfoLib resourceInfo = AzureResourceManagement.parseResourceID(nc.id);
@@ -203,6 +203,11 @@ namespace AzureSDKWrapper
                         if (null == networkInterface)
                         {
                             AzureLogger.error("Failed to create Network interface with the given parameters");
+                            foreach (NetworkInterfaceReference createdNIC in networkProfile.NetworkInterfaces)
+                            {
+                                if (!(bReuseNICs && vmInfo.networkCards.Exists(card => string.Compare(card.id, createdNIC.Id, true) == 0)))
+                                    m_network.DeleteNetworkInterface(createdNIC.Id);
+                            }
                             return null;
                         }
 
@@ -341,6 +346,8 @@ namespace AzureSDKWrapper
                         GetComputeClient().VirtualMachines.Delete(vmInfo.strHostedService, vmInfo.strName);
                         foreach (Microsoft.Azure.Management.Compute.Models.NetworkInterfaceReference nic in networkProfile.NetworkInterfaces)
                         {
+                            if (bReuseNICs && vmInfo.networkCards.Exists(card => string.Compare(card.id, nic.Id, true) == 0))
+                                continue;
                             AzureLogger.debug("Deleting NIC [{0}]", nic.Id);
                             m_network.DeleteNetworkInterface(nic.Id);
                         }
@@ -381,6 +388,8 @@ namespace AzureSDKWrapper
                 {
                     foreach (Microsoft.Azure.Management.Compute.Models.NetworkInterfaceReference nic in networkProfile.NetworkInterfaces)
                     {
+                        if (bReuseNICs && vmInfo.networkCards.Exists(card => string.Compare(card.id, nic.Id, true) == 0))
+                            continue;
                         m_network.DeleteNetworkInterface(nic.Id);
                     }
                 }
