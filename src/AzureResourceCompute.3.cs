@@ -297,7 +297,7 @@ namespace AzureSDKWrapper
                     foreach (ImageDataDisk srcDataDisk in imageModel.Properties.StorageProfile.DataDisks)
                     {
                         int nLun = srcDataDisk.Lun;
-                        nDiskCount++;
+                        nDiskCount = System.Math.Max(nDiskCount, nLun + 1);
                         // Names count from 1 while LUNs count from 0, so LUN 0 on VM "vm1" becomes
                         // "vm1_DataDisk_1".
                         string strName = string.Format("{0}_DataDisk_{1}", vmInfo.strName, nLun + 1);
@@ -315,7 +315,7 @@ namespace AzureSDKWrapper
 
             foreach (SDiskInfoLib disk in vmInfo.diskList)
             {
-                // The appended disks continue from the number of image disks. With image disks at
+                // The appended disks continue after the highest image disk LUN. With image disks at
                 // LUNs 0 and 1, nDiskCount is 2, so the first disk from vmInfo gets LUN 2 and the
                 // name "<vm>_DataDisk_3".
                 int lun = nDiskCount;
@@ -351,8 +351,8 @@ namespace AzureSDKWrapper
                     // Spaces are removed and the names are lowercased, so "My Net" becomes
                     // "mynet". Writing to net changes the card object in the list, since the
                     // foreach variable is a reference type.
-                    net.networkName = net.networkName.Replace(" ", "").ToLower();
-                    net.subnet = net.subnet.Replace(" ", "").ToLower();
+                    net.networkName = net.networkName?.Replace(" ", "").ToLower();
+                    net.subnet = net.subnet?.Replace(" ", "").ToLower();
 
                     // A NIC is reused only when it has a resource ID and reuse was requested. Its
                     // interface name is then the resource name parsed from that ID, and its
@@ -433,7 +433,10 @@ namespace AzureSDKWrapper
                 {
                     if (string.Compare(vnetSubnetModel.Id, nicModel.Properties.IpConfigurations[0].Properties.Subnet.Id, true) == 0)
                     {
-                        neededSubnets.Add(vnetSubnetModel);
+                        if (!neededSubnets.Contains(vnetSubnetModel))
+                        {
+                            neededSubnets.Add(vnetSubnetModel);
+                        }
                         break;
                     }
                 }
