@@ -58,7 +58,7 @@ namespace AzureSDKWrapper
                         disk.strMediaLink = diskMediaLink.ToString();
                         if (string.IsNullOrEmpty(disk.strName))
                         {
-                            disk.strName = string.Format("{0}-{1}-{2}-{3}.vhd", vm.strHostedService, disk.nUnitNumber, vm.strName, currTime.ToString("yyyy-MM-dd"));
+                            disk.strName = string.Format("{0}-{1}-{2}-{3}.vhd", vm.strHostedService, vm.strName, disk.nUnitNumber, currTime.ToString("yyyy-MM-dd"));
                         }
                     }
                     else
@@ -249,11 +249,16 @@ namespace AzureSDKWrapper
         {
             try
             {
-                var disks = GetComputeClient().Disks.List().ToList();
-                if (disks == null)
-                    return false;
-
-                return disks.Exists(x => string.Compare(x.Name, strManagedDisk, true) == 0);
+                var disks = GetComputeClient().Disks.ListByResourceGroup(strResourceGroup);
+                while (disks != null)
+                {
+                    if (disks.Any(x => string.Compare(x.Name, strManagedDisk, true) == 0))
+                        return true;
+                    if (string.IsNullOrEmpty(disks.NextPageLink))
+                        break;
+                    disks = GetComputeClient().Disks.ListByResourceGroupNext(disks.NextPageLink);
+                }
+                return false;
             }
             catch (Exception e)
             {
@@ -477,7 +482,7 @@ namespace AzureSDKWrapper
                         var skuLocation = location;
                         if(string.IsNullOrEmpty(location))
                         {
-                            skuLocation = currentVmSku.locationInfo.FirstOrDefault()?.location ?? "unspecified";
+                            skuLocation = currentVmSku.locationInfo?.FirstOrDefault()?.location ?? "unspecified";
                         }
 
                         // Check if sku/size is available for this location
@@ -491,7 +496,7 @@ namespace AzureSDKWrapper
                         if (currentVmSku.MemoryInMB > 1024)
                         {
                             currentSize.Name = string.Format("{0} [{1} core(s) : {2} GB : {3} Data Disk(s) : Gen 1{4}]",
-                                currentVmSku.name, currentVmSku.NumberOfCores, currentVmSku.MemoryInMB / 1024, currentVmSku.MaxDataDiskCount, (currentVmSku.Gen2Compatible) ? ",2" : "");
+                                currentVmSku.name, currentVmSku.NumberOfCores, currentVmSku.MemoryInMB / 1024.0, currentVmSku.MaxDataDiskCount, (currentVmSku.Gen2Compatible) ? ",2" : "");
                         }
                         else
                         {
@@ -595,18 +600,22 @@ namespace AzureSDKWrapper
                     HttpWebRequest request = WebRequest.CreateHttp(url);
                     request.Headers.Add("Authorization", mClient.Credentials.AuthorizationHeader);
 
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    if (response == null ||
-                    (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.Accepted))
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        throw new Exception(string.Format("Failed to view VM configuration, url:{0}", url));
-                    }
-                    string receiveBuffer;
-                    Stream receiveStream = response.GetResponseStream();
-                    StreamReader readStream = new StreamReader(receiveStream);
-                    receiveBuffer = readStream.ReadToEnd();
+                        if (response == null ||
+                        (response.StatusCode != HttpStatusCode.OK && response.StatusCode != HttpStatusCode.Accepted))
+                        {
+                            throw new Exception(string.Format("Failed to view VM configuration, url:{0}", url));
+                        }
+                        string receiveBuffer;
+                        using (Stream receiveStream = response.GetResponseStream())
+                        using (StreamReader readStream = new StreamReader(receiveStream))
+                        {
+                            receiveBuffer = readStream.ReadToEnd();
+                        }
 
-                    json = receiveBuffer;
+                        json = receiveBuffer;
+                    }
 
                 }, delegate (Exception ex)
                 {
