@@ -305,6 +305,13 @@ namespace AzureSDKWrapper
                     {
                         AzureLogger.error("Failed to create Network interface with the given parameters");
                         SetLastErrorString(m_network.GetLastErrorString());
+                        foreach (AzureSDKWrapper.AzureCommon.Network.Models.NetworkInterface createdNic in networkProfile.NetworkInterfaces)
+                        {
+                            if (!string.IsNullOrEmpty(createdNic.Name))
+                            {
+                                m_network.DeleteNetworkInterface(createdNic.Id);
+                            }
+                        }
                         return null;
                     }
 
@@ -339,6 +346,7 @@ namespace AzureSDKWrapper
 
                 networkProfile.NetworkInterfaces.Add(new AzureSDKWrapper.AzureCommon.Network.Models.NetworkInterface
                 {
+                    Name = AzureUtils.GetResourceNameFromResourceId(networkInterfaceReference.Id),
                     Id = networkInterfaceReference.Id,
                     Properties = new AzureSDKWrapper.AzureCommon.Network.Models.NetworkInterfacePropertiesFormat
                     {
@@ -529,14 +537,18 @@ namespace AzureSDKWrapper
             }
             finally
             {
-                // Runs on every exit path, including exceptions. Each interface in the spec's
-                // profile is deleted by id whenever the create call did not report success.
+                // Runs on every exit path, including exceptions. Each newly created interface in the
+                // spec's profile is deleted by id whenever the create call did not report success.
                 if (!bDeploySuccessfullyCompleted)
                 {
                     if (networkProfile?.NetworkInterfaces?.Count > 0)
                     {
                         foreach (AzureSDKWrapper.AzureCommon.Network.Models.NetworkInterface nic in networkProfile.NetworkInterfaces)
                         {
+                            if (bReuseNICs && string.IsNullOrEmpty(nic.Name))
+                            {
+                                continue;
+                            }
                             AzureLogger.Debug("DeployVM", "Deleting NIC [{0}]", nic.Id);
                             m_network.DeleteNetworkInterface(nic.Id);
                         }
