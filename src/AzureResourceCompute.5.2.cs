@@ -151,6 +151,7 @@ namespace AzureSDKWrapper
             {
                 m_lastErrorString = String.Format("Failed to fetch VM disk details, {0}", e.Message);
                 AzureLogger.Error(logTag, "Exception- {0}", e.ToString());
+                return false;
             }
             return true;
         }
