@@ -411,7 +411,11 @@ namespace AzureSDKWrapper
                 //
                 // Any disks remaining in the current disk list should be removed from the VM
                 //
-                DeleteDisksFromVM(newVMInfo, disksToDeleteFromVM, false);
+                if (DeleteDisksFromVM(newVMInfo, disksToDeleteFromVM, false) == false)
+                {
+                    AzureLogger.Error("UpdateVMDisksForManagedVM", "Failed to remove disks from VM [{0}]", newVMInfo.strName);
+                    return false;
+                }
 
                 //
                 // Attach the disks to the VM
@@ -508,12 +512,12 @@ namespace AzureSDKWrapper
                         disk.strMediaLink = mediaBlobUri.ToString();
                         if (String.IsNullOrEmpty(disk.strName))
                         {
-                            // The disk name orders resource group, LUN, then VM name, e.g.
-                            // rg1-2-web-<date>.vhd, which differs from the order in the blob path.
+                            // The disk name is the blob name of the path above, e.g.
+                            // rg1-web-2-<date>.vhd.
                             disk.strName = string.Format("{0}-{1}-{2}-{3}.vhd",
                                                                 vm.strHostedService,
-                                                                disk.nUnitNumber,
                                                                 vm.strName,
+                                                                disk.nUnitNumber,
                                                                 now.ToString("yyyy-MM-dd"));
                         }
                     }
@@ -794,7 +798,7 @@ namespace AzureSDKWrapper
         /// <summary>
         /// Runs the synchronous delete on a thread-pool task tied to CancellationTokenSource. A
         /// token cancelled before the task starts makes the await throw, which the catch reports as
-        /// false. After a normal await, optask.IsCompleted is true.
+        /// false. After a normal await, the delete's own result is returned.
         /// </summary>
         public async Task<bool> DeleteManagedDiskAsync(string strResourceGroup,
                                                        string strDiskName,
@@ -821,7 +825,7 @@ namespace AzureSDKWrapper
                 //
                 await optask;
 
-                return optask.IsCompleted;
+                return optask.Result;
             }
             catch (Exception x)
             {
