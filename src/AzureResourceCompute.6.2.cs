@@ -56,7 +56,7 @@ namespace AzureSDKWrapper
                     AzureLogger.debugLow("Blob URI : [{0}]", oneDisk.strMediaLink);
 
                     if ((!string.IsNullOrEmpty(oneDisk.strName)) &&
-                        (!m_storage.CheckIfBlobExists(oneDisk.strStorageAccount, vhdsContainerName, oneDisk.strName)))
+                        (!m_storage.CheckIfBlobExists(oneDisk.strStorageAccount, oneDisk.strContainer, oneDisk.strName)))
                     {
                         blobDoesNotExist = true;
                     }
@@ -148,7 +148,7 @@ namespace AzureSDKWrapper
                         AzureLogger.debug("Premium storage account detected. Trying to create a clone for blob [{0}]", oneDisk.strName);
 
                         // Construct the new blob name
-                        strClonedBlobName = oneDisk.strName.Substring(0, oneDisk.strName.LastIndexOf(".vhd"));
+                        strClonedBlobName = (oneDisk.strName.LastIndexOf(".vhd") >= 0) ? oneDisk.strName.Substring(0, oneDisk.strName.LastIndexOf(".vhd")) : oneDisk.strName;
                         if (strClonedBlobName.Length > 1000)
                         {
                             strClonedBlobName = strClonedBlobName.Substring(0, 1000);
@@ -305,6 +305,7 @@ namespace AzureSDKWrapper
                                                 out string strManagedDiskID)
         {
             strManagedDiskID = "";
+            string tempBlobURI = "";
 
             try
             {
@@ -324,7 +325,6 @@ namespace AzureSDKWrapper
 
                 string snapshotBlobURI = "";
                 Microsoft.Azure.Management.Compute.Models.CreationData createDataObj = new Microsoft.Azure.Management.Compute.Models.CreationData();
-                string tempBlobURI = "";
                 long diskSizeGB = 0;
 
                 if (bManagedDiskSnapshot)
@@ -349,6 +349,12 @@ namespace AzureSDKWrapper
                     if (availableManagedSnaphots != null && availableManagedSnaphots.Count > 0)
                     {
                         snapshotBlobURI = availableManagedSnaphots[0].strManagedDiskID;
+                        string snapshotResourceGroup;
+                        string snapshotName;
+                        if (GetResourceNameAndGroupFromID(snapshotBlobURI, out snapshotResourceGroup, out snapshotName))
+                        {
+                            diskSizeGB = this.GetComputeClient().Snapshots.Get(snapshotResourceGroup, snapshotName).DiskSizeGB ?? 0;
+                        }
                         if (string.IsNullOrEmpty(strDiskSku))
                         {
                             strDiskSku = availableManagedSnaphots[0].strStorageAccountType;
@@ -404,7 +410,7 @@ namespace AzureSDKWrapper
                     string tempBlobName = string.Format("{0}_GX_RESTORE.vhd", startTime.ToString("yyyymmddhhmmssff"));
 
                     // Max allowed is 80 characters
-                    destBlobName = destBlobName.Substring(0, destBlobName.LastIndexOf(".vhd"));
+                    destBlobName = (destBlobName.LastIndexOf(".vhd") >= 0) ? destBlobName.Substring(0, destBlobName.LastIndexOf(".vhd")) : destBlobName;
                     if (destBlobName.Length + tempBlobName.Length > 80)
                     {
                         destBlobName = destBlobName.Substring(0, 80 - tempBlobName.Length);
@@ -505,6 +511,7 @@ namespace AzureSDKWrapper
                     // We created a temp blob to import as a managed disk? 
                     // Delete the temp Blob now that we have imported it as a managed disk!
                     m_storage.DeleteBlob(tempBlobURI);
+                    tempBlobURI = "";
                 }
             }
             catch (Exception ex)
@@ -512,6 +519,14 @@ namespace AzureSDKWrapper
                 m_lastErrorString = ex.Message;
                 AzureLogger.error("CreateManagedDiskFromSnapshot Exception- {0}", ex.ToString());
                 return false;
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(tempBlobURI))
+                {
+                    AzureLogger.debug("Cleaning up temporary blob [{0}]...", tempBlobURI);
+                    m_storage.DeleteBlob(tempBlobURI);
+                }
             }
 
             return true;
