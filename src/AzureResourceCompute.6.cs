@@ -97,7 +97,7 @@ namespace AzureSDKWrapper
                         // "unspecified" when there is none.
                         if (string.IsNullOrEmpty(location))
                         {
-                            skuLocation = vmSku.locationInfo.FirstOrDefault()?.location
+                            skuLocation = vmSku.locationInfo?.FirstOrDefault()?.location
                                 ?? "unspecified";
                         }
 
@@ -116,13 +116,13 @@ namespace AzureSDKWrapper
 
                         SVMSizeInfoLib sku = new SVMSizeInfoLib();
                         
-                        // Memory above 1024 MB is shown in whole GB using integer division, so
-                        // 3584 MB displays as "3 GB". Exactly 1024 MB takes the else branch and
+                        // Memory above 1024 MB is shown in GB, so 3584 MB displays as "3.5 GB".
+                        // Exactly 1024 MB takes the else branch and
                         // shows as "1024 MB". The suffix reads "Gen 1,2" when the SKU is Gen2
                         // compatible and "Gen 1" otherwise.
                         if(vmSku.MemoryInMB > 1024)
                         {
-                            sku.Name = $"{vmSku.name} [{vmSku.NumberOfCores} core(s) : {vmSku.MemoryInMB / 1024} GB : {vmSku.MaxDataDiskCount} Data Disk(s) : Gen 1{(vmSku.Gen2Compatible ? ",2" : "") }]";
+                            sku.Name = $"{vmSku.name} [{vmSku.NumberOfCores} core(s) : {vmSku.MemoryInMB / 1024.0} GB : {vmSku.MaxDataDiskCount} Data Disk(s) : Gen 1{(vmSku.Gen2Compatible ? ",2" : "") }]";
                         }
                         else
                         {
