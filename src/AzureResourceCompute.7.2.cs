@@ -91,7 +91,7 @@ namespace AzureSDKWrapper
                     {
                         Vault createdKV = null; //kv can be same
 
-                        string dekBackup = (string)dekJObj[oneDiskDetails.strName];
+                        string dekBackup = dekJObj != null ? (string)dekJObj[oneDiskDetails.strName] : null;
                         AzureLogger.debug("Found disk encryption details for disk [{0}]", oneDiskDetails.strName);
                         if (!InitEncryptionSettingsForKey(ref oneDiskDetails.encryptionSettings, vm.strHostedService, vm.strLocation, true, ref createdKV, dekBackup))
                         {
@@ -99,6 +99,9 @@ namespace AzureSDKWrapper
                             m_lastErrorString = "Failed to setup encryption settings for the VM";
                             return false;
                         }
+
+                        createdKVId = createdKV.Id;
+                        createdKVURL = createdKV.Properties.VaultUri;
 
                         if (kekJObj != null && kekJObj.HasValues)
                         {
@@ -259,7 +262,7 @@ namespace AzureSDKWrapper
         private string _GenerateDataDiskNameForManagedVM(string strVMName)
         {
             Thread.Sleep(1000);
-            var newName = String.Format("{0}-{1}", strVMName.ToLower(), DateTime.Now.ToString("yyyyMMdd-hhmmss"));
+            var newName = String.Format("{0}-{1}", strVMName.ToLower(), DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             return newName;
         }
 
