@@ -300,9 +300,9 @@ namespace AzureSDKWrapper
 
                     if (!string.IsNullOrEmpty(oneDisk.strName))
                     {
-                        // The existence check looks in vhdsContainerName. A missing blob makes
-                        // this an empty disk. An empty strName leaves isEmptyDisk false.
-                        isEmptyDisk = !m_storage.CheckIfBlobExists(oneDisk.strStorageAccount, vhdsContainerName, oneDisk.strName);
+                        // The existence check looks in the disk's own container. A missing blob
+                        // makes this an empty disk. An empty strName leaves isEmptyDisk false.
+                        isEmptyDisk = !m_storage.CheckIfBlobExists(oneDisk.strStorageAccount, oneDisk.strContainer, oneDisk.strName);
                     }
                 }
 
@@ -445,10 +445,11 @@ namespace AzureSDKWrapper
                     {
                         AzureLogger.debug("Premium storage account detected. Trying to create a clone for blob [{0}]", oneDisk.strName);
 
-                        // The clone name is the blob name up to its last ".vhd", cut to 1000
-                        // characters, plus "-copy.vhd". For example, disk0.vhd becomes
-                        // disk0-copy.vhd.
-                        clonedBlobName = oneDisk.strName.Substring(0, oneDisk.strName.LastIndexOf(".vhd"));
+                        // The clone name is the blob name up to its last ".vhd" (or the whole
+                        // name when it has none), cut to 1000 characters, plus "-copy.vhd". For
+                        // example, disk0.vhd becomes disk0-copy.vhd.
+                        int vhdSuffixIndex = oneDisk.strName.LastIndexOf(".vhd");
+                        clonedBlobName = vhdSuffixIndex >= 0 ? oneDisk.strName.Substring(0, vhdSuffixIndex) : oneDisk.strName;
                         if (clonedBlobName.Length > 1000)
                         {
                             clonedBlobName = clonedBlobName.Substring(0, 1000);
@@ -590,7 +591,7 @@ namespace AzureSDKWrapper
                 // runs.
                 if (IncludeTagsInCreateRequests)
                 {
-                    managedDiskData.Tags = GetUpdatedDiskTagsFromDiskInfo(managedDiskData.Tags, oneDisk, managedDiskName);
+                    managedDiskData.Tags = GetUpdatedDiskTagsFromDiskInfo(managedDiskData.Tags, oneDisk, managedDiskName) ?? managedDiskData.Tags;
                     
                     if (managedDiskData.Tags?.Any() == true)
                     {
@@ -624,17 +625,19 @@ namespace AzureSDKWrapper
                                 {
                                     AzureLogger.Debug("CreateManagedDiskFromBlob", "[{0}] tags in tag list.  Updating managed disk tags", managedDiskData.Tags.Count);
 
-                                    // managedDisk is replaced by the update call's output, and
+                                    // managedDisk is replaced by the update call's output when
+                                    // there is one, and
                                     // that object supplies the ID and SKU written back below. A
                                     // failed update, or a response with no tags, only adds a
                                     // warning, and the disk still counts as created.
-                                    if (!ManagedDiskOps.UpdateManagedDiskTags(strRG, managedDiskName, managedDiskData.Tags, out managedDisk) 
-                                        || (managedDisk?.Tags?.Count ?? 0) <= 0)
+                                    if (!ManagedDiskOps.UpdateManagedDiskTags(strRG, managedDiskName, managedDiskData.Tags, out var taggedDisk) 
+                                        || (taggedDisk?.Tags?.Count ?? 0) <= 0)
                                     {
                                         var warning = string.Format("Failed to update tags for disk [{0}]", managedDisk.Id);
                                         AzureLogger.Debug("CreateManagedDiskFromBlob", warning);
                                         AddWarning(warning);
                                     }
+                                    managedDisk = taggedDisk ?? managedDisk;
                                 }
                             }
                             catch (Exception ex)
