@@ -314,7 +314,7 @@ namespace AzureSDKWrapper
             {
                 var pImgList = GetComputeClient().Images.List();
 
-                if (pImgList != null)
+                while (pImgList != null)
                 {
                     foreach (Microsoft.Azure.Management.Compute.Models.Image img in pImgList)
                     {
@@ -325,6 +325,8 @@ namespace AzureSDKWrapper
                                 type = EInventoryTypeLib.VM });
                         }
                     }
+                    pImgList = string.IsNullOrEmpty(pImgList.NextPageLink) ? null :
+                        GetComputeClient().Images.ListNext(pImgList.NextPageLink);
                 }
             }
             catch (Exception ex)
@@ -438,13 +440,15 @@ namespace AzureSDKWrapper
                 request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
 
                 // Invoke the REST API
-                HttpWebResponse webresponse = (HttpWebResponse)request.GetResponse();
-
-                // Parse the response
-                var encoding = Encoding.GetEncoding(webresponse.CharacterSet);
-                using (var reader = new System.IO.StreamReader(webresponse.GetResponseStream(), encoding))
+                using (HttpWebResponse webresponse = (HttpWebResponse)request.GetResponse())
                 {
-                    strOutput = reader.ReadToEnd();
+                    // Parse the response
+                    var encoding = string.IsNullOrEmpty(webresponse.CharacterSet) ? Encoding.UTF8 :
+                        Encoding.GetEncoding(webresponse.CharacterSet);
+                    using (var reader = new System.IO.StreamReader(webresponse.GetResponseStream(), encoding))
+                    {
+                        strOutput = reader.ReadToEnd();
+                    }
                 }
 
                 if (bLogOutput)
