@@ -195,8 +195,8 @@ namespace AzureSDKWrapper
                     // stays within 80 characters, followed by a timestamp and _GX_RESTORE.vhd. The
                     // added part is 16 + 15 = 31 characters, so a prefix longer than 49 is cut to
                     // 49.
-                    string newBlobName = string.Format("{0}_GX_RESTORE.vhd", Now.ToString("yyyymmddhhmmssff"));
-                    blobName = blobName.Substring(0, (blobName.LastIndexOf(".vhd")));
+                    string newBlobName = string.Format("{0}_GX_RESTORE.vhd", Now.ToString("yyyyMMddHHmmssff"));
+                    blobName = blobName.LastIndexOf(".vhd") >= 0 ? blobName.Substring(0, (blobName.LastIndexOf(".vhd"))) : blobName;
                     if (blobName.Length + newBlobName.Length > 80)
                     {
                         blobName = blobName.Substring(0, (80 - newBlobName.Length));
@@ -233,6 +233,7 @@ namespace AzureSDKWrapper
                     if (storageAccountInfo == null)
                     {
                         m_lastErrorString = string.Format("Failed to get RM ID of storage account [{0}]", accountName);
+                        m_storage.DeleteBlob(strBlobFromSnapshot);
                         return false;
                     }
 
@@ -287,7 +288,7 @@ namespace AzureSDKWrapper
                 strManagedDiskName = GetUniqueManagedDiskName(strManagedDiskName, strResourceGroup, bOSDisk, bManagedDisk);
                 
                 AzureLogger.Debug("CreateManagedDiskFromSnapshot", "Creating managed disk with name [{0}] for Snapshot [{1}] in Resource Group [{2}] Location [{3}], AvailabilityZones [{4}], DiskSizeGB [{5}]",
-                                                                        strManagedDiskName, strSourceID, strResourceGroup, strDestLocation, string.Join(",", availabilityZones), diskSizeInGB);
+                                                                        strManagedDiskName, strSourceID, strResourceGroup, strDestLocation, string.Join(",", availabilityZones ?? new List<string>()), diskSizeInGB);
 
                 // DiskSizeGB is cast to int. On the managed path it comes from the snapshot; on
                 // the blob path it is the rounded-down blob size.
@@ -327,6 +328,10 @@ namespace AzureSDKWrapper
                 {
                     LastErrorString = string.Format("Failed to create managed disk from Snapshot [{0}]. {1}", strSourceID, LastErrorString);
                     AzureLogger.Error("CreateManagedDiskFromSnapshot", m_lastErrorString);
+                    if (!string.IsNullOrEmpty(strBlobFromSnapshot))
+                    {
+                        m_storage.DeleteBlob(strBlobFromSnapshot);
+                    }
                     return false;
                 }
 
@@ -435,9 +440,9 @@ namespace AzureSDKWrapper
                   
                 // In an in place restore, re-use the disk name (original disk name)
                 string managedDiskName = bIsInPlaceRestore || String.IsNullOrEmpty(newDiskName) ? sourceDiskName : newDiskName; 
-                bool bGenerateName = (bIsInPlaceRestore = false);
-                // Appends "_" and a yyyyMMddHHmmssf timestamp when a disk with this name already
-                // exists in resourceGroup.
+                bool bGenerateName = !bIsInPlaceRestore;
+                // An out-of-place restore gets a timestamped name; "_" and a yyyyMMddHHmmssf
+                // timestamp are appended when a disk with this name already exists in resourceGroup.
                 managedDiskName = GetUniqueManagedDiskName(managedDiskName, resourceGroup, bOSDisk, bGenerateName);                
 
                 // Same SKU selection rules as the snapshot path.
@@ -471,7 +476,7 @@ namespace AzureSDKWrapper
                 }
 
                 AzureLogger.debug("Creating managed disk with name [{0}] from disk restore point [{1}] in Resource Group [{2}] Location [{3}], AvailabilityZones [{4}]",
-                                                                        managedDiskName, diskRestorePoint.Name, resourceGroup, destLocation, string.Join(",", availabilityZones));
+                                                                        managedDiskName, diskRestorePoint.Name, resourceGroup, destLocation, string.Join(",", availabilityZones ?? new List<string>()));
 
                 string restoreBody;
                 // Builds the JSON request body from the location, name, disk restore point ID and

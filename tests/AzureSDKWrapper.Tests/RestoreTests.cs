@@ -134,7 +134,7 @@ namespace AzureSDKWrapper.Tests
 
             var rp = Ok("CreateVMRestorePoint", new string[0], "eastus", Rg, Rg, "vm-rst", 16, 17, false, false, null);
             o = Ok("CreateManagedDiskFromSnapshot", os, "eastus", (string)rp["out"]["restorePointId"], "vm-rst-fromrp", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
-            Assert.Equal(Id("Microsoft.Compute/disks/vm-rst-fromrp"), (string)o["out"]["strManagedDiskID"]);
+            Assert.StartsWith(Id("Microsoft.Compute/disks/vm-rst-fromrp_OsDisk_"), (string)o["out"]["strManagedDiskID"]);
 
             o = standIn.Run("CreateManagedDiskFromSnapshot", os, "eastus", "no-such-set", "vm-rst-none", Rg, "eastus", "Standard_D2s_v3", "", config, false, true, true, false, "", "", "");
             Assert.StartsWith("No snapshots for disk [vm-rst_OsDisk]", (string)o["lastError"]);
