@@ -214,7 +214,7 @@ namespace AzureSDKWrapper
                 snapshotTags["CreatedBy"] = "Pelvevel";
                 snapshotTags[appSnap_MetadataMarker] = createSnapshotCtx.strSnapshotGUID;
                 snapshotTags["Description"] = String.Format("Created by jobID [{0}] at [{1}] from [{2}]",
-                                                            createSnapshotCtx.strJobID, DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"),
+                                                            createSnapshotCtx.strJobID, DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"),
                                                             System.Net.Dns.GetHostName());
                                                             
                 if (createSnapshotCtx.nSubclientId != 0)
