@@ -94,7 +94,7 @@ namespace AzureSDKWrapper
                         Microsoft.Azure.Management.KeyVault.Models.Vault keyVault = null;
                         // The disk name is the key into the DEK backup. A disk with no entry
                         // yields a null key string, which is passed on unchanged.
-                        string opDiskDEK = (string)dekJSON[updateDiskDetail.DiskName];
+                        string opDiskDEK = (string)dekJSON?[updateDiskDetail.DiskName];
                         AzureLogger.Debug("PrepareEncryptedVMRestore", "Found disk encryption details for disk [{0}]", updateDiskDetail.DiskName);
                         // The true argument marks the data-encryption key. keyVault and the
                         // settings collection are passed by ref, so the KEK call below receives
@@ -353,7 +353,7 @@ namespace AzureSDKWrapper
         {
             // sleep 1 second to ensure datetime is different for subsequent disks
             Thread.Sleep(1000);
-            return String.Format("{0}-{1}", strVMName.ToLower(), DateTime.Now.ToString("yyyyMMdd-hhmmss"));
+            return String.Format("{0}-{1}", strVMName.ToLower(), DateTime.Now.ToString("yyyyMMdd-HHmmss"));
         }
 
         /// <summary>
