@@ -752,7 +752,7 @@ namespace AzureSDKWrapper
                     }
                 }
             }
-            AzureLogger.Debug("GetHostInfoList", "Discovered [{0}] hosts (resource groups) with requested object types", hostList.Count);
+            AzureLogger.Debug("GetHostInfoList", "Discovered [{0}] hosts (resource groups) with requested object types", hostList?.Count ?? 0);
             return true;
         }
 
@@ -841,7 +841,8 @@ namespace AzureSDKWrapper
             catch (Exception exp)
             {
                 // Exceptions are logged and not rethrown, so the caller gets a partly filled host
-                // and no error code is set.
+                // and the error text is set.
+                m_lastErrorString = exp.Message;
                 AzureLogger.Error("GetHostInfoForHost", "Exception getting info for resource group [{0}], exception[{1}", resourceGroup, exp.ToString());
             }
             AzureLogger.debug("Discovered [{0}] VMs in host (resource group) [{1}]", hostInfo.vmInfoList.Count, resourceGroup);
