@@ -460,6 +460,7 @@ namespace AzureSDKWrapper
                 }
 
                 /// Set cert validation handler
+                ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
                 /// Check if any additional setting exists to override default endpoint region
@@ -615,10 +616,19 @@ namespace AzureSDKWrapper
                     // process default proxy that Connect may have installed.
                     request.Proxy = new WebProxy();
                     // The metadata service expects the "Metadata: true" header set just above. An
-                    // exception here leaves the loop and is handled by the outer catch.
-                    response = (HttpWebResponse)request.GetResponse();
+                    // exception without an HTTP response leaves the loop and is handled by the
+                    // outer catch.
+                    try
+                    {
+                        response = (HttpWebResponse)request.GetResponse();
+                    }
+                    catch (WebException webExp) when (webExp.Response is HttpWebResponse)
+                    {
+                        response = (HttpWebResponse)webExp.Response;
+                    }
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
+                        response.Close();
                         int timeToWaitForIMDS = 5; // in seconds
                         AzureLogger.debug("Unable to fetch MSI auth token as the IMDS service is busy. Will retry in [{0}] seconds", timeToWaitForIMDS);
                         System.Threading.Thread.Sleep(timeToWaitForIMDS * 1000);
@@ -639,7 +649,13 @@ namespace AzureSDKWrapper
 
                 // Reads the whole response body as JSON; malformed JSON throws, and the outer
                 // catch handles it.
-                var tokenResponse = JObject.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                string responseBody;
+                using (response)
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    responseBody = reader.ReadToEnd();
+                }
+                var tokenResponse = JObject.Parse(responseBody);
                 if (tokenResponse != null)
                 {
                     strToken = (string)tokenResponse["access_token"];
@@ -716,7 +732,13 @@ namespace AzureSDKWrapper
                 request.Proxy = new WebProxy();
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                var tokenResponse = JObject.Parse(new StreamReader(response.GetResponseStream()).ReadToEnd());
+                string responseBody;
+                using (response)
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                {
+                    responseBody = reader.ReadToEnd();
+                }
+                var tokenResponse = JObject.Parse(responseBody);
                 if (tokenResponse != null)
                 {
                     strToken = (string)tokenResponse["access_token"];
