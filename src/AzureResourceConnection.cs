@@ -104,6 +104,7 @@ namespace AzureSDKWrapper
         /// fetch.
         /// </summary>
         private DateTimeOffset m_tokenExpiresOn = DateTimeOffset.Now;
+        private readonly object m_tokenLock = new object();
         /// <summary>
         /// Holds the most recent failure text, written by most methods here and by
         /// SetLastErrorString. A later call that succeeds does not clear it.
@@ -183,6 +184,7 @@ namespace AzureSDKWrapper
                 }
 
                 /// Set cert validation handler
+                ServicePointManager.ServerCertificateValidationCallback -= new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
                 ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(ValidateRemoteCertificate);
 
                 /// Check if any additional setting exists to override default endpoint region
@@ -499,11 +501,12 @@ namespace AzureSDKWrapper
                 }
                 catch (Exception exp)
                 {
-                    // A parse failure is logged and stored as the last error, but bRes is left
-                    // unchanged, so the method still reports success. The expiry then stays at
-                    // now, and the caller's cache fetches again on its next check.
+                    // A parse failure is logged and stored as the last error, and the method
+                    // reports failure. The expiry then stays at now, and the caller's cache
+                    // fetches again on its next check.
                     AzureLogger.Error("GetAccessTokenForScope", "Error parsing token response for scope [{0}].  Exception - [{1}]", scope, exp.ToString());
                     m_lastErrorString = exp.Message;
+                    bRes = false;
                 }
 
             }
@@ -955,8 +958,11 @@ namespace AzureSDKWrapper
             // RefreshAccessToken returns false both when the cached token is still valid and when
             // a fetch fails, so its result is ignored. After a failed fetch the cached token is
             // null or empty.
-            RefreshAccessToken();
-            return m_accessToken;
+            lock (m_tokenLock)
+            {
+                RefreshAccessToken();
+                return m_accessToken;
+            }
         }
 
         public String GetGraphAccessToken()
