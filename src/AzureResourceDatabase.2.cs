@@ -270,7 +270,7 @@ namespace AzureSDKWrapper
                 }
                 else
                 {
-                    AzureLogger.Error("Failed to create server using REST API for [{0}]", req.serverName);
+                    AzureLogger.Error(tag, "Failed to create server using REST API for [{0}]", req.serverName);
                     m_lastErrorString = "Failed to create server" + m_lastErrorString;
                 }
                 return false;
@@ -280,6 +280,7 @@ namespace AzureSDKWrapper
             if (!m_compute.WaitForAsyncOperation(strAsyncOperationURL, ref bFlag, ref strResponse, true, 5))
             {
                 AzureLogger.Error(tag, "Failed to check the status of Azure Async Operation [{0}]", strAsyncOperationURL);
+                m_lastErrorString = m_compute.GetLastErrorString();
                 if (string.IsNullOrEmpty(m_lastErrorString))
                 {
                     if (!string.IsNullOrEmpty(strResponse))
@@ -360,7 +361,7 @@ namespace AzureSDKWrapper
                 }
                 else
                 {
-                    AzureLogger.Error("Failed to create server using REST API for [{0}]", req.serverName);
+                    AzureLogger.Error(tag, "Failed to create server using REST API for [{0}]", req.serverName);
                     m_lastErrorString = "Failed to create server" + m_lastErrorString;
                 }
                 return false;
@@ -402,7 +403,7 @@ namespace AzureSDKWrapper
             json["properties"]["version"] = req.dbVersion;
             json["sku"] = new JObject();
             string skuTier = req.skuTier;
-            json["sku"]["name"] = skuTier[0] + "_" + req.computeClass + "_" + req.vCores;
+            json["sku"]["name"] = new string(Array.FindAll(skuTier.ToCharArray(), char.IsUpper)) + "_" + req.computeClass + "_" + req.vCores;
             json["sku"]["tier"] = skuTier;
             json["sku"]["capacity"] = req.vCores;
             json["sku"]["family"] = req.computeClass;//Hardware Generation 
