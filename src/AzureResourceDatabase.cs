@@ -430,7 +430,7 @@ namespace AzureSDKWrapper
                 }
                 else
                 {
-                    AzureLogger.Error("Failed to create server using REST API for [{0}]", req.serverName);
+                    AzureLogger.Error(METHOD, "Failed to create server using REST API for [{0}]", req.serverName);
                     m_lastErrorString = "Failed to create server" + m_lastErrorString;
                 }
                 return false;
@@ -444,9 +444,9 @@ namespace AzureSDKWrapper
             if (!m_compute.WaitForAsyncOperation(azureAsyncOperation, ref operationSucceeded, ref strResponse, true, 5))
             {
                 AzureLogger.Error(METHOD, "Failed to check the status of Azure Async Operation [{0}]", azureAsyncOperation);
-                // Unlike the branch below, the helper's error text is not re-read here. The
-                // existing m_lastErrorString is kept, and the response body is used only when it
-                // is empty.
+                // As in the branch below, the helper's error text is read first, and the response
+                // body is used only when it is empty.
+                m_lastErrorString = m_compute.GetLastErrorString();
                 if (string.IsNullOrEmpty(m_lastErrorString) && !string.IsNullOrEmpty(strResponse))
                     m_lastErrorString = strResponse;
                 m_lastErrorString = "Failed to check the status of Azure Async Operation:" + m_lastErrorString;
@@ -530,7 +530,7 @@ namespace AzureSDKWrapper
                 }
                 else
                 {
-                    AzureLogger.Error("Failed to create server using REST API for [{0}]", req.serverName);
+                    AzureLogger.Error(METHOD, "Failed to create server using REST API for [{0}]", req.serverName);
                     m_lastErrorString = "Failed to create server" + m_lastErrorString;
                 }
                 return false;
@@ -588,7 +588,7 @@ namespace AzureSDKWrapper
 
             requestObj["sku"] = new JObject();
             string skuTmp = req.skuTier;
-            requestObj["sku"]["name"] = skuTmp[0].ToString() + "_" + req.computeClass + "_" + req.vCores;
+            requestObj["sku"]["name"] = new string(skuTmp.Where(char.IsUpper).ToArray()) + "_" + req.computeClass + "_" + req.vCores;
             requestObj["sku"]["tier"] = skuTmp;
             requestObj["sku"]["capacity"] = req.vCores;
             requestObj["sku"]["family"] = req.computeClass;
