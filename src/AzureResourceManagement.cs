@@ -215,9 +215,10 @@ namespace AzureSDKWrapper
             try
             {
                 SResourceInfoLib resourceInfo = parseResourceID(resourceId);
+                string[] idParts = resourceId.Split(new char[] { '/' });
 
                 return this.GetResource(resourceInfo.resourceGroup,
-                    GetResourceTypeNameForId(resourceInfo.type),
+                    idParts.Length >= 9 ? idParts[7] : GetResourceTypeNameForId(resourceInfo.type),
                     resourceInfo.resourcename,
                     resourceInfo.provider,
                     resourceProviderApiVersion);
@@ -430,7 +431,7 @@ namespace AzureSDKWrapper
 
                         if (httpWebResponse.GetResponseStream() != null)
                         {
-                            responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                            using (var reader = new StreamReader(httpWebResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         }
                         if (responseString != null && responseString.Length > 0)
                         {
@@ -481,7 +482,7 @@ namespace AzureSDKWrapper
                     AzureLogger.DebugLow(context, "Finished executing request.");
                     if (httpResponse != null)
                     {
-                        responseString = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        using (var reader = new StreamReader(httpResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         if (responseString == null || responseString.Length == 0)
                         {
                             AzureLogger.Error(context, "Received empty response.");
@@ -1093,7 +1094,7 @@ namespace AzureSDKWrapper
                 foreach(var sched in schedules)
                 {
                     if (!string.IsNullOrEmpty(sched.Name) 
-                        && (sched.Name).Contains(vmName)
+                        && (sched.Name).EndsWith("-computevm-" + vmName, StringComparison.Ordinal)
                         )
                     {
                         var ApiVersions = GetApiVersionsForResourceType(EResourceType.DevTestLabsSchedule);
@@ -1275,7 +1276,7 @@ namespace AzureSDKWrapper
                     {
                         var createResult = GetResoureClient().Resources.CreateOrUpdate(resourceGroupName, rId, scheduleResource);
 
-                        if (createResult != null && createResult.StatusCode == HttpStatusCode.Created)
+                        if (createResult != null && (createResult.StatusCode == HttpStatusCode.Created || createResult.StatusCode == HttpStatusCode.OK))
                         {
                             AzureLogger.debugLvl(AzureLoggerLevel.LOG_LOW, "Created schedule [{0}].", powerScheduleName);
                             continue;
@@ -1376,12 +1377,13 @@ namespace AzureSDKWrapper
                         if (httpWebResponse.StatusCode == HttpStatusCode.Conflict)
                         {
                             AzureLogger.error("There was a conflict while restoring the [{0}]. Trying to recover it since it was soft deleted...", secretOrKey);
+                            httpWebResponse.Close();
                             return RecoverDeletedKeyOrSecretRestAPI(keyUrl, out identifier);
                         }
 
                         if (httpWebResponse.GetResponseStream() != null)
                         {
-                            responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                            using (var reader = new StreamReader(httpWebResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         }
                         if (responseString != null && responseString.Length > 0)
                         {
@@ -1413,7 +1415,7 @@ namespace AzureSDKWrapper
                     if (httpResponse != null)
                     {
 
-                        responseString = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        using (var reader = new StreamReader(httpResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         if (responseString == null || responseString.Length == 0)
                         {
                             AzureLogger.Error(context, "Received empty response.");
@@ -1529,7 +1531,7 @@ namespace AzureSDKWrapper
 
                         if (httpWebResponse.GetResponseStream() != null)
                         {
-                            responseString = new StreamReader(httpWebResponse.GetResponseStream()).ReadToEnd();
+                            using (var reader = new StreamReader(httpWebResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         }
 
                         if (responseString != null && responseString.Length > 0)
@@ -1546,7 +1548,7 @@ namespace AzureSDKWrapper
                                 //      {"error":{"code":"Conflict","message":"A key with (name/id) <name> already exists..."}}
                                 if ((string)errorResponse.SelectToken("error.code") == "MethodNotAllowed" ||
                                     (string)errorResponse.SelectToken("error.innererror.code") == "RequestNotAllowedOnNonDeletedObject" ||
-                                    (((string)errorResponse.SelectToken("error.message")) ?.Contains("exists already") ?? false))
+                                    (((string)errorResponse.SelectToken("error.message")) ?.Contains("already exists") ?? false))
                                 {
                                     AzureLogger.Debug(context, $"Recover operation not required as {secretOrKey} already exists in the vault with URL [{keyUrl}]");
                                     identifier = keyUrl;
@@ -1579,7 +1581,7 @@ namespace AzureSDKWrapper
                     AzureLogger.DebugLow(context, "Finished executing request.");
                     if (httpResponse != null)
                     {
-                        responseString = new StreamReader(httpResponse.GetResponseStream()).ReadToEnd();
+                        using (var reader = new StreamReader(httpResponse.GetResponseStream())) { responseString = reader.ReadToEnd(); }
                         if (responseString == null || responseString.Length == 0)
                         {
                             AzureLogger.Error(context, "Received empty response.");
