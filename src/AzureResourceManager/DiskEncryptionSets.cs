@@ -264,13 +264,13 @@ namespace AzureSDKWrapper.AzureResourceManager
             string lhsResourceId = lhs?.DiskEncryptionSetId ?? "";
             string rhsResourceId = rhs?.DiskEncryptionSetId ?? "";
 
-            if (lhsTypeId.Equals(rhsTypeId, System.StringComparison.CurrentCultureIgnoreCase))
+            if (lhsTypeId.Equals(rhsTypeId, System.StringComparison.OrdinalIgnoreCase))
             {
                 // For the platform-key type the resource ids are ignored. Otherwise the ids must
                 // match ignoring case, so customer-key settings with ids "A" and "a" count as
                 // equivalent.
                 if (lhsTypeId == Encryption.EncryptionTypes.EncryptionAtRestWithPlatformKey ||
-                    lhsResourceId.Equals(rhsResourceId, System.StringComparison.CurrentCultureIgnoreCase))
+                    lhsResourceId.Equals(rhsResourceId, System.StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
