@@ -83,7 +83,14 @@ namespace AzureSDKWrapper
             }
             try
             {
-                var nsgs = GetNetworkClient().NetworkSecurityGroups.ListAll().Where(s => string.Compare(s.Location, location, true) == 0);
+                var nsgPage = GetNetworkClient().NetworkSecurityGroups.ListAll();
+                List<NetworkSecurityGroup> nsgList = new List<NetworkSecurityGroup>(nsgPage);
+                while (nsgPage.NextPageLink != null)
+                {
+                    nsgPage = GetNetworkClient().NetworkSecurityGroups.ListAllNext(nsgPage.NextPageLink);
+                    nsgList.AddRange(nsgPage);
+                }
+                var nsgs = nsgList.Where(s => string.Compare(s.Location, location, true) == 0);
                 foreach (NetworkSecurityGroup nsg in nsgs)
                 {
                     SNetworkSecurityGroupInfoLib nsgInfo = new SNetworkSecurityGroupInfoLib();
@@ -285,7 +292,19 @@ namespace AzureSDKWrapper
                             subnet = GetNetworkClient().Subnets.Get(network.resourceGroup, network.strNetworkName, subnetInfo.strName);
                             subnetInfo.id = subnet.Id;
                         }
+                        else
+                        {
+                            m_lastErrorString = string.Format("Failed to create Subnet [{0}] in Virtual network [{1}]", subnetInfo.strName, network.strNetworkName);
+                            AzureLogger.error(m_lastErrorString);
+                            return false;
+                        }
                     }
+                }
+                else
+                {
+                    m_lastErrorString = string.Format("Failed to create Virtual network [{0}]", network.strNetworkName);
+                    AzureLogger.error(m_lastErrorString);
+                    return false;
                 }
             }
             catch (Exception e)
@@ -465,6 +484,12 @@ namespace AzureSDKWrapper
                         networkInterfaceRef = new NetworkInterfaceReference();
                         networkInterfaceRef.Id = nicInfo.id;
                         networkInterfaceRef.Primary = nicObject.Primary;
+                    }
+                    else
+                    {
+                        m_lastErrorString = string.Format("Failed to create NIC with name [{0}] in Resource group [{1}]", interfaceName, resourceGroup);
+                        AzureLogger.error(m_lastErrorString);
+                        return null;
                     }
                 }
                 else
