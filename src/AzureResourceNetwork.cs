@@ -419,8 +419,9 @@ namespace AzureSDKWrapper
 		}
 
 		/// <summary>
-		/// Fails when a network with the same name already exists in the resource group, or when a
-		/// call throws. network is passed by ref, and each subnet that is created successfully gets
+		/// Fails when a network with the same name already exists in the resource group, when the
+		/// network or a subnet does not reach the Succeeded state, or when a call throws. network is passed by
+		/// ref, and each subnet that is created successfully gets
 		/// its new Azure id written back into network.subnets.
 		/// </summary>
 		public bool CreateVirtualNetwork(ref SNetworkInfoLib network)
@@ -470,8 +471,7 @@ namespace AzureSDKWrapper
 						
 						Subnet newSubnet;
 						// Each subnet is created in its own call after the network exists. A
-						// subnet that does not reach Succeeded keeps its old id and does not stop
-						// the loop.
+						// subnet that does not reach Succeeded fails the method.
 						NetworkOps.SubnetRESTOps.CreateSubnet(network.resourceGroup, network.strNetworkName, subnet.strName, azureSubnet, out newSubnet);
 
 						if (newSubnet?.Properties != null && newSubnet.Properties.ProvisioningState == "Succeeded")
@@ -482,8 +482,20 @@ namespace AzureSDKWrapper
 							// add the returned id in cache
 							subnet.id = newSubnet.Id;
                         }
+						else
+						{
+							this.m_lastErrorString = string.Format("Subnet [{0}] was not created in Virtual network [{1}]", subnet.strName, network.strNetworkName);
+							AzureLogger.error("Failed to CreateVirtualNetwork. Error: [{0}]", m_lastErrorString);
+							return false;
+						}
                     }
                 }
+				else
+				{
+					this.m_lastErrorString = string.Format("Virtual network [{0}] was not created in resource group [{1}]", network.strNetworkName, network.resourceGroup);
+					AzureLogger.error("Failed to CreateVirtualNetwork. Error: [{0}]", m_lastErrorString);
+					return false;
+				}
 			}
 			catch(Exception e)
             {
@@ -980,9 +992,9 @@ namespace AzureSDKWrapper
 						//are not updated
 						//CannotModifyApplicationSecurityGroup,"Application Security Group referenced by Network Interface cannot be modified"
 						NetworkInterface provisionedNICWithASGs = null;
-						// The null public IP argument makes ProvisionNetworkInterface clear the
-						// public address on provisionedNIC before this send.
-						provisionedNICWithASGs = this.ProvisionNetworkInterface(resourceGroup, interfaceName, provisionedNIC, null);
+						// The NIC's current public IP is passed back so that this send keeps the
+						// public address on provisionedNIC.
+						provisionedNICWithASGs = this.ProvisionNetworkInterface(resourceGroup, interfaceName, provisionedNIC, provisionedNIC.Properties.IpConfigurations[0].Properties.PublicIPAddress);
 
 						if (provisionedNICWithASGs?.Properties?.ProvisioningState == "Succeeded")
 						{
@@ -1400,9 +1412,10 @@ namespace AzureSDKWrapper
 			{
 				AzureLogger.Error(methodName, "Failed to update Nic tags [{0}], Error [{1}]", networkInterfaceName, this.LastErrorString);
 				AddWarning($"Failed to update tags on Network Interface [{networkInterfaceName}]. Error [{this.LastErrorString}]");				
+				return false;
 			}
 			
-			return false;
+			return true;
 		}
 
 		/// <summary>
