@@ -115,8 +115,11 @@ namespace AzureSDKWrapper
                         return false;
                     }
 
-                    GetStorageAccountKey(storageAccountInfo.strResourceGroup,
-                        storageAccountName, out accessKey);
+                    if (!GetStorageAccountKey(storageAccountInfo.strResourceGroup,
+                        storageAccountName, out accessKey))
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
@@ -214,28 +217,28 @@ namespace AzureSDKWrapper
                     m_connection.GetEndPointRegion(),
                     EAzureDeploymentModel.ARM);
 
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format(
-                    REST_API_STORAGE_URL_VM_INFO,
-                  downloadEndpoint,
-                  m_connection.GetSubscriptionId(),
-                  resourceGroup,
-                  storageAccount,
-                  REST_API_VERSION
-                    ));
-
-                request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
-                request.KeepAlive = true;
-                request.Method = "POST";
-                request.ContentLength = 0;
-                request.ContentType = "application/json";
-                request.UserAgent = REST_API_STORAGE_USER_CLIENT;
-
                 int nTryCount = 0;
                 HttpWebResponse rep = null;
                 bool bSuccess = false;
 
                 while (nTryCount < 12)
                 {
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format(
+                        REST_API_STORAGE_URL_VM_INFO,
+                      downloadEndpoint,
+                      m_connection.GetSubscriptionId(),
+                      resourceGroup,
+                      storageAccount,
+                      REST_API_VERSION
+                        ));
+
+                    request.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
+                    request.KeepAlive = true;
+                    request.Method = "POST";
+                    request.ContentLength = 0;
+                    request.ContentType = "application/json";
+                    request.UserAgent = REST_API_STORAGE_USER_CLIENT;
+
                     try
                     {
                         rep = (HttpWebResponse)request.GetResponse();
@@ -256,15 +259,24 @@ namespace AzureSDKWrapper
                     {
                         m_lastErrorString = string.Format("Insufficient permissions to access keys of storage account [{0}]", storageAccount);
                         AzureLogger.error("Insufficient permissions to access keys of storage account [{0}]", storageAccount);
+                        rep.Close();
                         return false;
                     }
-                    else if ((int)rep.StatusCode != 429)
+                    else if ((int)rep.StatusCode >= 200 && (int)rep.StatusCode < 300)
                     {
                         bSuccess = true;
                         break;
                     }
+                    else if ((int)rep.StatusCode != 429)
+                    {
+                        m_lastErrorString = string.Format("Failed to get storage account keys, status {0}", (int)rep.StatusCode);
+                        AzureLogger.error("Failed to get keys of storage account [{0}], status {1}", storageAccount, (int)rep.StatusCode);
+                        rep.Close();
+                        return false;
+                    }
                     else
                     {
+                        rep.Close();
                         AzureLogger.debug("Request is throttled in Azure. Request will be retried after 10 seconds");
                         System.Threading.Thread.Sleep(10000);
                     }
