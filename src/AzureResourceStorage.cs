@@ -200,7 +200,10 @@ namespace AzureSDKWrapper
                     }
 
                     // accessKey receives the key1 value through GetStorageAccountKey.
-                    GetStorageAccountKey(storageAccountInfo.strResourceGroup, storageAccountName, out accessKey);
+                    if (!GetStorageAccountKey(storageAccountInfo.strResourceGroup, storageAccountName, out accessKey))
+                    {
+                        return false;
+                    }
                 }
                 else
                 {
@@ -296,7 +299,7 @@ namespace AzureSDKWrapper
         }
 
         /// <summary>
-        /// Returns true once a response other than 401, 403 or 429 arrives and its body parses,
+        /// Returns true once a success (2xx) response arrives and its body parses,
         /// even when key1 is missing and storagekey stays empty.
         /// </summary>
         private bool GetStorageAccountKey(string resourceGroup, string storageAccount, out string storagekey)
@@ -309,23 +312,6 @@ namespace AzureSDKWrapper
                 // subscriptions/S/resourceGroups/G/providers/Microsoft.Storage/storageAccounts/A/listKeys
                 // and the api-version query.
                 string azureManagementEndpoint = AzureUtils.GetAzureEndpointURI(EAzureEndpointType.Management, m_connection.GetEndPointRegion(), EAzureDeploymentModel.ARM);
-                HttpWebRequest restRequest = (HttpWebRequest)WebRequest.Create(
-                    string.Format(
-                        REST_API_STORAGE_URL_VM_INFO,
-                        azureManagementEndpoint,
-                        m_connection.GetSubscriptionId(),
-                        resourceGroup,
-                        storageAccount,
-                        REST_API_VERSION));
-
-                restRequest.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
-                restRequest.KeepAlive = true;
-                restRequest.Method = "POST";
-                // The POST carries no body, so the content length is set to zero explicitly.
-                restRequest.ContentLength = 0;
-                restRequest.ContentType = "application/json";
-                restRequest.UserAgent = REST_API_STORAGE_USER_CLIENT;
-
                 int retry = 0;
                 HttpWebResponse response = null;
                 bool success = false;
@@ -334,9 +320,35 @@ namespace AzureSDKWrapper
                 // false.
                 while (retry < 12 && !TimeToQuit)
                 {
+                    HttpWebRequest restRequest = (HttpWebRequest)WebRequest.Create(
+                        string.Format(
+                            REST_API_STORAGE_URL_VM_INFO,
+                            azureManagementEndpoint,
+                            m_connection.GetSubscriptionId(),
+                            resourceGroup,
+                            storageAccount,
+                            REST_API_VERSION));
+
+                    restRequest.Headers.Add(HttpRequestHeader.Authorization, "Bearer " + m_connection.GetToken());
+                    restRequest.KeepAlive = true;
+                    restRequest.Method = "POST";
+                    // The POST carries no body, so the content length is set to zero explicitly.
+                    restRequest.ContentLength = 0;
+                    restRequest.ContentType = "application/json";
+                    restRequest.UserAgent = REST_API_STORAGE_USER_CLIENT;
+
                     try
                     {
                         response = (HttpWebResponse)restRequest.GetResponse();
+                    }
+                    catch (WebException ex)
+                    {
+                        // Error statuses arrive as a WebException that carries the response.
+                        response = ex.Response as HttpWebResponse;
+                        if (response == null)
+                        {
+                            AzureLogger.error("Exception- {0}", ex.ToString());
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -354,6 +366,7 @@ namespace AzureSDKWrapper
                     {
                         m_lastErrorString = string.Format("Insufficient permissions to access keys of storage account [{0}]", storageAccount);
                         AzureLogger.error("Insufficient permissions to access keys of storage account [{0}]", storageAccount);
+                        response.Close();
                         return false;
                     }
 
@@ -361,16 +374,23 @@ namespace AzureSDKWrapper
                     // https://docs.microsoft.com/en-us/azure/azure-portal/supportability/azure-portal-error-throttling?toc=/azure/azure-resource-manager/resource-manager-troubleshoot-tags-toc
                     else if (response.StatusCode == (HttpStatusCode)429)
                     {
+                        response.Close();
                         AzureLogger.debug("Request is throttled in Azure. Request will be retried after 10 seconds");
                         // Twelve throttled attempts with a 10-second sleep after each can block
                         // the calling thread for about 120 seconds plus request time.
                         Thread.Sleep(10000);
                         retry++;
                     }
+                    else if ((int)response.StatusCode >= 300)
+                    {
+                        m_lastErrorString = string.Format("Failed to get keys of storage account [{0}], status {1}", storageAccount, (int)response.StatusCode);
+                        AzureLogger.error(m_lastErrorString);
+                        response.Close();
+                        return false;
+                    }
                     else
                     {
-                        // Any status other than 401, 403 or 429 counts as success here, and its
-                        // body is parsed below.
+                        // Only a success status reaches here, and its body is parsed below.
                         success = true;
                         break;
                     }
