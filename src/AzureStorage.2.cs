@@ -1638,7 +1638,7 @@ namespace AzureSDKWrapper
                     return false;
                 }
 
-                return blobs.Exists(x => x.name == blobName);
+                return blobs.Exists(x => x.name == blobName || x.name.EndsWith("/" + blobName));
             }
             catch (Exception e)
             {
@@ -1770,7 +1770,7 @@ namespace AzureSDKWrapper
 				if(blobClient == null)
                 {
                     AzureLogger.error("Couldn't find storage account [{0}]", storageAccountName);
-                    return true;//storage account may have deleted by other process to this return true;
+                    return false;//storage account may have been deleted by other process
                 }
 
                 string container;
@@ -1829,7 +1829,7 @@ namespace AzureSDKWrapper
             string errMethodName = "ClosePageBlobForURI";
             try
             {
-                AzureLogger.debug("Closing page Blob by SASURI [{0}]", SASUri);
+                AzureLogger.debug("Closing page Blob by SASURI [{0}]", AzureUtils.RemoveQueryStringByKey(SASUri, "sig"));
                 lock (m_cloudPageBlobReferenceCache)
                 {
                     if (m_cloudPageBlobReferenceCache.ContainsKey(SASUri))
@@ -1838,7 +1838,7 @@ namespace AzureSDKWrapper
                     }
                     else
                     {
-                        AzureLogger.debug("Could not find page Blob key [{0}]", SASUri);
+                        AzureLogger.debug("Could not find page Blob key [{0}]", AzureUtils.RemoveQueryStringByKey(SASUri, "sig"));
                     }
                 }
                 return true;
@@ -2619,6 +2619,7 @@ namespace AzureSDKWrapper
                 }
 
                 CloudBlob cloudBlob = blobClient.GetContainerReference(containerName).GetBlockBlobReference(blobName);
+                cloudBlob.FetchAttributes();
                 CloudBlockBlob blockBlob = (CloudBlockBlob)cloudBlob;
                 return blockBlob.Properties.Length;
             }
@@ -2644,6 +2645,7 @@ namespace AzureSDKWrapper
                 }
 
                 CloudBlob blobRef = blobClient.GetContainerReference(container).GetBlobReference(blobName);
+                blobRef.FetchAttributes();
 
                 //Need to check if the blob part of any live sync job or it was created by Live Sync job.
                 //The metadata dictionary stores extra info to identify live sync blob. This info is
