@@ -853,9 +853,9 @@ namespace AzureSDKWrapper
 
             try
             {
-                // Only carriage returns become spaces and line feeds are kept, so each \r\n pair
-                // in a stack trace turns into a space followed by a line feed.
-                return exception.ToString().Replace('\r', ' ');
+                // Carriage returns and line feeds both become spaces, so each \r\n pair in a
+                // stack trace turns into two spaces.
+                return exception.ToString().Replace('\r', ' ').Replace('\n', ' ');
             }
             catch (Exception)
             {
@@ -1085,10 +1085,10 @@ namespace AzureSDKWrapper
                     Type objType = typeof(T);
                     // The copy is a JSON round trip, so only members Newtonsoft.Json serializes
                     // survive and the rest take whatever the type's constructor gives them.
-                    // Because defaults are ignored when writing, a member holding its default is
-                    // omitted and the copy gets the constructor's value instead: if the
-                    // constructor sets Count to 5 and the source holds 0, the copy has 5. Errors
-                    // are logged and return null.
+                    // Defaults are written too, so a member holding its default keeps that value
+                    // in the copy even when the constructor sets another: if the constructor sets
+                    // Count to 5 and the source holds 0, the copy has 0. Errors are logged and
+                    // return null.
                     AzureLoggerSingleton.Instance.DebugLow(
                         "DeepCopyObject", "Deep copying object of type [{0}]", objType.ToString());
 
@@ -1096,7 +1096,7 @@ namespace AzureSDKWrapper
                     // secrets to a shallow copy function. This is not supported by default! And should not be attempted in any case.
                     JToken clonedObjectJToken = JToken.Parse(JsonConvert.SerializeObject(
                         srcObj,
-                        new JsonSerializerSettings() { DefaultValueHandling = DefaultValueHandling.Ignore }));
+                        new JsonSerializerSettings() { DefaultValueHandling = DefaultValueHandling.Include }));
                     if (clonedObjectJToken != null)
                     {
                         return clonedObjectJToken.ToObject<T>();
