@@ -324,7 +324,7 @@ namespace AzureSDKWrapper
                                                 Id = legacyDiskInfoSDK.encryptionSettings.diskEncryptionKey.strVaultId
                                             },
                                         },
-                                        KeyEncryptionKey = new KeyEncryptionKey()
+                                        KeyEncryptionKey = legacyDiskInfoSDK.encryptionSettings.keyEncryptionKey == null ? null : new KeyEncryptionKey()
                                         {
                                             KeyUrl = legacyDiskInfoSDK.encryptionSettings.keyEncryptionKey.strId,
                                             SourceVault = new SourceVault()
@@ -878,7 +878,7 @@ namespace AzureSDKWrapper
                     // The "powerSchedule" value is used as is only when it already has a
                     // "properties" member. Otherwise the result is false and null, and no error is
                     // logged on that path.
-                    if (powerScheduleJObj["properties"] != null)
+                    if (powerScheduleJObj?["properties"] != null)
                     {
                         AzureLoggerSingleton.Instance.Debug(LogTag, $"Converting legacy V2 power schedule config [{configToken.Path}]");
 
