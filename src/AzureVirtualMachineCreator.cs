@@ -268,6 +268,7 @@ namespace AzureSDKWrapper
                     Location = this.Location,
                     ExtendedLocation = this.ExtendedLocation,
                     Zones = this.Zones,
+                    Tags = this.GetCombinedVMTagList(false, this.GenerateCreateBodyWithAdditionalTags),
                     Properties = new Properties()
                     {
                         HardwareProfile = new AzureSDKWrapper.AzureCommon.Compute.Models.HardwareProfile()
@@ -362,7 +363,7 @@ namespace AzureSDKWrapper
                     vmPropertiesNode["diagnosticsProfile"] = JObject.FromObject(diagnosticProfile);
                 }
             }
-            else if (!String.IsNullOrEmpty(this.StorageProfile.OsDisk.Vhd?.Uri) &&
+            else if (!String.IsNullOrEmpty(this.StorageProfile?.OsDisk.Vhd?.Uri) &&
                       this.OriginalVirtualMachine.Properties.DiagnosticsProfile?.BootDiagnostics?.Enabled == true &&
                       String.IsNullOrEmpty(this.OriginalVirtualMachine.Properties.DiagnosticsProfile.BootDiagnostics.StorageUri))
             {
