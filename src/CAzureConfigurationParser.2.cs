@@ -133,14 +133,16 @@ namespace AzureSDKWrapper
             {
                 int n = 0;
                 JToken jsonToken = null;
+                bool isFirstToken = true;
 
                 foreach (var token in tokens)
                 {
                     try
                     {
-                        if(jsonToken == null)
+                        if(isFirstToken)
                         {
                             jsonToken = m_configObject[int.TryParse(token, out n) ? n : (object)token];
+                            isFirstToken = false;
                         }
                         else
                         {
@@ -513,7 +515,7 @@ namespace AzureSDKWrapper
                         }
 
                         propertyPath = string.Format(ARM_NETWORK_INTERFACE_LOCATION, i);
-                        networkCard.location = GetProperty(propertyPath);
+                        networkCard.location = GetProperty(propertyPath) ?? GetPropertyFromTokenList(GetListFromTokenString(string.Format(ARM_NETWORK_INTERFACE_LOCATION_V2, i)));
 
                         // Append the PIP information
                         propertyPath = string.Format(ARM_PUBLIC_IP_ADDRESS, i);
