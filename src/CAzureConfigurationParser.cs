@@ -373,6 +373,10 @@ namespace AzureSDKWrapper
                             // here, and the whole lookup then returns null at once.
                             configObject = configObject[!Int32.TryParse(token, out tokenAsInt) ? (object)token : tokenAsInt];
                         }
+                        if (configObject == null)
+                        {
+                            return null;
+                        }
                     }
                     catch (Exception)
                     {
@@ -845,10 +849,10 @@ namespace AzureSDKWrapper
                             path = String.Format(ARM_PUBLIC_IP_V2, nicCountIndex);
                             nicInfoObj.publicIPAddressId = GetPropertyFromTokenList(GetListFromTokenString(path));
                         }
-                        // Location and the public address fields are read the same way for both
-                        // layouts.
+                        // Location falls back to the colon-separated path; the public address
+                        // fields are read the same way for both layouts.
                         path = String.Format(ARM_NETWORK_INTERFACE_LOCATION, nicCountIndex);
-                        nicInfoObj.location = GetProperty(path);
+                        nicInfoObj.location = GetProperty(path) ?? GetPropertyFromTokenList(GetListFromTokenString(String.Format(ARM_NETWORK_INTERFACE_LOCATION_V2, nicCountIndex)));
 
                         path = String.Format(ARM_PUBLIC_IP_ADDRESS, nicCountIndex);
                         nicInfoObj.publicIPaddress = GetProperty(path);
