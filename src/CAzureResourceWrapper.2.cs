@@ -60,8 +60,8 @@ namespace AzureSDKWrapper
             if(m_connection == null)
             {
                 m_connection = new AzureResourceConnection();
-                m_connection.SetProxy(proxyServer, username, password);
             }
+            m_connection.SetProxy(proxyServer, username, password);
         }
         public override bool Connect(string subscriptionId, string strApplicatonId, string password)
         {
@@ -252,7 +252,7 @@ namespace AzureSDKWrapper
                 metadata[pelvevelSnapID] = snapshotId;
 
                 //Metadata can only contain letters, numbers & underscores (not even hyphens!)
-                metadata["Description"] = string.Format("Created by jobID [{0}] at [{1}] from [{2}]", nJobId.ToString(), DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"), Dns.GetHostName());
+                metadata["Description"] = string.Format("Created by jobID [{0}] at [{1}] from [{2}]", nJobId.ToString(), DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"), Dns.GetHostName());
 
                 // filter disks
                 listFilteredDisks = new List<string>();
@@ -585,7 +585,12 @@ namespace AzureSDKWrapper
                         var snapshots = m_storage.GetBlobSnapshots(diskInfo.strMediaLink, metadataFilter);
                         foreach (var snap in snapshots)
                         {
-                            m_storage.DeleteBlobSnapshot(snap.uri);
+                            if (m_storage.DeleteBlobSnapshot(snap.uri) == false)
+                            {
+                                AzureLogger.error("Failed to delete blob snapshot [{0}]", snap.uri);
+                                Interlocked.Increment(ref failureCount);
+                                continue;
+                            }
                             AzureLogger.debug("Deleted blob snapshot [{0}]", snap.uri);
                         }
                     }
@@ -685,7 +690,7 @@ namespace AzureSDKWrapper
                 Dictionary<string, string> metadata = new Dictionary<string, string>();
                 metadata["__GX_BACKUP__"] = snapshotId;
                 //Metadata can only contain letters, numbers & underscores (not even hyphens!)
-                metadata["Description"] = string.Format("Created by jobID [{0}] at [{1}] from [{2}]", nJobId.ToString(), DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"), Dns.GetHostName());
+                metadata["Description"] = string.Format("Created by jobID [{0}] at [{1}] from [{2}]", nJobId.ToString(), DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"), Dns.GetHostName());
 
                 int failureCount = 0;
                 foreach (var diskInfo in inputDiskList)
@@ -841,7 +846,13 @@ namespace AzureSDKWrapper
 
                         foreach (var snap in snapshots)
                         {
-                            m_storage.DeleteBlobSnapshot(snap.uri);
+                            if (m_storage.DeleteBlobSnapshot(snap.uri) == false)
+                            {
+                                m_lastErrorString = m_storage.GetLastErrorString();
+                                AzureLogger.error("Failed to delete blob snapshot [{0}]", snap.uri);
+                                bDeleted = false;
+                                continue;
+                            }
                             AzureLogger.debug("Deleted blob snapshot [{0}]", snap.uri);
                         }
                     }
@@ -1648,7 +1659,7 @@ namespace AzureSDKWrapper
                 {
                     if (m_compute.DeleteExpiredManagedDiskSnapshots(ref vmInfo, nSnapshotExpiryInHours, snapshotGUIDsToSkip) == false)
                     {
-                        m_lastErrorString = m_storage.GetLastErrorString();
+                        m_lastErrorString = m_compute.GetLastErrorString();
                         return false;
                     }
                 }
@@ -1896,7 +1907,7 @@ namespace AzureSDKWrapper
             {
                 if (m_compute.CreateManagedDiskFromSnapshot(strSourceDiskID, strSourceLocation, strSnapshotGUID, strManagedDiskName, strResourceGroup, strLocation, strVMSize, strDiskSku, strVMConfigJSON, bSnapBackup, bOSDisk, bManagedDiskSnapshot, AzureUtils.GetAvailabilityZoneListFromString(strAvailabilityZones), out strManagedDiskID) == false)
                 {
-                    m_lastErrorString = m_storage.GetLastErrorString();
+                    m_lastErrorString = m_compute.GetLastErrorString();
                     return false;
                 }
                 return true;
@@ -2148,6 +2159,10 @@ namespace AzureSDKWrapper
         {
             List<SStorageAccountInfoLib> storageAccountInfoList = GetStorageAccountInfoList("", 0, 0);
             bool bBlobDeletionFailed = false;
+            if (storageAccountInfoList == null)
+            {
+                return false;
+            }
 
             foreach (var storageAccountInfo in storageAccountInfoList)
             {
@@ -2155,6 +2170,11 @@ namespace AzureSDKWrapper
                     continue;
 
                 var blobLists = GetBlobsOnStorageAccount(storageAccountInfo.strResourceGroup, storageAccountInfo.strName, "vhds", "");
+                if (blobLists == null)
+                {
+                    bBlobDeletionFailed = true;
+                    continue;
+                }
 
                 foreach (var blob in blobLists)
                 {
@@ -2325,7 +2345,7 @@ namespace AzureSDKWrapper
 
                 if (!bSucceeded)
                 {
-                    m_compute.DeleteManagedDisk(resoureGroup, createdDiskName).RunSynchronously();
+                    m_compute.DeleteManagedDisk(resoureGroup, createdDiskName).Wait();
                 }
             }
             return bSucceeded;
