@@ -30,9 +30,9 @@ namespace AzureSDKWrapper
             if (null == m_connection)
             {
                 m_connection = new AzureConnection();
-
-                m_connection.SetProxy(proxyServer, username, password);
             }
+
+            m_connection.SetProxy(proxyServer, username, password);
         }
 
         public override bool Connect(string subscriptionId, string strApplicatonId, string password)
@@ -289,13 +289,18 @@ namespace AzureSDKWrapper
                         return false;
                     }
 
-                    var metaData = new Tuple<string, string>("__GX_BACKUP__", snapshotId);
+                    var metaData = new Tuple<string, string>(isSnapBackup ? "__GX_BACKUP__SNAP__" : "__GX_BACKUP__", snapshotId);
                     foreach (SDiskInfoLib disk in vm.diskList)
                     {
                         List<SBlobInfoLib> blobSnapshots = m_storage.GetBlobSnapshots(disk.strMediaLink, metaData);
                         foreach (SBlobInfoLib blobInfo in blobSnapshots)
                         {
-                            m_storage.DeleteBlobSnapshot(blobInfo.uri);
+                            if (!m_storage.DeleteBlobSnapshot(blobInfo.uri))
+                            {
+                                m_lastErrorString = m_storage.GetLastErrorString();
+                                AzureLogger.error("Failed to delete blob snapshot [{0}], Error [{1}]", blobInfo.uri, m_lastErrorString);
+                                return false;
+                            }
                             AzureLogger.debug("Deleted blob snapshot [{0}]", blobInfo.uri);
                         }
                     }
@@ -406,7 +411,12 @@ namespace AzureSDKWrapper
                     }
                     foreach (SBlobInfoLib blobInfo in blobSnapshots)
                     {
-                        m_storage.DeleteBlobSnapshot(blobInfo.uri);
+                        if (!m_storage.DeleteBlobSnapshot(blobInfo.uri))
+                        {
+                            m_lastErrorString = m_storage.GetLastErrorString();
+                            AzureLogger.error("Failed to delete blob snapshot [{0}], Error [{1}]", blobInfo.uri, m_lastErrorString);
+                            return false;
+                        }
                         AzureLogger.debug("Deleted blob snapshot [{0}]", blobInfo.uri);
                     }
                 }
@@ -427,7 +437,7 @@ namespace AzureSDKWrapper
 
             try
             {
-                var metaData = new Tuple<string, string>("__GX_BACKUP__", snapshotId);
+                var metaData = new Tuple<string, string>(isSnapBackup ? "__GX_BACKUP__SNAP__" : "__GX_BACKUP__", snapshotId);
                 List<SBlobInfoLib> blobSnapshots = m_storage.GetBlobSnapshots(strDiskURI, metaData);
                 if (null == blobSnapshots || blobSnapshots.Count < 1)
                 {
@@ -546,10 +556,11 @@ namespace AzureSDKWrapper
             destinationUri = "";
             try
             {
-                return m_storage.CreateDiskFromSnapshot(sourceDiskUri, destStorageAccount, container, blobName, metaData, snapshotId, out destinationUri, false);
+                return m_storage.CreateDiskFromSnapshot(sourceDiskUri, destStorageAccount, container, blobName, metaData, snapshotId, out destinationUri, isSASTokenURI);
             }
             catch (Exception exp)
             {
+                m_lastErrorString = exp.Message;
                 AzureLogger.error("Exception {0}", exp.ToString());
 
             }
@@ -839,7 +850,7 @@ namespace AzureSDKWrapper
 
             if(!m_compute.DeleteVirtualMachineDisks(mediaLink, blobName, false, 0))
             {
-                m_lastErrorString = m_storage.GetLastErrorString();
+                m_lastErrorString = m_compute.GetLastErrorString();
                 return false;
             }
 
@@ -1041,7 +1052,7 @@ namespace AzureSDKWrapper
 
                     if (!m_compute.DeleteVirtualMachineDisks(mediaLink, "", false, 0))
                     {
-                        m_lastErrorString = m_storage.GetLastErrorString();
+                        m_lastErrorString = m_compute.GetLastErrorString();
                         AzureLogger.error("Failed to remove disk from virtual machine disks list. Error - [{0}]", m_lastErrorString);
                         return false;
                     }
