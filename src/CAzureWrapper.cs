@@ -256,10 +256,12 @@ namespace AzureSDKWrapper
                 if(!waitHandle.WaitOne(timeoutSeconds * 1000))
                 {
                     AzureLogger.debug("Warning: Timeout waiting on PollForQuit Timer callback to complete.");
+                    System.Threading.ThreadPool.RegisterWaitForSingleObject(waitHandle, (s, t) => ((IDisposable)s).Dispose(), waitHandle, -1, true);
                 }
                 else
                 {
                     AzureLogger.debug("PollForQuit Timer Dispose completed.");
+                    waitHandle.Dispose();
                 }
             }
 
