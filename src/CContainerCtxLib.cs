@@ -74,6 +74,9 @@ namespace AzureSDKWrapper
             encryptionSettings = d.encryptionSettings;
             isEncrypted = d.isEncrypted;
             strGuid = d.strGuid;
+            caching = d.caching;
+            snapshotId = d.snapshotId;
+            strSourceDiskName = d.strSourceDiskName;
         }
         public string strName;
 		public string strMediaLink;
