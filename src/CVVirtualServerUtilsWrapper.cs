@@ -55,7 +55,7 @@ namespace AzureSDKWrapper
             {
                 try
                 {
-                    return (int)(1024 * float.Parse(capabilities.Find((SkuCapability cap) => cap.name == "MemoryGB")?.value ?? "0"));
+                    return (int)(1024 * float.Parse(capabilities.Find((SkuCapability cap) => cap.name == "MemoryGB")?.value ?? "0", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 catch (Exception)
                 {
