@@ -2410,8 +2410,8 @@ namespace AzureSDKWrapper
 
         /// <summary>
         /// Lists one level of the container, or of its folder when the container argument holds a
-        /// path, and looks for an entry whose name equals blobName exactly. Listed names are
-        /// relative to the container, so a blob inside a folder must be named with its folder path.
+        /// path, and looks for an entry whose name equals blobName or ends in "/" + blobName. Listed
+        /// names are relative to the container, so a blob inside a folder carries its folder path.
         /// A failed listing or a missing container gives false.
         /// </summary>
         public bool CheckIfBlobExists(string storageAccount, string container, string blobName)
@@ -2425,7 +2425,7 @@ namespace AzureSDKWrapper
                     return false;
                 }
 
-                return blobList.Exists(delegate(SBlobInfoLib x) { return x.name == blobName; });
+                return blobList.Exists(delegate(SBlobInfoLib x) { return x.name == blobName || x.name.EndsWith("/" + blobName); });
             }
             catch (Exception e)
             {
@@ -2578,7 +2578,7 @@ namespace AzureSDKWrapper
                 {
                     // Storage account itself was deleted or moved
                     AzureLogger.error("Couldn't find storage account [{0}]", storageAccountName);
-                    return true;
+                    return false;
                 }
 
                 string container;
@@ -2641,7 +2641,7 @@ namespace AzureSDKWrapper
             const string strLOGTag = "ClosePageBlobForURI";
             try
             {
-                AzureLogger.debug("Closing page Blob by SASURI [{0}]", SASUri);
+                AzureLogger.debug("Closing page Blob by SASURI [{0}]", AzureUtils.RemoveQueryStringByKey(SASUri, "sig"));
                 
                 lock (m_cloudPageBlobReferenceCacheLock)
                 {
@@ -2651,7 +2651,7 @@ namespace AzureSDKWrapper
                     }
                     else
                     {
-                        AzureLogger.debug("Could not find page Blob key [{0}]", SASUri);
+                        AzureLogger.debug("Could not find page Blob key [{0}]", AzureUtils.RemoveQueryStringByKey(SASUri, "sig"));
                     }
                 }
             }
