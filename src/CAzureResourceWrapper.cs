@@ -213,10 +213,8 @@ namespace AzureSDKWrapper
         }
 
         /// <summary>
-        /// A proxy only takes effect if the connection does not exist yet, so this must be called
-        /// before Connect. Once a connection exists, a second call, or a call after Connect, is
-        /// silently ignored. Connect then reuses this same connection object and keeps the proxy
-        /// settings.
+        /// The proxy is stored on the connection, creating it if needed, and takes effect at the
+        /// next Connect, which reuses this same connection object.
         /// </summary>
         public override void SetWebProxy(string proxyServer, string username, string password,
                                             List<string> bypassList)
@@ -224,8 +222,8 @@ namespace AzureSDKWrapper
             if (m_connection == null)
             {
                 m_connection = new AzureResourceConnection();
-                m_connection.SetProxy(proxyServer, username, password, bypassList);
             }
+            m_connection.SetProxy(proxyServer, username, password, bypassList);
         }
 
         /// <summary>
@@ -684,7 +682,7 @@ namespace AzureSDKWrapper
                 // the context instead.
                 metadata["Description"] = String.Format("Created by jobID [{0}] at [{1}] from [{2}]",
                     nJobId.ToString(),
-                    DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"), Dns.GetHostName());
+                    DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"), Dns.GetHostName());
 
                 // Each entry is compared case-insensitively against managed disk IDs and against
                 // blob media links. One comma-separated string can therefore filter disks of both
@@ -1246,13 +1244,17 @@ namespace AzureSDKWrapper
                         }
                         else
                         {
-                            // Blob snapshot deletions are not counted, so on unmanaged disks they
-                            // never make the method fail.
+                            // A failed blob snapshot deletion is counted like a managed one.
                             var listBlobSnapshots = m_storage.GetBlobSnapshots(diskInfo.strMediaLink, metadataFilter);
 
                             foreach (SBlobInfoLib snapshot in listBlobSnapshots)
                             {
-                                m_storage.DeleteBlobSnapshot(snapshot.uri);
+                                if (!m_storage.DeleteBlobSnapshot(snapshot.uri))
+                                {
+                                    AzureLogger.error("Failed to delete blob snapshot [{0}]", snapshot.uri);
+                                    Interlocked.Increment(ref failureCount);
+                                    continue;
+                                }
                                 AzureLogger.debug("Deleted blob snapshot [{0}]",
                                                snapshot.uri);
                             }
@@ -1435,7 +1437,7 @@ namespace AzureSDKWrapper
                 metadata["Description"] = !string.IsNullOrEmpty(snapshotDescr) ? snapshotDescr : 
                                    String.Format("Created by jobID [{0}] at [{1}] from [{2}]",
                     nJobId.ToString(), 
-                    DateTime.Now.ToString("MM/dd/yyyy,hh:mm:ss"), Dns.GetHostName());
+                    DateTime.Now.ToString("MM/dd/yyyy,HH:mm:ss"), Dns.GetHostName());
 
                 // The Name entry is added only when a tag is supplied. Like the description, it
                 // reaches blob snapshots only.
@@ -1674,11 +1676,16 @@ namespace AzureSDKWrapper
                                                             out blobContainerName);
                             listBlobSnapshots = m_storage.GetBlobSnapshots(accountName, blobContainerName, diskInfo.strName, metadataFilter);
                         }
-                        // Blob deletions are not checked, so unmanaged disks never make this call
-                        // return false.
+                        // A failed blob deletion makes this call return false.
                         foreach (SBlobInfoLib snapshot in listBlobSnapshots)
                         {
-                            m_storage.DeleteBlobSnapshot(snapshot.uri);
+                            if (!m_storage.DeleteBlobSnapshot(snapshot.uri))
+                            {
+                                m_lastErrorString = m_storage.GetLastErrorString();
+                                AzureLogger.error("Failed to delete blob snapshot [{0}]", snapshot.uri);
+                                bDeleted = false;
+                                continue;
+                            }
                             AzureLogger.debug("Deleted blob snapshot [{0}]", snapshot.uri);
                         }
                     }
@@ -3662,6 +3669,10 @@ namespace AzureSDKWrapper
             // An empty resource group makes GetStorageAccountInfoList return every account in the
             // subscription.
             List<SStorageAccountInfoLib> storageAccountInfoList = GetStorageAccountInfoList("", 0, 0, false);
+            if (storageAccountInfoList == null)
+            {
+                return false;
+            }
 
             bool bFailures = false;
             foreach (SStorageAccountInfoLib storageAccountInfo in storageAccountInfoList)
@@ -3674,6 +3685,11 @@ namespace AzureSDKWrapper
                     List<SBlobInfoLib> blobInfoList = GetBlobsOnStorageAccount(storageAccountInfo.strResourceGroup, 
                                                             storageAccountInfo.strName, containerName, 
                                                             "");
+                    if (blobInfoList == null)
+                    {
+                        bFailures = true;
+                        continue;
+                    }
 
                     foreach (var blobInfo in blobInfoList)
                     {
