@@ -56,17 +56,16 @@ namespace AzureSDKWrapper
         }
 
         /// <summary>
-        /// Takes effect only while no connection exists. It creates the connection and stores the
-        /// proxy on it, and Connect later reuses that same object. Once a connection exists, this
-        /// call changes nothing, so the proxy must be set before Connect.
+        /// Creates the connection if needed and stores the proxy on it; Connect later reuses that
+        /// same object, so the proxy takes effect at the next Connect.
         /// </summary>
         public override void SetWebProxy(string proxyServer, string username, string password, List<String> bypassList)
         {
             if (m_connection == null)
             {
                 m_connection = new AzureConnection();
-                m_connection.SetProxy(proxyServer, username, password);
             }
+            m_connection.SetProxy(proxyServer, username, password);
         }
 
         // Public interface
@@ -429,9 +428,13 @@ namespace AzureSDKWrapper
 
                     foreach (SBlobInfoLib snapshot in blobSnapshots)
                     {
-                        // The return value of each delete call is ignored. Only an exception stops
-                        // the loops and makes the result false.
-                        m_storage.DeleteBlobSnapshot(snapshot.uri);
+                        // The first failed delete stops the loops and makes the result false.
+                        if (!m_storage.DeleteBlobSnapshot(snapshot.uri))
+                        {
+                            this.m_lastErrorString = m_storage.GetLastErrorString();
+                            AzureLogger.error("Failed to delete blob snapshot [{0}], Error [{1}]", snapshot.uri, this.m_lastErrorString);
+                            return false;
+                        }
                         AzureLogger.debug("Deleted blob snapshot [{0}]", snapshot.uri);
                     }
                 }
@@ -555,9 +558,13 @@ namespace AzureSDKWrapper
 
                     foreach (SBlobInfoLib snapshot in blobSnapshots)
                     {
-                        // Each delete result is ignored; only an exception turns the overall
-                        // result to false.
-                        m_storage.DeleteBlobSnapshot(snapshot.uri);
+                        // The first failed delete stops the loops and makes the result false.
+                        if (!m_storage.DeleteBlobSnapshot(snapshot.uri))
+                        {
+                            this.m_lastErrorString = m_storage.GetLastErrorString();
+                            AzureLogger.error("Failed to delete blob snapshot [{0}], Error [{1}]", snapshot.uri, this.m_lastErrorString);
+                            return false;
+                        }
                         AzureLogger.debug("Deleted blob snapshot [{0}]", snapshot.uri);
                     }
                 }
@@ -942,7 +949,7 @@ namespace AzureSDKWrapper
             {
                 // The blob is deleted only after its disk registration has been removed, and
                 // either failure stops the method with false.
-                this.m_lastErrorString = m_storage.GetLastErrorString();
+                this.m_lastErrorString = m_compute.GetLastErrorString();
                 return false;
             }
 
@@ -1226,7 +1233,7 @@ namespace AzureSDKWrapper
                     // reports success.
                     if (!m_compute.DeleteVirtualMachineDisks(blobMediaLink, "", false, 0))
                     {
-                        m_lastErrorString = m_storage.GetLastErrorString();
+                        m_lastErrorString = m_compute.GetLastErrorString();
                         AzureLogger.error("Failed to remove disk from virtual machine disks list. Error - [{0}]", this.m_lastErrorString);
                         return false;
                     }
@@ -1374,9 +1381,8 @@ namespace AzureSDKWrapper
             try
             {
 
-                // Passes the source, the destination account, container and blob name, the key and
-                // snapshotId, with false as the last argument. The storage helper's result is
-                // returned as is.
+                // Passes the source, the destination account, container and blob name, the key,
+                // snapshotId and isSASTokenURI. The storage helper's result is returned as is.
                 return m_storage.CreateDiskFromSnapshot(sourceDiskUri,
                         destStorageAccount,
                         container,
@@ -1384,12 +1390,13 @@ namespace AzureSDKWrapper
                         metadataTag,
                         snapshotId,
                         out destinationUri,
-                        false);
+                        isSASTokenURI);
             }
             catch (Exception ex)
             {
-                // An exception is only logged. The method then returns false, and
-                // m_lastErrorString is left as it was.
+                // An exception is logged and its message becomes the last error; the method then
+                // returns false.
+                this.m_lastErrorString = ex.Message;
                 AzureLogger.error("Exception {0}", ex.ToString());
             }
 
