@@ -355,7 +355,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.AvailabilitySets
                     if (string.IsNullOrEmpty(responseBody))
                     {
                         // Get the newly created availabilitySet
-                        GetAvailabilitySet(resourceGroup, avsName, out newAvailabilitySet);
+                        success = GetAvailabilitySet(resourceGroup, avsName, out newAvailabilitySet);
                     }
                     else
                     {
