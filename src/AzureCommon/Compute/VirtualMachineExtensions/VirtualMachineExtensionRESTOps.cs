@@ -220,12 +220,11 @@ namespace AzureSDKWrapper.AzureCommon.Compute.VirtualMachineExtensions
 
                 if (rc == true)
                 {
-                    // When the create response has no body, the extension is read back instead. rc
-                    // keeps the create result either way, so a true return can come with a null
-                    // extension when that read fails.
+                    // When the create response has no body, the extension is read back instead,
+                    // and a failed read makes rc false.
                     if (String.IsNullOrEmpty(restResultJSON))
                     {
-                        GetVirtualMachineExtension(resourceGroup, parentVmName, extensionName, out newVirtualMachineExtension);
+                        rc = GetVirtualMachineExtension(resourceGroup, parentVmName, extensionName, out newVirtualMachineExtension);
                     }
                     else
                     {
