@@ -397,12 +397,12 @@ namespace AzureSDKWrapper.AzureCommon.Compute.VirtualMachines
                 if (bOpStatus)
                 {
                     // When the create succeeds but returns no body, the machine is read back
-                    // without instance view. That read's result is not checked, so true can be
-                    // returned with newVirtualMachine still null.
+                    // without instance view. That read's result becomes the result, so a failed
+                    // read returns false.
                     if (String.IsNullOrEmpty(outputJSON))
                     {
                         // Some entities don't return the insantiated entitiy
-                        GetVirtualMachine(resourceGroup, vmName, false, out newVirtualMachine);
+                        bOpStatus = GetVirtualMachine(resourceGroup, vmName, false, out newVirtualMachine);
                     }
                     else
                     {
@@ -450,12 +450,12 @@ namespace AzureSDKWrapper.AzureCommon.Compute.VirtualMachines
                 bOpStatus = ARMRESTOps.UpdateResource(vmUrl, vmUpdateSpecJSON, out string outputJSON, out AzureRESTAPIErrorResponse errorResponse);
                 if (bOpStatus)
                 {
-                    // As with create, the status reflects only the update call; a failed read-back
-                    // leaves virtualMachine null while true is returned.
+                    // As with create, a failed read-back leaves virtualMachine null and returns
+                    // false.
                     if (String.IsNullOrEmpty(outputJSON))
                     {
                         // Some entities don't return the insantiated entitiy
-                        GetVirtualMachine(resourceGroup, vmName, false, out virtualMachine);
+                        bOpStatus = GetVirtualMachine(resourceGroup, vmName, false, out virtualMachine);
                     }
                     else
                     {
