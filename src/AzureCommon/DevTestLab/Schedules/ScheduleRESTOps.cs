@@ -242,11 +242,10 @@ namespace AzureSDKWrapper.AzureCommon.DevTestLab.Schedules
                 if (bSuccess)
                 {
                     // An empty response body leads to a separate read of the new schedule. That
-                    // read's result is not checked, so true can be returned with newSchedule null,
-                    // and callers should test the object as well as the bool.
+                    // read's result becomes the result, so a failed read returns false.
                     if (string.IsNullOrEmpty(payload))
                     {
-                        this.GetSchedule(resourceGroup, scheduleName, out newSchedule);
+                        bSuccess = this.GetSchedule(resourceGroup, scheduleName, out newSchedule);
                     }
                     else
                     {
