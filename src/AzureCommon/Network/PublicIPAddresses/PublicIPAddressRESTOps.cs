@@ -346,11 +346,10 @@ namespace AzureSDKWrapper.AzureCommon.Network.PublicIPAddresses
                 if (bSuccess)
                 {
                     // An empty body leads to a separate unexpanded read of the new address. That
-                    // read's result is not checked, so true can be returned with
-                    // newPublicIPAddress null, and callers should test both.
+                    // read's result becomes the result, so a failed read returns false.
                     if (string.IsNullOrEmpty(payload))
                     {
-                        this.GetPublicIPAddress(resourceGroup, publicIPAddressName, false, out newPublicIPAddress);
+                        bSuccess = this.GetPublicIPAddress(resourceGroup, publicIPAddressName, false, out newPublicIPAddress);
                     }
                     else
                     {
@@ -399,11 +398,11 @@ namespace AzureSDKWrapper.AzureCommon.Network.PublicIPAddresses
                 if (bSuccess)
                 {
                     // The read-back rule is the same as for create: an empty body means a separate
-                    // GET, and if that read fails publicIPAddress stays null while the method
-                    // still returns true.
+                    // GET, and if that read fails publicIPAddress stays null and the method
+                    // returns false.
                     if (string.IsNullOrEmpty(payload))
                     {
-                        this.GetPublicIPAddress(resourceGroup, publicIPAddressName, false, out publicIPAddress);
+                        bSuccess = this.GetPublicIPAddress(resourceGroup, publicIPAddressName, false, out publicIPAddress);
                     }
                     else
                     {
