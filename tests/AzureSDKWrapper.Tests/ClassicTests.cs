@@ -159,7 +159,10 @@ namespace AzureSDKWrapper.Tests
         [Fact]
         public void DeployFromOSDiskCreatesCloudServiceAndRunningVM()
         {
-            var vm = Deploy("cdep01", "restored-os-1");
+            var deployed = Run("DeployVMFromOSDisk", new JObject { ["strName"] = "cdep01", ["strGuestOSName"] = "Linux" }, "restored-os-1", false, false);
+            Assert.True((bool)deployed["result"]);
+            var vm = VM("cdep01", "cdep01");
+            Assert.Equal((string)vm["strID"], (string)deployed["out"]["vm"]["strID"]);
             Assert.Equal(1, (int)vm["poweredState"]);
             Assert.Equal("cdep01", (string)vm["strHostedService"]);
             Assert.Equal("restored-os-1", (string)vm["diskList"].Single()["strDiskLabel"]);
@@ -188,6 +191,8 @@ namespace AzureSDKWrapper.Tests
 
             Assert.True((bool)Run("DeleteDisksFromVM", vm, new JArray(dataDisk))["result"]);
             Assert.Single(VM("cupd01", "cupd01")["diskList"]);
+            // The detached disk is deleted too, so no VM can be deployed from it.
+            Assert.False((bool)Run("DeployVMFromOSDisk", new JObject { ["strName"] = "cupd02", ["strGuestOSName"] = "Linux" }, (string)dataDisk["strDiskLabel"], false, false)["result"]);
         }
 
         [Fact]
@@ -213,7 +218,11 @@ namespace AzureSDKWrapper.Tests
         [Fact]
         public void StorageListsContainersAndBlobsThroughTheAccountKeys()
         {
-            Vhds();
+            var inFolder = Vhds().GetPageBlobReference("cdir/x.vhd");
+            inFolder.Create(512);
+            Assert.True((bool)Run("DoesBlobExist", "", "backupsa", "vhds/cdir", "x.vhd")["result"]);
+            Assert.True((bool)Run("DeletePageBlob", "", "backupsa", "vhds/cdir", "x.vhd")["result"]);
+            Assert.False(inFolder.Exists());
             Assert.Contains("vhds", Run("GetStorageAccountContainers", "", "backupsa")["result"].Select(c => (string)c["name"]));
             Assert.Subset(new HashSet<string>(Run("GetBlobsOnStorageAccount", "", "backupsa", "vhds", "")["result"].Select(b => (string)b["name"])),
                 new HashSet<string> { "websvc-web01-os.vhd", "websvc-web01-data1.vhd", "linuxsvc-app01-os.vhd" });

@@ -99,6 +99,7 @@ namespace AzureSDKWrapper.Tests
             {
                 byte[] page = Bytes(2048, 5), atOffset = Bytes(512, 11);
                 Assert.True(Ok("CreatePageBlob", Rg, Account, "up16b", "pages.vhd", 8 * MiB));
+                Assert.False(Ok("CreatePageBlob", Rg, "nosuchaccount", "up16b", "pages.vhd", 8 * MiB));
                 Assert.True(Ok("UploadBlobPageFromBuffer", Account, "up16b", "pages.vhd", 1L, page, false)); // pages of 4 MiB
                 Assert.True(Ok("UploadBlobPageFromBufferForOffset", Account, "up16b", "pages.vhd", 512L, atOffset));
                 Assert.True(Ok("DownloadPageBlobFromStorageAccount", Rg, Account, "up16b", "pages.vhd", file));
