@@ -820,7 +820,7 @@ namespace AzureSDKWrapper
                             {
                                 CreateOption = creationDataType
                             },
-                            DiskSizeGB = Convert.ToInt32(sizeBytes >> 30),
+                            DiskSizeGB = Convert.ToInt32((sizeBytes + (1L << 30) - 1) >> 30),
                             HyperVGeneration = hyperVGeneration
                         },
                         Zones = availabilityZones
