@@ -177,6 +177,8 @@ namespace AzureSDKWrapper.Tests
             string windowsId = PutVM("vm-l17-windows", "Windows");
             var linux = standIn.Run("RunScript", Rg, "vm-l17-linux", "", "echo hello", "");
             Assert.True((bool)linux["result"], (string)linux["lastError"]);
+            var quoted = standIn.Run("RunScript", Rg, "vm-l17-linux", "", "echo \"C:\\temp\"", "");
+            Assert.True((bool)quoted["result"], (string)quoted["lastError"]);
             var windows = standIn.Run("RunScript", "", "vm-l17-windows", windowsId, "Write-Output $Name", "-Name \"a b\" -Count 3");
             Assert.True((bool)windows["result"], (string)windows["lastError"]);
         }
