@@ -59,14 +59,14 @@ namespace AzureSDKWrapper
 
             string imageName;
             string imageResourceGroup;
-            if (false == GetResourceNameAndGroupFromID(strTemplateID, out imageName, out imageResourceGroup))
+            if (false == GetResourceNameAndGroupFromID(strTemplateID, out imageResourceGroup, out imageName))
             {
                 AzureLogger.error("Failed to extract disk name from the template ID [{0}]", strTemplateID);
                 return null;
             }
 
             int lun = 0;
-            var image = GetComputeClient().Images.Get(imageName, imageResourceGroup);
+            var image = GetComputeClient().Images.Get(imageResourceGroup, imageName);
             if (image != null && image.StorageProfile != null && image.StorageProfile.DataDisks != null)
             {
                 foreach (var imageDataDisk in image.StorageProfile.DataDisks)

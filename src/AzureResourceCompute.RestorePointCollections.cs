@@ -658,11 +658,11 @@ namespace AzureSDKWrapper
                 // Splits the resource id and hands the parts to the name-based overload. Its
                 // result is returned directly, so the false after the catch is reached only on an
                 // exception.
-                AzureUtils.GetResourceNameAndGroupFromID(snapshotResourceId, out string snapshotName, out string resourceGroup);
+                AzureUtils.GetResourceNameAndGroupFromID(snapshotResourceId, out string resourceGroup, out string snapshotName);
 
                 // The overload that takes a resource group and a snapshot name does the lookup and
                 // builds the out object.
-                return GetManagedDiskSnapshotInfo(snapshotName, resourceGroup, out snapshotInfoLib);
+                return GetManagedDiskSnapshotInfo(resourceGroup, snapshotName, out snapshotInfoLib);
             }
             catch (Exception e)
             {

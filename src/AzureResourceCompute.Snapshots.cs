@@ -544,10 +544,10 @@ namespace AzureSDKWrapper
                         string strResourceGroup;
                         // AzureUtils takes the snapshot name and resource group from the segments
                         // of the ID.
-                        AzureUtils.GetResourceNameAndGroupFromID(strManagedSnapshotID, out strSnapshotName, out strResourceGroup);
+                        AzureUtils.GetResourceNameAndGroupFromID(strManagedSnapshotID, out strResourceGroup, out strSnapshotName);
 
-                        SnapshotCommon.RevokeSASToken(strSnapshotName, strResourceGroup);
-                        return SnapshotCommon.DeleteSnapshotByName(strSnapshotName, strResourceGroup);
+                        SnapshotCommon.RevokeSASToken(strResourceGroup, strSnapshotName);
+                        return SnapshotCommon.DeleteSnapshotByName(strResourceGroup, strSnapshotName);
                     }
                 }
                 else

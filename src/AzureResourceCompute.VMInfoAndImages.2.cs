@@ -574,20 +574,20 @@ namespace AzureSDKWrapper
                     string resourceName, resourceGroupName;
                     // If the ID cannot be parsed, null is returned after logging, and
                     // m_lastErrorString is not set.
-                    if(!GetResourceNameAndGroupFromID(templateImageId,out resourceName, out resourceGroupName))
+                    if(!GetResourceNameAndGroupFromID(templateImageId,out resourceGroupName, out resourceName))
                     {
                         AzureLogger.error("Failed to extract disk name from the template Image ID [{0}]", templateImageId);
                         return null;
                     }
-                    AzureLogger.debug("Image ID [{0}], Resource Group [{1}], Image Name [{2}]", templateImageId, resourceName, resourceGroupName);
+                    AzureLogger.debug("Image ID [{0}], Resource Group [{1}], Image Name [{2}]", templateImageId, resourceGroupName, resourceName);
 
-                    var image = GetComputeClient().Images.Get(resourceName, resourceGroupName);
+                    var image = GetComputeClient().Images.Get(resourceGroupName, resourceName);
                     if (image != null)
                     {
                         templateInfo = new SVMInfoLib();
                         templateInfo.strID = templateImageId;
-                        templateInfo.strName = resourceGroupName;
-                        templateInfo.strDisplayName = resourceGroupName;
+                        templateInfo.strName = resourceName;
+                        templateInfo.strDisplayName = resourceName;
                         if (image.StorageProfile != null && image.StorageProfile.OsDisk != null)
                         {
                             templateInfo.strGuestOSName = image.StorageProfile.OsDisk.OsType.ToString();

@@ -278,7 +278,7 @@ namespace AzureSDKWrapper
             string strImageGroup;
             // The resource name and group parsed from the template ID are what GetImage needs to
             // fetch the image.
-            if (!GetResourceNameAndGroupFromID(strTemplateID, out strImageName, out strImageGroup))
+            if (!GetResourceNameAndGroupFromID(strTemplateID, out strImageGroup, out strImageName))
             {
                 AzureLogger.error("Failed to extract disk name from the template ID [{0}]", strTemplateID);
                 return null;
@@ -289,7 +289,7 @@ namespace AzureSDKWrapper
             Image imageModel;
             // If the image cannot be fetched, imageModel stays null and only the empty disks from
             // vmInfo are returned.
-            imageRestOps.GetImage(strImageName, strImageGroup, out imageModel);
+            imageRestOps.GetImage(strImageGroup, strImageName, out imageModel);
             if (imageModel != null)
             {
                 if (imageModel.Properties?.StorageProfile?.DataDisks != null)

@@ -59,9 +59,9 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ManagedDisks
             String diskName;
             String resourceGroup;
 
-            AzureUtils.GetResourceNameAndGroupFromID(managedDiskId, out diskName, out resourceGroup);
+            AzureUtils.GetResourceNameAndGroupFromID(managedDiskId, out resourceGroup, out diskName);
 
-            return GetManagedDiskJSON(diskName, resourceGroup, out managedDiskJSON);
+            return GetManagedDiskJSON(resourceGroup, diskName, out managedDiskJSON);
         }
 
         /// <summary>

@@ -98,9 +98,9 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
             string proximityPlacementGroupName;
             string resourceGroup;
 
-            AzureUtils.GetResourceNameAndGroupFromID(proximityPlacementGroupId, out proximityPlacementGroupName, out resourceGroup);
+            AzureUtils.GetResourceNameAndGroupFromID(proximityPlacementGroupId, out resourceGroup, out proximityPlacementGroupName);
 
-            return GetJSON(proximityPlacementGroupName, resourceGroup, out proximityPlacementGroupJSON);
+            return GetJSON(resourceGroup, proximityPlacementGroupName, out proximityPlacementGroupJSON);
         }
 
         /// <summary>

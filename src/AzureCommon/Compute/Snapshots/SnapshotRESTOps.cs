@@ -47,9 +47,9 @@ namespace AzureSDKWrapper.AzureCommon.Compute.Snapshots
         /// </summary>
         public bool GetSnapshotJSON(string snapshotId, out string snapshotJSON)
         {
-            AzureUtils.GetResourceNameAndGroupFromID(snapshotId, out string snapshotName, out string resourceGroup);
+            AzureUtils.GetResourceNameAndGroupFromID(snapshotId, out string resourceGroup, out string snapshotName);
 
-            return GetSnapshotJSON(snapshotName, resourceGroup, out snapshotJSON);
+            return GetSnapshotJSON(resourceGroup, snapshotName, out snapshotJSON);
         }
 
         /// <summary>

@@ -55,8 +55,8 @@ namespace AzureSDKWrapper.AzureCommon.Network.ApplicationSecurityGroups
         {
             string asgName;
             string resourceGroup;
-            AzureUtils.GetResourceNameAndGroupFromID(asgResourceId, out asgName, out resourceGroup);
-            return GetApplicationSecurityGroupJSON(asgName, resourceGroup, out applicationSecurityGroupJSON);
+            AzureUtils.GetResourceNameAndGroupFromID(asgResourceId, out resourceGroup, out asgName);
+            return GetApplicationSecurityGroupJSON(resourceGroup, asgName, out applicationSecurityGroupJSON);
         }
 
         /// <summary>
@@ -109,9 +109,9 @@ namespace AzureSDKWrapper.AzureCommon.Network.ApplicationSecurityGroups
         {
             string asgName;
             string resourceGroup;
-            AzureUtils.GetResourceNameAndGroupFromID(asgResourceId, out asgName, out resourceGroup);
+            AzureUtils.GetResourceNameAndGroupFromID(asgResourceId, out resourceGroup, out asgName);
 
-            return GetApplicationSecurityGroup(asgName, resourceGroup, out applicationSecurityGroup);
+            return GetApplicationSecurityGroup(resourceGroup, asgName, out applicationSecurityGroup);
         }
 
         /// <summary>

@@ -61,8 +61,8 @@ namespace AzureSDKWrapper.AzureCommon.Network.NetworkSecurityGroups
         {
             string nsgName;
             string resourceGroup;
-            AzureUtils.GetResourceNameAndGroupFromID(nsgResourceId, out nsgName, out resourceGroup);
-            return GetNetworkSecurityGroupJSON(nsgName, resourceGroup, bExpandChildProperties, out networkSecurityGroupJSON);
+            AzureUtils.GetResourceNameAndGroupFromID(nsgResourceId, out resourceGroup, out nsgName);
+            return GetNetworkSecurityGroupJSON(resourceGroup, nsgName, bExpandChildProperties, out networkSecurityGroupJSON);
         }
 
         /// <summary>
@@ -119,9 +119,9 @@ namespace AzureSDKWrapper.AzureCommon.Network.NetworkSecurityGroups
         {
             string nsgName;
             string resourceGroup;
-            AzureUtils.GetResourceNameAndGroupFromID(nsgResourceId, out nsgName, out resourceGroup);
+            AzureUtils.GetResourceNameAndGroupFromID(nsgResourceId, out resourceGroup, out nsgName);
 
-            return GetNetworkSecurityGroup(nsgName, resourceGroup, bExpandChildProperties, out networkSecurityGroup);
+            return GetNetworkSecurityGroup(resourceGroup, nsgName, bExpandChildProperties, out networkSecurityGroup);
         }
 
         /// <summary>
