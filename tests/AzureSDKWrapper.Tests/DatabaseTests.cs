@@ -85,11 +85,12 @@ namespace AzureSDKWrapper.Tests
             standIn.Arm("PUT", Sub + "rg-db46", new { location = "eastus" });
             try
             {
-                var pg = new SCreateDBServerReqLib { serverType = EAzureDBServerTypeLib.Postgres, serverName = "pg46", region = "eastus", resourceGroup = "rg-db46", adminUser = "dbadmin", adminPassword = "Pa55-word", computeClass = "Gen5", vCores = 2, skuTier = "Basic", storageSize = 5120, dbVersion = "11" };
+                var pg = new SCreateDBServerReqLib { serverType = EAzureDBServerTypeLib.Postgres, serverName = "pg46", region = "eastus", resourceGroup = "rg-db46", adminUser = "dbadmin", adminPassword = "Pa55-word", computeClass = "Gen5", vCores = 2, skuTier = "GeneralPurpose", storageSize = 5120, dbVersion = "11" };
                 var sql = new SCreateDBServerReqLib { serverType = EAzureDBServerTypeLib.MSSql, serverName = "sql46", region = "eastus", resourceGroup = "rg-db46", adminUser = "dbadmin", adminPassword = "Pa55-word" };
                 var rule = new SCreateDBServerFirewallRuleReqLib { serverType = EAzureDBServerTypeLib.Postgres, serverName = "pg46", resourceGroup = "rg-db46", firewallRuleName = "office", startIpAddress = "10.1.0.1", endIpAddress = "10.1.0.9" };
                 var outputs = standIn.RunAll(new object[] { "CreateDBServer", pg }, new object[] { "CreateDBServer", sql }, new object[] { "CreateDBServerFirewallRule", rule });
                 Assert.Equal("pg46.postgres.database.azure.com", (string)outputs[0]["out"]["dbServerHost"]);
+                Assert.Equal("GP_Gen5_2", (string)standIn.ArmGet(Sub + "rg-db46/providers/Microsoft.DBforPostgreSQL/servers/pg46")["sku"]["name"]);
                 Assert.Equal("sql46.database.windows.net", (string)outputs[1]["out"]["dbServerHost"]);
                 Assert.True((bool)outputs[2]["result"]);
                 Assert.Equal(System.Net.HttpStatusCode.OK, standIn.Arm("GET", Sub + "rg-db46/providers/Microsoft.DBforPostgreSQL/servers/pg46/firewallRules/office"));
