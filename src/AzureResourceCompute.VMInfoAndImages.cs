@@ -167,7 +167,6 @@ namespace AzureSDKWrapper
                                 nInstanceIndex++;
                                 vmInfo.networkCards.Add(netInfo);
                                 //When multiple network cards are attached to a VM, vm.IPAddress will be another IP address
-                                //Fix for TEC-100229
                                 if (netInfo.isPrimary || nInstanceIndex == 1)
                                 {
                                     vmInfo.strIPAddress = netInfo.publicIPaddress;
@@ -246,7 +245,7 @@ namespace AzureSDKWrapper
                         }
                         #endregion
 
-                        #region BackupProxy Limitation - vmInfo.poweredState is set to -1. TEC-137748
+                        #region BackupProxy Limitation - vmInfo.poweredState is set to -1.
                         // Gives managed VMs a provisional power state from whether the OS disk
                         // reports a size: 1 when DiskSizeGB has a value, 0 otherwise. Unmanaged
                         // VMs stay at -1. The instance view statuses below overwrite this when
@@ -509,7 +508,7 @@ namespace AzureSDKWrapper
         {
             List<SVMInfoLib> lstTemplates = new List<SVMInfoLib>();
             /*
-             * TEC-78360: No particular structure is assumed for public templates; each template is individually sent to engine. Earlier, only first instance of template was being sent to engine, causing failures in multiple Deploys using the same template as template size information was not correct.
+             * No particular structure is assumed for public templates; each template is individually sent to engine. Earlier, only first instance of template was being sent to engine, causing failures in multiple Deploys using the same template as template size information was not correct.
              */
             //Get available locations from resource management. Not able to hardcode since the AzureSDKWrapper doesnt know about all locations//
             foreach (string availableLocation in m_resourceManagement.GetAvailableLocations())
@@ -621,14 +620,12 @@ namespace AzureSDKWrapper
                             vminfo.strDisplayName = vminfo.strName;
                             vminfo.strLocation = location;
                             #region Platform Image OS is missing fix
-                            //Fix for - For Platform Image which is not in defined list platform image OS is missing - TEC-86632 - Start
                             if (model.Properties?.OsDiskImage != null)
                             {
                                 // Templates whose image has no OS disk description leave the guest
                                 // OS name unset.
                                 vminfo.strGuestOSName = model.Properties.OsDiskImage.OperatingSystem.ToString();
                             }
-                            //Fix for - For Platform Image which is not in defined list platform image OS is missing - TEC-86632 - End
                             #endregion
                             vminfo.templateType = ETemplateType.Public;
                             vminfo.templateVM = true;
