@@ -204,7 +204,7 @@ namespace AzureSDKWrapper
         /// Both values are in minutes. They are public, static and not readonly, so any code can
         /// change them for all instances at run time.
         /// </summary>
-        public static int c_ResGroupSnapCacheExpiryMinutes = 30;
-        public static int c_SnapCacheObjWaitTimeoutMinutes = 30;
+        public static int c_ResGroupSnapCacheExpiryMinutes = RESOURCE_GROUP_SNAPSHOT_CACHE_EXPIRY_MINUTES;
+        public static int c_SnapCacheObjWaitTimeoutMinutes = SNAPSHOT_CACHE_OBJ_MAX_WAIT_TIMEOUT_MINUTES;
     }
 }

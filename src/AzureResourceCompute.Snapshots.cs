@@ -108,9 +108,9 @@ namespace AzureSDKWrapper
                     {
                         // Merging stops once the dictionary holds 49 entries, and any VM tags not
                         // yet visited are dropped.
-                        if (tags.Count == 49)
+                        if (tags.Count == AzureConstants.MAX_TAGS_PER_RESOURCE - 1)
                         {
-                            AzureLogger.Debug(logFuncName, "Snapshot tag count has reached the max of [{0}] before all VM tags were added.  Dropping remaining VM tags", 50);
+                            AzureLogger.Debug(logFuncName, "Snapshot tag count has reached the max of [{0}] before all VM tags were added.  Dropping remaining VM tags", AzureConstants.MAX_TAGS_PER_RESOURCE);
                             break;
                         }
 

@@ -77,7 +77,7 @@ namespace AzureSDKWrapper
         /// Upper bound on parallel discovery threads. The constructor accepts registry values from
         /// 1 up to int.MaxValue.
         /// </summary>
-        private int m_maxDiscoveryThreads = 10;
+        private int m_maxDiscoveryThreads = AZURE_MAX_DISCOVERY_THREADS_DEFAULT;
         /// <summary>
         /// Format arguments: {0} is the management endpoint base, which must end in a slash because
         /// "subscriptions" follows it directly, {1} the subscription id, {2} the resource group,
@@ -111,7 +111,7 @@ namespace AzureSDKWrapper
         /// Attempt count taken from the registry with no range limit, so any int value that is read
         /// is kept. A value other than the default of 5 is logged in the constructor.
         /// </summary>
-        private int m_maxAzureAPIAttempts = 5;
+        private int m_maxAzureAPIAttempts = MAX_AZURE_API_ATTEMPTS_DEFAULT;
         /// <summary>
         /// Readonly, yet filled by ref in the constructor, which the language allows only inside a
         /// constructor.

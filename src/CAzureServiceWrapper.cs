@@ -325,13 +325,13 @@ namespace AzureSDKWrapper
                 // error code is discarded, and the not-found check below decides.
                 if (!string.IsNullOrEmpty(vmName) && !string.IsNullOrEmpty(vmResourceGroup))
                 {
-                    vmInfo = this.GetVMInfoByName(vmResourceGroup, vmName, (ulong)0x0010, // nBasicPropFlags
+                    vmInfo = this.GetVMInfoByName(vmResourceGroup, vmName, (ulong)SVMInfoFlag.PROP_DISK_LIST, // nBasicPropFlags
                         0, // nExPropFlags
                         out int outErrorCode);
                 }
                 else
                 {
-                    vmInfo = this.GetVMInfoByGUID(vmID, vmName, (ulong)0x0010, // nBasicPropFlags
+                    vmInfo = this.GetVMInfoByGUID(vmID, vmName, (ulong)SVMInfoFlag.PROP_DISK_LIST, // nBasicPropFlags
                         0, // nExPropFlags
                         out int outErrorCode);
                 }
@@ -1266,7 +1266,7 @@ namespace AzureSDKWrapper
             try
             {
                 // The VM is found by GUID, and its disks are what get counted.
-                var vmInfo = GetVMInfoByGUID(vmGUID, vmNameHint, 0x0010, 0, out int outErrorCode);
+                var vmInfo = GetVMInfoByGUID(vmGUID, vmNameHint, (ulong)SVMInfoFlag.PROP_DISK_LIST, 0, out int outErrorCode);
                 if (vmInfo == null || string.IsNullOrEmpty(vmInfo.strName))
                 {
                     AzureLogger.error("GetVMSnapshotCount Could not find VM [{0}][{1}]",
