@@ -354,7 +354,7 @@ namespace AzureSDKWrapper
 
             // All snapshots from azure
             //
-            var expiredSnaphosts = GetAllManagedSnapshots(ref resourceGroupList).Where(s => s.Name.Contains("_GXMD_"));
+            var candidateSnapshots = GetAllManagedSnapshots(ref resourceGroupList).Where(s => s.Name.Contains("_GXMD_"));
             // The candidate query keeps names containing "_GXMD_". This also includes
             // "_PELVEVEL_GXMD_SNAP_" names, because that string contains "_GXMD_"; the loop below
             // treats those separately.
@@ -367,11 +367,10 @@ namespace AzureSDKWrapper
             // With the below logic, I first bring the subset of disk snapshots we care about in a list variable. I then bring in all of the 
             // managed disks in a list variable. I then join the results of both queries to bring the snapshot objects for the disk we we care about.
             //
-            foreach (var snap in expiredSnaphosts)
+            foreach (var snap in candidateSnapshots)
             {
-                // Despite its name, expiryTime holds the snapshot's creation time in UTC. It is
-                // used only for the age check on marker snapshots.
-                var expiryTime = AzureUtils.GetUTCDateTimeFromISO8601(snap.Properties.TimeCreated);
+                // The creation time in UTC is used only for the age check on marker snapshots.
+                var creationTimeUtc = AzureUtils.GetUTCDateTimeFromISO8601(snap.Properties.TimeCreated);
 
                 // Check if this is an intellisnap snapshot (i.e. taken by the backup services)
                 if (snap.Name.Contains("_PELVEVEL_GXMD_SNAP_"))
@@ -386,7 +385,7 @@ namespace AzureSDKWrapper
 
                     // Get the time this snapshot was taken
                     // Skip deletion if snapshot has not expired
-                    if ((DateTime.Now.ToUniversalTime() - expiryTime).TotalHours < intellisnapExpiry)
+                    if ((DateTime.Now.ToUniversalTime() - creationTimeUtc).TotalHours < intellisnapExpiry)
                     {
                         // Marker snapshots younger than the override are skipped. Older ones still
                         // face the regular hour limit below, so they must pass both. For example,
@@ -431,9 +430,9 @@ namespace AzureSDKWrapper
             foreach (var snap in filteredSnapshots)
             {
                 AzureLogger.debugLow("Checking snapshot [{0}] is expired", snap.Name);
-                var expiryTime = AzureUtils.GetUTCDateTimeFromISO8601(snap.Properties.TimeCreated);
+                var creationTimeUtc = AzureUtils.GetUTCDateTimeFromISO8601(snap.Properties.TimeCreated);
 
-                var snapshotAge = DateTime.Now.ToUniversalTime() - expiryTime;
+                var snapshotAge = DateTime.Now.ToUniversalTime() - creationTimeUtc;
 
                 // The comparison is strict, so with a 48-hour limit a snapshot exactly 48.0 hours
                 // old is kept.
