@@ -195,14 +195,14 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
             {
                 var url = GenerateListURL(resourceGroup);
 
-                string availabilitySetJSON;
-                bOperationStatus = ARMRESTOps.GetResource(url, out availabilitySetJSON, out errorResponse);
+                string proximityPlacementGroupJSON;
+                bOperationStatus = ARMRESTOps.GetResource(url, out proximityPlacementGroupJSON, out errorResponse);
                 if (bOperationStatus)
                 {
                     // The reply is read into a ProximityPlacementGroups wrapper, and its
                     // ProximityPlacementGroupList becomes the result. That list may be null, in
                     // which case the log reports 0.
-                    var proximityPlacementGroupsObj = ProximityPlacementGroups.FromJSON(availabilitySetJSON);
+                    var proximityPlacementGroupsObj = ProximityPlacementGroups.FromJSON(proximityPlacementGroupJSON);
                     proximityGroups = proximityPlacementGroupsObj.ProximityPlacementGroupList;
                     AzureLogger.DebugLow("ProximityPlacementGroup::GetList", "Successfully got [{0}] proximity placement groups from resource group [{1}]",
                         proximityGroups?.Count ?? 0, resourceGroup);
@@ -231,10 +231,10 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
         /// string overload. A null createSpec throws here, outside any catch, so the exception
         /// reaches the caller.
         /// </summary>
-        public bool Create(string resourceGroup, string avsName, ProximityPlacementGroup createSpec, out ProximityPlacementGroup newAvailabilitySet)
+        public bool Create(string resourceGroup, string proximityPlacementGroupName, ProximityPlacementGroup createSpec, out ProximityPlacementGroup newProximityPlacementGroup)
         {
-            var availabilitySetCreateSpecJSON = createSpec.ToJSON();
-            return Create(resourceGroup, avsName, availabilitySetCreateSpecJSON, out newAvailabilitySet);
+            var createSpecJSON = createSpec.ToJSON();
+            return Create(resourceGroup, proximityPlacementGroupName, createSpecJSON, out newProximityPlacementGroup);
         }
 
         internal bool Create(string resourceGroup, string proximityPlacementGroupName, string proximityPlacementGroupCreateSpec, out ProximityPlacementGroup newProximityPlacementGroup)
@@ -245,15 +245,15 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
             {
                 var url = GenerateURL(resourceGroup, proximityPlacementGroupName);
 
-                string availabilitySetJSON;
+                string proximityPlacementGroupJSON;
                 AzureRESTAPIErrorResponse errorResponse;
-                bOperationStatus = ARMRESTOps.CreateResource(url, proximityPlacementGroupCreateSpec, out availabilitySetJSON, out errorResponse);
+                bOperationStatus = ARMRESTOps.CreateResource(url, proximityPlacementGroupCreateSpec, out proximityPlacementGroupJSON, out errorResponse);
 
                 if (bOperationStatus)
                 {
                     // When the service replies with no body, the group is read back with Get. That
                     // read's status becomes the result, so a failed read returns false.
-                    if (String.IsNullOrEmpty(availabilitySetJSON))
+                    if (String.IsNullOrEmpty(proximityPlacementGroupJSON))
                     {
                         bOperationStatus = Get(resourceGroup, proximityPlacementGroupName, out newProximityPlacementGroup);
                     }
@@ -261,7 +261,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.ProximityPlacementGroups
                     {
                         // A non-empty reply is taken as the created group and parsed directly,
                         // with no extra request.
-                        newProximityPlacementGroup = ProximityPlacementGroup.FromJSON(availabilitySetJSON);
+                        newProximityPlacementGroup = ProximityPlacementGroup.FromJSON(proximityPlacementGroupJSON);
                     }
 
 
