@@ -452,7 +452,7 @@ namespace AzureSDKWrapper
                     int retry = 0;
                     bool bThrowException = true;
                     // Find out if this exception is thrown due to throttling. If yes, retry
-                    System.Exception inner = e as System.Exception;
+                    System.Exception inner = e;
                     // An AggregateException, as thrown when waiting on a task, is flattened. Its
                     // first inner exception is the one classified, logged and rethrown.
                     System.AggregateException ag = e as System.AggregateException;

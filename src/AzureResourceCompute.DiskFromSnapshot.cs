@@ -762,7 +762,7 @@ namespace AzureSDKWrapper
                     if (dataDisk != null)
                     {
                         disk.caching = dataDisk.Caching;
-                        disk.nUnitNumber = (int)(dataDisk.Lun ?? 0);
+                        disk.nUnitNumber = dataDisk.Lun ?? 0;
                     }
                 }
 

@@ -129,7 +129,7 @@ namespace AzureSDKWrapper {
         /// </summary>
         public AzureVMConfigurationBuilder(IAzureConnection connection, IAzureStorage storage, bool collectNetworkDetails = false) {
             AzStorage = storage;
-            VirtualMachineOps = new VirtualMachineOps(connection, _logger, (ILastErrorInfoCallback)this);
+            VirtualMachineOps = new VirtualMachineOps(connection, _logger, this);
             ManagedDiskRESTOps = new ManagedDiskRESTOps(connection, _logger, this);
             NetworkInterfaceRESTOps = new NetworkInterfaceRESTOps(connection, _logger, this);
             PublicIPAddressRESTOps = new PublicIPAddressRESTOps(connection, _logger, this);

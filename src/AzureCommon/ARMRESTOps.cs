@@ -72,10 +72,10 @@ namespace AzureSDKWrapper.AzureCommon
             {
                 if (_restAPIHelper == null)
                 {
-                    _restAPIHelper = new AzureSDKRESTHelper(AzConnection, (ITalleVik)null, (System.Net.Http.HttpClient)null);
+                    _restAPIHelper = new AzureSDKRESTHelper(AzConnection);
                     // Every helper made here gets the common exception retry delegate, built with
                     // no time-to-quit callback.
-                    _restAPIHelper.ExceptionRetryDelegate = new RESTAPIExceptionRetryDelegate(new AzureRESTExceptionDelegate((ITimeToQuitCallback)null).CommonExceptionRetryDelegate);
+                    _restAPIHelper.ExceptionRetryDelegate = new RESTAPIExceptionRetryDelegate(new AzureRESTExceptionDelegate(null).CommonExceptionRetryDelegate);
 
                 }
                 return _restAPIHelper;

@@ -236,7 +236,7 @@ namespace AzureSDKWrapper.AzureCommon.Subscriptions
         /// logger or error callback is passed.
         /// </summary>
         public SubscriptionRESTOps(IAzureConnection connection) :
-            base(connection, (CancellationTokenSource)null)
+            base(connection, null)
         { }
 
         // GET: /subscriptions/{subscriptionId}?api-version=2020-01-01

@@ -90,7 +90,7 @@ namespace AzureSDKWrapper.AzureCommon.Tenants
         /// logger or error callback is passed.
         /// </summary>
         public TenantRESTOps(IAzureConnection connection) :
-            base(connection, (CancellationTokenSource)null)
+            base(connection, null)
         {
         }
 

@@ -47,7 +47,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.AvailabilitySets
         /// </summary>
         /// <param name="connection">Azure connection object</param>
         public AvailabilitySetRESTOps(IAzureConnection connection)
-            : base(connection, (CancellationTokenSource)null)
+            : base(connection, null)
         {
         }
 

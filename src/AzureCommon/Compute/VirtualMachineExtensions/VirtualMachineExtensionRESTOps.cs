@@ -40,7 +40,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.VirtualMachineExtensions
         /// constructor parameterized
         /// </summary>
         /// <param name="connection"></param>
-        public VirtualMachineExtensionRESTOps(IAzureConnection connection) : base(connection, (CancellationTokenSource)null) { }
+        public VirtualMachineExtensionRESTOps(IAzureConnection connection) : base(connection, null) { }
 
         /// <summary>
         /// With resourceGroup "rg1", vm "vm1" and extension "ext1", the result is the endpoint

@@ -43,7 +43,7 @@ namespace AzureSDKWrapper.AzureCommon.Compute.VirtualMachineImages
         /// constructor parameterized
         /// </summary>
         /// <param name="connection"></param>
-        public VirtualMachineImageRESTOps(IAzureConnection connection) : base(connection, (CancellationTokenSource)null) { }
+        public VirtualMachineImageRESTOps(IAzureConnection connection) : base(connection, null) { }
 
         /// <summary>
         /// constructor parameterized
