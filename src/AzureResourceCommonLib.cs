@@ -588,7 +588,7 @@ namespace AzureSDKWrapper
                 }
             } while (currentRetryCount < retryAttemptsLimit && TimeToQuit == false);
 
-            return true; // Hit retry limits. Hope for the best..
+            return true; // Reached only when TimeToQuit ends the loop; the last attempt throws.
         }
 
         /// <summary>
