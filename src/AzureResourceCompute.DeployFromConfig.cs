@@ -319,7 +319,7 @@ namespace AzureSDKWrapper
 
                 string strConfig = Newtonsoft.Json.JsonConvert.SerializeObject(requestConfig);
 
-                AzureLogger.debug("Uploading final configuration : [{0}]", strConfig);
+                AzureLogger.debug("Uploading final configuration : [{0}]", configFileName);
 
                 // Encoding.Unicode writes UTF-16 little-endian, two bytes per character for
                 // ordinary text (a 10-character JSON becomes 20 bytes). Whoever reads the blob

@@ -2078,7 +2078,7 @@ namespace AzureSDKWrapper
 
 
 
-        public bool DeleteExpiredSnapshots(string mediaLink, int snapshotExpiryInHours, string snapshotKey)
+        public bool DeleteExpiredSnapshots(string mediaLink, int snapshotExpiryInHours, string snapshotKey, List<string> snapshotGUIDsToSkip = null)
         {
             try
             {
@@ -2094,7 +2094,8 @@ namespace AzureSDKWrapper
 
                 foreach (var snap in snaps)
                 {
-                    if (snap.time.AddHours(snapshotExpiryInHours) < DateTime.UtcNow)
+                    if (snap.time.AddHours(snapshotExpiryInHours) < DateTime.UtcNow
+                        && snapshotGUIDsToSkip?.Contains(snap.metadata[snapshotKey]) != true)
                     {
                         expiredSnaps.Add(snap);
                     }
@@ -2406,7 +2407,7 @@ namespace AzureSDKWrapper
                 RemovePageBlobFromCache(destBlob.Uri.ToString());
                 if (destBlob.Exists() && destBlob.Uri.ToString().Contains("_GX_BACKUP"))
                 {
-                    destBlob.Delete();
+                    destBlob.Delete(DeleteSnapshotsOption.IncludeSnapshots);
                 }
 
                 if (!CreatePageBlob(storageAccount, container, blobName, GetBlobSize(sourceBlob)))

@@ -1512,8 +1512,8 @@ namespace AzureSDKWrapper
 
         /// <summary>
         /// Repeats the segmented download up to five times, waiting m_ConfiguredDownloadDelay
-        /// seconds after a failure. Each attempt allocates a fresh buffer, so nothing from a failed
-        /// attempt carries over.
+        /// seconds after a failure unless SignalTimeToQuit was called. Each attempt allocates a
+        /// fresh buffer, so nothing from a failed attempt carries over.
         /// </summary>
         private bool DownloadBlobPageToBuffer(CloudPageBlob pageBlob, long page, long pageSize, ref byte[] buffer)
         {
@@ -1527,8 +1527,8 @@ namespace AzureSDKWrapper
                 {
                     AzureLogger.error("Failed to download page [{0}]. Retrying after {1} seconds...", page, m_ConfiguredDownloadDelay);
                     Thread.Sleep(m_ConfiguredDownloadDelay * 1000);
-                    currentAttempt ++;
                 }
+                currentAttempt ++;
             }
 
             return success;
@@ -2969,13 +2969,14 @@ namespace AzureSDKWrapper
 
         /// <summary>
         /// Lists the base blob's snapshots that carry snapshotKey with any value and deletes those
-        /// whose snapshot time plus snapshotExpiryInHours is before now. If every listed snapshot
-        /// has expired, the last one in listing order is spared, so one always remains. Example:
+        /// whose snapshot time plus snapshotExpiryInHours is before now (UTC), except those whose
+        /// snapshotKey value is in snapshotGUIDsToSkip. If every listed snapshot has expired, the
+        /// last one in listing order is spared, so one always remains. Example:
         /// with expiry 24 and snapshots 30, 26 and 2 hours old, the first two are deleted; if all
         /// three were older than 24 hours, still only the first two would be. The first failed
         /// delete stops the loop with false.
         /// </summary>
-        public bool DeleteExpiredSnapshots(string mediaLink, int snapshotExpiryInHours, string snapshotKey)
+        public bool DeleteExpiredSnapshots(string mediaLink, int snapshotExpiryInHours, string snapshotKey, List<string> snapshotGUIDsToSkip = null)
         {
             try
             {
@@ -2989,7 +2990,8 @@ namespace AzureSDKWrapper
                 List<SBlobInfoLib> expiredSnapshots = new List<SBlobInfoLib>();
                 foreach (SBlobInfoLib snapshotInfo in blobSnapshots)
                 {
-                    if (snapshotInfo.time.AddHours(snapshotExpiryInHours) < System.DateTime.Now)
+                    if (snapshotInfo.time.AddHours(snapshotExpiryInHours) < System.DateTime.UtcNow
+                        && snapshotGUIDsToSkip?.Contains(snapshotInfo.metadata[snapshotKey]) != true)
                     {
                         expiredSnapshots.Add(snapshotInfo);
                     }
@@ -3378,12 +3380,13 @@ namespace AzureSDKWrapper
                 }
 
                 // The cached reference is dropped because the blob is about to be replaced; an
-                // existing destination whose URI contains "_GX_BACKUP" is first deleted outright.
+                // existing destination whose URI contains "_GX_BACKUP" is first deleted outright,
+                // with its snapshots.
                 RemovePageBlobFromCache(destBlob.Uri.ToString());
 
                 if (destBlob.Exists() && destBlob.Uri.ToString().Contains("_GX_BACKUP"))
                 {
-                    destBlob.Delete();
+                    destBlob.Delete(DeleteSnapshotsOption.IncludeSnapshots);
                 }
 
                 if (!CreatePageBlob(storageAccount, container, blobName, GetBlobSize(sourceSnapshotBlob)))

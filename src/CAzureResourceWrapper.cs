@@ -2748,7 +2748,7 @@ namespace AzureSDKWrapper
                     foreach (var diskInfo in vmInfo.diskList)
                     {
                         // Only the streaming backup key is passed to the storage helper here.
-                        if (!m_storage.DeleteExpiredSnapshots(diskInfo.strMediaLink, nSnapshotExpiryInHours, "__GX_BACKUP__"))
+                        if (!m_storage.DeleteExpiredSnapshots(diskInfo.strMediaLink, nSnapshotExpiryInHours, "__GX_BACKUP__", snapshotSetGUIDsToSkip))
                         {
                             m_lastErrorString = m_storage.GetLastErrorString();
                             return false;
@@ -4223,7 +4223,7 @@ namespace AzureSDKWrapper
                     // The modified configuration is serialized again, because DeployVMFromConfig
                     // takes JSON rather than the object.
                     var configString = JsonConvert.SerializeObject(cloneVMConfiguration);
-                    AzureLogger.debug("Deploy VM from config [{0}]", configString);
+                    AzureLogger.debug("Deploy VM from config [{0}]", cloneName);
 
                     // Clone VM to same region
                     if (!DeployVMFromConfig(configString, ref vmInfo, false))
@@ -4656,7 +4656,7 @@ namespace AzureSDKWrapper
 
                 // Upload VM configuration
                 var configString = JsonConvert.SerializeObject(vmConfiguration);
-                AzureLogger.Debug(strFnName, "Uploading final configuration for clone : [{0}]", configString);
+                AzureLogger.Debug(strFnName, "Uploading final configuration for clone : [{0}]", newConfigFile);
                 // The JSON is written as UTF-16 little-endian bytes through Encoding.Unicode.
                 var fileBytes = System.Text.Encoding.Unicode.GetBytes(configString);
                 // Blob names are case-sensitive, so lower-casing changes which blob is written.
@@ -4757,7 +4757,7 @@ namespace AzureSDKWrapper
                 vm = vmConfiguration.virtualMachine;
 
                 AzureLogger.DebugLow(strFnName, "SVMInfo from Configuration JSON - [{0}]",
-                                        JsonConvert.SerializeObject(vm));
+                                        vm?.ToString());
             }
             catch (System.Exception ex)
             {

@@ -997,7 +997,8 @@ namespace AzureSDKWrapper
                     {
                         if (!m_storage.DeleteExpiredSnapshots(disk.strMediaLink, 
                                                               nSnapshotExpiryInHours, 
-                                                              "__GX_BACKUP__"))
+                                                              "__GX_BACKUP__",
+                                                              snapshotGUIDsToSkip))
                         {
                             m_lastErrorString = m_storage.GetLastErrorString();
                             return false;

@@ -1167,9 +1167,9 @@ namespace AzureSDKWrapper
                     foreach (SDiskInfoLib disk in vmInfo.diskList)
                     {
                         // For each disk, the storage helper receives the disk link, the expiry in
-                        // hours and the __GX_BACKUP__ key. The first disk that fails stops the
-                        // loop, and later disks are left untouched.
-                        if (!m_storage.DeleteExpiredSnapshots(disk.strMediaLink, nSnapshotExpiryInHours, "__GX_BACKUP__"))
+                        // hours, the __GX_BACKUP__ key and the GUIDs to keep. The first disk that
+                        // fails stops the loop, and later disks are left untouched.
+                        if (!m_storage.DeleteExpiredSnapshots(disk.strMediaLink, nSnapshotExpiryInHours, "__GX_BACKUP__", snapshotGUIDsToSkip))
                         {
                             this.m_lastErrorString = m_storage.GetLastErrorString();
                             return false;

@@ -779,7 +779,7 @@ namespace AzureSDKWrapper
         public void ParseStorageAccountToContainer(string storageAccount, out string storageAccountName, out string container) 
 	    {
 		    // The storage account is a composite of the storage account and container: \\<storage account>\<container>
-            storageAccountName = "";
+            storageAccountName = storageAccount;
             container = "";
 
             if (storageAccount.Contains("\\"))

@@ -984,9 +984,10 @@ namespace AzureSDKWrapper
         {
             // Splits at the last backslash. For example, acct\logs gives account acct and
             // container logs; acct\a\b gives acct\a and b; acct\ gives acct and the default
-            // container. Without any backslash the account name stays empty. The input must not be
-            // null, because Contains is called on it.
-            storageAccountName = "";
+            // container. Without any backslash the whole string is the account name and the
+            // container is the default. The input must not be null, because Contains is called on
+            // it.
+            storageAccountName = storageAccount;
             container = "";
             if (storageAccount.Contains("\\"))
             {

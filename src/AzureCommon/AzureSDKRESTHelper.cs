@@ -656,8 +656,8 @@ namespace AzureSDKWrapper.AzureCommon
 
     /// <summary>
     /// Called between polls that are still in progress. Returning true means poll again and false
-    /// means give up. A cancelled token only adds a log line here. The wait below returns at once
-    /// for a cancelled token, because its wait handle is already signalled.
+    /// means give up. A cancelled token gives up at once, so polling stops without waiting out the
+    /// attempt limit.
     /// </summary>
     protected bool DefaultRESTHelperAsyncPendingHandler(
       RESTRequestInfo requestInfo, 
@@ -669,6 +669,7 @@ namespace AzureSDKWrapper.AzureCommon
         if (cancellationToken.IsCancellationRequested)
         {
           AzureLogger.Debug(nameof(DefaultRESTHelperAsyncPendingHandler), "Quit signaled.  Aborting pending wait");
+          return false;
         }
         // attempt starts at 0, so with a limit of 10 the handler sleeps for attempts 0 through 10
         // and gives up on attempt 11.

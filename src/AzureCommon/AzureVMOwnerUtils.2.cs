@@ -319,12 +319,12 @@ namespace AzureSDKWrapper.AzureCommon
                     string principalEmail = (string)o["mail"];
                     if (strUserType.CompareTo("User") == 0)
                     {
-                        owner.name = principalEmail; 
+                        owner.name = principalEmail ?? displayName; 
                         owner.group = false;
                     }
                     else if (strUserType.CompareTo("Group") == 0)
                     {
-                        owner.name = principalEmail; 
+                        owner.name = principalEmail ?? displayName; 
                         owner.group = true;
                     }
                 }

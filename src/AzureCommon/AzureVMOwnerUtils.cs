@@ -369,17 +369,16 @@ namespace AzureSDKWrapper.AzureCommon
                     string strDisplayName = (string)o["displayName"];
                     string strEmail = (string)o["mail"];
 
-                    // Both types take their name from the mail property. A user or group whose
-                    // Graph record has no mail comes back without a name and is dropped from the
-                    // owners.
+                    // Both types take their name from the mail property, or from the display
+                    // name when the Graph record has no mail, as security groups usually do.
                     if (strUserType.CompareTo("User") == 0)
                     {
-                        owner.name = strEmail;
+                        owner.name = strEmail ?? strDisplayName;
                         owner.group = false;
                     }
                     else if (strUserType.CompareTo("Group") == 0)
                     {
-                        owner.name = strEmail;
+                        owner.name = strEmail ?? strDisplayName;
                         owner.group = true;
                     }
                 }

@@ -124,9 +124,9 @@ namespace AzureSDKWrapper.AzureCommon
 
 
         /// <summary>
-        /// Runs the same paging loop. The first page comes from the same GetImages call that
-        /// GetAllImages uses. resourceGroup is passed to GetNextImages for the later pages and
-        /// appears in the error message.
+        /// Runs the same paging loop. The first page comes from GetImagesByResourceGroup, so only
+        /// that group's images are listed. resourceGroup is passed to GetNextImages for the later
+        /// pages and appears in the error message.
         /// </summary>
         public bool GetAllImagesInResourceGroup(string resourceGroup, out List<Image> Images)
         {
@@ -134,7 +134,7 @@ namespace AzureSDKWrapper.AzureCommon
             {
                 Images = new List<Image>();
                 string nextLink;
-                bool result = ImageRESTOps.GetImages(out List<Image> pageImages, out nextLink);
+                bool result = ImageRESTOps.GetImagesByResourceGroup(resourceGroup, out List<Image> pageImages, out nextLink);
                 if (result)
                 {
                     Images.AddRange(pageImages);

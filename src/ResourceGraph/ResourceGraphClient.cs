@@ -695,7 +695,7 @@ namespace AzureSDKWrapper.ResourceGraph
             /// <summary>
             /// Finds one resource by name and resource group, both compared without regard to case.
             /// An empty name or group returns the default value at once. Otherwise the first match
-            /// is converted, so the method expects at least one match. It is virtual so
+            /// is converted, and no match gives the default value. It is virtual so
             /// StorageAccountOps can ignore the group.
             /// </summary>
             public virtual T Get(string name, string resourceGroup)
@@ -715,7 +715,7 @@ namespace AzureSDKWrapper.ResourceGraph
                                                 .Where(resource => resource.ResourceGroup.ToLower() == resourceGroup.ToLower())
                                                 .ToList();
 
-                    return ConvertToWrapperType(resourceList.First());
+                    return ConvertToWrapperType(resourceList.FirstOrDefault());
                 }
 
                 // Each filter value is escaped, but the type string comes from the converter and
@@ -725,7 +725,7 @@ namespace AzureSDKWrapper.ResourceGraph
 
                 if (resources.Success)
                 {
-                    return ConvertToWrapperType(resources.Resources.First());
+                    return ConvertToWrapperType(resources.Resources.FirstOrDefault());
                 }
                 
                 return default(T);
@@ -750,7 +750,7 @@ namespace AzureSDKWrapper.ResourceGraph
                     // ignores case, which a plain dictionary key lookup would not.
                     resourceList = resourceList.Where(resource => resource.Id.ToLower() == id.ToLower()).ToList();
 
-                    return ConvertToWrapperType(resourceList.First());
+                    return ConvertToWrapperType(resourceList.FirstOrDefault());
                 }
 
                 // Id is filtered together with type, so an id of a different resource type finds
@@ -760,7 +760,7 @@ namespace AzureSDKWrapper.ResourceGraph
 
                 if (resources.Success)
                 {
-                    return ConvertToWrapperType(resources.Resources.First());
+                    return ConvertToWrapperType(resources.Resources.FirstOrDefault());
                 }
 
                 return default(T);
@@ -1216,7 +1216,7 @@ namespace AzureSDKWrapper.ResourceGraph
                 var query = $"Resources | where type =~ '{Converters.ConvertResourceTypeToString(resourceType)}' | where properties.vmId =~ '{EscapeQueryValue(vmId)}'";
                 var resources = explorer.ExecuteKustoQuery(query);
 
-                // Unlike Get, this checks the count before taking the first row, so a successful
+                // The count is checked before taking the first row, so a successful
                 // query with no match is not an error.
                 if (resources.Success)
                 {
@@ -1285,7 +1285,7 @@ namespace AzureSDKWrapper.ResourceGraph
 
                     resourceList = resourceList.Where(resource => resource.Name.ToLower() == name.ToLower()).ToList();
 
-                    return ConvertToWrapperType(resourceList.First());
+                    return ConvertToWrapperType(resourceList.FirstOrDefault());
                 }
 
                 var query = $"Resources | where type =~ '{Converters.ConvertResourceTypeToString(resourceType)}' | where name =~ '{EscapeQueryValue(name)}'";
@@ -1293,7 +1293,7 @@ namespace AzureSDKWrapper.ResourceGraph
 
                 if (resources.Success)
                 {
-                    return ConvertToWrapperType(resources.Resources.First());
+                    return ConvertToWrapperType(resources.Resources.FirstOrDefault());
                 }
                 return null;
             }

@@ -255,6 +255,12 @@ namespace AzureSDKWrapper.Tests
             string snapId = (string)Run("CreateVMSnapshot", "web01", "", "websvc", true, "", "", 1, new JArray())["out"]["snapshotId"];
             Assert.True((bool)Run("DeleteVMSnapshot", "web01", Web01, snapId, "", true)["result"]);
             Assert.Contains("no snapshots with SnapshotID " + snapId, (string)Run("GetSnapshotURI", osVhd, snapId, true)["lastError"]);
+
+            // Expiry keeps a set the caller names and deletes the other expired one.
+            string[] sets = Enumerable.Range(0, 2).Select(i => (string)Run("CreateVMSnapshot", "web01", "", "websvc", false, "", "", 1, new JArray())["out"]["snapshotId"]).ToArray();
+            Assert.True((bool)Run("DeleteExpiredSnapshots", "websvc", "web01", 0, new JArray(sets[0]))["result"]);
+            Assert.Equal(new[] { true, false }, sets.Select(set => (bool)Run("GetSnapshotURI", osVhd, set, false)["result"]));
+            Assert.True((bool)Run("DeleteVMSnapshot", "web01", Web01, sets[0], "", false)["result"]);
             Assert.False((bool)Run("CreateVMSnapshot", "nosuch", "", "websvc", false, "", "", 1, new JArray())["result"]);
         }
 
@@ -274,6 +280,10 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal(1 << 20, (long)Run("GetBlobSizeInBytes", second, 0)["out"]["blobSizeInBytes"]);
 
             Assert.False((bool)Run("GetBlobPageRanges", "backupsa", "vhds", "nosuch.vhd", "", 0)["result"]);
+
+            // A disk that names only its account is in the account's vhds container.
+            var accountOnly = new JArray(new JObject { ["strName"] = "cpage01.vhd", ["strStorageAccount"] = "backupsa" });
+            Assert.Single(Run("CreateDiskSnapshots", accountOnly, "", "", "", "", 1, 1, "", "", new JArray())["out"]["snapshotDiskList"]);
         }
 
         [Fact]

@@ -59,6 +59,21 @@ namespace AzureSDKWrapper.Tests
             Assert.Equal("nic-app01", (string)vm["networkCards"].Single()["interfaceName"]);
             Assert.Equal("prod", (string)vm["tagList"].Single(tag => (string)tag["strTagName"] == "env")["strTagValue"]);
             Assert.Equal("admin@demotenant.onmicrosoft.com", (string)vm["owners"].Single()["name"]);
+
+            // An owning group without mail, as security groups are, is named by its display name.
+            string vmId = "/subscriptions/" + StandIn.Subscription + "/resourceGroups/rg-demo/providers/Microsoft.Compute/virtualMachines/vm-app01";
+            string assignment = vmId + "/providers/Microsoft.Authorization/roleAssignments/6d5c4b3a-2f1e-4d0c-9b8a-7f6e5d4c3b2a";
+            standIn.Arm("PUT", assignment, new { properties = new { roleDefinitionId = "/subscriptions/" + StandIn.Subscription + "/providers/Microsoft.Authorization/roleDefinitions/8e3af657-a8ff-443c-a75c-2fe8c4bcb635",
+                principalId = "1b2c3d4e-5f6a-4b7c-8d9e-0f1a2b3c4d5e", principalType = "Group", scope = vmId } });
+            try
+            {
+                var owners = standIn.Run("GetVMInfoByName", "rg-demo", "vm-app01", 0xFFFF, 0)["result"]["owners"];
+                Assert.Contains(owners, owner => (string)owner["name"] == "VM Operators" && (bool)owner["group"]);
+            }
+            finally
+            {
+                standIn.Arm("DELETE", assignment);
+            }
         }
 
         [Fact]

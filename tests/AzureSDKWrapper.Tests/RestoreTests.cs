@@ -146,7 +146,11 @@ namespace AzureSDKWrapper.Tests
             string config = Backup();
             var staged = StagedVM("vm-rst-later");
             staged["strStorageAccount"] = "demostorage01";
+            string password = "rst16-" + Guid.NewGuid();
+            staged["strGuestUserPassword"] = password;
             Ok("DelayVMDeployment", staged, "vm-rst_OsDisk.vhd", config, false, false, true, "", "", "Rst16-Later.json");
+            string log = System.IO.Path.Combine(Environment.GetEnvironmentVariable("AZURESDKWRAPPER_LOG_DIR") ?? System.IO.Path.GetTempPath(), "AzureSDKWrapperExample.log");
+            Assert.DoesNotContain(password, System.IO.File.ReadAllText(log));
             Assert.Equal("vm-rst-later", (string)Ok("BuildVMInfoFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vm"]["strName"]);
             var request = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vmConfig"];
             Assert.Equal(config, (string)request["sourceVMConfiguration"]);
@@ -208,6 +212,10 @@ namespace AzureSDKWrapper.Tests
             {
                 o = Ok("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_bk.vhd");
                 Assert.Equal(blobs + "vm-vhd16_bk.vhd", (string)o["out"]["destinationUri"]);
+                // A repeat replaces a backup blob that holds the snapshot of the run before.
+                Ok("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_GX_BACKUP.vhd");
+                standIn.BlobContainer("demostorage01", "vhds").GetPageBlobReference("vm-vhd16_GX_BACKUP.vhd").Snapshot();
+                Ok("CreateBackupBlobFromSnapshot", blobs + "vm-vhd16_os.vhd", "demostorage01", "vhds", "vm-vhd16_GX_BACKUP.vhd");
             }
             finally
             {

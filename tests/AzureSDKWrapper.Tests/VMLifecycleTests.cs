@@ -271,11 +271,15 @@ namespace AzureSDKWrapper.Tests
             const ulong handle = 0x17C0FFEE;
             using (var wrapper = new CAzureResourceWrapper())
             {
+                standIn.BlobContainer("demostorage01", "vhds").GetPageBlobReference("l17-cancel.vhd").Create(512);
+                string blob = standIn.BlobUrl.Replace(StandIn.ManagedBlobAccount, "demostorage01") + "/vhds/l17-cancel.vhd";
+                byte[] buffer = new byte[0];
                 // As the host does; the wrapper's own poll runs 10 s after the handle is set, so
                 // the test calls the check itself.
                 wrapper.Initialize("ExampleHost", "AzureSDKWrapperExample", 1);
                 Assert.True(wrapper.SetVMInfoCallbackHandle(handle));
                 Assert.True(wrapper.Connect(StandIn.Subscription + "\\" + StandIn.Tenant, StandIn.AppId, StandIn.Secret));
+                Assert.True(wrapper.DownloadBlobPageToBufferForURI(blob, 0, 512, ref buffer));
                 Assert.False(wrapper.CheckAndSignalTimeToQuit());
 
                 CVVSWrapperLibManaged.CVVSVMInfoCallback.Cancel(handle);
@@ -289,6 +293,9 @@ namespace AzureSDKWrapper.Tests
                 wrapper.SignalTimeToQuit(true);
                 Assert.False(wrapper.ShutdownVM("vm-l17-cancel", vmId, false));
                 Assert.Equal("PowerState/running", Power("vm-l17-cancel"));
+                // A page read that fails once operations are cancelled gives up instead of retrying on.
+                var read = System.Threading.Tasks.Task.Run(() => wrapper.DownloadBlobPageToBufferForURI(blob, 0, 512, ref buffer));
+                Assert.True(read.Wait(TimeSpan.FromSeconds(60)) && !read.Result);
             }
         }
     }
