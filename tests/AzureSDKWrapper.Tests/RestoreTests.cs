@@ -149,7 +149,8 @@ namespace AzureSDKWrapper.Tests
             string password = "rst16-" + Guid.NewGuid();
             staged["strGuestUserPassword"] = password;
             Ok("DelayVMDeployment", staged, "vm-rst_OsDisk.vhd", config, false, false, true, "", "", "Rst16-Later.json");
-            string log = System.IO.Path.Combine(Environment.GetEnvironmentVariable("AZURESDKWRAPPER_LOG_DIR") ?? System.IO.Path.GetTempPath(), "AzureSDKWrapperExample.log");
+            string logDir = Environment.GetEnvironmentVariable("AZURESDKWRAPPER_LOG_DIR");
+            string log = System.IO.Path.Combine(string.IsNullOrEmpty(logDir) ? System.IO.Path.GetTempPath() : logDir, "AzureSDKWrapperExample.log");
             Assert.DoesNotContain(password, System.IO.File.ReadAllText(log));
             Assert.Equal("vm-rst-later", (string)Ok("BuildVMInfoFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vm"]["strName"]);
             var request = Ok("BuildRestoreParamsFromConfig", "demostorage01", "vhds", "rst16-later.json", new JObject())["out"]["vmConfig"];
